@@ -42,8 +42,6 @@ namespace BraleMex
             return result.ToArray();
         }
     }
-    public struct MapContact { public int id; public Vector2 position; public bool began, ended, cancelled; }
-    public struct MapGestureChange { public float zoomFactor; public Vector2 panDelta, zoomAnchor; public bool tap, consumed; public Vector2 tapPosition; }
 
     /// <summary>Pure touch policy: a contiguous stationary one-finger tap may inspect; otherwise one pan or pinch action is claimed.</summary>
     public class MapTouchGesture

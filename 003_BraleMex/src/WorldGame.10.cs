@@ -192,8 +192,8 @@ public partial class WorldGame : MonoBehaviour
         // local commit flag so that a second roll is not sent before the server's prepare data
         // catches up.
         bool timingActive = onlineLiveSync
-            ? (myPlayerIndex == attacker && battleFlow == BattleFlowState.Idle && !prep.attackerCommitted) || (myPlayerIndex == defender && !defenseHasCommitted && !prep.defenderCommitted)
-            : battle == null && (battleFlow == BattleFlowState.Idle || battleFlow == BattleFlowState.DefenderPreRoll);
+            ? (myPlayerIndex == attacker && battleFlow == BattleFlowState.PreRoll && !prep.attackerCommitted) || (myPlayerIndex == defender && !defenseHasCommitted && !prep.defenderCommitted)
+            : battle == null && (battleFlow == BattleFlowState.PreRoll || battleFlow == BattleFlowState.DefenderPreRoll);
         bool hasLocalResult = battle != null && battleFlow == BattleFlowState.Result;
         bool rollingAnimation = !hasLocalResult && battle != null;
         float now = Time.unscaledTime;

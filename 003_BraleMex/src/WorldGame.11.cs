@@ -17,7 +17,7 @@ namespace BraleMex
             var hand = model.Hand(cardViewer);
             // Trading needs the viewer's own turn, the placement phase and no winner. Online it
             // also needs no pending move, no disconnect and no reconnect in progress.
-            bool canTrade = model.State.player == cardViewer && model.State.phase == Phase.Place &&
+            bool canTrade = model.State.player == cardViewer && model.State.phase == Phase.Draft &&
                 model.State.winner < 0 && (!isOnlineMatch || (IsOnlineMyTurn() && !HasPendingOnlineMove &&
                     !isOnlineDisconnected && !isReconnecting));
             AtlasGraphics.Label(new Rect(28, 14, panelW - 56, 60), "Kartların · " + hand.Count + " kart",
@@ -234,7 +234,7 @@ namespace BraleMex
             Fill(new Rect(0, 0, w, 96), V1Theme.PanelMain);
             AtlasGraphics.Label(new Rect(24, 10, w - 400, 70), "Tur " + state.turn + " · " + model.PlayerName(state.player),
                 AtlasText(36, true));
-            string phase = state.phase == Phase.Place ? "Yerleştir" : state.phase == Phase.Attack ? "Saldır" : "Takviye";
+            string phase = state.phase == Phase.Draft ? "Yerleştir" : state.phase == Phase.Attack ? "Saldır" : "Takviye";
             AtlasGraphics.Label(new Rect(w * 0.5f - 160, 12, 400, 64), phase, AtlasText(34, true, TextAnchor.MiddleCenter));
             if (AtlasAction(new Rect(w - 180, 4, 164, 92), "Menü", false, true, 32)) { previousModal = ""; modal = "pause"; }
             board = AtlasMobileLayout.Board(w, h);
@@ -270,13 +270,13 @@ namespace BraleMex
             // Region indices of 0 or below are treated as no selection.
             string sourceText = selected > 0 ? model.Region(selected).name : "Bir bölge seç";
             string targetText = target > 0 ? " → " + model.Region(target).name : "";
-            string phaseText = state.phase == Phase.Place ? " · Kalan asker: " + state.reserve : targetText;
+            string phaseText = state.phase == Phase.Draft ? " · Kalan asker: " + state.reserve : targetText;
             AtlasGraphics.Label(new Rect(152, h - 180, w - 680, 48), sourceText + phaseText, AtlasText(30, true));
             if (AtlasAction(new Rect(w - 504, h - 180, 484, 48), "Başka kaynak / seçimi temizle", false, !HasPendingOnlineMove, 25))
                 ClearTroopSelection();
             // Attack has no amount, so 1 is the default upper bound for every other case.
             int maximum = 1;
-            if (selected > 0 && state.phase == Phase.Place)
+            if (selected > 0 && state.phase == Phase.Draft)
             {
                 // In placement the amount is limited both by the reserve and by the room left
                 // under the army cap on the selected region.
@@ -298,19 +298,19 @@ namespace BraleMex
                 if (AtlasAction(AtlasMobileLayout.All(h), "Tümü", false, true, 30)) amount = maximum;
             }
             else if (AtlasAction(new Rect(152, h - 112, 460, 92), "Seçimi temizle", false, true, 30)) target = selected = -1;
-            bool canAidAction = state.phase == Phase.Place && selected > 0 && state.owners[selected] != state.player;
+            bool canAidAction = state.phase == Phase.Draft && selected > 0 && state.owners[selected] != state.player;
             bool captureOwned = OwnsCaptureAdvance;
             // While a capture advance is owned, the main button opens that editor whatever the
             // phase is. It is blocked only by a pending online move.
-            bool enabled = captureOwned ? !HasPendingOnlineMove : state.phase == Phase.Place ? (canAidAction ? CanTriggerDraftAid() : CanTriggerPlace()) :
+            bool enabled = captureOwned ? !HasPendingOnlineMove : state.phase == Phase.Draft ? (canAidAction ? CanTriggerDraftAid() : CanTriggerPlace()) :
                 state.phase == Phase.Attack ? CanTriggerAttack() : CanTriggerFortify();
-            string actionText = captureOwned ? "Fetih askerlerini düzenle" : state.phase == Phase.Place ?
+            string actionText = captureOwned ? "Fetih askerlerini düzenle" : state.phase == Phase.Draft ?
                 (canAidAction ? "Müttefike yardım" : "Asker yerleştir") : state.phase == Phase.Attack ?
                 "Saldır" : HasPendingOnlineMove ? "Onay bekleniyor…" : "Asker aktar";
             if (AtlasAction(AtlasMobileLayout.Action(w, h), actionText, true, enabled, 32))
             {
                 if (captureOwned) OpenCaptureAdvance();
-                else if (state.phase == Phase.Place)
+                else if (state.phase == Phase.Draft)
                 {
                     if (canAidAction) TryTriggerDraftAid();
                     else TryTriggerPlace();
@@ -318,7 +318,7 @@ namespace BraleMex
                 else if (state.phase == Phase.Attack) TryTriggerAttack();
                 else TryTriggerFortify();
             }
-            string nextText = state.phase == Phase.Place ? "Saldırıya geç" : state.phase == Phase.Attack ?
+            string nextText = state.phase == Phase.Draft ? "Saldırıya geç" : state.phase == Phase.Attack ?
                 "Takviyeye geç" : "Turu bitir";
             bool discardOptional = CanTriggerDiscardReserve();
             // If excess reserve can be discarded, this button does that instead of advancing the

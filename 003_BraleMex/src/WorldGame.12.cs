@@ -144,7 +144,7 @@ public partial class WorldGame : MonoBehaviour
     {
         GUI.DrawTexture(new Rect(0, 0, w, h), V1Theme.MenuBackground, ScaleMode.ScaleAndCrop, false);
         Fill(new Rect(36f, 24f, 740f, h - 48f), new Color(0.045f, 0.060f, 0.085f, 0.94f));
-        DrawRectOutline(new Rect(36f, 24f, 740f, h - 48f), V1Theme.BrassEdge);
+        DrawRectOutline(new Rect(36f, 24f, 740f, h - 48f), V1Theme.BrassEdge, 1);
         Fill(new Rect(36f, 24f, 740f, 4f), AtlasAccent);
         AtlasIcon(new Rect(74f, 72f, 82f, 82f), "globe", V1Theme.TextPrimary);
         var eyebrow = AtlasText(23, true, TextAnchor.MiddleLeft); eyebrow.normal.textColor = AtlasAccent;
@@ -249,7 +249,7 @@ public partial class WorldGame : MonoBehaviour
     /// <summary>
     /// Victory overrides every other movement cue.
     /// </summary>
-    private void PlayMovementCue(FeedbackKind kind) { PlayCue(model.State.winner >= 0 ? GameCue.Victory : kind == FeedbackKind.Conquest ? GameCue.Conquest : kind == FeedbackKind.Transfer ? GameCue.AlliedTransfer : GameCue.Movement); }
+    private void PlayMovementCue(FeedbackKind kind) { PlayCue(model.State.winner >= 0 ? GameCue.Victory : kind == FeedbackKind.Conquest ? GameCue.Capture : kind == FeedbackKind.Transfer ? GameCue.Transfer : GameCue.Place); }
     private int LocalOnlinePlayer => OnlinePlayerIndexOverride >= 0 ? OnlinePlayerIndexOverride : OnlineManager.Instance != null ? OnlineManager.Instance.MyPlayerIndex : -1;
     /// <summary>
     /// The local side owns the capture advance only while the match is running, an advance is

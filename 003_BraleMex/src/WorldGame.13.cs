@@ -50,7 +50,7 @@ namespace BraleMex
         /// The starting help page follows the phase. Place opens page 1, Attack page 2, Fortify
         /// page 3, and any other phase opens page 0. The scroll position is reset with it.
         /// </summary>
-        public void OpenHelp(){helpPage=model.State.phase==Phase.Place?1:model.State.phase==Phase.Attack?2:model.State.phase==Phase.Fortify?3:0;helpScroll=Vector2.zero;modal="help";}
+        public void OpenHelp(){helpPage=model.State.phase==Phase.Draft?1:model.State.phase==Phase.Attack?2:model.State.phase==Phase.Fortify?3:0;helpScroll=Vector2.zero;modal="help";}
         /// <summary>
         /// The scroll content is at least as tall as the area, and grows to the measured text
         /// height plus 12 when the text is longer. This keeps short lessons from scrolling and lets

@@ -65,7 +65,7 @@ namespace BraleMex
             }
             if (qaOnlineIdx >= 0)
             {
-                yield return StartCoroutine(RunOnlineQAWorkflow(args));
+                yield return StartCoroutine(RunOnlineQASequence());
                 yield break;
             }
             if (qaOnlineHostIdx >= 0)
@@ -267,7 +267,7 @@ namespace BraleMex
                 // it still isn't captured, step 3 fails with code 14.
                 while(guardAtk-- > 0 && model.State.owners[22]!=0)
                 {
-                    BattleSummary atkRes = model.Attack(selected,target);
+                    Battle atkRes = model.Attack(selected,target);
                     if (atkRes.captured)
                     {
                         captureSuccess=true;
@@ -438,7 +438,7 @@ namespace BraleMex
                 // ends it early.
                 while(guardVic-- > 0 && model.State.winner < 0)
                 {
-                    BattleSummary res = model.Attack(27,22);
+                    Battle res = model.Attack(27,22);
                     if (res.captured)
                     {
                         targetCaptured=true;

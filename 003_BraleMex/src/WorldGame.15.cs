@@ -95,7 +95,7 @@ namespace BraleMex
                     {
                         modal = "notificationDeniedHelp";
                     }
-                    else if (svc != null && svc.PermissionStatus == UpdateNotificationService.PermissionState.Unknown)
+                    else if (svc != null && svc.PermissionStatus == UpdateNotificationService.PermissionState.NotDetermined)
                     {
                         modal = "notificationPermissionInfo";
                     }

@@ -1,9 +1,6 @@
 using UnityEngine;
-using CountryDomination;
 using Unity.Services.Authentication;
 using BraleMex.Online;
-using BraleMex.Bot;
-using BraleMex.Config;
 
 namespace BraleMex {
 public partial class WorldGame : MonoBehaviour {

@@ -268,7 +268,7 @@ namespace BraleMex
             }
             if (ComputerTurn) return false;
             MatchState state = model?.State;
-            if (state == null || state.phase != Phase.Reinforce || state.winner >= 0) return false;
+            if (state == null || state.phase != Phase.Draft || state.winner >= 0) return false;
             // Region 0 and below count as no selection; the selected region must belong to the
             // current player.
             if (selected <= 0 || state.owners[selected] != state.player) return false;
@@ -308,7 +308,7 @@ namespace BraleMex
             }
             if (ComputerTurn) return false;
             MatchState state = model?.State;
-            if (state == null || state.phase != Phase.Reinforce || state.winner >= 0) return false;
+            if (state == null || state.phase != Phase.Draft || state.winner >= 0) return false;
             if (selected <= 0) return false;
             return model.DonateAidError(selected, amount) == null;
         }
@@ -421,7 +421,7 @@ namespace BraleMex
             }
             if (ComputerTurn) return false;
             MatchState state = model?.State;
-            if (state == null || state.phase != Phase.Reinforce || state.winner >= 0) return false;
+            if (state == null || state.phase != Phase.Draft || state.winner >= 0) return false;
             if (model.MustTrade) return false;
             if (state.reserve <= 0) return false;
             // Discarding is allowed only when reserve remains, no trade is forced, and no owned
@@ -455,7 +455,7 @@ namespace BraleMex
             if (state == null || state.winner >= 0) return false;
             // Reinforce can only be left once the reserve is spent and no trade is forced; attack
             // and fortify can always be advanced.
-            if (state.phase == Phase.Reinforce && state.reserve == 0 && !model.MustTrade) return true;
+            if (state.phase == Phase.Draft && state.reserve == 0 && !model.MustTrade) return true;
             if (state.phase == Phase.Attack) return true;
             if (state.phase == Phase.Fortify) return true;
             return false;
@@ -465,7 +465,7 @@ namespace BraleMex
         {
             if (!CanTriggerAdvancePhase()) return false;
             MatchState state = model.State;
-            if (state.phase == Phase.Reinforce || state.phase == Phase.Attack)
+            if (state.phase == Phase.Draft || state.phase == Phase.Attack)
             {
                 if (isOnlineMatch && OnlineManager.Instance != null)
                 {
@@ -594,7 +594,7 @@ namespace BraleMex
                 if (enterKey)
                 {
                     Phase curPhase = model.State.phase;
-                    if (curPhase == Phase.Reinforce && CanTriggerPlace())
+                    if (curPhase == Phase.Draft && CanTriggerPlace())
                     {
                         Event.current.Use();
                         TryTriggerPlace();

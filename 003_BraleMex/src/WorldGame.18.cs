@@ -406,7 +406,7 @@ namespace BraleMex
             else if (model.State.guideEnabled)
             {
                 MatchState gs = model.State;
-                if (gs.phase == Phase.Place)
+                if (gs.phase == Phase.Draft)
                 {
                     // Region id 0 counts as no selection here: selected, target and advanceSource
                     // are tested with > 0.

@@ -278,6 +278,28 @@ namespace BraleMex {
             RequestGuardedEntry(PerformStartJoinRoomFlow, true);
         }
 
+        private void PerformStartJoinRoomFlow() {
+            if (isOnlineConnecting) return;
+            onlineErrorMessage = "";
+            onlineLastRetryAction = StartJoinRoomFlow;
+            isOnlineConnecting = true;
+            onlineConnectingMessage = "Odaya katılınıyor…";
+            screenState = ScreenState.OnlineLobby;
+            int opId = ++onlineUiOperationId;
+            InitOnlineManager();
+            if (useLocalNetworkMode) {
+                bool success = OnlineManager.Instance.StartJoining(onlineRoomCodeInput, onlinePlayerName, null, onlineHostIp, onlineHostPort);
+                if (opId != onlineUiOperationId) return;
+                isOnlineConnecting = false;
+                if (!success) {
+                    onlineErrorMessage = OnlineManager.Instance.ServicesStatus;
+                    onlineErrorCanRetry = true;
+                }
+            } else {
+                StartJoinRoomInternetAsync(opId, onlineRoomCodeInput);
+            }
+        }
+
         private async void StartJoinRoomInternetAsync(int uiOpId, string code) {
             bool success = await OnlineManager.Instance.StartJoiningRelayAsync(code, onlinePlayerName, null);
             if (uiOpId != onlineUiOperationId) return;

@@ -507,7 +507,7 @@ namespace BraleMex
 
             // While the in-app updater is running, its own progress content replaces the whole
             // check view.
-            if (inAppUpdateState != InAppUpdateState.Idle)
+            if (inAppUpdateState != InAppUpdateState.None)
             {
                 DrawInAppUpdateModalContent(h1, body, small);
                 return;
@@ -651,7 +651,7 @@ namespace BraleMex
             GUIStyle body = v1Body ?? label;
             GUIStyle small = v1Small ?? this.small;
 
-            if (inAppUpdateState != InAppUpdateState.Idle)
+            if (inAppUpdateState != InAppUpdateState.None)
             {
                 DrawInAppUpdateModalContent(h1, body, small);
                 return;

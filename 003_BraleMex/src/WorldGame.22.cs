@@ -11,9 +11,6 @@ using Unity.Services.Authentication;
 using Unity.Collections;
 using System.Net.WebSockets;
 using System.Text;
-using BraleMex.World.Online.Model;
-using BraleMex.World.Online;
-using BraleMex.World.Online.Test;
 
 namespace BraleMex
 {

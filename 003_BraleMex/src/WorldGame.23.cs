@@ -69,7 +69,7 @@ public partial class WorldGame : MonoBehaviour
             modal=(menuPreview||setupPreview||gameplayPreview)?"":(Preview?"welcome":"");
             // Precedence runs menuPreview, then setupPreview, then Preview. The gameplayPreview
             // flag does not pick a screen on its own.
-            screenState=menuPreview?ScreenState.Menu:setupPreview?ScreenState.Setup:Preview?ScreenState.Gameplay:ScreenState.Menu;
+            screenState=menuPreview?ScreenState.MainMenu:setupPreview?ScreenState.Setup:Preview?ScreenState.Gameplay:ScreenState.MainMenu;
             if(!Preview){OpenSaveSession();}
             // The saved random state is prepared only when no save operation is still busy after
             // opening the session.
@@ -267,7 +267,7 @@ public partial class WorldGame : MonoBehaviour
             if(screenState!=ScreenState.Gameplay)return;
             // If the attacker meter or defender pre-roll times out with no roll made, the roll is
             // executed automatically, so an idle player cannot stall the battle.
-            if(modal=="battle" && !isAwaitingDefense && (battleFlow==BattleFlowState.AttackerMeter||battleFlow==BattleFlowState.DefenderPreRoll)) { if(battle==null && Time.unscaledTime>=battleTimeoutAt) { timingMeterStopped=false; ExecuteBattleRoll(); } }
+            if(modal=="battle" && !isAwaitingDefense && (battleFlow==BattleFlowState.PreRoll||battleFlow==BattleFlowState.DefenderPreRoll)) { if(battle==null && Time.unscaledTime>=battleTimeoutAt) { timingMeterStopped=false; ExecuteBattleRoll(); } }
             UpdateBattlePresentation();
             // AI moves run only offline, with the app focused, on a computer turn, with no modal
             // open and after the delay set in nextAiTime.
@@ -311,7 +311,7 @@ public partial class WorldGame : MonoBehaviour
             if(!model.State.guideEnabled||ComputerTurn||model.State.winner>=0)return false;
             if(isOnlineMatch && !IsOnlineMyTurn())return false;
             var s=model.State;
-            if(s.phase==Phase.Placement)
+            if(s.phase==Phase.Draft)
             {
                 if(s.reserve<=0)return false;
                 // In team placement a living teammate's region can be reinforced while draft aid
@@ -340,22 +340,22 @@ public partial class WorldGame : MonoBehaviour
             if(!humanTurn)
             {
                 string actorName=model.PlayerName(s.player);
-                string action=s.phase==Phase.Placement?"asker yerleştiriyor":s.phase==Phase.Attack?"saldırı yapıyor":"takviye yapıyor";
+                string action=s.phase==Phase.Draft?"asker yerleştiriyor":s.phase==Phase.Attack?"saldırı yapıyor":"takviye yapıyor";
                 string role=model.IsTeamMode?" ("+model.TeamName(model.Team(s.player))+")":"";
                 return "Sıra "+actorName+role+" oyuncusunda · Şu an "+action+". Hamlesini izleyebilirsin; sıra sana geldiğinde kontroller açılacak.";
             }
-            if(s.phase==Phase.Placement&&model.MustTrade)return "5 kartın var. Kartlar düğmesinden üçlü takas yap, ek askerlerini yerleştir.";
+            if(s.phase==Phase.Draft&&model.MustTrade)return "5 kartın var. Kartlar düğmesinden üçlü takas yap, ek askerlerini yerleştir.";
             // The 1/3, 2/3 and 3/3 prefixes mark the placement, attack and fortify phases in turn
             // order.
-            if(s.phase==Phase.Placement)return s.reserve==0?"1/3 tamamlandı! Sağdaki Saldırıya geç düğmesine bas.":(selected>=0&&s.owners[selected]==s.player?"1/3 · Sağdan miktarı seç ve Asker yerleştir'e bas. Kalan asker: "+s.reserve:"1/3 · Yeşil halkalı kendi bölgeni seç. İstersen Bana göster'e bas.");
+            if(s.phase==Phase.Draft)return s.reserve==0?"1/3 tamamlandı! Sağdaki Saldırıya geç düğmesine bas.":(selected>=0&&s.owners[selected]==s.player?"1/3 · Sağdan miktarı seç ve Asker yerleştir'e bas. Kalan asker: "+s.reserve:"1/3 · Yeşil halkalı kendi bölgeni seç. İstersen Bana göster'e bas.");
             if(s.phase==Phase.Attack)return selected<0?"2/3 · Saldırmak için kendi bölgeni kaynak seç. Saldırmadan da takviyeye geçebilirsin.":target<0?"2/3 · Kırmızı halkalı bir rakip hedef seç. Zarlar sonucu belirler.":(model.AttackError(selected,target)==null?"2/3 · Sağdaki Saldır düğmesine bas. İstersen saldırıyı bitirip takviyeye geç.":model.AttackError(selected,target));
             return s.fortified?"3/3 · Aktarım tamamlandı. Turu bitir'e bas.":"3/3 · İstersen kendi bağlı iki bölgen arasında asker taşı. Ya da doğrudan Turu bitir.";
         }
         void Suggest()
         {
             var s=model.State;
-            if(s.phase==Phase.Placement&&model.MustTrade){OpenCards();return;}
-            if(s.phase==Phase.Placement)
+            if(s.phase==Phase.Draft&&model.MustTrade){OpenCards();return;}
+            if(s.phase==Phase.Draft)
             {
                 if(s.reserve<=0){Notify("Yerleştirme bitti. Saldırıya geçebilirsin.");return;}
                 selected=WorldAi.Placement(model);target=-1;amount=s.reserve;
@@ -422,7 +422,7 @@ public partial class WorldGame : MonoBehaviour
             AtlasGraphics.Label(new Rect(28,275,230,26),"KITA",small);AtlasGraphics.Label(new Rect(270,275,95,26),"Kırmızı",small);AtlasGraphics.Label(new Rect(374,275,95,26),"Mavi",small);AtlasGraphics.Label(new Rect(478,275,85,26),"Bonus",small);AtlasGraphics.Label(new Rect(574,275,198,26),"Hâkimiyet",small);
             var rows=model.Continents();
             for(int i=0;i<rows.Length;i++){var row=rows[i];float y=305+i*38;Fill(new Rect(28,y,744,35),i%2==0?new Color32(14,46,58,255):new Color32(18,51,64,255));AtlasGraphics.Label(new Rect(38,y+2,222,30),row.name,label);AtlasGraphics.Label(new Rect(270,y+2,95,30),row.red+" / "+row.total,small);AtlasGraphics.Label(new Rect(374,y+2,95,30),row.blue+" / "+row.total,small);AtlasGraphics.Label(new Rect(478,y+2,85,30),"+"+row.bonus,small);var oldRowColor=GUI.color;if(row.Owner>=0)GUI.color=Color.Lerp(PlayerColor(row.Owner),Color.white,.2f);AtlasGraphics.Label(new Rect(574,y+2,188,30),row.Owner<0?"Paylaşılıyor":model.IsTeamMode?model.PlayerName(row.Owner)+" alır":row.Owner==0?"Kırmızı alır":"Mavi alır",small);GUI.color=oldRowColor;}
-            AtlasGraphics.Label(new Rect(28,537,744,25),model.State.winner>=0?"Maç tamamlandı.":(model.State.phase==Phase.Placement?"Şu an "+(model.IsTeamMode?model.PlayerName(model.State.player):(model.State.player==0?"kırmızının":"mavinin"))+" kalan yerleştirme hakkı: "+model.State.reserve:"Bu aşamada asker geliri verilmez; yalnız tur başında hesaplanır."),small);
+            AtlasGraphics.Label(new Rect(28,537,744,25),model.State.winner>=0?"Maç tamamlandı.":(model.State.phase==Phase.Draft?"Şu an "+(model.IsTeamMode?model.PlayerName(model.State.player):(model.State.player==0?"kırmızının":"mavinin"))+" kalan yerleştirme hakkı: "+model.State.reserve:"Bu aşamada asker geliri verilmez; yalnız tur başında hesaplanır."),small);
         }
         public void PreviewCards()
         {

@@ -18,7 +18,7 @@ namespace BraleMex
             bool viewingOwnHand = !isOnlineMatch || (OnlineManager.Instance != null && OnlineManager.Instance.MyPlayerIndex == cardViewer);
             // A trade is only allowed for the viewer's own placement turn in a match that has no
             // winner yet; online it also needs no pending move and a live connection.
-            bool turnReady = model.State.player == cardViewer && model.State.phase == Phase.Place && model.State.winner < 0 && (!isOnlineMatch || (IsOnlineMyTurn() && !HasPendingOnlineMove && !isOnlineDisconnected && !isReconnecting));
+            bool turnReady = model.State.player == cardViewer && model.State.phase == Phase.Draft && model.State.winner < 0 && (!isOnlineMatch || (IsOnlineMyTurn() && !HasPendingOnlineMove && !isOnlineDisconnected && !isReconnecting));
 
             var headerStyle = new GUIStyle(v1Heading ?? heading) { fontSize = 18, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleLeft };
             headerStyle.normal.textColor = V1Theme.ActiveGold;
@@ -268,7 +268,7 @@ namespace BraleMex
                     if (OnlineManager.Instance != null)
                     {
                         int[] idx = cardSelection.ToArray();
-                        SendOnlineMove(CommandType.TradeCards, -1, -1, traitType: 0, cardIndices: idx);
+                        SendOnlineMove(CommandType.TradeCards, -1, -1, amount: 0, cards: idx);
                     }
                     // Online, the selection is not cleared here; the trade only takes effect when
                     // the server confirms it.
@@ -379,7 +379,7 @@ namespace BraleMex
                 // changed here.
                 if (model.AttackError(src, tgt) != null) return;
 
-                SendOnlineMove(CommandType.Attack, src, tgt, traitType: 0, cardIndices: null);
+                SendOnlineMove(CommandType.Attack, src, tgt, amount: 0, cards: null);
                 return;
             }
 
@@ -567,7 +567,7 @@ namespace BraleMex
                 battle = null;
                 battleSource = a;
                 battleTarget = b;
-                SendOnlineMove(CommandType.Attack, a, b, traitType: 0, cardIndices: null);
+                SendOnlineMove(CommandType.Attack, a, b, amount: 0, cards: null);
                 return;
             }
 

@@ -46,7 +46,7 @@ namespace BraleMex
             string modeTitle = "";
             if (isMyTurnDefender)
                 modeTitle = "\u00b7 SAVUNMA HAZIRLI\u011eI";
-            else if (isMyTurnAttacker && battleFlow == BattleFlowState.Idle)
+            else if (isMyTurnAttacker && battleFlow == BattleFlowState.PreRoll)
                 modeTitle = "\u00b7 SALDIRI HAZIRLI\u011eI";
 
             if (!string.IsNullOrEmpty(modeTitle))
@@ -64,7 +64,7 @@ namespace BraleMex
             // ==================== ATTACKER PANEL ====================
             string atkLabel = (isMyTurnAttacker && battleFlow == BattleFlowState.Rolling)
                 ? "Saldırı zarı iletildi!"
-                : (isMyTurnAttacker && battleFlow == BattleFlowState.Idle ? "Saldırı zarı ve zamanlama seçimi yapılıyor..." : "Saldırı zarları hazır (" + prep.requestedAttackDice + " zar)");
+                : (isMyTurnAttacker && battleFlow == BattleFlowState.PreRoll ? "Saldırı zarı ve zamanlama seçimi yapılıyor..." : "Saldırı zarları hazır (" + prep.requestedAttackDice + " zar)");
             DrawBattlePartyCard(BattleLayout.GetOceanAttackerCardRect(), true, prep.attacker, model.PlayerName(prep.attacker), model.TeamName(model.Team(prep.attacker)), model.Region(prep.source).name, prep.sourceTroops, atkLabel);
 
             // ==================== DEFENDER PANEL ====================
@@ -81,7 +81,7 @@ namespace BraleMex
             // Only the attacker still choosing sees the local selection; everyone else sees the
             // count the attacker requested, falling back to maxAtk while none has arrived, and
             // always kept within 1..3 for layout.
-            int displayAtkDice = (isMyTurnAttacker && battleFlow == BattleFlowState.Idle) ? chosenAttackDice : Mathf.Clamp(prep.requestedAttackDice > 0 ? prep.requestedAttackDice : maxAtk, 1, 3);
+            int displayAtkDice = (isMyTurnAttacker && battleFlow == BattleFlowState.PreRoll) ? chosenAttackDice : Mathf.Clamp(prep.requestedAttackDice > 0 ? prep.requestedAttackDice : maxAtk, 1, 3);
 
             Rect atkArea = BattleLayout.GetOceanAttackerDiceRect();
             // Dice are 80 wide with 24 gaps, so 3 dice span 3*80 + 2*24 = 288 and each die starts
@@ -94,7 +94,7 @@ namespace BraleMex
                 DrawLargeDie(ar, 6, true, false, false, 6, 0);
             }
 
-            if (isMyTurnAttacker && battleFlow == BattleFlowState.Idle)
+            if (isMyTurnAttacker && battleFlow == BattleFlowState.PreRoll)
             {
                 for (int j = 1; j <= maxAtk; j++)
                 {
@@ -229,14 +229,14 @@ namespace BraleMex
             // The bonus stays 0 unless DrawTimingMeter assigns it for the local attacker.
             int chosenAtkBonus = 0;
 
-            if (isMyTurnAttacker && battleFlow == BattleFlowState.Idle)
+            if (isMyTurnAttacker && battleFlow == BattleFlowState.PreRoll)
             {
                 // When the shared countdown reaches zero the roll fires with the meter not
                 // stopped, which gives the same zero-bonus roll as the auto button.
                 if (timerRemaining <= 0)
                 {
                     // This runs during OnGUI, so it can fire on any event pass while the flow is
-                    // still Idle; the roll call is expected to move battleFlow out of Idle so it
+                    // still PreRoll; the roll call is expected to move battleFlow out of PreRoll so it
                     // does not repeat.
                     timingMeterStopped = false;
                     ExecuteBattleRoll();
@@ -310,14 +310,14 @@ namespace BraleMex
             // Status order: an attacker still choosing, then the defender (committed or not), then
             // an attacker who has already rolled, and finally spectators, who see the defender's
             // countdown.
-            string statusMsg = (isMyTurnAttacker && battleFlow == BattleFlowState.Idle) ? ("Saldırı zarı atış sırası sende! (" + timerRemaining + " sn)") : (isMyTurnDefender ? (defenseHasCommitted ? "Savunma zarı sunucuya iletildi. Sonuç çözümleniyor..." : ("Savunma zarı atış sırası sende! (" + timerRemaining + " sn)")) : (isMyTurnAttacker && battleFlow == BattleFlowState.Rolling ? ("Saldırı zarı sunucuya iletildi. Savunma / çözüm bekleniyor... (" + timerRemaining + " sn)") : (model.PlayerName(prep.defender) + " savunma zarını atıyor... (" + timerRemaining + " sn)")));
+            string statusMsg = (isMyTurnAttacker && battleFlow == BattleFlowState.PreRoll) ? ("Saldırı zarı atış sırası sende! (" + timerRemaining + " sn)") : (isMyTurnDefender ? (defenseHasCommitted ? "Savunma zarı sunucuya iletildi. Sonuç çözümleniyor..." : ("Savunma zarı atış sırası sende! (" + timerRemaining + " sn)")) : (isMyTurnAttacker && battleFlow == BattleFlowState.Rolling ? ("Saldırı zarı sunucuya iletildi. Savunma / çözüm bekleniyor... (" + timerRemaining + " sn)") : (model.PlayerName(prep.defender) + " savunma zarını atıyor... (" + timerRemaining + " sn)")));
             AtlasGraphics.Label(new Rect(sumBox.x, sumBox.y + 40f, sumBox.width, 40f), statusMsg, statusStyle);
 
             // 7. Actions (Bottom Row with cost)
             GUIStyle bCoral = v1BtnCoral ?? button;
             GUIStyle bDark = v1BtnDark ?? button;
 
-            if (isMyTurnAttacker && battleFlow == BattleFlowState.Idle)
+            if (isMyTurnAttacker && battleFlow == BattleFlowState.PreRoll)
             {
                 // Fixed screen coordinates; the action row is not taken from BattleLayout the way
                 // the single-button case is.

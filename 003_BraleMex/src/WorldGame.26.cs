@@ -38,7 +38,7 @@ public partial class WorldGame:MonoBehaviour{
         int ownerDefender = battle != null ? battle.defender : model.State.owners[target];
 
         // Timing meter for the precision skill
-        if((battleFlow == BattleFlowState.Intro || battleFlow == BattleFlowState.DefenderPreRoll) && battle == null)
+        if((battleFlow == BattleFlowState.PreRoll || battleFlow == BattleFlowState.DefenderPreRoll) && battle == null)
         {
             if(Time.unscaledTime >= battleTimeoutAt)
             {
@@ -61,7 +61,7 @@ public partial class WorldGame:MonoBehaviour{
                 battleFlow = BattleFlowState.Result;
         }
 
-        if(battleFlow == BattleFlowState.Intro || battleFlow == BattleFlowState.DefenderPreRoll)
+        if(battleFlow == BattleFlowState.PreRoll || battleFlow == BattleFlowState.DefenderPreRoll)
         {
             if(battle == null)
             {
@@ -111,8 +111,8 @@ public partial class WorldGame:MonoBehaviour{
         string routeTxt = model.Region(source).name + " → " + model.Region(target).name + " · Komşu Bölge Çatışması";
         AtlasGraphics.Label(BattleLayout.GetOceanRouteRect(), routeTxt, sCardMsg);
 
-        string atkMsg = battleFlow == BattleFlowState.Intro ? "Zar sayısı seçimi ve zamanlama hazır" : (battleFlow == BattleFlowState.DefenderPreRoll ? "Saldıran hazırlandı (Savunma bekleniyor)" : (battleFlow == BattleFlowState.Rolling ? "Zarlar atılıyor…" : "Bu atışta kayıp: −" + (battle != null ? battle.lostAttack : 0) + " asker"));
-        string defMsg = battleFlow == BattleFlowState.Intro ? "Savunma garnizonu hazır" : (battleFlow == BattleFlowState.DefenderPreRoll ? "Savunma zarı ve zamanlaması yapılıyor…" : (battleFlow == BattleFlowState.Rolling ? "Zarlar atılıyor…" : "Bu atışta kayıp: −" + (battle != null ? battle.lostDefense : 0) + " asker"));
+        string atkMsg = battleFlow == BattleFlowState.PreRoll ? "Zar sayısı seçimi ve zamanlama hazır" : (battleFlow == BattleFlowState.DefenderPreRoll ? "Saldıran hazırlandı (Savunma bekleniyor)" : (battleFlow == BattleFlowState.Rolling ? "Zarlar atılıyor…" : "Bu atışta kayıp: −" + (battle != null ? battle.lostAttack : 0) + " asker"));
+        string defMsg = battleFlow == BattleFlowState.PreRoll ? "Savunma garnizonu hazır" : (battleFlow == BattleFlowState.DefenderPreRoll ? "Savunma zarı ve zamanlaması yapılıyor…" : (battleFlow == BattleFlowState.Rolling ? "Zarlar atılıyor…" : "Bu atışta kayıp: −" + (battle != null ? battle.lostDefense : 0) + " asker"));
         int displayAttackTroops = battle != null ? battle.sourceBefore : model.State.troops[source];
         int displayDefenseTroops = battle != null ? battle.targetBefore : model.State.troops[target];
         DrawBattlePartyCard(BattleLayout.GetOceanAttackerCardRect(), true, ownerAttacker, model.PlayerName(ownerAttacker), model.TeamName(model.Team(ownerAttacker)), model.Region(source).name, displayAttackTroops, atkMsg);
@@ -140,7 +140,7 @@ public partial class WorldGame:MonoBehaviour{
         }
 
         // Chips below Attacker dice cards
-        if(battleFlow == BattleFlowState.Intro)
+        if(battleFlow == BattleFlowState.PreRoll)
         {
             float aw=78f, ah=30f;
             for(int k=1; k<=maxChosenAtk; k++)
@@ -193,7 +193,7 @@ public partial class WorldGame:MonoBehaviour{
         }
 
         // Defender dice chips: during the defender's roll, or in the intro when the defender is a bot.
-        if(battleFlow == BattleFlowState.DefenderPreRoll || (battleFlow == BattleFlowState.Intro && model.IsBot(ownerDefender)))
+        if(battleFlow == BattleFlowState.DefenderPreRoll || (battleFlow == BattleFlowState.PreRoll && model.IsBot(ownerDefender)))
         {
             float dw=78f, dh=30f;
             for(int k=1; k<=maxChosenDef; k++)
@@ -236,7 +236,7 @@ public partial class WorldGame:MonoBehaviour{
         int markerId = 0;
         int defMarkerId = 0;
 
-        if(battleFlow == BattleFlowState.Intro)
+        if(battleFlow == BattleFlowState.PreRoll)
         {
             int remaining = Mathf.Max(0, Mathf.CeilToInt(battleTimeoutAt - Time.unscaledTime));
             float activeMeterMult = CombatSkillConfig.GetPlatformZoneMultiplier(activeCombatCard, UnityEngine.Application.isMobilePlatform);
@@ -284,7 +284,7 @@ public partial class WorldGame:MonoBehaviour{
         Fill(summaryArea, BattleLayout.OceanBoxBg);
         DrawRectOutline(summaryArea, BattleLayout.OceanBoxBorder, 1.2f);
 
-        if(battleFlow == BattleFlowState.Intro || battleFlow == BattleFlowState.DefenderPreRoll)
+        if(battleFlow == BattleFlowState.PreRoll || battleFlow == BattleFlowState.DefenderPreRoll)
         {
             Rect leftPane = new Rect(summaryArea.x + 16, summaryArea.y + 10, 580, summaryArea.height - 20);
             GUIStyle sPaneTitle = new GUIStyle(v1Heading ?? heading) { fontSize=15, fontStyle=FontStyle.Bold };
@@ -292,9 +292,9 @@ public partial class WorldGame:MonoBehaviour{
             AtlasGraphics.Label(new Rect(leftPane.x, leftPane.y, leftPane.width, 22), "OLASILIK ANALİZİ (GERÇEK TÜM DAĞILIM)", sPaneTitle);
 
             // Calculate probabilities for selected dice types and all skill bonus conditions
-            var forecastN = AttackForecast.ForDice(chosenAttackDice, chosenDefenseDice, skillBonus:0, 0);
-            var forecastS1 = AttackForecast.ForDice(chosenAttackDice, chosenDefenseDice, skillBonus:1, 0);
-            var forecastS3 = AttackForecast.ForDice(chosenAttackDice, chosenDefenseDice, skillBonus:3, 0);
+            var forecastN = AttackForecast.ForDice(chosenAttackDice, chosenDefenseDice, attackBonus:0, 0);
+            var forecastS1 = AttackForecast.ForDice(chosenAttackDice, chosenDefenseDice, attackBonus:1, 0);
+            var forecastS3 = AttackForecast.ForDice(chosenAttackDice, chosenDefenseDice, attackBonus:3, 0);
 
             GUIStyle sForecastLbl = new GUIStyle(v1Body ?? label) { fontSize=13, clipping=TextClipping.Overflow};
             sForecastLbl.normal.textColor = new Color32(245,238,219,255);
@@ -389,7 +389,7 @@ public partial class WorldGame:MonoBehaviour{
         GUIStyle btnMenu = v1BtnDark ?? button;
         GUIStyle btnDisabled = v1BtnDisabled ?? button;
 
-        if(battleFlow == BattleFlowState.Intro)
+        if(battleFlow == BattleFlowState.PreRoll)
         {
             Rect rollBtn = new Rect(32, 626, 380, 64);
             Rect autoRollBtn = new Rect(432, 626, 380, 64);
@@ -520,7 +520,7 @@ public partial class WorldGame:MonoBehaviour{
             if(Event.current.keyCode == KeyCode.Return || Event.current.keyCode == KeyCode.KeypadEnter)
             {
                 Event.current.Use();
-                if(battleFlow == BattleFlowState.Intro || battleFlow == BattleFlowState.DefenderPreRoll)
+                if(battleFlow == BattleFlowState.PreRoll || battleFlow == BattleFlowState.DefenderPreRoll)
                 {
                     timingMeterStopped=true;
                     ExecuteBattleRoll();

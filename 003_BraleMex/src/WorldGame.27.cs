@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using BraleMex.Core.World;
 using Unity.Services.Authentication;
 using Unity.Services.Core;
 using UnityEngine;

@@ -37,12 +37,12 @@ void DrawFeedback(Rect view,float scale,Rect area){if(Event.current.type!=EventT
         void DrawSidebar(Rect area) {
             Fill(area, panel); GUI.BeginGroup(area); MatchState s = model.State; AtlasGraphics.Label(new Rect(16, 12, 340, 35), "MAÇ DURUMU", heading);
             AtlasGraphics.Label(new Rect(16, 58, 340, 35), "Kırmızı " + model.Owned(0) + "    /    Mavi " + model.Owned(1), label);
-            string guidance = ComputerTurn ? "Bilgisayar kendi turunu oynuyor. Hamlelerini haritadan izleyebilirsin." : s.phase == Phase.Place ? "Kalan asker: " + s.reserve + "\nKendi bölgelerine yerleştir." : s.phase == Phase.Attack ? "Saldırmak isteğe bağlıdır. Kaynak ve rakip hedef seç ya da takviyeye geç." : s.phase == Phase.Fortify ? (s.fortified ? "Aktarım yapıldı. Şimdi turu bitir." : "İstersen bir kez asker taşı; sonra turu bitir.") : "Dünyanın tamamı ele geçirildi!"; AtlasGraphics.Label(new Rect(16, 108, 340, 85), guidance, label);
+            string guidance = ComputerTurn ? "Bilgisayar kendi turunu oynuyor. Hamlelerini haritadan izleyebilirsin." : s.phase == Phase.Draft ? "Kalan asker: " + s.reserve + "\nKendi bölgelerine yerleştir." : s.phase == Phase.Attack ? "Saldırmak isteğe bağlıdır. Kaynak ve rakip hedef seç ya da takviyeye geç." : s.phase == Phase.Fortify ? (s.fortified ? "Aktarım yapıldı. Şimdi turu bitir." : "İstersen bir kez asker taşı; sonra turu bitir.") : "Dünyanın tamamı ele geçirildi!"; AtlasGraphics.Label(new Rect(16, 108, 340, 85), guidance, label);
             if (Button(new Rect(16, 196, 162, 58), "Bana göster", s.winner < 0)) Suggest();
             // The end-of-phase button in Place stays locked until every reserve troop is placed
             // and no card trade is forced. The end flag is read before Action runs, because the
             // callback changes the phase.
-            if (Button(new Rect(190, 196, 164, 58), s.phase == Phase.Place ? "Saldırıya geç" : s.phase == Phase.Attack ? "Takviyeye geç" : s.phase == Phase.Fortify ? "Turu bitir" : "Maç bitti", s.winner < 0 && (s.phase != Phase.Place || (s.reserve == 0 && !model.MustTrade)))) { bool end = s.phase == Phase.Fortify; if (Action(()=>{if(end)model.EndTurn();else model.NextPhase();})){ selected = target = -1; if(end){ PlayCue(GameCue.Turn); aiAttacks=0; nextAiTime=Time.unscaledTime+.7f; if(!model.IsBot(s.player)&&(model.IsTeamMode||!s.computerOpponent))modal="handoff"; }}}
+            if (Button(new Rect(190, 196, 164, 58), s.phase == Phase.Draft ? "Saldırıya geç" : s.phase == Phase.Attack ? "Takviyeye geç" : s.phase == Phase.Fortify ? "Turu bitir" : "Maç bitti", s.winner < 0 && (s.phase != Phase.Draft || (s.reserve == 0 && !model.MustTrade)))) { bool end = s.phase == Phase.Fortify; if (Action(()=>{if(end)model.EndTurn();else model.NextPhase();})){ selected = target = -1; if(end){ PlayCue(GameCue.Turn); aiAttacks=0; nextAiTime=Time.unscaledTime+.7f; if(!model.IsBot(s.player)&&(model.IsTeamMode||!s.computerOpponent))modal="handoff"; }}}
             // The scroll content is 650 tall when a region is selected and 120 otherwise. Index 0
             // counts as no selection here, while the branch below tests only for a negative index.
             scroll = GUI.BeginScrollView(new Rect(8, 270, 354, area.height - 278), scroll, new Rect(0, 0, 330, selected > 0 ? 650 : 120));
@@ -52,7 +52,7 @@ void DrawFeedback(Rect view,float scale,Rect area){if(Event.current.type!=EventT
                 // Place can add at most the remaining reserve and never lifts a region above
                 // 1,000,000 troops; attack and fortify keep one troop behind. For example, with 7
                 // troops the cap is 6, and with 0 or 1 troop it is 0.
-                int max = s.phase == Phase.Place ? Math.Min(s.reserve, 1000000 - s.troops[selected]) : Math.Max(0, s.troops[selected] - 1);
+                int max = s.phase == Phase.Draft ? Math.Min(s.reserve, 1000000 - s.troops[selected]) : Math.Max(0, s.troops[selected] - 1);
                 // A transfer is also capped so the target stays at or below 1,000,000. A target
                 // holding 999,990 troops takes at most 10, even if the source could send more.
                 if(s.phase==Phase.Fortify&&target>0) max=Math.Min(max,1000000-s.troops[target]);
@@ -65,12 +65,12 @@ void DrawFeedback(Rect view,float scale,Rect area){if(Event.current.type!=EventT
                 // A null reason means the action is allowed. In Place the checks run in a fixed
                 // order: ownership first, then the empty reserve, then the per-region cap of
                 // 1,000,000. Attack and fortify use the model's own error text.
-                string reason = s.winner >= 0 ? "Maç sona erdi." : s.phase == Phase.Place ? (s.owners[selected] != s.player ? "Kendi bölgeni seç." : s.reserve == 0 ? "Yerleştirme tamamlandı." : s.troops[selected] >= 1000000 ? "Bu bölge daha fazla asker alamıyor." : null) : s.phase == Phase.Attack ? model.AttackError(selected, target) : model.FortifyError(selected, target);
-                if (Button(new Rect(10, 328, 310, 58), s.phase == Phase.Place ? "Asker yerleştir" : s.phase == Phase.Attack ? "Saldır · Zar at" : "Asker aktar", reason == null)) {
+                string reason = s.winner >= 0 ? "Maç sona erdi." : s.phase == Phase.Draft ? (s.owners[selected] != s.player ? "Kendi bölgeni seç." : s.reserve == 0 ? "Yerleştirme tamamlandı." : s.troops[selected] >= 1000000 ? "Bu bölge daha fazla asker alamıyor." : null) : s.phase == Phase.Attack ? model.AttackError(selected, target) : model.FortifyError(selected, target);
+                if (Button(new Rect(10, 328, 310, 58), s.phase == Phase.Draft ? "Asker yerleştir" : s.phase == Phase.Attack ? "Saldır · Zar at" : "Asker aktar", reason == null)) {
                     // Feedback is shown only when Action reports success, so a rejected place or
                     // fortify draws no animation. Attacks go through StartBattle and show no
                     // feedback here.
-                    if (s.phase == Phase.Place) {if(Action(()=>model.Place(selected,amount)))ShowFeedback(selected,selected,amount,s.player,s.player,FeedbackKind.Reinforcement,false);} else if(s.phase==Phase.Attack)StartBattle(selected,target); else if(Action(()=>model.Fortify(selected,target,amount)))ShowFeedback(selected,target,amount,s.player,s.player,FeedbackKind.Transfer,false);
+                    if (s.phase == Phase.Draft) {if(Action(()=>model.Place(selected,amount)))ShowFeedback(selected,selected,amount,s.player,s.player,FeedbackKind.Reinforcement,false);} else if(s.phase==Phase.Attack)StartBattle(selected,target); else if(Action(()=>model.Fortify(selected,target,amount)))ShowFeedback(selected,target,amount,s.player,s.player,FeedbackKind.Transfer,false);
                 }
                 AtlasGraphics.Label(new Rect(10, 397, 310, 70), reason ?? "", small); if (Button(new Rect(10, 473, 310, 50), "Başka kaynak seç", true)) selected = target = -1;
                 AtlasGraphics.Label(new Rect(10, 540, 310, 95), "Açık halkalar: seçili kaynak ve hedef. Yakınlaştırmak için + / − veya fare tekerleği.", small);
@@ -125,7 +125,7 @@ void DrawFeedback(Rect view,float scale,Rect area){if(Event.current.type!=EventT
             else if (modal == "new" || modal == "welcome") DrawNewMatch();
             else if (modal == "help") DrawHelp();
             else if (modal == "aiError") AtlasGraphics.Label(new Rect(28, 150, 730, 260), "Bilgisayar hamlesinde hata oluştu. Geçmişteki son hamle ve kayıt korundu. Yeni maç açabilir veya bu ekranı kapatıp yeniden deneyebilirsin.", v1Body??label);
-            else if (modal == "handoff") AtlasGraphics.Label(new Rect(28, 150, 730, 250), (model.IsTeamMode?model.PlayerName(model.State.player)+" ("+model.TeamName(model.Team(model.State.player))+")":Player(model.State.player))+" oyuncu\n\nCihazı bu oyuncuya ver.\n\n"+(model.State.phase==Phase.Place?"Kalan yerleştirme hakkı: "+model.State.reserve+" asker.":"Devam edilen aşama: "+PhaseText()+"."), v1Heading??heading);
+            else if (modal == "handoff") AtlasGraphics.Label(new Rect(28, 150, 730, 250), (model.IsTeamMode?model.PlayerName(model.State.player)+" ("+model.TeamName(model.Team(model.State.player))+")":Player(model.State.player))+" oyuncu\n\nCihazı bu oyuncuya ver.\n\n"+(model.State.phase==Phase.Draft?"Kalan yerleştirme hakkı: "+model.State.reserve+" asker.":"Devam edilen aşama: "+PhaseText()+"."), v1Heading??heading);
             else if (modal == "victory") { if(AtlasGraphics.Available)DrawAtlasOverview(true); else DrawOverview(true); }
             else if(modal=="history")DrawHistory();
             else if(modal=="battle")DrawBattle();

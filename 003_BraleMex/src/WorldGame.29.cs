@@ -10,7 +10,6 @@ using Unity.Services.Core;
 using Unity.Services.Authentication;
 using BraleMex.Online;
 using Unity.Collections;
-using BraleMex.Cards;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.Networking;

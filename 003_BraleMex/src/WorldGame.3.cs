@@ -271,7 +271,7 @@ namespace BraleMex
 
             // If we just entered REINFORCE and no draft aid reserve is granted, clear any focus we might have
             // so it doesn't block the "Place Reinforcement" button.
-            if (s.phase == Phase.REINFORCE && selected >= 1 && selected <= 42 && s.owners[selected] != s.player)
+            if (s.phase == Phase.Draft && selected >= 1 && selected <= 42 && s.owners[selected] != s.player)
             {
                 if (model.RemainingDraftAidBudget <= 0)
                 {
@@ -544,7 +544,7 @@ namespace BraleMex
             else
             {
                 // Our turn to choose or to commit timing
-                battleFlow = isDefender ? BattleFlowState.DefenderTiming : BattleFlowState.ChoosingDice;
+                battleFlow = isDefender ? BattleFlowState.DefenderPreRoll : BattleFlowState.PreRoll;
                 timingMeterStopped = false;
             }
 

@@ -21,7 +21,7 @@ namespace BraleMex
         // UPDATE CHECK
         // ═════════════════════════════════════════════════════════════════════
         public enum InAppUpdateState { None, Downloading, Verifying, Installing, Restarting, Failed }
-        public enum MandatoryUpdateState { Checking, UpToDate, UpdateRequired, CheckFailed }
+        public enum MandatoryUpdateState { NotChecked, Checking, UpToDate, UpdateRequired, CheckFailed }
         private enum OnlineConnectSubState { SelectAction, CreateRoom, JoinRoom }
     }
 

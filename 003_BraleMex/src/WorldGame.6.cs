@@ -6,7 +6,6 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using Unity.Netcode;
 using UnityEngine.Networking;
-using static BraleMex.ClientText;
 using BraleMex.Online;
 using Unity.Services.Authentication;
 using Unity.Services.Multiplayer;

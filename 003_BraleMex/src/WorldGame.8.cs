@@ -224,7 +224,7 @@ namespace BraleMex
                     waitTimer = 0f;
                     // Waits for its own turn in the Place phase with no bot acting, so commands
                     // are not sent while the bot is still moving.
-                    while (waitTimer < 35f && (model.State.player != 2 || model.State.phase != Phase.Place || om.IsBotRunning)) {
+                    while (waitTimer < 35f && (model.State.player != 2 || model.State.phase != Phase.Draft || om.IsBotRunning)) {
                         yield return new WaitForSecondsRealtime(0.1f);
                         waitTimer += 0.1f;
                     }
@@ -246,7 +246,7 @@ namespace BraleMex
                 }
                 else if (playerName == "Zeynep") {
                     waitTimer = 0f;
-                    while (waitTimer < 35f && (model.State.player != 4 || model.State.phase != Phase.Place || om.IsBotRunning)) {
+                    while (waitTimer < 35f && (model.State.player != 4 || model.State.phase != Phase.Draft || om.IsBotRunning)) {
                         yield return new WaitForSecondsRealtime(0.1f);
                         waitTimer += 0.1f;
                     }

@@ -1,8 +1,6 @@
 using System;
 using System.Linq;
 using UnityEngine;
-using BraleMex.App;
-using BraleMex.Audio;
 using BraleMex.Online;
 
 namespace BraleMex

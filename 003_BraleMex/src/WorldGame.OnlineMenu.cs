@@ -6,51 +6,6 @@ namespace BraleMex
 {
     public partial class WorldGame
     {
-        private bool showLeaveConfirmModal;
-        private bool isStartingMatch;
-        private bool isToggleReadyInFlight;
-        private bool toggleReadyTimedOut;
-        private float copyFeedbackUntil;
-
-        // Odam styles
-        private GUIStyle odaBackBtn;
-        private GUIStyle odaCodeLabel;
-        private GUIStyle odaBtnActionCoral;
-        private GUIStyle odaBtnActionDisabled;
-        private GUIStyle odaBottomSlogan;
-        private GUIStyle odaLobbyBrand;
-        private GUIStyle odaLobbyTitle;
-        private GUIStyle odaLeaveBtn;
-        private GUIStyle odaCodePanel;
-        private GUIStyle odaCodeBig;
-        private GUIStyle odaCodeDesc;
-        private GUIStyle odaCodeSubline;
-        private GUIStyle odaCopyBtn;
-        private GUIStyle odaHumanPanel;
-        private GUIStyle odaBotPanel;
-        private GUIStyle odaTeamHeaderLeft;
-        private GUIStyle odaTeamHeaderRight;
-        private GUIStyle odaCountText;
-        private GUIStyle odaSlotRow;
-        private GUIStyle odaSlotName;
-        private GUIStyle odaSlotRole;
-        private GUIStyle odaBadgeReady;
-        private GUIStyle odaBadgeNotReady;
-        private GUIStyle odaBadgeEmpty;
-        private GUIStyle odaBadgeReconnecting;
-        private GUIStyle odaBadgeBot;
-        private GUIStyle odaStatusText;
-        private GUIStyle odaHelperLine1;
-        private GUIStyle odaHelperLine2;
-        private GUIStyle odaModalPanel;
-        private GUIStyle odaModalTitle;
-        private GUIStyle odaModalMsg;
-
-        private GUIStyle v1Body;
-        private GUIStyle v1BtnDark;
-        private GUIStyle v1BtnGold;
-        private string onlineConnectingMessage;
-
         // =====================================================================
         // v6 Waiting Room View
         // =====================================================================

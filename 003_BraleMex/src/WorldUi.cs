@@ -405,7 +405,7 @@ SendOnlineMove(Online.CommandType.SeriesAttack, source, target);
 return;
 }
 // If Action reports failure, nothing else runs: no sound plays and no battle modal opens.
-if (!Action(() => battle = BattleSeries.Resolve(model, source, target))) return;
+if (!Action(() => battle = BattleSeries.Resolve(model, source, target, 5))) return;
 PlayCue(GameCue.Dice);
 if (battle.captured) ShowFeedback(source, target, battle.moved, battle.attacker, battle.defender, FeedbackKind.Conquest);
 battleRevealAt = 0; modal = "battle";

@@ -1,0 +1,93 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+
+namespace BraleMex.Tests;
+
+/// <summary>
+/// Runs the built net48 programs under Mono and lays out install folders (PLAN.md's layout) in
+/// temp dirs. The build copies the updater and launcher into mono/ and the player's output folder
+/// (a game folder) into game/ beside the tests.
+/// </summary>
+public static class Install
+{
+    public static readonly string UpdaterExe = Path.Combine(AppContext.BaseDirectory, "mono", "DunyaKlasikUpdater.exe");
+    public static readonly string LauncherExe = Path.Combine(AppContext.BaseDirectory, "mono", "DunyaKlasikLauncher.exe");
+    public static readonly string GameDir = Path.Combine(AppContext.BaseDirectory, "game");
+
+    /// <summary>Runs exe under Mono with stdin closed (or fed stdin), killing it after the timeout.</summary>
+    public static (int ExitCode, string Stdout, string Stderr) Run(string exe, IEnumerable<string> args, int timeoutMs = 60000, string stdin = null)
+    {
+        var psi = new ProcessStartInfo("mono")
+        {
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            UseShellExecute = false,
+            WorkingDirectory = Path.GetDirectoryName(exe),
+        };
+        psi.ArgumentList.Add(exe);
+        foreach (string arg in args) psi.ArgumentList.Add(arg);
+
+        using var process = Process.Start(psi);
+        var stdout = process.StandardOutput.ReadToEndAsync();
+        var stderr = process.StandardError.ReadToEndAsync();
+        if (stdin != null) process.StandardInput.Write(stdin);
+        process.StandardInput.Close();
+        if (!process.WaitForExit(timeoutMs))
+        {
+            process.Kill(true);
+            throw new TimeoutException(Path.GetFileName(exe) + " still running after " + timeoutMs + " ms");
+        }
+        process.WaitForExit();
+        return (process.ExitCode, stdout.Result, stderr.Result);
+    }
+
+    /// <summary>
+    /// A temp install: the launcher and updater at the root, current.json naming
+    /// versions/&lt;version&gt;-build&lt;build&gt;/DunyaKlasik.exe, and that game folder (see WriteGameFolder).
+    /// </summary>
+    public static string LayOut(string version = "0.11.4", int build = 26, bool realGame = false)
+    {
+        string root = Path.Combine(Path.GetTempPath(), "bralemex-install-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(root);
+        File.Copy(LauncherExe, Path.Combine(root, "DunyaKlasikLauncher.exe"));
+        File.Copy(UpdaterExe, Path.Combine(root, "DunyaKlasikUpdater.exe"));
+        WriteGameFolder(VersionDir(root, version, build), realGame);
+        File.WriteAllText(Path.Combine(root, "current.json"), CurrentJson(version, build));
+        return root;
+    }
+
+    public static string VersionDir(string root, string version, int build) =>
+        Path.Combine(root, "versions", version + "-build" + build);
+
+    public static string CurrentJson(string version, int build) =>
+        "{\n  \"version\": \"" + version + "\",\n  \"buildCode\": " + build + ",\n  \"exePath\": \"versions/" + version + "-build" + build + "/DunyaKlasik.exe\"\n}\n";
+
+    /// <summary>
+    /// A game folder: a copy of the built player's folder, or placeholders (DunyaKlasik.exe,
+    /// UnityPlayer.dll, an empty DunyaKlasik_Data/) that pass the launcher's and updater's checks.
+    /// </summary>
+    public static void WriteGameFolder(string dir, bool realGame = false)
+    {
+        Directory.CreateDirectory(Path.Combine(dir, "DunyaKlasik_Data"));
+        if (!realGame)
+        {
+            File.WriteAllText(Path.Combine(dir, "DunyaKlasik.exe"), "placeholder");
+            File.WriteAllText(Path.Combine(dir, "UnityPlayer.dll"), "placeholder");
+            return;
+        }
+        foreach (string file in Directory.GetFiles(GameDir, "*", SearchOption.AllDirectories))
+        {
+            string target = Path.Combine(dir, Path.GetRelativePath(GameDir, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(target));
+            File.Copy(file, target, true);
+        }
+    }
+
+    public static void Delete(string root)
+    {
+        try { Directory.Delete(root, true); } catch (IOException) { }
+    }
+}

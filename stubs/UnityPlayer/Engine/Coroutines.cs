@@ -68,11 +68,8 @@ namespace UnityEngine
     // resumes the coroutine once isDone is true.
     public abstract class AsyncOperation : YieldInstruction
     {
-        protected bool m_IsDone;
-        protected float m_Progress;
-
-        public virtual bool isDone => m_IsDone;
-        public virtual float progress => m_Progress;
+        public virtual bool isDone => false;
+        public virtual float progress => 0f;
     }
 
     public enum RuntimeInitializeLoadType

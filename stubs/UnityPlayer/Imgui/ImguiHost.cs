@@ -98,30 +98,42 @@ namespace UnityEngine
         public static IReadOnlyList<DrawnControl> LastRepaint => lastRepaint;
 
         /// <summary>Finds the button whose own text, or a Label/Box drawn inside its rect, contains text
-        /// (case-insensitive, Turkish-safe); prefers an enabled one, then the smallest.</summary>
+        /// (case-insensitive, Turkish-safe); prefers one whose whole text is text, then an enabled one,
+        /// then the smallest.</summary>
         public static bool TryFindButton(string text, out Rect screenRect)
         {
             screenRect = default(Rect);
-            string needle = Fold(text);
+            string needle = Fold(text).Trim();
             if (needle.Length == 0) return false;
             var controls = lastRepaint;
             DrawnControl best = null;
+            bool bestExact = false;
             foreach (var button in controls)
             {
                 if (button.Kind != "Button") continue;
-                bool match = Fold(button.Text).Contains(needle);
-                for (int i = 0; !match && i < controls.Count; i++)
+                int match = Match(button.Text, needle);
+                foreach (var c in controls)
+                    if ((c.Kind == "Label" || c.Kind == "Box") && button.ScreenRect.Contains(c.ScreenRect.center))
+                        match = Math.Max(match, Match(c.Text, needle));
+                if (match == 0) continue;
+                bool exact = match == 2;
+                if (best == null || (exact && !bestExact) || (exact == bestExact &&
+                    ((button.Enabled && !best.Enabled) || (button.Enabled == best.Enabled && Area(button.ScreenRect) < Area(best.ScreenRect)))))
                 {
-                    var c = controls[i];
-                    match = (c.Kind == "Label" || c.Kind == "Box") && button.ScreenRect.Contains(c.ScreenRect.center) && Fold(c.Text).Contains(needle);
+                    best = button;
+                    bestExact = exact;
                 }
-                if (!match) continue;
-                if (best == null || (button.Enabled && !best.Enabled) ||
-                    (button.Enabled == best.Enabled && Area(button.ScreenRect) < Area(best.ScreenRect))) best = button;
             }
             if (best == null) return false;
             screenRect = best.ScreenRect;
             return true;
+        }
+
+        // 2: the whole text, 1: part of it, 0: no match.
+        static int Match(string text, string needle)
+        {
+            string folded = Fold(text).Trim();
+            return folded == needle ? 2 : folded.Contains(needle) ? 1 : 0;
         }
 
         /// <summary>Queues typed characters for the text field that has keyboard focus ('\b' deletes one).</summary>

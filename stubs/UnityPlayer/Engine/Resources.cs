@@ -130,7 +130,7 @@ namespace UnityEngine
         }
 
         internal static bool IsSerializableField(FieldInfo f) =>
-            f.IsPublic && !f.IsStatic && !f.IsInitOnly && (f.Attributes & FieldAttributes.NotSerialized) == 0 && IsSerializableType(f.FieldType, true);
+            f.IsPublic && !f.IsStatic && !f.IsInitOnly && !f.IsDefined(typeof(NonSerializedAttribute), false) && IsSerializableType(f.FieldType, true);
 
         static bool IsSerializableType(Type t, bool allowContainer)
         {

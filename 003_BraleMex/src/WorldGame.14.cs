@@ -196,6 +196,9 @@ namespace BraleMex
             // failing step exits with its own code from 11 to 27.
             if (uiWorkflowIdx >= 0)
             {
+                // The guarded entries below run at once only through the bounded test bypass, which
+                // still needs the startup check to have found this build up to date.
+                while (autoUpdateCheckInProgress) yield return null; skipFreshCheckForTest = true;
                 Debug.Log("WORLD_QA_INTEGRATION_WORKFLOW_START");
                 screenState = ScreenState.Setup;
                 setupPlayer1Name = "Elif";
@@ -667,6 +670,7 @@ namespace BraleMex
             if (qa3v3Idx >= 0)
             {
                 string modelStateJson;
+                while (autoUpdateCheckInProgress) yield return null; skipFreshCheckForTest = true;
                 // If Run3v3Workflow fails, the coroutine returns without calling Quit here, so any
                 // exit code has to come from inside that method.
                 if (!Run3v3Workflow(out modelStateJson)) yield break;

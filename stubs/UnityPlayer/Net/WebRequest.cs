@@ -16,6 +16,10 @@ namespace UnityEngine.Networking
     {
         private readonly MemoryStream data = new MemoryStream();
 
+        internal DownloadHandler()
+        {
+        }
+
         // The body as UTF-8 text once the request is done; a file handler keeps no text.
         public virtual string text => Encoding.UTF8.GetString(data.ToArray());
 

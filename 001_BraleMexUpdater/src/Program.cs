@@ -205,9 +205,17 @@ namespace BraleMex.Updater
         {
             try
             {
-                using (var proc = Process.GetProcessById(pid))
+                // Mono returns at once from WaitForExit on a process it did not start, so the pid is
+                // looked up again until GetProcessById throws (the process is gone) or time runs out.
+                var watch = Stopwatch.StartNew();
+                while (true)
                 {
-                    return proc.WaitForExit(timeoutMs);
+                    using (var proc = Process.GetProcessById(pid))
+                    {
+                        if (proc.WaitForExit(250)) return true;
+                    }
+                    if (watch.ElapsedMilliseconds >= timeoutMs) return false;
+                    Thread.Sleep(50);
                 }
             }
             catch (ArgumentException) { return true; } // Process already exited

@@ -570,10 +570,10 @@ public bool LegalChoiceForTest(int id)
         yield return new WaitForSeconds(0.5f);
 
         int currentPid = System.Diagnostics.Process.GetCurrentProcess().Id;
-        // Under the QA flags the updater is asked to relaunch the game headless with -qaPing, so a
-        // smoke test can run through the full update cycle without a window.
+        // Under the QA flags the updater is asked to relaunch the game headless with -qaPing on a
+        // test profile, so a smoke test can run through the full update cycle without a window.
         bool isSmokeTest = System.Array.IndexOf(Environment.GetCommandLineArgs(), "-qaInAppUpdate") >= 0 || System.Array.IndexOf(Environment.GetCommandLineArgs(), "-qaPing") >= 0;
-        string launchArg = isSmokeTest ? " --launch-args \"-batchmode -qaPing\"" : "";
+        string launchArg = isSmokeTest ? " --launch-args \"-batchmode -qaPing -testProfile\"" : "";
 
         string updaterCommandLine = string.Format(
             "--apply-zip \"{0}\" --pid {1} --newVersion \"{2}\" --newBuild {3} --appRoot \"{4}\"{5}",

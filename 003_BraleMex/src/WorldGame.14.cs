@@ -65,6 +65,7 @@ namespace BraleMex
             }
             if (qaOnlineIdx >= 0)
             {
+                while (autoUpdateCheckInProgress) yield return null; skipFreshCheckForTest = true;
                 yield return StartCoroutine(RunOnlineQASequence());
                 yield break;
             }

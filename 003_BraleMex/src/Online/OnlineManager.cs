@@ -722,9 +722,10 @@ namespace BraleMex.Online
         {
             if (config == null)
             {
-                // Fallback to a default 3v3 with current botDifficulty
+                // Fallback to a default 3v3 with current botDifficulty; the host's player 0 begins
                 config = MatchConfig.CreateDefault("3v3", MyPlayerName);
                 config.botDifficulty = botDifficulty;
+                config.firstPlayerChoice = 0;
             }
             else
             {

@@ -1,10 +1,11 @@
 // Stand-in for Unity Netcode for GameObjects (Unity.Netcode): NetworkManager, NetworkConfig,
 // NetworkTransport, NetworkClient, NetworkDelivery and CustomMessagingManager. Named messages are
 // carried for real over TCP on the address and port UnityTransport.SetConnectionData gives (the host
-// listens on loopback; "0.0.0.0" means 127.0.0.1). The host is client 0 and numbers its clients
-// 1, 2, ...; a host sending to itself runs its own handler at once. Frames are length-prefixed:
-// kind, then a client id (welcome) or a name and the payload bytes (message). Network threads only
-// queue what they receive; NetworkManager.Update hands it to the game on the main thread.
+// listens on loopback; "0.0.0.0" means 127.0.0.1; a client reaches loopback addresses only). The
+// host is client 0 and numbers its clients 1, 2, ...; a host sending to itself runs its own handler
+// at once. Frames are length-prefixed: kind, then a client id (welcome) or a name and the payload
+// bytes (message). Network threads only queue what they receive; NetworkManager.Update hands it to
+// the game on the main thread.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -522,7 +523,8 @@ namespace Unity.Netcode
         public void ConnectLoop(IPAddress address, int port, int timeoutMS)
         {
             DateTime deadline = DateTime.UtcNow.AddMilliseconds(Math.Max(1, timeoutMS));
-            while (true)
+            // Only this machine is reachable: an address off loopback fails as a host that never answers.
+            while (IPAddress.IsLoopback(address))
             {
                 int left = (int)(deadline - DateTime.UtcNow).TotalMilliseconds;
                 if (left <= 0)

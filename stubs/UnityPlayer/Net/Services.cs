@@ -119,8 +119,10 @@ namespace Unity.Services.Multiplayer
         private const string CodeAlphabet = "ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789";
         private static readonly Random random = new Random();
 
-        public Task<IHostSession> CreateSessionAsync(SessionOptions sessionOptions)
+        // A service call is a round trip: like the real one, it never completes within the call.
+        public async Task<IHostSession> CreateSessionAsync(SessionOptions sessionOptions)
         {
+            await Task.Yield();
             NetworkManager manager = GameNetworkManager(out UnityTransport transport);
             int port = FreeLoopbackPort();
             transport.SetConnectionData("127.0.0.1", (ushort)port, "127.0.0.1");
@@ -134,11 +136,12 @@ namespace Unity.Services.Multiplayer
                 code = new string(Enumerable.Range(0, 6).Select(i => CodeAlphabet[random.Next(CodeAlphabet.Length)]).ToArray());
             }
             SessionRegistry.Add(code, port);
-            return Task.FromResult<IHostSession>(new LoopbackSession(code, manager, true));
+            return new LoopbackSession(code, manager, true);
         }
 
         public async Task<ISession> JoinSessionByCodeAsync(string sessionCode, JoinSessionOptions sessionOptions = null)
         {
+            await Task.Yield();
             string code = (sessionCode ?? "").Trim().ToUpperInvariant();
             int port = SessionRegistry.Find(code);
             if (port <= 0)

@@ -1,0 +1,337 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+using UnityEngine;
+using Xunit;
+
+namespace BraleMex.Tests;
+
+/// <summary>
+/// Updates end to end (jobs.md A, B, G3-G5, D): the launcher and updater starting the game on a temp
+/// install, the in-app update game → updater → new game with its health watchdog, the settings'
+/// version check and update download, and update notifications. Programs run under Mono; the
+/// manifest and the package come from a loopback server. The user folders (%LOCALAPPDATA% for the
+/// download cache, Unity's persistentDataPath for saves and PlayerPrefs) point at a temp dir.
+/// </summary>
+public class UpdateFlowTests : IDisposable
+{
+    readonly string home = Path.Combine(Path.GetTempPath(), "bralemex-home-" + Guid.NewGuid().ToString("N"));
+    readonly string dataHome, configHome, updateHost;
+    string root;
+
+    public UpdateFlowTests()
+    {
+        dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        configHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        updateHost = Environment.GetEnvironmentVariable("DUNYAKLASIK_UPDATE_HOST");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, "config"));
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", configHome);
+        Environment.SetEnvironmentVariable("DUNYAKLASIK_UPDATE_HOST", updateHost);
+        if (root != null) Install.Delete(root);
+        try { Directory.Delete(home, true); } catch (IOException) { }
+    }
+
+    string Root => root ??= Install.LayOut("0.11.4", 26, realGame: true);
+
+    string GameFolder(string version, int build) => Install.VersionDir(Root, version, build);
+
+    string RootFile(string name) => File.ReadAllText(Path.Combine(Root, name));
+
+    /// <summary>A zip of the built game folder, its size and SHA-256 (lower-case hex).</summary>
+    (string Path, long Size, string Sha256) GamePackage()
+    {
+        string zip = Path.Combine(home, "DunyaKlasik-0.11.5.zip");
+        Directory.CreateDirectory(home);
+        if (!File.Exists(zip)) ZipFile.CreateFromDirectory(Install.GameDir, zip);
+        return (zip, new FileInfo(zip).Length, Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(zip))).ToLowerInvariant());
+    }
+
+    /// <summary>A manifest offering 0.11.5 build 27 for Windows: the package link, size and hash as given.</summary>
+    static string NewerManifest(string packageUrl, long size, string sha256) =>
+        "{\"urunId\":\"dunyaklasik\",\"surum\":\"0.11.5\",\"buildKodu\":27,\"protokol\":5,\"minUyumluProtokol\":5,\"not\":\"Yerel test paketi.\","
+        + "\"windows\":{\"surum\":\"0.11.5\",\"buildCode\":27,\"indirmeUrl\":\"https://game-updates.example/DunyaKlasik-0.11.5.zip\","
+        + "\"paketUrl\":\"" + packageUrl + "\",\"paketSha256\":\"" + sha256 + "\",\"paketBoyut\":" + size + "}}";
+
+    /// <summary>Starts a program under Mono with the test's own output (not redirected, so nothing waits on the game's pipes).</summary>
+    static int RunDetached(string exe, params string[] args)
+    {
+        var psi = new ProcessStartInfo("mono") { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(exe) };
+        psi.ArgumentList.Add(exe);
+        foreach (string arg in args) psi.ArgumentList.Add(arg);
+        using var process = Process.Start(psi);
+        Assert.True(process.WaitForExit(30000), Path.GetFileName(exe) + " still running");
+        return process.ExitCode;
+    }
+
+    static string WaitForFile(string path, int timeoutMs = 20000)
+    {
+        var watch = Stopwatch.StartNew();
+        while (watch.ElapsedMilliseconds < timeoutMs)
+        {
+            try { if (File.Exists(path) && File.ReadAllText(path).Contains("}")) return File.ReadAllText(path); } catch (IOException) { }
+            Thread.Sleep(100);
+        }
+        return null;
+    }
+
+    /// <summary>Waits until the startup update check has cleared the main menu's buttons.</summary>
+    static void WaitForMenu(GameSession session) =>
+        Assert.True(session.RunUntil(() => session.Screen.Contains("\"Ayarlar\"") && !session.Screen.Contains("[disabled]")), session.Screen);
+
+    [Fact]
+    public void LauncherStart_StartsTheGameCurrentJsonNames_WithItsOtherArguments()
+    {
+        string health = Path.Combine(GameFolder("0.11.4", 26), "health.json");
+
+        var run = Install.Run(Path.Combine(Root, "DunyaKlasikLauncher.exe"), ["--silent", "-batchmode", "-qaPing", "-testProfile"]);
+
+        Assert.True(run.ExitCode == 0, run.Stderr);
+        // -qaPing reached the game: it reports healthy and quits by itself.
+        Assert.Contains("ATLAS_HEALTH_OK 0.11.4 26", run.Stdout);
+        Assert.Matches("^\\{\"version\":\"0.11.4\",\"buildCode\":26,\"pid\":\\d+,.*\"status\":\"healthy\"\\}$", WaitForFile(health));
+    }
+
+    [Fact]
+    public void UpdaterStandalone_StartsTheLauncher_WhichStartsTheInstalledGame()
+    {
+        string health = Path.Combine(GameFolder("0.11.4", 26), "health.json");
+
+        int exitCode = RunDetached(Path.Combine(Root, "DunyaKlasikUpdater.exe"), "--standalone", "--silent");
+
+        Assert.Equal(0, exitCode);
+        string report = WaitForFile(health);
+        Assert.NotNull(report);
+        // The game keeps running as a player would; end it.
+        int pid = int.Parse(System.Text.RegularExpressions.Regex.Match(report, "\"pid\":(\\d+)").Groups[1].Value);
+        using (var game = Process.GetProcessById(pid)) { game.Kill(); game.WaitForExit(5000); }
+    }
+
+    [Fact]
+    public void Watchdog_PackageInstalledAsTheBuildItReports_IsAcceptedAndStaysCurrent()
+    {
+        var package = GamePackage();
+
+        var run = Install.Run(Path.Combine(Root, "DunyaKlasikUpdater.exe"),
+            ["--silent", "--apply-zip", package.Path, "--sha256", package.Sha256, "--newVersion", "0.11.4", "--newBuild", "26", "--appRoot", Root, "--launch-args", "-batchmode -qaPing -testProfile"]);
+
+        Assert.True(run.ExitCode == 0, run.Stdout + run.Stderr);
+        Assert.Contains("Yeni surum saglik dogrulamasi basarili", RootFile("updater.log"));
+        Assert.Contains("\"exePath\": \"versions/0.11.4-build26/DunyaKlasik.exe\"", RootFile("current.json"));
+        Assert.False(File.Exists(Path.Combine(Root, "quarantine.json")));
+    }
+
+    [Fact]
+    public void QaInAppUpdate_DownloadsAndHandsOverToTheUpdater_WhichRollsBackTheBuildReportingAnotherVersion()
+    {
+        using var server = new UpdateServer();
+        var package = GamePackage();
+        server.Files["/pkg.zip"] = File.ReadAllBytes(package.Path);
+        server.Files["/surum.json"] = Encoding.UTF8.GetBytes(NewerManifest(server.BaseUrl + "/pkg.zip", package.Size, package.Sha256));
+
+        var run = Install.Run(Path.Combine(GameFolder("0.11.4", 26), "DunyaKlasik.exe"),
+            ["-batchmode", "-profile", Path.Combine(home, "profile"), "-qaInAppUpdate", "-qaManifestUrl", server.BaseUrl + "/surum.json"]);
+
+        string log = run.Stdout + run.Stderr;
+        Assert.True(run.ExitCode == 0, log);
+        Assert.True(File.Exists(Path.Combine(home, "data", "DunyaKlasik", "cache", "update-27.zip")), log);
+        // The updater installed and started 0.11.5 build 27, whose health report says 0.11.4 / 26:
+        // the watchdog quarantined it, switched back to build 26 and relaunched it (-qaPing: healthy).
+        string updaterLog = RootFile("updater.log");
+        Assert.Contains("Yeni oyun baslatiliyor: " + Path.Combine(GameFolder("0.11.5", 27), "DunyaKlasik.exe"), updaterLog);
+        Assert.Contains("Geri donus surumune geciliyor: 0.11.4 (Derleme 26)", updaterLog);
+        Assert.Contains("\"0.11.5-build27\"", RootFile("quarantine.json"));
+        Assert.Contains("\"exePath\": \"versions/0.11.4-build26/DunyaKlasik.exe\"", RootFile("current.json"));
+        Assert.Equal(2, System.Text.RegularExpressions.Regex.Matches(log, "ATLAS_HEALTH_OK 0.11.4 26").Count);
+    }
+
+    [Fact]
+    public void QaInAppUpdateNegativeHelper_NoUpdaterBesideTheGame_StaysAliveAndWritesItsProof()
+    {
+        using var server = new UpdateServer();
+        var package = GamePackage();
+        server.Files["/pkg.zip"] = File.ReadAllBytes(package.Path);
+        server.Files["/surum.json"] = Encoding.UTF8.GetBytes(NewerManifest(server.BaseUrl + "/pkg.zip", package.Size, package.Sha256));
+        string game = Path.Combine(home, "game");
+        Install.WriteGameFolder(game, realGame: true);
+
+        var run = Install.Run(Path.Combine(game, "DunyaKlasik.exe"),
+            ["-batchmode", "-profile", Path.Combine(home, "profile"), "-qaInAppUpdate", "-qaNegativeHelper", "-qaManifestUrl", server.BaseUrl + "/surum.json"]);
+
+        Assert.True(run.ExitCode == 0, run.Stdout + run.Stderr);
+        Assert.Contains("\"status\":\"helper_missing_handled\",\"stayedAlive\":true,\"errorMessage\":\"Güncelleyici yürütülebilir dosyası (DunyaKlasikUpdater.exe) bulunamadı.",
+            File.ReadAllText(Path.Combine(game, "qa_helper_missing_proof.json")));
+    }
+
+    [Fact]
+    public void ManualVersionCheck_FromSettings_ShowsUpToDateFailedAndUpdateAvailable()
+    {
+        using var session = new GameSession();
+        WaitForMenu(session);
+        session.Do("click Ayarlar");
+
+        session.Do("click Sürümü Denetle");
+        Assert.True(session.RunUntil(() => session.Screen.Contains("Oyununuz En Güncel Sürümde!")), session.Screen);
+        session.Do("click Tamam");
+
+        ManifestServer.Manifest = null;
+        session.Do("click Sürümü denetle");
+        Assert.True(session.RunUntil(() => session.Screen.Contains("Güncelleme Kontrol Edilemedi")), session.Screen);
+        Assert.Contains("Sunucuya bağlanılamadı (HTTP/1.1 404", session.Screen);
+
+        ManifestServer.Manifest = NewerManifest("http://127.0.0.1:1/pkg.zip", 1, "00");
+        session.Do("click Tekrar Dene");
+        Assert.True(session.RunUntil(() => session.Screen.Contains("Yeni Sürüm: v0.11.5 (Derleme 27)")), session.Screen);
+        Assert.Contains("\"Windows Güncellemesini İndir ve Kur\"", session.Screen);
+    }
+
+    [Fact]
+    public void InAppUpdate_FromSettings_PackageWithWrongHash_IsRefusedWithTheGamesMessage()
+    {
+        using var server = new UpdateServer();
+        var package = GamePackage();
+        server.Files["/pkg.zip"] = File.ReadAllBytes(package.Path);
+        using var session = new GameSession();
+        WaitForMenu(session);
+        session.Do("click Ayarlar");
+        ManifestServer.Manifest = NewerManifest(server.BaseUrl + "/pkg.zip", package.Size, new string('a', 64));
+        session.Do("click Sürümü Denetle");
+        Assert.True(session.RunUntil(() => session.Screen.Contains("İndir ve Kur")), session.Screen);
+
+        session.Do("click Windows Güncellemesini İndir ve Kur");
+
+        Assert.True(session.RunUntil(() => session.Screen.Contains("Güncelleme Başarısız")), session.Screen);
+        Assert.Contains("Paket hash eşleşmedi!\\nHesaplanan: " + package.Sha256.Substring(0, 8).ToUpperInvariant() + "...\\nBeklenen: aaaaaaaa...", session.Screen);
+        Assert.False(File.Exists(Path.Combine(home, "data", "DunyaKlasik", "cache", "update-27.zip")));
+        Assert.False(PlayerHost.QuitRequested);
+    }
+
+    [Fact]
+    public void InAppUpdate_FromSettings_PackageOfAnotherSize_IsRefusedWithTheGamesMessage()
+    {
+        using var server = new UpdateServer();
+        var package = GamePackage();
+        server.Files["/pkg.zip"] = File.ReadAllBytes(package.Path);
+        using var session = new GameSession();
+        WaitForMenu(session);
+        session.Do("click Ayarlar");
+        ManifestServer.Manifest = NewerManifest(server.BaseUrl + "/pkg.zip", package.Size + 1, package.Sha256);
+        session.Do("click Sürümü Denetle");
+        Assert.True(session.RunUntil(() => session.Screen.Contains("İndir ve Kur")), session.Screen);
+
+        session.Do("click Windows Güncellemesini İndir ve Kur");
+
+        Assert.True(session.RunUntil(() => session.Screen.Contains("Güncelleme Başarısız")), session.Screen);
+        Assert.Contains("Paket boyut uyuşmazlığı: İndirilen " + package.Size + " bayt, beklenen " + (package.Size + 1) + " bayt.", session.Screen);
+    }
+
+    [Fact]
+    public void UpdateNotifications_FirstStartPrompt_NotNowIsRemembered_AndTheToggleShowsTheDeniedHelp()
+    {
+        // The permission prompt is the Android one; the service's own switch turns it on.
+        UpdateNotificationService.s_SimulateAndroidPrompt = true;
+        try
+        {
+            using var session = new GameSession();
+            Assert.True(session.RunUntil(() => session.Screen.Contains("Bildirimleri Aç")), session.Screen);
+            session.Do("click Şimdi Değil");
+            Assert.Equal(1, PlayerPrefs.GetInt(UpdateNotificationService.PrefKeyPrompted, 0));
+
+            session.Restart();
+            WaitForMenu(session);
+            session.Frames(10);
+            Assert.DoesNotContain("Bildirimleri Aç", session.Screen);
+
+            // Settings: notifications off, then on again while the permission stays denied.
+            session.Do("click Ayarlar");
+            session.Do("tap 1074 487");
+            Assert.Contains("Button (992,467 164x40) \"Kapalı\"", session.Screen);
+            session.Do("tap 1074 487");
+            Assert.Contains("Bildirim İzni Gerekli", session.Screen);
+        }
+        finally
+        {
+            UpdateNotificationService.s_SimulateAndroidPrompt = false;
+        }
+    }
+
+    [Fact]
+    public void UpdateNotifications_ValidMessageStartsASilentCheck_InvalidOnesAreIgnored()
+    {
+        using var server = new UpdateServer();
+        server.Files["/surum.json"] = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "update-server", "surum.json"));
+        using var session = new GameSession();
+        WaitForMenu(session);
+        Environment.SetEnvironmentVariable("DUNYAKLASIK_UPDATE_HOST", server.BaseUrl);
+        var service = UpdateNotificationService.Instance;
+        int Checks() { session.Frames(20); return server.ManifestRequests; }
+
+        int before = Checks();
+        service.SimulateMessageForTest("Yeni sürüm", "0.11.5", "r27", 27, "baskaoyun");
+        service.SimulateMessageForTest("Yeni sürüm", "0.11.4", "r26", 26, "dunyaklasik");
+        Assert.Equal(before, Checks());
+
+        service.SimulateMessageForTest("Yeni sürüm", "0.11.5", "r27", 27, "dunyaklasik");
+        Assert.True(session.RunUntil(() => server.ManifestRequests == before + 1));
+
+        service.SimulateMessageForTest("Yeni sürüm", "0.11.5", "r27", 27, "dunyaklasik");
+        Assert.Equal(before + 1, Checks());
+    }
+
+    /// <summary>Serves the given files on a loopback port and counts manifest requests.</summary>
+    sealed class UpdateServer : IDisposable
+    {
+        HttpListener listener;
+        int manifestRequests;
+
+        public ConcurrentDictionary<string, byte[]> Files { get; } = new ConcurrentDictionary<string, byte[]>();
+        public string BaseUrl { get; }
+        public int ManifestRequests => Volatile.Read(ref manifestRequests);
+
+        public UpdateServer()
+        {
+            for (int port = 19400 + Environment.ProcessId % 500; ; port++)
+            {
+                listener = new HttpListener();
+                listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+                try { listener.Start(); }
+                catch (HttpListenerException) { continue; }
+                BaseUrl = "http://127.0.0.1:" + port;
+                break;
+            }
+            new Thread(Serve) { IsBackground = true }.Start();
+        }
+
+        void Serve()
+        {
+            while (true)
+            {
+                HttpListenerContext context;
+                try { context = listener.GetContext(); }
+                catch (Exception) { return; }
+                string path = context.Request.Url.AbsolutePath;
+                if (path == "/surum.json") Interlocked.Increment(ref manifestRequests);
+                if (Files.TryGetValue(path, out byte[] body))
+                {
+                    context.Response.ContentLength64 = body.Length;
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                }
+                else context.Response.StatusCode = 404;
+                context.Response.Close();
+            }
+        }
+
+        public void Dispose() => listener.Close();
+    }
+}

@@ -6,6 +6,7 @@ using System.IO.Compression;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using UnityEngine;
 using Xunit;
@@ -114,7 +115,7 @@ public class UpdateFlowTests : IDisposable
         string report = WaitForFile(health);
         Assert.NotNull(report);
         // The game keeps running as a player would; end it.
-        int pid = int.Parse(System.Text.RegularExpressions.Regex.Match(report, "\"pid\":(\\d+)").Groups[1].Value);
+        int pid = int.Parse(Regex.Match(report, "\"pid\":(\\d+)").Groups[1].Value);
         using (var game = Process.GetProcessById(pid)) { game.Kill(); game.WaitForExit(5000); }
     }
 
@@ -153,7 +154,7 @@ public class UpdateFlowTests : IDisposable
         Assert.Contains("Geri donus surumune geciliyor: 0.11.4 (Derleme 26)", updaterLog);
         Assert.Contains("\"0.11.5-build27\"", RootFile("quarantine.json"));
         Assert.Contains("\"exePath\": \"versions/0.11.4-build26/DunyaKlasik.exe\"", RootFile("current.json"));
-        Assert.Equal(2, System.Text.RegularExpressions.Regex.Matches(log, "ATLAS_HEALTH_OK 0.11.4 26").Count);
+        Assert.Equal(2, Regex.Matches(log, "ATLAS_HEALTH_OK 0.11.4 26").Count);
     }
 
     [Fact]

@@ -44,7 +44,17 @@ public class UpdateFlowTests : IDisposable
         try { Directory.Delete(home, true); } catch (IOException) { }
     }
 
-    string Root => root ??= Install.LayOut("0.11.4", 26, realGame: true);
+    string Root
+    {
+        get
+        {
+            if (root != null) return root;
+            root = Install.LayOut("0.11.4", 26, realGame: true);
+            // The built game folder may hold a health.json of an earlier run there; only a fresh one counts.
+            File.Delete(Path.Combine(GameFolder("0.11.4", 26), "health.json"));
+            return root;
+        }
+    }
 
     string GameFolder(string version, int build) => Install.VersionDir(Root, version, build);
 
@@ -166,6 +176,7 @@ public class UpdateFlowTests : IDisposable
         server.Files["/surum.json"] = Encoding.UTF8.GetBytes(NewerManifest(server.BaseUrl + "/pkg.zip", package.Size, package.Sha256));
         string game = Path.Combine(home, "game");
         Install.WriteGameFolder(game, realGame: true);
+        File.Delete(Path.Combine(game, "qa_helper_missing_proof.json"));
 
         var run = Install.Run(Path.Combine(game, "DunyaKlasik.exe"),
             ["-batchmode", "-profile", Path.Combine(home, "profile"), "-qaInAppUpdate", "-qaNegativeHelper", "-qaManifestUrl", server.BaseUrl + "/surum.json"]);

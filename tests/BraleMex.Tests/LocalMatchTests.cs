@@ -330,17 +330,19 @@ public class LocalMatchTests : IDisposable
     [Fact]
     public void Fortify_OncePerTurn_AndRouteTransferOverOwnRegions()
     {
-        OpenSaved(s => { foreach (int id in new[] { 1, 2, 4 }) { s.owners[id] = 0; s.troops[id] = 2; } s.troops[1] = 7; s.reserve = 0; s.phase = Phase.Fortify; });
+        // Alaska (1) reaches Ontario (5) only through Kuzeybatı Bölgesi (2).
+        OpenSaved(s => { foreach (int id in new[] { 1, 2, 5 }) { s.owners[id] = 0; s.troops[id] = 2; } s.troops[1] = 7; s.reserve = 0; s.phase = Phase.Fortify; });
 
         TapRegion(1);
-        TapRegion(5 - 1);
+        TapRegion(5);
         game.Do("click Rota");
         Assert.Equal("route", World.modal);
+        Assert.Equal(new[] { 1, 2, 5 }, World.Model.OwnedPath(1, 5));
         game.Do("click Bu aktarımı yap");
 
         Assert.True(Saved.fortified);
-        Assert.Equal(9, Saved.troops[1] + Saved.troops[4]);
-        Assert.True(Saved.troops[4] > 2);
+        Assert.Equal(9, Saved.troops[1] + Saved.troops[5]);
+        Assert.True(Saved.troops[5] > 2);
         TapRegion(2);
         Assert.Contains("takviye hakkını zaten kullandın", game.Screen);
     }

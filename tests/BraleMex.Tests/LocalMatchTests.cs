@@ -60,6 +60,9 @@ public class LocalMatchTests : IDisposable
         game.Do("tap " + (int.Parse(m.Groups[1].Value) + 16) + " " + (int.Parse(m.Groups[2].Value) + 16));
     }
 
+    // The troop counters as drawn (they scale with the zoom).
+    string Counters() => string.Join("\n", game.Screen.Split('\n').Where(l => Regex.IsMatch(l, @"^Label \(\d+,\d+ \d+x\d+\) ""\d+""$")));
+
     string Line(string text) => game.Screen.Split('\n').FirstOrDefault(l => l.Contains(text)) ?? "";
 
     [Fact]
@@ -180,7 +183,7 @@ public class LocalMatchTests : IDisposable
     }
 
     [Fact]
-    public void SelectInspectZoom_TapPicksByCounter_EnemyIsRefusedInDraft_ZoomAndFit()
+    public void SelectPanZoom_TapPicksByCounter_EnemyIsRefusedInDraft_DragPansZoomedMap_FitRestores()
     {
         OpenSaved(s => { s.owners[2] = 0; s.troops[2] = 3; s.reserve = 3; });
 
@@ -189,11 +192,16 @@ public class LocalMatchTests : IDisposable
         TapRegion(2);
         Assert.Contains("SEÇİLİ BÖLGE · SENİN", game.Screen);
 
-        string before = string.Join("\n", game.Screen.Split('\n').Where(l => l.Contains("32x32")));
+        string fit = Counters();
         game.Do("click +");
-        Assert.NotEqual(before, string.Join("\n", game.Screen.Split('\n').Where(l => l.Contains("32x32"))));
+        string zoomed = Counters();
+        Assert.NotEqual(fit, zoomed);
+        game.Do("drag 600 500 700 560");
+        Assert.NotEqual(zoomed, Counters());
+        Assert.Contains("SEÇİLİ BÖLGE · SENİN", game.Screen);
+        game.Do("wait 0.2"); // a drag's release blocks buttons for 0.15 s
         game.Do("click HARİTAYI SIĞDIR");
-        Assert.Equal(before, string.Join("\n", game.Screen.Split('\n').Where(l => l.Contains("32x32"))));
+        Assert.Equal(fit, Counters());
     }
 
     [Fact]
@@ -325,6 +333,23 @@ public class LocalMatchTests : IDisposable
         Assert.Equal(source - 1, Saved.troops[2]);
         Assert.Equal(target + 1, Saved.troops[1]);
         Assert.Equal(0, Saved.advanceSource);
+    }
+
+    [Fact]
+    public void Forecast_SeriesWithoutCapture_ReassessOpensForecast_RollOnceStartsTheBattle()
+    {
+        OpenSaved(s => { s.owners[2] = 0; s.troops[2] = 22; s.troops[1] = 20; s.reserve = 0; s.phase = Phase.Attack; });
+
+        TapRegion(2);
+        TapRegion(1);
+        game.Do("click Seri saldırı");
+        game.Do("click Saldırıyı yeniden değerlendir");
+        Assert.Equal("forecast", World.modal);
+        Assert.Contains("Seri: en çok 5 atış", game.Screen);
+        game.Do("click Bir kez zar at");
+
+        Assert.Equal("battle", World.modal);
+        Assert.Equal(WorldGame.BattleFlowState.Rolling, World.battleFlow);
     }
 
     [Fact]

@@ -178,7 +178,7 @@ namespace UnityEngine
             return true;
         }
 
-        // The player's typed commands (see README): click <text>, tap <x> <y>, key <KeyCode>,
+        // The player's typed commands (see README): click <text>, tap <x> <y>, drag <x1> <y1> <x2> <y2>, key <KeyCode>,
         // type <text>, wait <seconds>, screen, quit. Input commands run frames until their events
         // have been handled and one more frame has been drawn. Returns the text to print.
         public static string Execute(string commandLine)
@@ -199,6 +199,15 @@ namespace UnityEngine
                     if (xy.Length != 2 || !float.TryParse(xy[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float x)
                         || !float.TryParse(xy[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float y)) return "error: usage: tap <x> <y>";
                     Click(new Vector2(x, y));
+                    return "";
+                case "drag":
+                    float[] p = rest.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)
+                        .Select(v => float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out float f) ? f : float.NaN).ToArray();
+                    if (p.Length != 4 || p.Any(float.IsNaN)) return "error: usage: drag <x1> <y1> <x2> <y2>";
+                    QueueInput(0, new Event { type = EventType.MouseDown, mousePosition = new Vector2(p[0], p[1]), button = 0 });
+                    QueueInput(1, new Event { type = EventType.MouseDrag, mousePosition = new Vector2(p[2], p[3]), button = 0 });
+                    QueueInput(2, new Event { type = EventType.MouseUp, mousePosition = new Vector2(p[2], p[3]), button = 0 });
+                    Settle();
                     return "";
                 case "key":
                     if (!Enum.TryParse(rest, true, out KeyCode key) || !Enum.IsDefined(typeof(KeyCode), key)) return "error: unknown key \"" + rest + "\"";
@@ -225,7 +234,7 @@ namespace UnityEngine
                     Application.Quit(0);
                     return "";
                 default:
-                    return "error: unknown command \"" + command + "\" (click, tap, key, type, wait, screen, quit)";
+                    return "error: unknown command \"" + command + "\" (click, tap, drag, key, type, wait, screen, quit)";
             }
         }
 

@@ -82,6 +82,7 @@ public class LocalMatchTests : IDisposable
         Assert.Equal("handoff", World.modal);
         Assert.Contains("Cihazı bu oyuncuya ver.", game.Screen);
         Assert.Equal(new[] { false, true }, State.playerIsBot);
+        Assert.True(State.guideEnabled);
         Assert.Equal(0, State.player);
         Assert.Equal(1, Saved.turn);
         Assert.Equal(State.reserve, Saved.reserve);

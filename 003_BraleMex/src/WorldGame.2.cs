@@ -251,7 +251,7 @@ namespace BraleMex {
                 if (opId != onlineUiOperationId) return;
                 isOnlineConnecting = false;
                 if (!success) {
-                    onlineErrorMessage = OnlineManager.Instance.ServicesStatus;
+                    if (string.IsNullOrEmpty(onlineErrorMessage)) onlineErrorMessage = OnlineManager.Instance.ServicesStatus;
                     onlineErrorCanRetry = true;
                 }
             } else {
@@ -269,7 +269,7 @@ namespace BraleMex {
             if (uiOpId != onlineUiOperationId) return;
             isOnlineConnecting = false;
             if (!success) {
-                onlineErrorMessage = OnlineManager.Instance.ServicesStatus;
+                if (string.IsNullOrEmpty(onlineErrorMessage)) onlineErrorMessage = OnlineManager.Instance.ServicesStatus;
                 onlineErrorCanRetry = true;
             }
         }
@@ -292,7 +292,7 @@ namespace BraleMex {
                 if (opId != onlineUiOperationId) return;
                 isOnlineConnecting = false;
                 if (!success) {
-                    onlineErrorMessage = OnlineManager.Instance.ServicesStatus;
+                    if (string.IsNullOrEmpty(onlineErrorMessage)) onlineErrorMessage = OnlineManager.Instance.ServicesStatus;
                     onlineErrorCanRetry = true;
                 }
             } else {
@@ -305,7 +305,7 @@ namespace BraleMex {
             if (uiOpId != onlineUiOperationId) return;
             isOnlineConnecting = false;
             if (!success) {
-                onlineErrorMessage = OnlineManager.Instance.ServicesStatus;
+                if (string.IsNullOrEmpty(onlineErrorMessage)) onlineErrorMessage = OnlineManager.Instance.ServicesStatus;
                 onlineErrorCanRetry = true;
             }
         }

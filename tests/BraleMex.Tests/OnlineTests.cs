@@ -1,0 +1,472 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using BraleMex.Online;
+using Unity.Netcode;
+using Unity.Netcode.Transports.UTP;
+using UnityEngine;
+using Xunit;
+
+namespace BraleMex.Tests;
+
+/// <summary>
+/// Online play between two running games on this machine (jobs.md G33-G42 and the -qaOnline*
+/// flags of G46). The host is the game in-process on the player loop; the other players are
+/// DunyaKlasik.exe processes under Mono driven by typed commands on their standard input, or the
+/// game's own QA host and client processes. Rooms are LAN rooms on a free loopback port, or
+/// session rooms found through the session stand-in's registry.
+/// </summary>
+public class OnlineTests : IDisposable
+{
+    static readonly string PlayerExe = Path.Combine(Install.GameDir, "DunyaKlasik.exe");
+
+    readonly string root = Path.Combine(Path.GetTempPath(), "bralemex-online-" + Guid.NewGuid().ToString("N"));
+    readonly List<Player> players = new List<Player>();
+    GameSession game;
+
+    public OnlineTests() => Directory.CreateDirectory(root);
+
+    public void Dispose()
+    {
+        foreach (Player p in players) p.Dispose();
+        game?.Dispose();
+        ManifestServer.Use(false);
+        Environment.SetEnvironmentVariable("DUNYAKLASIK_CLOUD_PROJECT_ID", null);
+        try { Directory.Delete(root, true); } catch (IOException) { }
+    }
+
+    // ---- the in-process host ----
+
+    WorldGame World => game.World;
+    OnlineManager Om => OnlineManager.Instance;
+
+    void Until(Func<bool> done, float seconds = 15f) => Assert.True(game.RunUntil(done, seconds));
+
+    void Click(string text) => Assert.Equal("", game.Do("click " + text));
+
+    // Opens the connection form from the main menu once the update check has cleared the build.
+    void OpenOnlineForm()
+    {
+        game = new GameSession(Path.Combine(root, "host"));
+        Until(() => World.IsMandatoryUpdateCleared());
+        game.Frames(1);
+        Click("Oyna");
+        Until(() => World.showPlayOptions);
+        Click("Arkadaşlarınla çevrimiçi");
+        Until(() => game.Screen.Contains("TAKIMINI TOPLA"));
+    }
+
+    // The port field of "Gelişmiş bağlantı" is rebuilt from the port each frame: three backspaces
+    // leave "7", and the port is typed on from there.
+    static int FreeLanPort()
+    {
+        var random = new Random();
+        while (true)
+        {
+            int port = 7100 + random.Next(900);
+            try { var probe = new TcpListener(IPAddress.Loopback, port); probe.Start(); probe.Stop(); return port; }
+            catch (SocketException) { }
+        }
+    }
+
+    void ChooseLan(int port)
+    {
+        Click("Gelişmiş bağlantı");
+        Click("Yerel Ağ (LAN)");
+        Match field = Regex.Match(game.Screen, @"TextField \((\d+),(\d+) 140x36\)");
+        game.Do("tap " + (int.Parse(field.Groups[1].Value) + 10) + " " + (int.Parse(field.Groups[2].Value) + 10));
+        for (int i = 0; i < 3; i++) game.Do("key Backspace");
+        game.Do("type " + port.ToString().Substring(1));
+        Click("Tamam");
+    }
+
+    // The host's room: a 2v2 of two humans and two bots, team A (the host's player 0) first.
+    string HostRoom(int lanPort = 0)
+    {
+        OpenOnlineForm();
+        if (lanPort > 0) ChooseLan(lanPort);
+        Click("ODAYI OLUŞTUR");
+        Until(() => World.screenState == ScreenState.Setup);
+        Click("İlk Hamle");
+        Click("ODAYI OLUŞTUR");
+        Until(() => Om != null && Om.IsHost && Om.CurrentLobby != null && game.Screen.Contains("BEKLEME ODASI"));
+        return Om.RoomCode;
+    }
+
+    OnlinePlayerSlotInfo Seat(int slot) => Om.CurrentLobby.humanSlots.First(s => s.slotIndex == slot);
+
+    // The last line of the match history, under "SON HAMLE".
+    string LastMove
+    {
+        get
+        {
+            string[] lines = game.Screen.Split('\n');
+            int at = Array.FindIndex(lines, l => l.Contains("\"SON HAMLE\""));
+            return at < 0 ? "" : Regex.Match(lines.Skip(at + 1).First(l => l.StartsWith("Label")), "\"(.*)\"").Groups[1].Value;
+        }
+    }
+
+    void TapRegion(int id)
+    {
+        string counter = game.Screen.Split('\n').Where(l => Regex.IsMatch(l, @"^Label \(\d+,\d+ 32x32\)")).ElementAt(id - 1);
+        Match m = Regex.Match(counter, @"\((\d+),(\d+) ");
+        game.Do("tap " + (int.Parse(m.Groups[1].Value) + 16) + " " + (int.Parse(m.Groups[2].Value) + 16));
+    }
+
+    // The host places its whole reserve on one of its regions that borders an enemy, then attacks
+    // that enemy; returns the two regions.
+    (Region From, Region To) HostPlacesAndAttacks()
+    {
+        MatchState s = World.Model.State;
+        Region from = World.Model.Map.regions.First(r => s.owners[r.id] == 0 && r.neighbors.Any(n => World.Model.Team(s.owners[n]) != World.Model.Team(0)));
+        Region to = World.Model.Map.regions.First(r => from.neighbors.Contains(r.id) && World.Model.Team(s.owners[r.id]) != World.Model.Team(0));
+        TapRegion(from.id);
+        Click("Tümü");
+        Click("ASKER YERLEŞTİR");
+        Until(() => s.reserve == 0 && Om.CurrentRevision == 2);
+        Click("SALDIRIYA GEÇ");
+        Until(() => World.Model.State.phase == Phase.Attack);
+        TapRegion(from.id);
+        TapRegion(to.id);
+        Click("ZAR AT");
+        return (from, to);
+    }
+
+    // ---- players in other processes ----
+
+    Player Start(string name, bool session = false, params string[] args)
+    {
+        var env = new Dictionary<string, string> { ["DUNYAKLASIK_UPDATE_HOST"] = ManifestServer.BaseUrl };
+        if (session) env["DUNYAKLASIK_CLOUD_PROJECT_ID"] = "bralemex-tests";
+        var player = new Player(this, Path.Combine(root, name), env, args);
+        players.Add(player);
+        return player;
+    }
+
+    // A player that opens the connection form, names itself and joins the room by its code.
+    Player Join(string name, string code, bool lan, bool session = false, Player player = null)
+    {
+        player ??= Start(name, session);
+        player.When("\"Oyna\"", "click Oyna");
+        player.When("\"Arkadaşlarınla çevrimiçi\"", "click Arkadaşlarınla çevrimiçi");
+        player.When("\"Koda katıl\"", "tap 122 300", "key Backspace", "key Backspace", "key Backspace", "key Backspace", "type " + name, "click Koda katıl");
+        if (lan) player.When("\"ODAYA KATIL\"", "click Gelişmiş bağlantı", "click Yerel Ağ (LAN)", "click Tamam");
+        player.When("\"ODAYA KATIL\"", new[] { "tap 122 492" }.Concat(Enumerable.Repeat("key Backspace", 16)).Concat(new[] { "type " + code, "click ODAYA KATIL" }).ToArray());
+        return player;
+    }
+
+    /// <summary>A DunyaKlasik.exe process (its own -profile) fed typed commands; its output is kept.</summary>
+    sealed class Player : IDisposable
+    {
+        readonly OnlineTests test;
+        readonly Process process;
+        readonly StringBuilder output = new StringBuilder();
+
+        public Player(OnlineTests test, string profile, Dictionary<string, string> env, string[] args)
+        {
+            this.test = test;
+            Directory.CreateDirectory(profile);
+            var psi = new ProcessStartInfo("mono") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, WorkingDirectory = Install.GameDir };
+            psi.ArgumentList.Add(PlayerExe);
+            psi.ArgumentList.Add("-profile");
+            psi.ArgumentList.Add(profile);
+            foreach (string arg in args) psi.ArgumentList.Add(arg);
+            foreach (var pair in env) psi.Environment[pair.Key] = pair.Value;
+            process = Process.Start(psi);
+            process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
+            process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+        }
+
+        public string Output { get { lock (output) return output.ToString(); } }
+
+        public void Do(params string[] commands)
+        {
+            foreach (string c in commands) process.StandardInput.WriteLine(c);
+            process.StandardInput.Flush();
+        }
+
+        /// <summary>
+        /// Asks for the screen until a line ends with the text (an enabled control when the text
+        /// is a quoted caption, unless disabled ones count too), pumping the in-process host meanwhile.
+        /// </summary>
+        public bool Shows(string lineEnd, bool orDisabled = false) =>
+            ShowsLine(l => l.EndsWith(lineEnd) || orDisabled && l.EndsWith(lineEnd + " [disabled]"));
+
+        public bool ShowsLine(Func<string, bool> match, float seconds = 20f)
+        {
+            int from = Output.Length;
+            float next = 0f;
+            return PlayerHost.RunUntil(() =>
+            {
+                if (Time.realtimeSinceStartup >= next) { Do("screen"); next = Time.realtimeSinceStartup + 0.4f; }
+                return Output.Substring(from).Split('\n').Any(l => match(l.TrimEnd()));
+            }, seconds);
+        }
+
+        // Sends the commands once the screen shows the line.
+        public void When(string lineEnd, params string[] commands)
+        {
+            Assert.True(Shows(lineEnd), "no " + lineEnd + " on the player's screen:\n" + Output);
+            Do(commands);
+        }
+
+        public void Kill()
+        {
+            try { process.Kill(true); process.WaitForExit(); } catch (InvalidOperationException) { }
+        }
+
+        public void Dispose() { Kill(); process.Dispose(); }
+    }
+
+    // ---- the jobs ----
+
+    [Fact]
+    public void LanRoom_ClientJoinsByCode_BothReady_HostStarts_MoveAndBattleReachTheClient()
+    {
+        int port = FreeLanPort();
+        string code = HostRoom(port);
+        Assert.Equal("RK" + port, code);
+
+        Player client = Join("Can", code, lan: true);
+        Until(() => Seat(1).isConnected && Seat(1).playerName == "Can");
+        client.When("\"HAZIRIM\"", "click HAZIRIM");
+        Until(() => Om.HostCanStartMatch());
+        Click("MAÇI BAŞLAT");
+        Until(() => Om.MatchStarted && World.screenState == ScreenState.Gameplay);
+        Assert.True(client.Shows("\"Tur 1 · Elif\""));
+
+        (Region from, Region to) = HostPlacesAndAttacks();
+        Until(() => LastMove.Contains(from.name + " → " + to.name));
+        Assert.True(client.Shows("\"" + LastMove + "\"", orDisabled: true), client.Output);
+        Assert.True(client.Shows("\"" + from.name + "  →  " + to.name + "\""));
+    }
+
+    [Fact]
+    public void Reconnect_ClientStoppedAndStartedAgainWithin60s_ResumesFromMainMenuIntoItsSeat()
+    {
+        string code = HostRoom(FreeLanPort());
+        Player client = Join("Can", code, lan: true);
+        client.When("\"HAZIRIM\"", "click HAZIRIM");
+        Until(() => Om.HostCanStartMatch());
+        Click("MAÇI BAŞLAT");
+        Until(() => Om.MatchStarted);
+        Assert.True(client.Shows("\"Tur 1 · Elif\""));
+
+        client.Kill();
+        Until(() => !Seat(1).isConnected);
+        Assert.Contains("Can bağlantısı koptu!", game.Screen);
+
+        Player again = Start("Can");
+        again.When("\"Çevrimiçi maçına dön\"", "click Çevrimiçi maçına dön");
+        Until(() => Seat(1).isConnected && Om.ActiveDisconnect == null);
+        Assert.True(again.Shows("\"Tur 1 · Elif\""));
+        Assert.DoesNotContain("bağlantısı koptu", game.Screen);
+    }
+
+    [Fact]
+    public void SessionRoom_WithCloudProjectSetting_ClientJoinsBySixCharacterCode_AndSeesTheMove()
+    {
+        Environment.SetEnvironmentVariable("DUNYAKLASIK_CLOUD_PROJECT_ID", "bralemex-tests");
+        string code = HostRoom();
+        Assert.Matches("^[A-Z0-9]{6}$", code);
+        Assert.True(Om.IsRelaySession);
+
+        Player client = Join("Can", code, lan: false, session: true);
+        Until(() => Seat(1).isConnected);
+        client.When("\"HAZIRIM\"", "click HAZIRIM");
+        Until(() => Om.HostCanStartMatch());
+        Click("MAÇI BAŞLAT");
+        Until(() => Om.MatchStarted);
+        HostPlacesAndAttacks();
+        Until(() => LastMove.Contains("→"));
+        Assert.True(client.Shows("\"" + LastMove + "\"", orDisabled: true), client.Output);
+    }
+
+    [Fact]
+    public void ConnectionForm_RefusesEmptyName_AndEmptyShortOrNonAlphanumericCodes()
+    {
+        OpenOnlineForm();
+        Match name = Regex.Match(game.Screen, @"TextField \((\d+),(\d+) 592x60\) ""Elif""");
+        string tapName = "tap " + (int.Parse(name.Groups[1].Value) + 10) + " " + (int.Parse(name.Groups[2].Value) + 10);
+        game.Do(tapName);
+        for (int i = 0; i < 4; i++) game.Do("key Backspace");
+        Click("ODAYI OLUŞTUR");
+        Assert.Equal(ScreenState.OnlineLobby, World.screenState);
+        Assert.Contains("\"Oyuncu adını yaz.\"", game.Screen);
+        game.Do(tapName);
+        game.Do("type Elif");
+
+        Click("Koda katıl");
+        Click("ODAYA KATIL");
+        Assert.Contains("\"Arkadaşının paylaştığı kodu yaz.\"", game.Screen);
+        Match code = Regex.Match(game.Screen, @"TextField \((\d+),(\d+) 456x64\)");
+        string tapCode = "tap " + (int.Parse(code.Groups[1].Value) + 10) + " " + (int.Parse(code.Groups[2].Value) + 10);
+        game.Do(tapCode);
+        game.Do("type ab 12");
+        Click("ODAYA KATIL");
+        Assert.Contains("TextField (" + code.Groups[1].Value + "," + code.Groups[2].Value + " 456x64) \"AB12\"", game.Screen);
+        Assert.Contains("\"Oda kodu 6 karakter olmalıdır (4/6).\"", game.Screen);
+        game.Do(tapCode);
+        game.Do("type #-");
+        Click("ODAYA KATIL");
+        Until(() => game.Screen.Contains("\"Girilen oda kodu geçersiz: Kod yalnızca harf ve rakamlardan oluşmalıdır.\""));
+        Assert.True(Om == null || !Om.IsConnected);
+    }
+
+    [Fact]
+    public void HostAnswers_ProtocolMismatch_RoomFull_AndMatchInProgress()
+    {
+        int port = FreeLanPort();
+        HostRoom(port);
+        var answers = new List<string>();
+
+        // Clients that speak the game's join protocol over the Netcode stand-in, as another build would.
+        NetworkManager Client(int protocolVersion, string name)
+        {
+            var go = new GameObject("TestClient_" + name);
+            NetworkManager manager = go.AddComponent<NetworkManager>();
+            UnityTransport transport = go.AddComponent<UnityTransport>();
+            manager.NetworkConfig = new NetworkConfig { NetworkTransport = transport };
+            transport.SetConnectionData("127.0.0.1", (ushort)port);
+            manager.OnClientConnectedCallback += _ =>
+            {
+                manager.CustomMessagingManager.RegisterNamedMessageHandler("Risk_JoinResp", (id, reader) =>
+                {
+                    reader.ReadValueSafe(out string json);
+                    JoinResponseData resp = JsonUtility.FromJson<JoinResponseData>(json);
+                    answers.Add(name + ":" + (resp.success ? "ok" : resp.errorMessage));
+                });
+                string req = JsonUtility.ToJson(new JoinRequestData { protocolVersion = protocolVersion, playerName = name, reconnectToken = "" });
+                var writer = new FastBufferWriter(req.Length * 2 + 256, Unity.Collections.Allocator.Temp, 65536);
+                writer.WriteValueSafe(req);
+                manager.CustomMessagingManager.SendNamedMessage("Risk_JoinReq", 0, writer, NetworkDelivery.ReliableFragmentedSequenced);
+                writer.Dispose();
+            };
+            Assert.True(manager.StartClient());
+            return manager;
+        }
+
+        Client(4, "Eski");
+        Until(() => answers.Count == 1);
+        Client(5, "Can");
+        Until(() => answers.Count == 2 && Seat(1).isConnected);
+        Client(5, "Zeynep");
+        Until(() => answers.Count == 3);
+        Om.HostToggleSlotReady(1);
+        Click("MAÇI BAŞLAT");
+        Until(() => Om.MatchStarted);
+        Client(5, "Geç");
+        Until(() => answers.Count == 4);
+
+        Assert.StartsWith("Eski:Sürüm uyuşmazlığı: Sunucu protokol sürümü (v5) ile istemci sürümü (v4) eşleşmiyor.", answers[0]);
+        Assert.Equal("Can:ok", answers[1]);
+        Assert.Equal("Zeynep:Oda dolu (2 oyuncu sınırına ulaşıldı).", answers[2]);
+        Assert.Equal("Geç:Maç devam ediyor. Yeni oyuncu katılamaz.", answers[3]);
+    }
+
+    [Fact]
+    public void Lobby_ReadySeatsColoursSkillModeCopyCode_JoinRefusedWhenFull_ClientLeaves_HostEndsSession()
+    {
+        string code = HostRoom(FreeLanPort());
+        Click("Mod: Beceri Kartları (KAPALI)");
+        Until(() => Om.CurrentLobby.config.isCombatCardPrototype);
+        Click("Kodu kopyala");
+        Assert.Equal(code, GUIUtility.systemCopyBuffer);
+        Click("P1");
+        Until(() => Om.CurrentLobby.config.GetEffectiveColorIndex(0) == 1);
+
+        Player client = Join("Can", code, lan: true);
+        Until(() => Seat(1).isConnected);
+        Assert.True(client.Shows("\"★ Beceri Kartları Denemesi (1 Odak + 1 İsabet) · 2 insan + 2 bot · 4 oyuncu · Sınırsız fetih · Sınırsız asker\""));
+        client.When("\"HAZIRIM\"", "click HAZIRIM");
+        Until(() => Seat(1).isReady);
+        Assert.True(client.Shows("\"HAZIR DEĞİLİM\""));
+
+        // A third player finds the room full.
+        Player late = Join("Zeynep", code, lan: true);
+        Assert.True(late.Shows("\"Oda dolu (2 oyuncu sınırına ulaşıldı).\""), late.Output);
+        late.Kill();
+
+        // The client leaves: its seat is free again.
+        client.When("\"Odadan ayrıl\"", "click Odadan ayrıl");
+        client.When("\"Ayrıl\"", "click Ayrıl");
+        Until(() => !Seat(1).isConnected);
+
+        // The host takes the free seat (P3); the client joining again gets the one it left (P1).
+        Click("Bu yere geç");
+        Until(() => Om.MySlotIndex == 1 && Seat(1).isHost && !Seat(0).isConnected);
+        Join("Can", code, lan: true, player: client);
+        Until(() => Seat(0).isConnected && Seat(0).playerName == "Can");
+
+        // The host ends the session: the client is back on the main menu.
+        Click("Odadan ayrıl");
+        Click("Ayrıl");
+        Until(() => World.screenState == ScreenState.MainMenu);
+        Assert.True(client.ShowsLine(l => l.Contains("\"Oda sahibi oturumu kapattı.")), client.Output);
+        Assert.True(client.Shows("\"Yeni bir sefer başlat\""));
+    }
+
+    // ---- the game's own QA scenarios for online play (processes, as the QA runs them) ----
+
+    string Dir(string name) { string d = Path.Combine(root, name); Directory.CreateDirectory(d); return d; }
+
+    Task<(int ExitCode, string Stdout, string Stderr)> Qa(string name, params string[] args) =>
+        Task.Run(() => Install.Run(PlayerExe, new[] { "-batchmode", "-profile", Dir(name) }.Concat(args).ToArray(), 120000));
+
+    static void Succeeded((int ExitCode, string Stdout, string Stderr) run, string log, string line)
+    {
+        Assert.True(run.ExitCode == 0, run.Stdout + run.Stderr + File.ReadAllText(log));
+        Assert.Contains(line + "\n", File.ReadAllText(log));
+    }
+
+    [Fact]
+    public void QaOnlineHostAndClient_StartedTogether_ExitZeroWithTheirSuccessLines()
+    {
+        ManifestServer.Use(true);
+        string port = FreeLanPort().ToString();
+        string hostLog = Path.Combine(root, "host.log"), clientLog = Path.Combine(root, "client.log");
+        var host = Qa("qa-host", "-qaOnlineHost", "-port", port, "-expectedClients", "1", "-qaLogName", hostLog);
+        var client = Qa("qa-client", "-qaOnlineClient", "-port", port, "-expectMatch", "false", "-qaLogName", clientLog);
+
+        Succeeded(host.Result, hostLog, "TWO_PROCESS_TEST_SUCCESS");
+        Succeeded(client.Result, clientLog, "TWO_PROCESS_CLIENT_SUCCESS");
+        Assert.Contains("CLIENT_CONNECTED_AND_READY slot=1 name=Can", File.ReadAllText(hostLog));
+    }
+
+    [Fact]
+    public void QaOnlineMatchFlow_HostAndTwoClients_VictoryReturnToLobbyAndSecondMatch()
+    {
+        ManifestServer.Use(true);
+        string port = FreeLanPort().ToString();
+        string[] logs = { Path.Combine(root, "host.log"), Path.Combine(root, "can.log"), Path.Combine(root, "zeynep.log") };
+        var host = Qa("qa-host", "-qaOnlineHost", "-port", port, "-qaMatchFlowTest", "-qaLogName", logs[0]);
+        var can = Qa("qa-can", "-qaOnlineClient", "-port", port, "-playerName", "Can", "-qaMatchFlowTest", "-qaLogName", logs[1]);
+        var zeynep = Qa("qa-zeynep", "-qaOnlineClient", "-port", port, "-playerName", "Zeynep", "-qaMatchFlowTest", "-qaLogName", logs[2]);
+
+        Succeeded(host.Result, logs[0], "HOST_STALE_RETURN_REJECTED_VERIFIED matchId=" + Regex.Match(File.ReadAllText(logs[0]), "HOST_SECOND_MATCH_STARTED matchId=(\\w+)").Groups[1].Value + " revision=1");
+        Succeeded(can.Result, logs[1], "CLIENT_TEST_SUCCESS");
+        Succeeded(zeynep.Result, logs[2], "CLIENT_TEST_SUCCESS");
+        Assert.Contains("CAN_RETURNED_TO_LOBBY screen=OnlineLobby matchStarted=False", File.ReadAllText(logs[1]));
+    }
+
+    [Fact]
+    public void QaOnlineWorkflow_WithCloudProjectSetting_PassesAllStepsAndExits0()
+    {
+        ManifestServer.Use(true);
+        Environment.SetEnvironmentVariable("DUNYAKLASIK_CLOUD_PROJECT_ID", "bralemex-tests");
+        var run = Qa("qa-workflow", "-qaOnlineWorkflow").Result;
+
+        string report = File.ReadAllText(Path.Combine(Install.GameDir, "..", "..", "Reports", "Online-Kanitlar", "Online-QA-Sonuc.txt"));
+        Assert.True(run.ExitCode == 0, report);
+        Assert.DoesNotContain("[FAIL]", report);
+    }
+}

@@ -63,8 +63,7 @@ public class OnlineTests : IDisposable
         Until(() => game.Screen.Contains("TAKIMINI TOPLA"));
     }
 
-    // The port field of "Gelişmiş bağlantı" is rebuilt from the port each frame: three backspaces
-    // leave "7", and the port is typed on from there.
+    // A free loopback port from 7100-7999 (see ChooseLan).
     static int FreeLanPort()
     {
         var random = new Random();
@@ -76,6 +75,8 @@ public class OnlineTests : IDisposable
         }
     }
 
+    // The port field of "Gelişmiş bağlantı" is rebuilt from the port each frame: three backspaces
+    // from 7777 leave "7", and the port's other digits are typed on from there.
     void ChooseLan(int port)
     {
         Click("Gelişmiş bağlantı");
@@ -120,23 +121,31 @@ public class OnlineTests : IDisposable
         game.Do("tap " + (int.Parse(m.Groups[1].Value) + 16) + " " + (int.Parse(m.Groups[2].Value) + 16));
     }
 
-    // The host places its whole reserve on one of its regions that borders an enemy, then attacks
-    // that enemy; returns the two regions.
-    (Region From, Region To) HostPlacesAndAttacks()
+    // The host places its whole reserve on one of its regions that borders an enemy: the move,
+    // which the host's history shows as its last line.
+    Region HostPlaces()
     {
         MatchState s = World.Model.State;
         Region from = World.Model.Map.regions.First(r => s.owners[r.id] == 0 && r.neighbors.Any(n => World.Model.Team(s.owners[n]) != World.Model.Team(0)));
-        Region to = World.Model.Map.regions.First(r => from.neighbors.Contains(r.id) && World.Model.Team(s.owners[r.id]) != World.Model.Team(0));
         TapRegion(from.id);
         Click("Tümü");
         Click("ASKER YERLEŞTİR");
         Until(() => s.reserve == 0 && Om.CurrentRevision == 2);
+        return from;
+    }
+
+    // Then it attacks a neighbouring enemy from there: the battle.
+    Region HostAttacks(Region from)
+    {
+        MatchState s = World.Model.State;
+        Region to = World.Model.Map.regions.First(r => from.neighbors.Contains(r.id) && World.Model.Team(s.owners[r.id]) != World.Model.Team(0));
         Click("SALDIRIYA GEÇ");
-        Until(() => World.Model.State.phase == Phase.Attack);
+        Until(() => s.phase == Phase.Attack);
         TapRegion(from.id);
         TapRegion(to.id);
         Click("ZAR AT");
-        return (from, to);
+        Until(() => LastMove.Contains(from.name + " → " + to.name));
+        return to;
     }
 
     // ---- players in other processes ----
@@ -145,12 +154,13 @@ public class OnlineTests : IDisposable
     {
         var env = new Dictionary<string, string> { ["DUNYAKLASIK_UPDATE_HOST"] = ManifestServer.BaseUrl };
         if (session) env["DUNYAKLASIK_CLOUD_PROJECT_ID"] = "bralemex-tests";
-        var player = new Player(this, Path.Combine(root, name), env, args);
+        var player = new Player(Path.Combine(root, name), env, args);
         players.Add(player);
         return player;
     }
 
-    // A player that opens the connection form, names itself and joins the room by its code.
+    // A player that opens the connection form, names itself and joins the room by its code (the
+    // name field is at (112,290), the code field at (112,482) on the 1600x900 screen).
     Player Join(string name, string code, bool lan, bool session = false, Player player = null)
     {
         player ??= Start(name, session);
@@ -165,13 +175,11 @@ public class OnlineTests : IDisposable
     /// <summary>A DunyaKlasik.exe process (its own -profile) fed typed commands; its output is kept.</summary>
     sealed class Player : IDisposable
     {
-        readonly OnlineTests test;
         readonly Process process;
         readonly StringBuilder output = new StringBuilder();
 
-        public Player(OnlineTests test, string profile, Dictionary<string, string> env, string[] args)
+        public Player(string profile, Dictionary<string, string> env, string[] args)
         {
-            this.test = test;
             Directory.CreateDirectory(profile);
             var psi = new ProcessStartInfo("mono") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, WorkingDirectory = Install.GameDir };
             psi.ArgumentList.Add(PlayerExe);
@@ -244,8 +252,12 @@ public class OnlineTests : IDisposable
         Until(() => Om.MatchStarted && World.screenState == ScreenState.Gameplay);
         Assert.True(client.Shows("\"Tur 1 · Elif\""));
 
-        (Region from, Region to) = HostPlacesAndAttacks();
-        Until(() => LastMove.Contains(from.name + " → " + to.name));
+        Region from = HostPlaces();
+        string move = LastMove;
+        Assert.StartsWith("Tur 1 · " + from.name + ": +", move);
+        Assert.True(client.Shows("\"" + move + "\""), client.Output);
+
+        Region to = HostAttacks(from);
         Assert.True(client.Shows("\"" + LastMove + "\"", orDisabled: true), client.Output);
         Assert.True(client.Shows("\"" + from.name + "  →  " + to.name + "\""));
     }
@@ -286,8 +298,7 @@ public class OnlineTests : IDisposable
         Until(() => Om.HostCanStartMatch());
         Click("MAÇI BAŞLAT");
         Until(() => Om.MatchStarted);
-        HostPlacesAndAttacks();
-        Until(() => LastMove.Contains("→"));
+        HostAttacks(HostPlaces());
         Assert.True(client.Shows("\"" + LastMove + "\"", orDisabled: true), client.Output);
     }
 

@@ -303,7 +303,7 @@ public class OnlineTests : IDisposable
     }
 
     [Fact]
-    public void ConnectionForm_RefusesEmptyName_AndEmptyShortOrNonAlphanumericCodes()
+    public void ConnectionForm_RefusesEmptyName_EmptyShortOrNonAlphanumericCodes_AndSessionRoomWithoutCloudProject()
     {
         OpenOnlineForm();
         Match name = Regex.Match(game.Screen, @"TextField \((\d+),(\d+) 592x60\) ""Elif""");
@@ -331,6 +331,14 @@ public class OnlineTests : IDisposable
         Click("ODAYA KATIL");
         Until(() => game.Screen.Contains("\"Girilen oda kodu geçersiz: Kod yalnızca harf ve rakamlardan oluşmalıdır.\""));
         Assert.True(Om == null || !Om.IsConnected);
+
+        // A session room needs the cloud project setting.
+        Click("Kapat");
+        Click("Oda kur");
+        Click("ODAYI OLUŞTUR");
+        Click("ODAYI OLUŞTUR");
+        Until(() => game.Screen.Contains("\"Bulut sunucusuna erişilemedi: Unity Cloud Proje Kimliği tanımlanmamış."));
+        Assert.False(Om.IsConnected);
     }
 
     [Fact]

@@ -88,14 +88,15 @@ public class OnlineTests : IDisposable
         Click("Tamam");
     }
 
-    // The host's room: a 2v2 of two humans and two bots, team A (the host's player 0) first.
-    string HostRoom(int lanPort = 0)
+    // The host's room: by default a 2v2 of two humans and two bots, team A (the host's player 0) first.
+    string HostRoom(int lanPort = 0, string preset = null, string first = "Takım A")
     {
         OpenOnlineForm();
         if (lanPort > 0) ChooseLan(lanPort);
         Click("ODAYI OLUŞTUR");
         Until(() => World.screenState == ScreenState.Setup);
-        Click("İlk Hamle");
+        if (preset != null) Click(preset);
+        while (!game.Screen.Contains("\"İlk Hamle: " + first + "\"")) Click("İlk Hamle");
         Click("ODAYI OLUŞTUR");
         Until(() => Om != null && Om.IsHost && Om.CurrentLobby != null && game.Screen.Contains("BEKLEME ODASI"));
         return Om.RoomCode;
@@ -300,6 +301,29 @@ public class OnlineTests : IDisposable
         Until(() => Om.MatchStarted);
         HostAttacks(HostPlaces());
         Assert.True(client.Shows("\"" + LastMove + "\"", orDisabled: true), client.Output);
+    }
+
+    [Fact]
+    public void Bots_HostRunsTheBotsTurn_TheHumanDefends_ThenItIsTheHostsTurn()
+    {
+        HostRoom(FreeLanPort(), "1v1", "Takım B");
+        Om.BotTurnStepDelay = Om.BotTurnBattleDelay = 0.05f;
+        Click("MAÇI BAŞLAT");
+        Until(() => Om.MatchStarted && World.Model.State.player == 1);
+
+        int defended = 0;
+        while (World.Model.State.player == 1 && defended < 40)
+        {
+            game.RunUntil(() => World.Model.State.player != 1 || game.Screen.Contains("\"Savunma zarını at\""), 20f);
+            if (game.Screen.Contains("\"Savunma zarını at\"")) { Click("Savunma zarını at"); defended++; }
+        }
+
+        MatchState s = World.Model.State;
+        Assert.Equal(0, s.player);
+        Assert.Equal(Phase.Draft, s.phase);
+        Assert.Contains("Tur 2 · Bot Alfa · Turunu tamamladı.", s.history);
+        Assert.Contains(s.history, h => h.StartsWith("Tur 1 · Bot Alfa · ") && h.EndsWith("yerleştirdi."));
+        Assert.Contains("SIRA SENDE!", game.Screen);
     }
 
     [Fact]

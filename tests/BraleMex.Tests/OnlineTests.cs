@@ -39,6 +39,7 @@ public class OnlineTests : IDisposable
         game?.Dispose();
         ManifestServer.Use(false);
         Environment.SetEnvironmentVariable("DUNYAKLASIK_CLOUD_PROJECT_ID", null);
+        Environment.SetEnvironmentVariable("DUNYAKLASIK_LAN_HOST", null);
         try { Directory.Delete(root, true); } catch (IOException) { }
     }
 
@@ -506,6 +507,7 @@ public class OnlineTests : IDisposable
     {
         ManifestServer.Use(true);
         Environment.SetEnvironmentVariable("DUNYAKLASIK_CLOUD_PROJECT_ID", "bralemex-tests");
+        Environment.SetEnvironmentVariable("DUNYAKLASIK_LAN_HOST", "127.0.0.1");
         var run = Qa("qa-workflow", "-qaOnlineWorkflow").Result;
 
         string report = File.ReadAllText(Path.Combine(Install.GameDir, "..", "..", "Reports", "Online-Kanitlar", "Online-QA-Sonuc.txt"));

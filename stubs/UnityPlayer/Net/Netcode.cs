@@ -1,7 +1,8 @@
 // Stand-in for Unity Netcode for GameObjects (Unity.Netcode): NetworkManager, NetworkConfig,
 // NetworkTransport, NetworkClient, NetworkDelivery and CustomMessagingManager. Named messages are
 // carried for real over TCP on the address and port UnityTransport.SetConnectionData gives (the host
-// listens on loopback; "0.0.0.0" means 127.0.0.1; a client reaches loopback addresses only). The
+// listens on loopback; "0.0.0.0" means 127.0.0.1; a client reaches loopback addresses only, and
+// DUNYAKLASIK_LAN_HOST points other addresses at one of them). The
 // host is client 0 and numbers its clients 1, 2, ...; a host sending to itself runs its own handler
 // at once. Frames are length-prefixed: kind, then a client id (welcome) or a name and the payload
 // bytes (message). Network threads only queue what they receive; NetworkManager.Update hands it to
@@ -523,7 +524,10 @@ namespace Unity.Netcode
         public void ConnectLoop(IPAddress address, int port, int timeoutMS)
         {
             DateTime deadline = DateTime.UtcNow.AddMilliseconds(Math.Max(1, timeoutMS));
-            // Only this machine is reachable: an address off loopback fails as a host that never answers.
+            // The setting DUNYAKLASIK_LAN_HOST points addresses off this machine (such as a fixed LAN
+            // address the game names) at a loopback address. Only this machine is reachable: any other
+            // address fails as a host that never answers.
+            if (!IPAddress.IsLoopback(address) && IPAddress.TryParse(Environment.GetEnvironmentVariable("DUNYAKLASIK_LAN_HOST") ?? "", out IPAddress here)) address = here;
             while (IPAddress.IsLoopback(address))
             {
                 int left = (int)(deadline - DateTime.UtcNow).TotalMilliseconds;

@@ -22,8 +22,6 @@ namespace Unity.Netcode
             store = new Store { Bytes = new byte[Math.Max(0, size)], MaxSize = Math.Max(size, maxSize) };
         }
 
-        internal int Length => store.Length;
-
         internal byte[] ToArray()
         {
             byte[] copy = new byte[store.Length];

@@ -39,7 +39,6 @@ namespace Unity.Netcode
 
     public class NetworkClient
     {
-        public ulong ClientId { get; internal set; }
     }
 
     public class CustomMessagingManager
@@ -108,15 +107,9 @@ namespace Unity.Netcode
 
         public bool StartHost()
         {
-            if (link != null)
-            {
-                Debug.LogWarning("[Netcode] Cannot start host while an instance is already running.");
-                return false;
-            }
-            UnityTransport transport = Transport();
+            UnityTransport transport = TransportToStart("host");
             if (transport == null)
             {
-                Debug.LogError("[Netcode] No UnityTransport is set for the NetworkManager.");
                 return false;
             }
             string listen = string.IsNullOrEmpty(transport.ListenAddress) ? transport.Address : transport.ListenAddress;
@@ -142,15 +135,9 @@ namespace Unity.Netcode
 
         public bool StartClient()
         {
-            if (link != null)
-            {
-                Debug.LogWarning("[Netcode] Cannot start client while an instance is already running.");
-                return false;
-            }
-            UnityTransport transport = Transport();
+            UnityTransport transport = TransportToStart("client");
             if (transport == null)
             {
-                Debug.LogError("[Netcode] No UnityTransport is set for the NetworkManager.");
                 return false;
             }
             if (!IPAddress.TryParse(transport.Address, out IPAddress address))
@@ -181,10 +168,22 @@ namespace Unity.Netcode
             }
         }
 
-        private UnityTransport Transport()
+        internal UnityTransport Transport => NetworkConfig?.NetworkTransport as UnityTransport;
+
+        // The transport a start uses, or null (the reason logged) while a run is going or none is set.
+        private UnityTransport TransportToStart(string role)
         {
-            UnityTransport transport = NetworkConfig != null ? NetworkConfig.NetworkTransport as UnityTransport : null;
-            return transport != null ? transport : GetComponent<UnityTransport>();
+            if (link != null)
+            {
+                Debug.LogWarning("[Netcode] Cannot start " + role + " while an instance is already running.");
+                return null;
+            }
+            UnityTransport transport = Transport;
+            if (transport == null)
+            {
+                Debug.LogError("[Netcode] No UnityTransport is set for the NetworkManager.");
+            }
+            return transport;
         }
 
         private void Begin(NetLink run, ulong localId)
@@ -194,7 +193,7 @@ namespace Unity.Netcode
             clients.Clear();
             if (run.IsServer)
             {
-                clients[localId] = new NetworkClient { ClientId = localId };
+                clients[localId] = new NetworkClient();
             }
             CustomMessagingManager = new CustomMessagingManager(this);
         }
@@ -234,19 +233,19 @@ namespace Unity.Netcode
                     if (run.IsServer)
                     {
                         run.Remote[e.Peer.ClientId] = e.Peer;
-                        clients[e.Peer.ClientId] = new NetworkClient { ClientId = e.Peer.ClientId };
+                        clients[e.Peer.ClientId] = new NetworkClient();
                         OnClientConnectedCallback?.Invoke(e.Peer.ClientId);
                     }
                     else
                     {
                         LocalClientId = e.AssignedId;
-                        clients[e.AssignedId] = new NetworkClient { ClientId = e.AssignedId };
+                        clients[e.AssignedId] = new NetworkClient();
                         OnClientConnectedCallback?.Invoke(e.AssignedId);
                         run.Accepted.TrySetResult(true);
                     }
                     break;
                 case NetEventKind.Message:
-                    CustomMessagingManager.Receive(e.Name, run.IsServer ? e.Peer.ClientId : ServerClientId, e.Payload);
+                    CustomMessagingManager.Receive(e.Name, e.Peer.ClientId, e.Payload);
                     break;
                 case NetEventKind.Disconnected:
                     if (run.IsServer)

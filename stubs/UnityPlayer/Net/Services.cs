@@ -169,11 +169,7 @@ namespace Unity.Services.Multiplayer
             {
                 throw new SessionException("No NetworkManager in the scene");
             }
-            transport = manager.NetworkConfig != null ? manager.NetworkConfig.NetworkTransport as UnityTransport : null;
-            if (transport == null)
-            {
-                transport = manager.GetComponent<UnityTransport>();
-            }
+            transport = manager.Transport;
             if (transport == null)
             {
                 throw new SessionException("The NetworkManager has no UnityTransport");
@@ -210,7 +206,7 @@ namespace Unity.Services.Multiplayer
         // Ends the run this session started (not a later one) and, on the host, unlists the code.
         public Task LeaveAsync()
         {
-            if (manager != null && manager.CurrentRun == run && run != null)
+            if (manager.CurrentRun == run)
             {
                 manager.Shutdown();
             }

@@ -12,7 +12,7 @@ using System.Threading.Tasks;
 
 namespace UnityEngine.Networking
 {
-    public class DownloadHandler : IDisposable
+    public class DownloadHandler
     {
         private readonly MemoryStream data = new MemoryStream();
 
@@ -26,8 +26,6 @@ namespace UnityEngine.Networking
         internal virtual Stream Open() => data;
 
         internal virtual void Close(bool aborted) { }
-
-        public virtual void Dispose() { }
     }
 
     public sealed class DownloadHandlerFile : DownloadHandler
@@ -46,8 +44,6 @@ namespace UnityEngine.Networking
 
         internal override Stream Open()
         {
-            string dir = Path.GetDirectoryName(Path.GetFullPath(path));
-            Directory.CreateDirectory(dir);
             file = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.Read);
             return file;
         }
@@ -256,7 +252,6 @@ namespace UnityEngine.Networking
                 aborted = true;
                 cancel.Cancel();
             }
-            downloadHandler?.Dispose();
         }
     }
 }

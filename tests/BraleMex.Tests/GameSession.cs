@@ -1,8 +1,12 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
+using System.Linq;
 using System.Net;
+using System.Text.RegularExpressions;
 using System.Threading;
 using UnityEngine;
+using Xunit;
 
 namespace BraleMex.Tests;
 
@@ -24,7 +28,7 @@ public sealed class GameSession : IDisposable
         Start();
     }
 
-    public void Start()
+    void Start()
     {
         PlayerHost.Reset();
         WorldGame.DataDirectoryOverride = DataDir;
@@ -44,6 +48,21 @@ public sealed class GameSession : IDisposable
 
     public void Frames(int count) { for (int i = 0; i < count; i++) PlayerHost.RunFrame(); }
 
+    /// <summary>Runs until the startup update check has cleared this build, then draws the menu once.</summary>
+    public void WaitForMenu()
+    {
+        Assert.True(RunUntil(() => World.IsMandatoryUpdateCleared()), Screen);
+        Frames(1);
+    }
+
+    /// <summary>Taps a region's troop counter on the board (the counters are drawn in region order).</summary>
+    public void TapRegion(int id)
+    {
+        string counter = Screen.Split('\n').Where(l => Regex.IsMatch(l, @"^Label \(\d+,\d+ 32x32\)")).ElementAt(id - 1);
+        Match m = Regex.Match(counter, @"\((\d+),(\d+) ");
+        Do("tap " + (int.Parse(m.Groups[1].Value) + 16) + " " + (int.Parse(m.Groups[2].Value) + 16));
+    }
+
     public void Dispose()
     {
         PlayerHost.Reset();
@@ -54,12 +73,14 @@ public sealed class GameSession : IDisposable
 
 /// <summary>
 /// Serves stubs/update-server/surum.json (or a test's own manifest) on a loopback port, and points
-/// the stand-in's manifest hosts at it through DUNYAKLASIK_UPDATE_HOST.
+/// the stand-in's manifest hosts at it through DUNYAKLASIK_UPDATE_HOST. Files (e.g. a package) are
+/// served at their own paths; every other path answers the manifest.
 /// </summary>
 public static class ManifestServer
 {
     static HttpListener s_Listener;
     static string s_Base;
+    static int s_Requests;
 
     /// <summary>The manifest served; null answers 404. Defaults to the shipped current-build manifest.</summary>
     public static string Manifest { get; set; } = DefaultManifest;
@@ -67,12 +88,18 @@ public static class ManifestServer
     public static string DefaultManifest =>
         File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "update-server", "surum.json"));
 
+    public static readonly ConcurrentDictionary<string, byte[]> Files = new ConcurrentDictionary<string, byte[]>();
+
+    /// <summary>The manifest requests answered so far.</summary>
+    public static int Requests => Volatile.Read(ref s_Requests);
+
     public static string BaseUrl { get { EnsureStarted(); return s_Base; } }
 
-    /// <summary>on: the default manifest is served; off: the manifest hosts reach nothing.</summary>
+    /// <summary>on: the default manifest is served; off: the manifest hosts reach nothing. Files are cleared.</summary>
     public static void Use(bool on)
     {
         Manifest = DefaultManifest;
+        Files.Clear();
         Environment.SetEnvironmentVariable("DUNYAKLASIK_UPDATE_HOST", on ? BaseUrl : null);
     }
 
@@ -97,9 +124,14 @@ public static class ManifestServer
         while (true)
         {
             HttpListenerContext context = s_Listener.GetContext();
-            string body = Manifest;
-            context.Response.StatusCode = body == null ? 404 : 200;
-            byte[] bytes = System.Text.Encoding.UTF8.GetBytes(body ?? "not found");
+            if (!Files.TryGetValue(context.Request.Url.AbsolutePath, out byte[] bytes))
+            {
+                Interlocked.Increment(ref s_Requests);
+                string body = Manifest;
+                context.Response.StatusCode = body == null ? 404 : 200;
+                bytes = System.Text.Encoding.UTF8.GetBytes(body ?? "not found");
+            }
+            context.Response.ContentLength64 = bytes.Length;
             context.Response.OutputStream.Write(bytes, 0, bytes.Length);
             context.Response.Close();
         }

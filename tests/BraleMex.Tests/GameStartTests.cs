@@ -14,10 +14,7 @@ public class GameStartTests : IDisposable
 {
     readonly string temp = Path.Combine(Path.GetTempPath(), "bralemex-start-" + Guid.NewGuid().ToString("N"));
 
-    public void Dispose()
-    {
-        try { Directory.Delete(temp, true); } catch (IOException) { }
-    }
+    public void Dispose() => Install.Delete(temp);
 
     // A copy of the game folder, so health.json is written beside that copy's exe.
     string GameCopy()
@@ -70,8 +67,7 @@ public class GameStartTests : IDisposable
     public void MainMenu_ListsEntries_SettingsApplyWritesPreferences()
     {
         using var game = new GameSession();
-        Assert.True(game.RunUntil(() => game.World.IsMandatoryUpdateCleared()));
-        game.Frames(1);
+        game.WaitForMenu();
 
         string screen = game.Screen;
         foreach (string entry in new[] { "Oyna", "Maçına devam et", "Nasıl oynanır", "Ayarlar", "Sürümü denetle", "Çıkış" })
@@ -91,8 +87,7 @@ public class GameStartTests : IDisposable
     {
         using var game = new GameSession();
 
-        Assert.True(game.RunUntil(() => game.World.IsMandatoryUpdateCleared()));
-        game.Frames(1);
+        game.WaitForMenu();
         Assert.Equal("", game.World.modal);
         Assert.DoesNotContain("[disabled]", Line(game.Screen, "Ayarlar"));
     }

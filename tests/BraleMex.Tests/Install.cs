@@ -16,8 +16,8 @@ public static class Install
     public static readonly string LauncherExe = Path.Combine(AppContext.BaseDirectory, "mono", "DunyaKlasikLauncher.exe");
     public static readonly string GameDir = Path.Combine(AppContext.BaseDirectory, "game");
 
-    /// <summary>Runs exe under Mono with stdin closed (or fed stdin), killing it after the timeout.</summary>
-    public static (int ExitCode, string Stdout, string Stderr) Run(string exe, IEnumerable<string> args, int timeoutMs = 60000, string stdin = null)
+    /// <summary>Runs exe under Mono with stdin closed, killing it after the timeout.</summary>
+    public static (int ExitCode, string Stdout, string Stderr) Run(string exe, IEnumerable<string> args, int timeoutMs = 60000)
     {
         var psi = new ProcessStartInfo("mono")
         {
@@ -33,7 +33,6 @@ public static class Install
         using var process = Process.Start(psi);
         var stdout = process.StandardOutput.ReadToEndAsync();
         var stderr = process.StandardError.ReadToEndAsync();
-        if (stdin != null) process.StandardInput.Write(stdin);
         process.StandardInput.Close();
         if (!process.WaitForExit(timeoutMs))
         {

@@ -23,11 +23,7 @@ public class LocalMatchTests : IDisposable
     string SavePath => Path.Combine(game.DataDir, "world-match-v3.json");
     MatchState Saved => WorldSave.Load(SavePath, World.Model.Map).state;
 
-    void Ready()
-    {
-        Assert.True(game.RunUntil(() => World.IsMandatoryUpdateCleared()));
-        game.Frames(1);
-    }
+    void Ready() => game.WaitForMenu();
 
     // A guarded entry runs after its fresh update check.
     void Until(Func<bool> done) => Assert.True(game.RunUntil(done));
@@ -52,12 +48,16 @@ public class LocalMatchTests : IDisposable
         game.Frames(1);
     }
 
-    // Taps a region's troop counter on the board (the counters are drawn in region order).
-    void TapRegion(int id)
+    void TapRegion(int id) => game.TapRegion(id);
+
+    // The main menu's Oyna, then "Aynı cihazda": the match setup.
+    void OpenSetup()
     {
-        string counter = game.Screen.Split('\n').Where(l => Regex.IsMatch(l, @"^Label \(\d+,\d+ 32x32\)")).ElementAt(id - 1);
-        Match m = Regex.Match(counter, @"\((\d+),(\d+) ");
-        game.Do("tap " + (int.Parse(m.Groups[1].Value) + 16) + " " + (int.Parse(m.Groups[2].Value) + 16));
+        Ready();
+        game.Do("click Oyna");
+        Until(() => World.showPlayOptions && World.modal == "");
+        game.Do("click Aynı cihazda");
+        Until(() => World.screenState == ScreenState.Setup);
     }
 
     // The troop counters as drawn (they scale with the zoom).
@@ -68,11 +68,7 @@ public class LocalMatchTests : IDisposable
     [Fact]
     public void NewMatch_MenuPlaySameDevice1v1_StartsComputerMatchWithHandoffAndSavesIt()
     {
-        Ready();
-        game.Do("click Oyna");
-        Until(() => World.showPlayOptions && World.modal == "");
-        game.Do("click Aynı cihazda");
-        Until(() => World.screenState == ScreenState.Setup);
+        OpenSetup();
         game.Do("click 1v1");
         game.Do("click İlk Hamle");
         game.Do("click MAÇI BAŞLAT");
@@ -91,11 +87,7 @@ public class LocalMatchTests : IDisposable
     [Fact]
     public void TeamSetup_PresetsNamesColourRulesAndSlots_StartTheConfiguredMatch_InvalidSetupShowsWarning()
     {
-        Ready();
-        game.Do("click Oyna");
-        Until(() => World.showPlayOptions && World.modal == "");
-        game.Do("click Aynı cihazda");
-        Until(() => World.screenState == ScreenState.Setup);
+        OpenSetup();
         game.Do("click 3v3");
         Assert.Equal(6, World.setupConfig.ActiveCount);
         game.Do("click 1v1");
@@ -157,11 +149,7 @@ public class LocalMatchTests : IDisposable
     [Fact]
     public void SkillCardTrial_FromSetup_BattleOffersFocusAndPrecision_AndSpendsTheCard()
     {
-        Ready();
-        game.Do("click Oyna");
-        Until(() => World.showPlayOptions && World.modal == "");
-        game.Do("click Aynı cihazda");
-        Until(() => World.screenState == ScreenState.Setup);
+        OpenSetup();
         game.Do("click Beceri Kartları Denemesi");
         Until(() => World.screenState == ScreenState.Gameplay);
         Assert.True(State.isCombatCardPrototypeMatch);

@@ -19,7 +19,7 @@ public class LocalQaTests : IDisposable
     public void Dispose()
     {
         ManifestServer.Use(false);
-        try { Directory.Delete(profile, true); } catch (IOException) { }
+        Install.Delete(profile);
     }
 
     (int ExitCode, string Log) RunScenario(string flag, bool manifest = true)

@@ -40,7 +40,7 @@ public class OnlineTests : IDisposable
         ManifestServer.Use(false);
         Environment.SetEnvironmentVariable("DUNYAKLASIK_CLOUD_PROJECT_ID", null);
         Environment.SetEnvironmentVariable("DUNYAKLASIK_LAN_HOST", null);
-        try { Directory.Delete(root, true); } catch (IOException) { }
+        Install.Delete(root);
     }
 
     // ---- the in-process host ----
@@ -56,8 +56,7 @@ public class OnlineTests : IDisposable
     void OpenOnlineForm()
     {
         game = new GameSession(Path.Combine(root, "host"));
-        Until(() => World.IsMandatoryUpdateCleared());
-        game.Frames(1);
+        game.WaitForMenu();
         Click("Oyna");
         Until(() => World.showPlayOptions);
         Click("Arkadaşlarınla çevrimiçi");
@@ -116,12 +115,7 @@ public class OnlineTests : IDisposable
         }
     }
 
-    void TapRegion(int id)
-    {
-        string counter = game.Screen.Split('\n').Where(l => Regex.IsMatch(l, @"^Label \(\d+,\d+ 32x32\)")).ElementAt(id - 1);
-        Match m = Regex.Match(counter, @"\((\d+),(\d+) ");
-        game.Do("tap " + (int.Parse(m.Groups[1].Value) + 16) + " " + (int.Parse(m.Groups[2].Value) + 16));
-    }
+    void TapRegion(int id) => game.TapRegion(id);
 
     // The host places its whole reserve on one of its regions that borders an enemy: the move,
     // which the host's history shows as its last line.

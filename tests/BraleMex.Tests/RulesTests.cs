@@ -17,10 +17,7 @@ public class RulesTests : IDisposable
     static readonly WorldMap Map = JsonUtility.FromJson<WorldMap>(Resources.Load<TextAsset>("World/Map").text);
     readonly string temp = Path.Combine(Path.GetTempPath(), "bralemex-rules-" + Guid.NewGuid().ToString("N"));
 
-    public void Dispose()
-    {
-        try { Directory.Delete(temp, true); } catch (IOException) { }
-    }
+    public void Dispose() => Install.Delete(temp);
 
     // The dice faces (1-6) the next rolls show, then 1s; every other draw is 0.
     readonly Queue<int> dice = new Queue<int>();

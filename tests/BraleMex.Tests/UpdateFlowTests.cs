@@ -1,9 +1,7 @@
 using System;
-using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
-using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -23,14 +21,13 @@ namespace BraleMex.Tests;
 public class UpdateFlowTests : IDisposable
 {
     readonly string home = Path.Combine(Path.GetTempPath(), "bralemex-home-" + Guid.NewGuid().ToString("N"));
-    readonly string dataHome, configHome, updateHost;
+    readonly string dataHome, configHome;
     string root;
 
     public UpdateFlowTests()
     {
         dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
         configHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-        updateHost = Environment.GetEnvironmentVariable("DUNYAKLASIK_UPDATE_HOST");
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, "config"));
     }
@@ -39,9 +36,9 @@ public class UpdateFlowTests : IDisposable
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", configHome);
-        Environment.SetEnvironmentVariable("DUNYAKLASIK_UPDATE_HOST", updateHost);
+        ManifestServer.Use(false);
         if (root != null) Install.Delete(root);
-        try { Directory.Delete(home, true); } catch (IOException) { }
+        Install.Delete(home);
     }
 
     string Root
@@ -97,9 +94,25 @@ public class UpdateFlowTests : IDisposable
         return null;
     }
 
-    /// <summary>Waits until the startup update check has cleared the main menu's buttons.</summary>
-    static void WaitForMenu(GameSession session) =>
-        Assert.True(session.RunUntil(() => session.Screen.Contains("\"Ayarlar\"") && !session.Screen.Contains("[disabled]")), session.Screen);
+    /// <summary>
+    /// Serves the built game's package, whose manifest from the settings' version check gives the
+    /// size and hash as given, and starts its download there: the download fails.
+    /// </summary>
+    GameSession FailedDownloadFromSettings(long size, string sha256)
+    {
+        var session = new GameSession();
+        ManifestServer.Files["/pkg.zip"] = File.ReadAllBytes(GamePackage().Path);
+        session.WaitForMenu();
+        session.Do("click Ayarlar");
+        ManifestServer.Manifest = NewerManifest(ManifestServer.BaseUrl + "/pkg.zip", size, sha256);
+        session.Do("click Sürümü Denetle");
+        Assert.True(session.RunUntil(() => session.Screen.Contains("İndir ve Kur")), session.Screen);
+
+        session.Do("click Windows Güncellemesini İndir ve Kur");
+
+        Assert.True(session.RunUntil(() => session.Screen.Contains("Güncelleme Başarısız")), session.Screen);
+        return session;
+    }
 
     [Fact]
     public void LauncherStart_StartsTheGameCurrentJsonNames_WithItsOtherArguments()
@@ -146,13 +159,12 @@ public class UpdateFlowTests : IDisposable
     [Fact]
     public void QaInAppUpdate_DownloadsAndHandsOverToTheUpdater_WhichRollsBackTheBuildReportingAnotherVersion()
     {
-        using var server = new UpdateServer();
         var package = GamePackage();
-        server.Files["/pkg.zip"] = File.ReadAllBytes(package.Path);
-        server.Files["/surum.json"] = Encoding.UTF8.GetBytes(NewerManifest(server.BaseUrl + "/pkg.zip", package.Size, package.Sha256));
+        ManifestServer.Files["/pkg.zip"] = File.ReadAllBytes(package.Path);
+        ManifestServer.Files["/surum-0.11.5.json"] = Encoding.UTF8.GetBytes(NewerManifest(ManifestServer.BaseUrl + "/pkg.zip", package.Size, package.Sha256));
 
         var run = Install.Run(Path.Combine(GameFolder("0.11.4", 26), "DunyaKlasik.exe"),
-            ["-batchmode", "-profile", Path.Combine(home, "profile"), "-qaInAppUpdate", "-qaManifestUrl", server.BaseUrl + "/surum.json"]);
+            ["-batchmode", "-profile", Path.Combine(home, "profile"), "-qaInAppUpdate", "-qaManifestUrl", ManifestServer.BaseUrl + "/surum-0.11.5.json"]);
 
         string log = run.Stdout + run.Stderr;
         Assert.True(run.ExitCode == 0, log);
@@ -170,16 +182,15 @@ public class UpdateFlowTests : IDisposable
     [Fact]
     public void QaInAppUpdateNegativeHelper_NoUpdaterBesideTheGame_StaysAliveAndWritesItsProof()
     {
-        using var server = new UpdateServer();
         var package = GamePackage();
-        server.Files["/pkg.zip"] = File.ReadAllBytes(package.Path);
-        server.Files["/surum.json"] = Encoding.UTF8.GetBytes(NewerManifest(server.BaseUrl + "/pkg.zip", package.Size, package.Sha256));
+        ManifestServer.Files["/pkg.zip"] = File.ReadAllBytes(package.Path);
+        ManifestServer.Files["/surum-0.11.5.json"] = Encoding.UTF8.GetBytes(NewerManifest(ManifestServer.BaseUrl + "/pkg.zip", package.Size, package.Sha256));
         string game = Path.Combine(home, "game");
         Install.WriteGameFolder(game, realGame: true);
         File.Delete(Path.Combine(game, "qa_helper_missing_proof.json"));
 
         var run = Install.Run(Path.Combine(game, "DunyaKlasik.exe"),
-            ["-batchmode", "-profile", Path.Combine(home, "profile"), "-qaInAppUpdate", "-qaNegativeHelper", "-qaManifestUrl", server.BaseUrl + "/surum.json"]);
+            ["-batchmode", "-profile", Path.Combine(home, "profile"), "-qaInAppUpdate", "-qaNegativeHelper", "-qaManifestUrl", ManifestServer.BaseUrl + "/surum-0.11.5.json"]);
 
         Assert.True(run.ExitCode == 0, run.Stdout + run.Stderr);
         Assert.Contains("\"status\":\"helper_missing_handled\",\"stayedAlive\":true,\"errorMessage\":\"Güncelleyici yürütülebilir dosyası (DunyaKlasikUpdater.exe) bulunamadı.",
@@ -190,7 +201,7 @@ public class UpdateFlowTests : IDisposable
     public void ManualVersionCheck_FromSettings_ShowsUpToDateFailedAndUpdateAvailable()
     {
         using var session = new GameSession();
-        WaitForMenu(session);
+        session.WaitForMenu();
         session.Do("click Ayarlar");
 
         session.Do("click Sürümü Denetle");
@@ -211,19 +222,10 @@ public class UpdateFlowTests : IDisposable
     [Fact]
     public void InAppUpdate_FromSettings_PackageWithWrongHash_IsRefusedWithTheGamesMessage()
     {
-        using var server = new UpdateServer();
         var package = GamePackage();
-        server.Files["/pkg.zip"] = File.ReadAllBytes(package.Path);
-        using var session = new GameSession();
-        WaitForMenu(session);
-        session.Do("click Ayarlar");
-        ManifestServer.Manifest = NewerManifest(server.BaseUrl + "/pkg.zip", package.Size, new string('a', 64));
-        session.Do("click Sürümü Denetle");
-        Assert.True(session.RunUntil(() => session.Screen.Contains("İndir ve Kur")), session.Screen);
 
-        session.Do("click Windows Güncellemesini İndir ve Kur");
+        using var session = FailedDownloadFromSettings(package.Size, new string('a', 64));
 
-        Assert.True(session.RunUntil(() => session.Screen.Contains("Güncelleme Başarısız")), session.Screen);
         Assert.Contains("Paket hash eşleşmedi!\\nHesaplanan: " + package.Sha256.Substring(0, 8).ToUpperInvariant() + "...\\nBeklenen: aaaaaaaa...", session.Screen);
         Assert.False(File.Exists(Path.Combine(home, "data", "DunyaKlasik", "cache", "update-27.zip")));
         Assert.False(PlayerHost.QuitRequested);
@@ -232,19 +234,10 @@ public class UpdateFlowTests : IDisposable
     [Fact]
     public void InAppUpdate_FromSettings_PackageOfAnotherSize_IsRefusedWithTheGamesMessage()
     {
-        using var server = new UpdateServer();
         var package = GamePackage();
-        server.Files["/pkg.zip"] = File.ReadAllBytes(package.Path);
-        using var session = new GameSession();
-        WaitForMenu(session);
-        session.Do("click Ayarlar");
-        ManifestServer.Manifest = NewerManifest(server.BaseUrl + "/pkg.zip", package.Size + 1, package.Sha256);
-        session.Do("click Sürümü Denetle");
-        Assert.True(session.RunUntil(() => session.Screen.Contains("İndir ve Kur")), session.Screen);
 
-        session.Do("click Windows Güncellemesini İndir ve Kur");
+        using var session = FailedDownloadFromSettings(package.Size + 1, package.Sha256);
 
-        Assert.True(session.RunUntil(() => session.Screen.Contains("Güncelleme Başarısız")), session.Screen);
         Assert.Contains("Paket boyut uyuşmazlığı: İndirilen " + package.Size + " bayt, beklenen " + (package.Size + 1) + " bayt.", session.Screen);
     }
 
@@ -261,7 +254,7 @@ public class UpdateFlowTests : IDisposable
             Assert.Equal(1, PlayerPrefs.GetInt(UpdateNotificationService.PrefKeyPrompted, 0));
 
             session.Restart();
-            WaitForMenu(session);
+            session.WaitForMenu();
             session.Frames(10);
             Assert.DoesNotContain("Bildirimleri Aç", session.Screen);
 
@@ -281,13 +274,10 @@ public class UpdateFlowTests : IDisposable
     [Fact]
     public void UpdateNotifications_ValidMessageStartsASilentCheck_InvalidOnesAreIgnored()
     {
-        using var server = new UpdateServer();
-        server.Files["/surum.json"] = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "update-server", "surum.json"));
         using var session = new GameSession();
-        WaitForMenu(session);
-        Environment.SetEnvironmentVariable("DUNYAKLASIK_UPDATE_HOST", server.BaseUrl);
+        session.WaitForMenu();
         var service = UpdateNotificationService.Instance;
-        int Checks() { session.Frames(20); return server.ManifestRequests; }
+        int Checks() { session.Frames(20); return ManifestServer.Requests; }
 
         int before = Checks();
         service.SimulateMessageForTest("Yeni sürüm", "0.11.5", "r27", 27, "baskaoyun");
@@ -295,55 +285,9 @@ public class UpdateFlowTests : IDisposable
         Assert.Equal(before, Checks());
 
         service.SimulateMessageForTest("Yeni sürüm", "0.11.5", "r27", 27, "dunyaklasik");
-        Assert.True(session.RunUntil(() => server.ManifestRequests == before + 1));
+        Assert.True(session.RunUntil(() => ManifestServer.Requests == before + 1));
 
         service.SimulateMessageForTest("Yeni sürüm", "0.11.5", "r27", 27, "dunyaklasik");
         Assert.Equal(before + 1, Checks());
-    }
-
-    /// <summary>Serves the given files on a loopback port and counts manifest requests.</summary>
-    sealed class UpdateServer : IDisposable
-    {
-        HttpListener listener;
-        int manifestRequests;
-
-        public ConcurrentDictionary<string, byte[]> Files { get; } = new ConcurrentDictionary<string, byte[]>();
-        public string BaseUrl { get; }
-        public int ManifestRequests => Volatile.Read(ref manifestRequests);
-
-        public UpdateServer()
-        {
-            for (int port = 19400 + Environment.ProcessId % 500; ; port++)
-            {
-                listener = new HttpListener();
-                listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-                try { listener.Start(); }
-                catch (HttpListenerException) { continue; }
-                BaseUrl = "http://127.0.0.1:" + port;
-                break;
-            }
-            new Thread(Serve) { IsBackground = true }.Start();
-        }
-
-        void Serve()
-        {
-            while (true)
-            {
-                HttpListenerContext context;
-                try { context = listener.GetContext(); }
-                catch (Exception) { return; }
-                string path = context.Request.Url.AbsolutePath;
-                if (path == "/surum.json") Interlocked.Increment(ref manifestRequests);
-                if (Files.TryGetValue(path, out byte[] body))
-                {
-                    context.Response.ContentLength64 = body.Length;
-                    context.Response.OutputStream.Write(body, 0, body.Length);
-                }
-                else context.Response.StatusCode = 404;
-                context.Response.Close();
-            }
-        }
-
-        public void Dispose() => listener.Close();
     }
 }

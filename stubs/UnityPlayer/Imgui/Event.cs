@@ -8,13 +8,11 @@ namespace UnityEngine
     {
         MouseDown = 0,
         MouseUp = 1,
-        MouseMove = 2,
         MouseDrag = 3,
         KeyDown = 4,
         KeyUp = 5,
         ScrollWheel = 6,
         Repaint = 7,
-        Layout = 8,
         Used = 12,
     }
 
@@ -28,23 +26,22 @@ namespace UnityEngine
         public Vector2 delta { get; set; }
         public int button { get; set; }
         public KeyCode keyCode { get; set; }
-        internal char character { get; set; }
 
         /// <summary>Set in screen space by the host; read by the game in the current GUI space while dispatched.</summary>
         public Vector2 mousePosition
         {
             get { return ImguiHost.IsDispatching(this) ? ImguiHost.ScreenToGui(screenPosition) : screenPosition; }
-            set { screenPosition = ImguiHost.IsDispatching(this) ? ImguiHost.GuiToScreen(value) : value; }
+            set { screenPosition = value; }
         }
 
         internal Vector2 screenMousePosition => screenPosition;
 
-        public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseMove || type == EventType.MouseDrag;
+        public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseDrag;
 
-        /// <summary>Marks the event as handled, so later controls ignore it; Repaint and Layout cannot be used up.</summary>
+        /// <summary>Marks the event as handled, so later controls ignore it; Repaint cannot be used up.</summary>
         public void Use()
         {
-            if (type == EventType.Repaint || type == EventType.Layout) return;
+            if (type == EventType.Repaint) return;
             type = EventType.Used;
         }
     }

@@ -32,7 +32,6 @@ namespace UnityEngine
         static readonly StringBuilder pendingText = new StringBuilder();
         static Event dispatching;
         static EventType dispatchType;
-        static Matrix4x4 matrix = Matrix4x4.identity, inverse = Matrix4x4.identity;
         static int controlCount, textFieldCount;
         static int hotControl;
         static Rect hotRect;
@@ -46,11 +45,11 @@ namespace UnityEngine
         /// <summary>Forgets all GUI state: hot control, focus, typed text, the last Repaint, the skin.</summary>
         public static void Reset()
         {
-            lock (pendingText) pendingText.Clear();
+            pendingText.Clear();
             frames.Clear();
             dispatching = null;
             Event.current = null;
-            matrix = inverse = Matrix4x4.identity;
+            Matrix = Matrix4x4.identity;
             controlCount = textFieldCount = 0;
             hotControl = 0;
             focusedField = -1;
@@ -67,9 +66,9 @@ namespace UnityEngine
         public static void BeginEvent(Event e)
         {
             dispatching = e;
-            dispatchType = e != null ? e.type : EventType.Layout;
+            dispatchType = e.type;
             Event.current = e;
-            matrix = inverse = Matrix4x4.identity;
+            Matrix = Matrix4x4.identity;
             frames.Clear();
             GUI.enabled = true;
             GUI.color = Color.white;
@@ -88,7 +87,7 @@ namespace UnityEngine
             {
                 lastRepaint = drawing.AsReadOnly();
                 // Typed text waits only while a focused field is on screen.
-                if (!focusedFieldDrawn) lock (pendingText) pendingText.Clear();
+                if (!focusedFieldDrawn) pendingText.Clear();
             }
             drawing = null;
             dispatching = null;
@@ -140,7 +139,7 @@ namespace UnityEngine
         public static void TypeText(string s)
         {
             if (string.IsNullOrEmpty(s)) return;
-            lock (pendingText) pendingText.Append(s);
+            pendingText.Append(s);
         }
 
         static float Area(Rect r) => r.width * r.height;
@@ -159,30 +158,29 @@ namespace UnityEngine
 
         // ---- GUI space ----
 
-        internal static bool IsDispatching(Event e) => e != null && ReferenceEquals(e, dispatching);
+        internal static bool IsDispatching(Event e) => ReferenceEquals(e, dispatching);
 
         internal static GUISkin Skin => skin ?? (skin = new GUISkin());
 
-        internal static Matrix4x4 Matrix
-        {
-            get { return matrix; }
-            set { matrix = value; inverse = value.inverse; }
-        }
+        internal static Matrix4x4 Matrix { get; set; } = Matrix4x4.identity;
 
         static Vector2 Origin => frames.Count > 0 ? frames[frames.Count - 1].Origin : Vector2.zero;
         static Rect Clip => frames.Count > 0 ? frames[frames.Count - 1].Clip : Unclipped;
 
+        // GUI.matrix maps the GUI plane (z = 0) onto the screen; a singular matrix maps every point to the origin.
         internal static Vector2 ScreenToGui(Vector2 screen)
         {
-            Vector3 p = inverse.MultiplyPoint(new Vector3(screen.x, screen.y, 0f));
-            return new Vector2(p.x, p.y) - Origin;
+            Matrix4x4 m = Matrix;
+            float det = m.m00 * m.m11 - m.m01 * m.m10, dx = screen.x - m.m03, dy = screen.y - m.m13;
+            Vector2 p = det != 0f ? new Vector2((m.m11 * dx - m.m01 * dy) / det, (m.m00 * dy - m.m10 * dx) / det) : Vector2.zero;
+            return p - Origin;
         }
 
-        internal static Vector2 GuiToScreen(Vector2 gui)
+        static Vector2 GuiToScreen(Vector2 gui)
         {
             Vector2 g = gui + Origin;
-            Vector3 p = matrix.MultiplyPoint(new Vector3(g.x, g.y, 0f));
-            return new Vector2(p.x, p.y);
+            Matrix4x4 m = Matrix;
+            return new Vector2(m.m00 * g.x + m.m01 * g.y + m.m03, m.m10 * g.x + m.m11 * g.y + m.m13);
         }
 
         static Rect ToScreen(Rect r)
@@ -272,11 +270,9 @@ namespace UnityEngine
                 if (focusedField == field)
                 {
                     focusedFieldDrawn |= drawing != null;
-                    string typed;
-                    lock (pendingText) { typed = pendingText.ToString(); pendingText.Clear(); }
-                    text = Type(text, typed, maxLength);
-                    if (e.type == EventType.KeyDown && e.character != '\0') { text = Type(text, e.character.ToString(), maxLength); e.Use(); }
-                    else if (e.type == EventType.KeyDown && e.keyCode == KeyCode.Backspace) { text = Type(text, "\b", maxLength); e.Use(); }
+                    text = Type(text, pendingText.ToString(), maxLength);
+                    pendingText.Clear();
+                    if (e.type == EventType.KeyDown && e.keyCode == KeyCode.Backspace) { text = Type(text, "\b", maxLength); e.Use(); }
                 }
             }
             Record("TextField", r, text);
@@ -290,7 +286,6 @@ namespace UnityEngine
             foreach (char ch in typed)
             {
                 if (ch == '\b') { if (sb.Length > 0) sb.Length--; }
-                else if (ch == '\r' || ch == '\n') continue;
                 else if (maxLength <= 0 || sb.Length < maxLength) sb.Append(ch);
             }
             return sb.ToString();

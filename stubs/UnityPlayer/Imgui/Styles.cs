@@ -7,24 +7,22 @@ namespace UnityEngine
 {
     public enum ScaleMode { StretchToFill = 0, ScaleAndCrop = 1, ScaleToFit = 2 }
 
-    public enum TextAnchor { UpperLeft = 0, UpperCenter = 1, UpperRight = 2, MiddleLeft = 3, MiddleCenter = 4, MiddleRight = 5, LowerLeft = 6, LowerCenter = 7, LowerRight = 8 }
+    public enum TextAnchor { UpperLeft = 0, UpperCenter = 1, MiddleLeft = 3, MiddleCenter = 4, MiddleRight = 5, LowerLeft = 6 }
 
     public enum TextClipping { Overflow = 0, Clip = 1, Ellipsis = 2 }
 
-    public enum FontStyle { Normal = 0, Bold = 1, Italic = 2, BoldAndItalic = 3 }
+    public enum FontStyle { Normal = 0, Bold = 1, Italic = 2 }
 
     public class GUIContent
     {
         static readonly GUIContent empty = new GUIContent("");
 
-        public GUIContent() : this("") { }
         public GUIContent(string text) { this.text = text; }
-        public GUIContent(string text, string tooltip) { this.text = text; this.tooltip = tooltip; }
+        public GUIContent(string text, string tooltip) : this(text) { }
 
         public static GUIContent none => empty;
 
         public string text { get; set; }
-        public string tooltip { get; set; }
     }
 
     public class GUIStyleState
@@ -147,12 +145,8 @@ namespace UnityEngine
             button = Style(text, TextAnchor.MiddleCenter, new RectOffset(6, 6, 3, 3), false);
             box = Style(text, TextAnchor.UpperCenter, new RectOffset(4, 4, 4, 4), false);
             textField = Style(text, TextAnchor.UpperLeft, new RectOffset(3, 3, 1, 2), false);
-            textField.clipping = TextClipping.Clip;
             horizontalSlider = Style(text, TextAnchor.UpperLeft, new RectOffset(-1, -1, 0, 0), false);
-            horizontalSlider.fixedHeight = 12f;
             horizontalSliderThumb = Style(text, TextAnchor.UpperLeft, new RectOffset(7, 7, 0, 0), false);
-            horizontalSliderThumb.fixedWidth = 12f;
-            horizontalSliderThumb.fixedHeight = 12f;
         }
 
         static GUIStyle Style(Color textColor, TextAnchor alignment, RectOffset padding, bool wordWrap)
@@ -172,14 +166,13 @@ namespace UnityEngine
 
     public class GUIUtility
     {
-        static readonly object copyLock = new object();
         static string copyBuffer = "";
 
         /// <summary>A process-wide clipboard (there is no system clipboard here).</summary>
         public static string systemCopyBuffer
         {
-            get { lock (copyLock) return copyBuffer; }
-            set { lock (copyLock) copyBuffer = value ?? ""; }
+            get { return copyBuffer; }
+            set { copyBuffer = value ?? ""; }
         }
     }
 }

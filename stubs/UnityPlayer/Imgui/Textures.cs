@@ -10,7 +10,7 @@ namespace UnityEngine
 
     public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
 
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
+    public enum FilterMode { Bilinear = 1 }
 
     public enum RenderTextureFormat { ARGB32 = 0 }
 
@@ -21,7 +21,7 @@ namespace UnityEngine
         public virtual int width { get; internal set; }
         public virtual int height { get; internal set; }
         public TextureWrapMode wrapMode { get; set; }
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+        public FilterMode filterMode { get; set; }
     }
 
     public class Texture2D : Texture

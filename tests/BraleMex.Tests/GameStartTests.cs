@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using UnityEngine;
 using Xunit;
 
 namespace BraleMex.Tests;
@@ -101,5 +102,29 @@ public class GameStartTests : IDisposable
         Assert.False(game.World.IsMandatoryUpdateCleared());
         Assert.Contains("[disabled]", Line(game.Screen, "Ayarlar"));
         Assert.Contains("Tekrar Dene", game.Screen);
+    }
+
+    [Fact]
+    public void SaveAndPreferences_JsonRoundTrip_ThroughWorldSaveAndPreferencesFile()
+    {
+        using var game = new GameSession();
+        WorldModel model = game.World.Model;
+        model.NewTeamMatch3v3(1, 0, new[] { "Ada", "Can", "Zeynep" }, new[] { "Bot Alfa", "Bot Beta", "Bot Gama" });
+        string savePath = Path.Combine(temp, "world-match-v3.json");
+        string preferencesPath = Path.Combine(temp, "world-preferences.json");
+        var preferences = new GamePreferences { aiPace = 2, reducedMotion = true, soundVolume = 0.8f, guideEnabled = false, updateNotificationsEnabled = false };
+
+        WorldSave.Write(savePath, model.Map, model.State);
+        PreferencesFile.Write(preferencesPath, preferences);
+        SaveLoadResult loaded = WorldSave.Load(savePath, model.Map);
+        GamePreferences preferencesBack = PreferencesFile.Load(preferencesPath);
+
+        Assert.NotNull(loaded.state);
+        Assert.False(loaded.recovered);
+        Assert.Equal(JsonUtility.ToJson(model.State, true), JsonUtility.ToJson(loaded.state, true));
+        Assert.Equal(new[] { "Ada", "Bot Alfa", "Can", "Bot Beta", "Zeynep", "Bot Gama" }.OrderBy(n => n), loaded.state.playerNames.OrderBy(n => n));
+        Assert.Equal(JsonUtility.ToJson(preferences, true), JsonUtility.ToJson(preferencesBack, true));
+        Assert.True(preferencesBack.reducedMotion);
+        Assert.Equal(0.8f, preferencesBack.soundVolume);
     }
 }

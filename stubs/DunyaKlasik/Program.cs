@@ -16,7 +16,6 @@ namespace DunyaKlasik
         {
             Console.OutputEncoding = new UTF8Encoding(false);
             Console.InputEncoding = new UTF8Encoding(false);
-            PlayerHost.Reset();
             new GameObject("WorldGame").AddComponent<BraleMex.WorldGame>();
             PlayerHost.RunRuntimeInitializeMethods();
 

@@ -8,11 +8,11 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
+    public enum LogType { Error = 0, Warning = 2, Log = 3, Exception = 4 }
 
-    public enum RuntimePlatform { OSXPlayer = 1, WindowsPlayer = 2, Android = 11, LinuxPlayer = 13 }
+    public enum RuntimePlatform { WindowsPlayer = 2, Android = 11, LinuxPlayer = 13 }
 
-    public enum NetworkReachability { NotReachable = 0, ReachableViaCarrierDataNetwork = 1, ReachableViaLocalAreaNetwork = 2 }
+    public enum NetworkReachability { NotReachable = 0, ReachableViaLocalAreaNetwork = 2 }
 
     public static class Application
     {
@@ -29,12 +29,11 @@ namespace UnityEngine
         public static bool isEditor => false;
         public static bool isMobilePlatform => false;
         public static bool isFocused => true;
-        public static bool isBatchMode => Array.Exists(PlayerHost.CommandLineArgs, a => string.Equals(a, "-batchmode", StringComparison.OrdinalIgnoreCase));
+        public static bool isBatchMode => Array.Exists(Environment.GetCommandLineArgs(), a => string.Equals(a, "-batchmode", StringComparison.OrdinalIgnoreCase));
         public static int targetFrameRate { get; set; } = -1;
 
         public static RuntimePlatform platform =>
-            Environment.OSVersion.Platform == PlatformID.Win32NT ? RuntimePlatform.WindowsPlayer :
-            Environment.OSVersion.Platform == PlatformID.MacOSX ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
+            Environment.OSVersion.Platform == PlatformID.Win32NT ? RuntimePlatform.WindowsPlayer : RuntimePlatform.LinuxPlayer;
 
         // Loopback play (the session stand-in) needs no internet, so the machine counts as reachable.
         public static NetworkReachability internetReachability => NetworkReachability.ReachableViaLocalAreaNetwork;
@@ -110,7 +109,7 @@ namespace UnityEngine
         public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Null;
     }
 
-    public enum FullScreenMode { ExclusiveFullScreen = 0, FullScreenWindow = 1, MaximizedWindow = 2, Windowed = 3 }
+    public enum FullScreenMode { Windowed = 3 }
 
     public sealed class SleepTimeout
     {
@@ -136,7 +135,7 @@ namespace UnityEngine
         internal static void ResetSize() => SetResolution(DefaultWidth, DefaultHeight, FullScreenMode.Windowed);
     }
 
-    public enum TouchPhase { Began = 0, Moved = 1, Stationary = 2, Ended = 3, Canceled = 4 }
+    public enum TouchPhase { Began = 0, Ended = 3, Canceled = 4 }
 
     public struct Touch
     {
@@ -156,13 +155,5 @@ namespace UnityEngine
         public static bool simulateMouseWithTouches { get; set; } = true;
     }
 
-    public enum KeyCode
-    {
-        None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32,
-        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
-        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        Delete = 127, KeypadEnter = 271,
-        UpArrow = 273, DownArrow = 274, RightArrow = 275, LeftArrow = 276,
-        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12
-    }
+    public enum KeyCode { Backspace = 8, Return = 13, Escape = 27, Space = 32, KeypadEnter = 271, F1 = 282, F12 = 293 }
 }

@@ -8,18 +8,7 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     [Flags]
-    public enum HideFlags
-    {
-        None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
-        DontSave = 52,
-        HideAndDontSave = 61
-    }
+    public enum HideFlags { HideAndDontSave = 61 }
 
     public class Object
     {
@@ -73,28 +62,18 @@ namespace UnityEngine
         public static T FindFirstObjectByType<T>() where T : Object
         {
             foreach (GameObject go in PlayerHost.LiveGameObjects())
-            {
-                if (go is T self) return self;
                 foreach (Component c in go.m_Components)
                     if (c is T found && Alive(c)) return found;
-            }
             return null;
         }
 
-        // No asset is instantiable here (prefabs do not load), so a clone is an inert copy: a
-        // GameObject of the same name under the given parent, or a member-wise copy of other objects.
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
+        // No asset is instantiable here (prefabs do not load), so a clone is an empty GameObject of
+        // the same name under the given parent.
+        public static GameObject Instantiate(GameObject original, Transform parent, bool worldPositionStays)
         {
-            if (original is GameObject go)
-            {
-                var clone = new GameObject(go.name + "(Clone)");
-                clone.transform.SetParent(parent, worldPositionStays);
-                return clone as T;
-            }
-            var copy = (Object)((Object)original).MemberwiseClone();
-            copy.m_Destroyed = false;
-            copy.m_DestroyPending = false;
-            return (T)copy;
+            var clone = new GameObject(original.name + "(Clone)");
+            clone.transform.SetParent(parent, worldPositionStays);
+            return clone;
         }
 
         internal virtual void DestroyNow() { m_Destroyed = true; }

@@ -39,9 +39,6 @@ namespace UnityEngine
         public static bool QuitRequested { get; private set; }
         public static int ExitCode { get; private set; }
 
-        // What Application.isBatchMode reads; the game itself reads Environment.GetCommandLineArgs.
-        public static string[] CommandLineArgs { get; set; } = Environment.GetCommandLineArgs();
-
         internal static string PlayerFolder =>
             Path.GetDirectoryName(typeof(PlayerHost).Assembly.Location) is string dir && dir.Length > 0 ? dir : AppDomain.CurrentDomain.BaseDirectory;
 
@@ -94,9 +91,7 @@ namespace UnityEngine
                 if (!assembly.GetReferencedAssemblies().Any(a => a.Name == engine)) continue;
                 foreach (Type type in assembly.GetTypes())
                     foreach (MethodInfo method in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                        if (method.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>() is RuntimeInitializeOnLoadMethodAttribute a
-                            && a.loadType == RuntimeInitializeLoadType.AfterSceneLoad && method.GetParameters().Length == 0)
-                            Guard(() => method.Invoke(null, null));
+                        if (method.IsDefined(typeof(RuntimeInitializeOnLoadMethodAttribute))) Guard(() => method.Invoke(null, null));
             }
         }
 
@@ -165,9 +160,8 @@ namespace UnityEngine
         public static bool RunUntil(Func<bool> done, float timeoutSeconds)
         {
             double deadline = Clock.Elapsed.TotalSeconds + timeoutSeconds;
-            while (!done())
+            while (!done() && !QuitRequested)
             {
-                if (QuitRequested) { HandleQuit(); return done(); }
                 if (Clock.Elapsed.TotalSeconds >= deadline) return false;
                 double frameStart = Clock.Elapsed.TotalSeconds;
                 RunFrame();
@@ -175,7 +169,7 @@ namespace UnityEngine
                 if (wait > 0 && !done()) Thread.Sleep(TimeSpan.FromSeconds(Math.Min(wait, Math.Max(0, deadline - Clock.Elapsed.TotalSeconds))));
             }
             if (QuitRequested) HandleQuit();
-            return true;
+            return done();
         }
 
         // The player's typed commands (see README): click <text>, tap <x> <y>, drag <x1> <y1> <x2> <y2>, key <KeyCode>,
@@ -195,14 +189,12 @@ namespace UnityEngine
                     Click(target.center);
                     return "";
                 case "tap":
-                    string[] xy = rest.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-                    if (xy.Length != 2 || !float.TryParse(xy[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float x)
-                        || !float.TryParse(xy[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float y)) return "error: usage: tap <x> <y>";
-                    Click(new Vector2(x, y));
+                    float[] xy = Numbers(rest);
+                    if (xy.Length != 2 || xy.Any(float.IsNaN)) return "error: usage: tap <x> <y>";
+                    Click(new Vector2(xy[0], xy[1]));
                     return "";
                 case "drag":
-                    float[] p = rest.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)
-                        .Select(v => float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out float f) ? f : float.NaN).ToArray();
+                    float[] p = Numbers(rest);
                     if (p.Length != 4 || p.Any(float.IsNaN)) return "error: usage: drag <x1> <y1> <x2> <y2>";
                     QueueInput(0, new Event { type = EventType.MouseDown, mousePosition = new Vector2(p[0], p[1]), button = 0 });
                     QueueInput(1, new Event { type = EventType.MouseDrag, mousePosition = new Vector2(p[2], p[3]), button = 0 });
@@ -237,6 +229,10 @@ namespace UnityEngine
                     return "error: unknown command \"" + command + "\" (click, tap, drag, key, type, wait, screen, quit)";
             }
         }
+
+        // A command's arguments as numbers; NaN where one is not a number.
+        static float[] Numbers(string rest) => rest.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)
+            .Select(v => float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out float f) ? f : float.NaN).ToArray();
 
         static void Click(Vector2 position)
         {

@@ -1,22 +1,14 @@
 // Stand-in for Unity's audio, camera, mesh and material types, GL and UnityEngine.Rendering: plain
 // holders that accept the calls the game makes. There is no sound device and no renderer, and
 // SystemInfo.graphicsDeviceType is Null, so the game keeps its off-screen 3D dice path switched off.
-using System;
 
 namespace UnityEngine
 {
     public sealed class AudioClip : Object
     {
-        float[] m_Samples;
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) => new AudioClip { name = name };
 
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-            new AudioClip { name = name, m_Samples = new float[Math.Max(0, lengthSamples * channels)] };
-
-        public bool SetData(float[] data, int offsetSamples)
-        {
-            Array.Copy(data, 0, m_Samples, offsetSamples, Math.Min(data.Length, m_Samples.Length - offsetSamples));
-            return true;
-        }
+        public bool SetData(float[] data, int offsetSamples) => true;
     }
 
     public sealed class AudioSource : Behaviour
@@ -32,7 +24,7 @@ namespace UnityEngine
 
     public sealed class AudioListener : Behaviour { }
 
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
 
     public sealed class Camera : Behaviour
     {
@@ -93,7 +85,7 @@ namespace UnityEngine.Rendering
 {
     public enum GraphicsDeviceType { Null = 4 }
 
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
 
     public static class SplashScreen
     {

@@ -45,7 +45,7 @@ namespace UnityEngine
 
         public static T GetBuiltinResource<T>(string path) where T : Object
         {
-            if (typeof(T) != typeof(Font) || (path != "LegacyRuntime.ttf" && path != "Arial.ttf")) return null;
+            if (typeof(T) != typeof(Font) || path != "LegacyRuntime.ttf") return null;
             if (s_BuiltinFont == null) s_BuiltinFont = new Font("LegacyRuntime");
             return s_BuiltinFont as T;
         }

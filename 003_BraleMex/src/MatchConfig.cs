@@ -240,6 +240,7 @@ namespace BraleMex
         {
             MatchConfig c = CreateDefault("1v1", hostName);
             c.botDifficulty = botDifficulty;
+            foreach (var s in c.slots) if (s.IsBot) s.botLevel = botDifficulty;
             c.firstPlayerChoice = firstPlayerChoice;
             c.allowDistantFortify = true;
             c.allowDraftAid = true;
@@ -251,6 +252,7 @@ namespace BraleMex
         {
             MatchConfig c = CreateDefault("2v2", hostName);
             c.botDifficulty = botDifficulty;
+            foreach (var s in c.slots) if (s.IsBot) s.botLevel = botDifficulty;
             c.firstPlayerChoice = firstPlayerChoice;
             c.allowDistantFortify = true;
             c.allowDraftAid = true;
@@ -262,6 +264,7 @@ namespace BraleMex
         {
             MatchConfig c = CreateDefault("3v3", hostName);
             c.botDifficulty = botDifficulty;
+            foreach (var s in c.slots) if (s.IsBot) s.botLevel = botDifficulty;
             c.firstPlayerChoice = firstPlayerChoice;
             c.allowDistantFortify = true;
             c.allowDraftAid = true;

@@ -380,7 +380,7 @@ namespace BraleMex {
 			if (s.version == 3) {
 				Require(s.player >= 0 && s.player <= 1 && s.winner >= -1 && s.winner <= 1, "Kayıt oyuncu/zafer geçersiz.");
 				foreach (var r in Map.regions) Require(s.owners[r.id] >= 0 && s.owners[r.id] <= 1 && s.troops[r.id] >= 1 && s.troops[r.id] <= MaximumArmy, "Bölge kaydı geçersiz.");
-				Require(s.redCards != null && s.blueCards != null && s.redCards.Count <= 5 && s.blueCards.Count <= 5 && s.redCards.Concat(s.blueCards).All(c => c >= 0 && c <= 2), "Kart kaydı geçersiz.");
+				Require(s.redCards != null && s.blueCards != null && (s.winner >= 0 || s.redCards.Count <= 5 && s.blueCards.Count <= 5) && s.redCards.Concat(s.blueCards).All(c => c >= 0 && c <= 2), "Kart kaydı geçersiz.");
 				// A version 3 save has only red and blue lists, so the multi-player fields are
 				// rebuilt from them, with the hands sharing those lists.
 				s.playerCount = 2; s.isTeamMode = false; s.gameMode = "standard"; if (string.IsNullOrEmpty(s.player1Name)) s.player1Name = "Elif"; if (string.IsNullOrEmpty(s.player2Name)) s.player2Name = "Kerem"; s.playerNames = new string[] { s.player1Name, s.player2Name }; s.playerTeams = new int[] { 0, 1 }; s.playerIsBot = new bool[] { false, s.computerOpponent }; s.eliminated = new bool[2]; s.hands = new CardHand[] { new CardHand { cards = s.redCards }, new CardHand { cards = s.blueCards } };

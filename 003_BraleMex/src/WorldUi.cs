@@ -408,7 +408,7 @@ return;
 if (!Action(() => battle = BattleSeries.Resolve(model, source, target, 5))) return;
 PlayCue(GameCue.Dice);
 if (battle.captured) ShowFeedback(source, target, battle.moved, battle.attacker, battle.defender, FeedbackKind.Conquest);
-battleRevealAt = 0; modal = "battle";
+battleRevealAt = 0; battleFlow = BattleFlowState.PreRoll; modal = "battle";
 }
 void DrawSeriesResult() {
 var bigHeading = new GUIStyle(v1Heading ?? heading) { fontSize = 24, fontStyle = FontStyle.Bold };

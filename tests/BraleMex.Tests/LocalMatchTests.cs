@@ -325,13 +325,18 @@ public class LocalMatchTests : IDisposable
     }
 
     [Fact]
-    public void Forecast_SeriesWithoutCapture_ReassessOpensForecast_RollOnceStartsTheBattle()
+    public void Forecast_SeriesWithoutCaptureAfterARoll_ReassessOpensForecast_RollOnceStartsTheBattle()
     {
-        OpenSaved(s => { s.owners[2] = 0; s.troops[2] = 22; s.troops[1] = 20; s.reserve = 0; s.phase = Phase.Attack; });
+        OpenSaved(s => { s.owners[2] = 0; s.troops[2] = 24; s.troops[1] = 20; s.reserve = 0; s.phase = Phase.Attack; });
 
         TapRegion(2);
         TapRegion(1);
+        game.Do("click ZAR AT");
+        game.Do("key Space");
+        game.Do("click Sonucu göster");
+        Until(() => World.modal == ""); // the result closes by itself
         game.Do("click Seri saldırı");
+        game.Frames(1);
         game.Do("click Saldırıyı yeniden değerlendir");
         Assert.Equal("forecast", World.modal);
         Assert.Contains("Seri: en çok 5 atış", game.Screen);
@@ -396,7 +401,7 @@ public class LocalMatchTests : IDisposable
     }
 
     [Fact]
-    public void Victory_LastRegionCaptured_OverviewThenNewMatchWithoutGuide()
+    public void Victory_LastRegionCaptured_OverviewThenNewMatchAtTheChosenLevelWithoutGuide()
     {
         OpenSaved(s => { foreach (Region r in World.Model.Map.regions) { s.owners[r.id] = 0; s.troops[r.id] = 2; } s.owners[1] = 1; s.troops[1] = 1; s.troops[2] = 40; s.reserve = 0; s.phase = Phase.Attack; });
 
@@ -410,10 +415,29 @@ public class LocalMatchTests : IDisposable
         Assert.Equal("victory", World.modal);
         game.Do("click Yeni maç");
         Until(() => World.modal == "new");
+        game.Do("click Dengeli");
         game.Do("click Yönlendirmesiz bilgisayara karşı");
         Until(() => World.screenState == ScreenState.Gameplay && State.winner < 0);
         Assert.False(State.guideEnabled);
         Assert.True(State.computerOpponent);
+        Assert.Equal(3, World.Model.BotLevel(State.playerIsBot.ToList().IndexOf(true)));
+    }
+
+    [Fact]
+    public void Victory_WinnerTakesTheLosersCards_IsSavedAndRestoredAfterRestart()
+    {
+        OpenSaved(s => { foreach (Region r in World.Model.Map.regions) { s.owners[r.id] = 0; s.troops[r.id] = 2; } s.owners[1] = 1; s.troops[1] = 1; s.troops[2] = 40; s.reserve = 0; s.phase = Phase.Attack; s.redCards.AddRange(new[] { 0, 1, 2 }); s.blueCards.AddRange(new[] { 0, 1, 2 }); });
+
+        TapRegion(2);
+        TapRegion(1);
+        game.Do("click Seri saldırı");
+
+        Assert.Equal(0, Saved.winner);
+        Assert.Equal(6, Saved.redCards.Count);
+        game.Restart();
+        Ready();
+        Assert.Equal(0, State.winner);
+        Assert.Contains("Henüz kayıtlı maç yok", game.Screen);
     }
 
     [Fact]

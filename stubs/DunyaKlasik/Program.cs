@@ -26,7 +26,7 @@ namespace DunyaKlasik
 
             while (!PlayerHost.QuitRequested)
             {
-                PlayerHost.RunUntil(() => PlayerHost.QuitRequested || !commands.IsEmpty, float.PositiveInfinity);
+                PlayerHost.RunUntil(() => !commands.IsEmpty, float.PositiveInfinity);
                 while (!PlayerHost.QuitRequested && commands.TryDequeue(out string command))
                 {
                     string output = PlayerHost.Execute(command);

@@ -10,7 +10,7 @@ namespace UnityEngine
 {
     public enum LogType { Error = 0, Warning = 2, Log = 3, Exception = 4 }
 
-    public enum RuntimePlatform { WindowsPlayer = 2, Android = 11, LinuxPlayer = 13 }
+    public enum RuntimePlatform { Android = 11, LinuxPlayer = 13 }
 
     public enum NetworkReachability { NotReachable = 0, ReachableViaLocalAreaNetwork = 2 }
 
@@ -32,8 +32,7 @@ namespace UnityEngine
         public static bool isBatchMode => Array.Exists(Environment.GetCommandLineArgs(), a => string.Equals(a, "-batchmode", StringComparison.OrdinalIgnoreCase));
         public static int targetFrameRate { get; set; } = -1;
 
-        public static RuntimePlatform platform =>
-            Environment.OSVersion.Platform == PlatformID.Win32NT ? RuntimePlatform.WindowsPlayer : RuntimePlatform.LinuxPlayer;
+        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
 
         // Loopback play (the session stand-in) needs no internet, so the machine counts as reachable.
         public static NetworkReachability internetReachability => NetworkReachability.ReachableViaLocalAreaNetwork;
@@ -114,7 +113,6 @@ namespace UnityEngine
     public sealed class SleepTimeout
     {
         public const int NeverSleep = -1;
-        public const int SystemSetting = -2;
     }
 
     public static class Screen
@@ -124,7 +122,7 @@ namespace UnityEngine
         public static int width { get; private set; } = DefaultWidth;
         public static int height { get; private set; } = DefaultHeight;
         public static Rect safeArea => new Rect(0f, 0f, width, height);
-        public static int sleepTimeout { get; set; } = SleepTimeout.SystemSetting;
+        public static int sleepTimeout { get; set; }
 
         public static void SetResolution(int width, int height, FullScreenMode fullscreenMode)
         {
@@ -152,7 +150,7 @@ namespace UnityEngine
         public static bool GetKeyDown(KeyCode key) => s_KeysDown.Contains(key);
         public static int touchCount => 0;
         public static Touch GetTouch(int index) { throw new ArgumentException("Index out of bounds."); }
-        public static bool simulateMouseWithTouches { get; set; } = true;
+        public static bool simulateMouseWithTouches { get; set; }
     }
 
     public enum KeyCode { Backspace = 8, Return = 13, Escape = 27, Space = 32, KeypadEnter = 271, F1 = 282, F12 = 293 }

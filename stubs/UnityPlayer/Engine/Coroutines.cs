@@ -10,7 +10,7 @@ namespace UnityEngine
 
     public sealed class Coroutine : YieldInstruction
     {
-        internal enum Wait { None, NextFrame, Seconds, EndOfFrame, Custom, Operation, Coroutine }
+        internal enum Wait { None, NextFrame, Seconds, EndOfFrame, Operation, Coroutine }
 
         internal readonly MonoBehaviour m_Owner;
         internal readonly Stack<IEnumerator> m_Stack = new Stack<IEnumerator>();
@@ -28,37 +28,16 @@ namespace UnityEngine
         }
     }
 
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public virtual void Reset() { }
-    }
-
     public sealed class WaitForSeconds : YieldInstruction
     {
         internal readonly float m_Seconds;
         public WaitForSeconds(float seconds) { m_Seconds = seconds; }
     }
 
-    public class WaitForSecondsRealtime : CustomYieldInstruction
+    public sealed class WaitForSecondsRealtime : YieldInstruction
     {
-        readonly float m_Time;
-        float m_WaitUntil = -1f;
-
-        public WaitForSecondsRealtime(float time) { m_Time = time; }
-
-        public override bool keepWaiting
-        {
-            get
-            {
-                if (m_WaitUntil < 0f) m_WaitUntil = Time.realtimeSinceStartup + m_Time;
-                bool wait = Time.realtimeSinceStartup < m_WaitUntil;
-                if (!wait) m_WaitUntil = -1f;
-                return wait;
-            }
-        }
+        internal readonly float m_Seconds;
+        public WaitForSecondsRealtime(float time) { m_Seconds = time; }
     }
 
     public sealed class WaitForEndOfFrame : YieldInstruction { }
@@ -68,7 +47,6 @@ namespace UnityEngine
     public abstract class AsyncOperation : YieldInstruction
     {
         public virtual bool isDone => false;
-        public virtual float progress => 0f;
     }
 
     public enum RuntimeInitializeLoadType

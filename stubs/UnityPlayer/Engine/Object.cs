@@ -1,6 +1,6 @@
 // Stand-in for Unity's object model (UnityEngine.Object, GameObject, Component, Behaviour,
 // MonoBehaviour, Transform): the members the game calls. Destroyed objects compare equal to null,
-// AddComponent runs Awake and OnEnable at once; the messages and coroutines run in PlayerHost.
+// AddComponent runs Awake at once; the messages and coroutines run in PlayerHost.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -14,15 +14,11 @@ namespace UnityEngine
     {
         static int s_NextId;
         readonly int m_InstanceId = ++s_NextId;
-        string m_Name = "";
         internal bool m_Destroyed;
         internal bool m_DestroyPending;
 
-        public string name { get => GetName(); set => SetName(value); }
+        public string name { get; set; } = "";
         public HideFlags hideFlags { get; set; }
-
-        internal virtual string GetName() => m_Name;
-        internal virtual void SetName(string value) => m_Name = value;
 
         static bool Alive(Object o) => !ReferenceEquals(o, null) && !o.m_Destroyed;
 
@@ -63,7 +59,7 @@ namespace UnityEngine
         {
             foreach (GameObject go in PlayerHost.LiveGameObjects())
                 foreach (Component c in go.m_Components)
-                    if (c is T found && Alive(c)) return found;
+                    if (c is T found) return found;
             return null;
         }
 
@@ -108,7 +104,7 @@ namespace UnityEngine
         public T GetComponent<T>()
         {
             foreach (Component c in m_Components)
-                if (c is T found && !c.m_Destroyed) return found;
+                if (c is T found) return found;
             return default(T);
         }
 
@@ -128,7 +124,7 @@ namespace UnityEngine
         static void Collect<T>(GameObject go, List<T> result)
         {
             foreach (Component c in go.m_Components)
-                if (c is T found && !c.m_Destroyed) result.Add(found);
+                if (c is T found) result.Add(found);
             foreach (Transform child in go.m_Transform.m_Children.ToArray()) Collect(child.gameObject, result);
         }
 
@@ -152,9 +148,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => m_GameObject != null ? m_GameObject.GetComponent<T>() : default(T);
 
-        internal override string GetName() => m_GameObject != null ? m_GameObject.name : base.GetName();
-        internal override void SetName(string value) { if (m_GameObject != null) m_GameObject.name = value; else base.SetName(value); }
-
         internal override void DestroyNow()
         {
             if (m_Destroyed) return;
@@ -165,20 +158,7 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        bool m_Enabled = true;
-        internal bool m_Awoken;
-
-        public bool enabled
-        {
-            get => m_Enabled;
-            set
-            {
-                if (m_Enabled == value) return;
-                m_Enabled = value;
-                if (m_Awoken && !m_Destroyed && this is MonoBehaviour behaviour)
-                    PlayerHost.SendMessage(behaviour, value ? "OnEnable" : "OnDisable");
-            }
-        }
+        public bool enabled { get; set; } = true;
     }
 
     public class MonoBehaviour : Behaviour
@@ -222,11 +202,9 @@ namespace UnityEngine
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {
-            Vector3 world = position;
             if (m_Parent != null) m_Parent.m_Children.Remove(this);
             m_Parent = parent;
             if (parent != null) parent.m_Children.Add(this);
-            if (worldPositionStays) position = world;
         }
 
         public Vector3 TransformDirection(Vector3 direction) => direction;

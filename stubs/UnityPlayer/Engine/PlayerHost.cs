@@ -213,7 +213,7 @@ namespace UnityEngine
                     return "";
                 case "wait":
                     if (!float.TryParse(rest, NumberStyles.Float, CultureInfo.InvariantCulture, out float seconds)) return "error: usage: wait <seconds>";
-                    RunUntil(() => QuitRequested, seconds);
+                    RunUntil(() => false, seconds);
                     return "";
                 case "screen":
                     var sb = new StringBuilder();
@@ -245,9 +245,9 @@ namespace UnityEngine
 
         static void Settle()
         {
-            RunUntil(() => QuitRequested || s_PendingInput.Count == 0, 10f);
+            RunUntil(() => s_PendingInput.Count == 0, 10f);
             int frame = s_FrameCount;
-            RunUntil(() => QuitRequested || s_FrameCount > frame, 10f);
+            RunUntil(() => s_FrameCount > frame, 10f);
         }
 
         internal static void RequestQuit(int exitCode)
@@ -269,24 +269,18 @@ namespace UnityEngine
 
         internal static void RegisterGameObject(GameObject go) => s_GameObjects.Add(go);
         internal static void UnregisterGameObject(GameObject go) => s_GameObjects.Remove(go);
-        internal static IEnumerable<GameObject> LiveGameObjects() => s_GameObjects.Where(g => !g.m_Destroyed).ToArray();
-        static MonoBehaviour[] LiveBehaviours() => s_Behaviours.Where(b => !b.m_Destroyed).ToArray();
+        internal static IEnumerable<GameObject> LiveGameObjects() => s_GameObjects.ToArray();
+        static MonoBehaviour[] LiveBehaviours() => s_Behaviours.ToArray();
 
         internal static void Awaken(MonoBehaviour b)
         {
             s_Behaviours.Add(b);
             SendMessage(b, "Awake");
-            b.m_Awoken = true;
-            if (b.enabled && !b.m_Destroyed) SendMessage(b, "OnEnable");
         }
 
         internal static void DestroyBehaviour(MonoBehaviour b)
         {
-            if (b.m_Awoken)
-            {
-                if (b.enabled) SendMessage(b, "OnDisable");
-                SendMessage(b, "OnDestroy");
-            }
+            SendMessage(b, "OnDestroy");
             foreach (Coroutine c in s_Coroutines.Where(c => c.m_Owner == b).ToArray()) StopCoroutine(c);
             s_Behaviours.Remove(b);
         }
@@ -354,7 +348,6 @@ namespace UnityEngine
             {
                 case Coroutine.Wait.NextFrame: return true;
                 case Coroutine.Wait.Seconds: return FrameTime >= c.m_ResumeTime;
-                case Coroutine.Wait.Custom: return !((CustomYieldInstruction)c.m_WaitOn).keepWaiting;
                 case Coroutine.Wait.Operation: return ((AsyncOperation)c.m_WaitOn).isDone;
                 default: return false;
             }
@@ -396,9 +389,9 @@ namespace UnityEngine
                         c.m_Wait = Coroutine.Wait.EndOfFrame;
                         c.m_WaitFrame = s_InEndOfFrame ? s_FrameCount + 1 : s_FrameCount;
                         return;
-                    case CustomYieldInstruction custom:
-                        c.m_Wait = custom.keepWaiting ? Coroutine.Wait.Custom : Coroutine.Wait.NextFrame;
-                        c.m_WaitOn = custom;
+                    case WaitForSecondsRealtime realtime:
+                        c.m_Wait = Coroutine.Wait.Seconds;
+                        c.m_ResumeTime = Time.realtimeSinceStartup + realtime.m_Seconds;
                         return;
                     case AsyncOperation operation:
                         c.m_Wait = Coroutine.Wait.Operation;
@@ -446,18 +439,6 @@ namespace UnityEngine
             readonly ConcurrentQueue<KeyValuePair<SendOrPostCallback, object>> m_Queue = new ConcurrentQueue<KeyValuePair<SendOrPostCallback, object>>();
 
             public override void Post(SendOrPostCallback d, object state) => m_Queue.Enqueue(new KeyValuePair<SendOrPostCallback, object>(d, state));
-
-            public override void Send(SendOrPostCallback d, object state)
-            {
-                if (OnMainThread) { d(state); return; }
-                using (var done = new ManualResetEventSlim())
-                {
-                    Exception error = null;
-                    Post(_ => { try { d(state); } catch (Exception e) { error = e; } finally { done.Set(); } }, null);
-                    done.Wait();
-                    if (error != null) throw new TargetInvocationException(error);
-                }
-            }
 
             public override SynchronizationContext CreateCopy() => this;
 

@@ -13,10 +13,10 @@ namespace UnityEngine
 
     public sealed class AudioSource : Behaviour
     {
-        public bool playOnAwake { get; set; } = true;
-        public float dopplerLevel { get; set; } = 1f;
+        public bool playOnAwake { get; set; }
+        public float dopplerLevel { get; set; }
         public float spatialBlend { get; set; }
-        public int priority { get; set; } = 128;
+        public int priority { get; set; }
 
         public void PlayOneShot(AudioClip clip, float volumeScale) { }
         public void Stop() { }
@@ -24,27 +24,27 @@ namespace UnityEngine
 
     public sealed class AudioListener : Behaviour { }
 
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
+    public enum CameraClearFlags { SolidColor = 2 }
 
     public sealed class Camera : Behaviour
     {
         public RenderTexture targetTexture { get; set; }
-        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
+        public CameraClearFlags clearFlags { get; set; }
         public Color backgroundColor { get; set; }
         public bool allowHDR { get; set; }
         public bool allowMSAA { get; set; }
         public bool orthographic { get; set; }
-        public float farClipPlane { get; set; } = 1000f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float orthographicSize { get; set; } = 5f;
-        public int cullingMask { get; set; } = -1;
+        public float farClipPlane { get; set; }
+        public float nearClipPlane { get; set; }
+        public float orthographicSize { get; set; }
+        public int cullingMask { get; set; }
 
         public void Render() { }
     }
 
     public sealed class Mesh : Object
     {
-        public Bounds bounds { get; set; }
+        public Bounds bounds { get; }
         public Vector3[] vertices { get; set; } = new Vector3[0];
         public int subMeshCount => 1;
         public int[] GetTriangles(int submesh) => new int[0];
@@ -57,10 +57,10 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        public Bounds bounds { get; set; }
-        public Material[] sharedMaterials { get; set; } = new Material[0];
-        public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
-        public bool receiveShadows { get; set; } = true;
+        public Bounds bounds { get; }
+        public Material[] sharedMaterials { get; set; }
+        public Rendering.ShadowCastingMode shadowCastingMode { get; set; }
+        public bool receiveShadows { get; set; }
     }
 
     public sealed class MeshRenderer : Renderer { }
@@ -85,7 +85,7 @@ namespace UnityEngine.Rendering
 {
     public enum GraphicsDeviceType { Null = 4 }
 
-    public enum ShadowCastingMode { Off = 0, On = 1 }
+    public enum ShadowCastingMode { Off = 0 }
 
     public static class SplashScreen
     {

@@ -45,7 +45,6 @@ namespace UnityEngine
 
         public static T GetBuiltinResource<T>(string path) where T : Object
         {
-            if (typeof(T) != typeof(Font) || path != "LegacyRuntime.ttf") return null;
             if (s_BuiltinFont == null) s_BuiltinFont = new Font("LegacyRuntime");
             return s_BuiltinFont as T;
         }
@@ -53,16 +52,8 @@ namespace UnityEngine
         static Object LoadFile(Type type, string basePath)
         {
             string name = Path.GetFileName(basePath);
-            if (type.IsAssignableFrom(typeof(TextAsset)))
-                foreach (string ext in new[] { ".json", ".txt" })
-                    if (File.Exists(basePath + ext)) return new TextAsset(File.ReadAllText(basePath + ext)) { name = name };
-            if (type.IsAssignableFrom(typeof(Texture2D)) && File.Exists(basePath + ".png"))
-            {
-                var texture = new Texture2D(2, 2);
-                if (!ImageConversion.LoadImage(texture, File.ReadAllBytes(basePath + ".png"))) return null;
-                texture.name = name;
-                return texture;
-            }
+            if (type.IsAssignableFrom(typeof(TextAsset)) && File.Exists(basePath + ".json"))
+                return new TextAsset(File.ReadAllText(basePath + ".json")) { name = name };
             if (type.IsAssignableFrom(typeof(Font)) && File.Exists(basePath + ".ttf")) return new Font(name);
             return null;
         }
@@ -147,7 +138,6 @@ namespace UnityEngine
         {
             if (t == typeof(string)) return "";
             if (t.IsArray) return Array.CreateInstance(t.GetElementType(), 0);
-            if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return Activator.CreateInstance(t);
             return t.IsClass ? Activator.CreateInstance(t, true) : null;
         }
 
@@ -167,8 +157,6 @@ namespace UnityEngine
             protected override JsonProperty CreateProperty(MemberInfo member, MemberSerialization memberSerialization)
             {
                 JsonProperty property = base.CreateProperty(member, memberSerialization);
-                property.Ignored = false;
-                property.Readable = property.Writable = true;
                 property.ValueProvider = new NullToDefault(property.ValueProvider, ((FieldInfo)member).FieldType);
                 return property;
             }

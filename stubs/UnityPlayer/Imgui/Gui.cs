@@ -17,11 +17,11 @@ namespace UnityEngine
         public static bool Button(Rect position, string text, GUIStyle style) => ImguiHost.Button(position, text);
         public static bool Button(Rect position, GUIContent content, GUIStyle style) => ImguiHost.Button(position, content?.text);
 
-        public static void Label(Rect position, string text, GUIStyle style) => ImguiHost.Draw("Label", position, text);
-        public static void Label(Rect position, GUIContent content, GUIStyle style) => ImguiHost.Draw("Label", position, content?.text);
+        public static void Label(Rect position, string text, GUIStyle style) => ImguiHost.Record("Label", position, text);
+        public static void Label(Rect position, GUIContent content, GUIStyle style) => ImguiHost.Record("Label", position, content?.text);
 
-        public static void Box(Rect position, string text, GUIStyle style) => ImguiHost.Draw("Box", position, text);
-        public static void Box(Rect position, GUIContent content, GUIStyle style) => ImguiHost.Draw("Box", position, content?.text);
+        public static void Box(Rect position, string text, GUIStyle style) => ImguiHost.Record("Box", position, text);
+        public static void Box(Rect position, GUIContent content, GUIStyle style) => ImguiHost.Record("Box", position, content?.text);
 
         public static string TextField(Rect position, string text, int maxLength, GUIStyle style) =>
             ImguiHost.TextField(position, text, maxLength);

@@ -46,14 +46,10 @@ namespace UnityEngine
         public static void Reset()
         {
             pendingText.Clear();
-            frames.Clear();
-            dispatching = null;
             Event.current = null;
             Matrix = Matrix4x4.identity;
-            controlCount = textFieldCount = 0;
             hotControl = 0;
             focusedField = -1;
-            drawing = null;
             lastRepaint = NoControls;
             skin = null;
             GUIStyle.ResetNone();
@@ -91,7 +87,6 @@ namespace UnityEngine
             }
             drawing = null;
             dispatching = null;
-            frames.Clear();
         }
 
         public static IReadOnlyList<DrawnControl> LastRepaint => lastRepaint;
@@ -205,7 +200,7 @@ namespace UnityEngine
 
         static Event ActiveEvent => GUI.enabled ? dispatching : null;
 
-        static void Record(string kind, Rect r, string text)
+        internal static void Record(string kind, Rect r, string text)
         {
             if (drawing == null) return;
             Rect visible = Intersect(Clip, ToScreen(r));
@@ -216,8 +211,6 @@ namespace UnityEngine
         static bool IsHot(int id, Rect screen) => hotControl != 0 && (hotControl == id || hotRect.Equals(screen));
 
         // ---- controls ----
-
-        internal static void Draw(string kind, Rect r, string text) => Record(kind, r, text);
 
         internal static void DrawTexture(Rect r, Texture image)
         {
@@ -250,7 +243,7 @@ namespace UnityEngine
                         if (IsHot(id, screen)) e.Use();
                         break;
                     case EventType.MouseUp:
-                        if (IsHot(id, screen)) { hotControl = 0; clicked = Hit(e, r); e.Use(); }
+                        if (IsHot(id, screen)) { clicked = Hit(e, r); e.Use(); }
                         break;
                 }
             }
@@ -307,7 +300,7 @@ namespace UnityEngine
                         if (IsHot(id, screen)) { value = SliderValue(e, r, leftValue, rightValue); e.Use(); }
                         break;
                     case EventType.MouseUp:
-                        if (IsHot(id, screen)) { hotControl = 0; e.Use(); }
+                        if (IsHot(id, screen)) e.Use();
                         break;
                 }
             }
@@ -335,14 +328,6 @@ namespace UnityEngine
         {
             float maxX = Math.Max(0f, viewRect.width - position.width), maxY = Math.Max(0f, viewRect.height - position.height);
             scroll = new Vector2(Mathf.Clamp(scroll.x, 0f, maxX), Mathf.Clamp(scroll.y, 0f, maxY));
-            Event e = ActiveEvent;
-            // The wheel scrolls a view whose content overflows, 20 units a step.
-            if (e != null && e.type == EventType.ScrollWheel && Hit(e, position) && (maxX > 0f || maxY > 0f))
-            {
-                if (maxY > 0f) scroll.y = Mathf.Clamp(scroll.y + e.delta.y * 20f, 0f, maxY);
-                else scroll.x = Mathf.Clamp(scroll.x + (e.delta.x != 0f ? e.delta.x : e.delta.y) * 20f, 0f, maxX);
-                e.Use();
-            }
             frames.Add(new Frame { Origin = Origin + position.position - scroll, Clip = Intersect(Clip, ToScreen(position)) });
             return scroll;
         }

@@ -61,24 +61,17 @@ namespace UnityEngine
 
         internal Color32[] Pixels => pixels;
 
-        // RGB24 keeps no alpha: every stored pixel is opaque.
-        Color32 Store(Color32 c)
-        {
-            if (format == TextureFormat.RGB24) c.a = 255;
-            return c;
-        }
-
         public void SetPixels(Color[] colors)
         {
             if (colors == null) throw new ArgumentNullException(nameof(colors));
             if (colors.Length != pixels.Length) throw new ArgumentException("Array size must be at least width*height");
-            for (int i = 0; i < pixels.Length; i++) pixels[i] = Store(Color32.From(colors[i]));
+            for (int i = 0; i < pixels.Length; i++) pixels[i] = Color32.From(colors[i]);
         }
 
         public void SetPixel(int x, int y, Color color)
         {
             if (x < 0 || y < 0 || x >= width || y >= height) return;
-            pixels[y * width + x] = Store(Color32.From(color));
+            pixels[y * width + x] = Color32.From(color);
         }
 
         public Color GetPixel(int x, int y)
@@ -115,7 +108,7 @@ namespace UnityEngine
                     int tx = destX + x, ty = destY + y;
                     if (tx < 0 || ty < 0 || tx >= width || ty >= height) continue;
                     if (sx + x < 0 || sy + y < 0 || sx + x >= sourceWidth || sy + y >= sourceHeight) continue;
-                    pixels[ty * width + tx] = Store(blank);
+                    pixels[ty * width + tx] = blank;
                 }
         }
     }

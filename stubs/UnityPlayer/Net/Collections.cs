@@ -4,7 +4,6 @@ namespace Unity.Collections
 {
     public enum Allocator
     {
-        Temp = 2,
-        Persistent = 4
+        Temp = 2
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for Unity Netcode's FastBufferWriter / FastBufferReader: managed byte buffers that write
-// and read strings as Netcode does (a 4-byte character count, then UTF-16 code units, or one byte
-// per character with oneByteChars). The writer grows up to maxSize and throws past it.
+// and read strings as Netcode does (a 4-byte character count, then UTF-16 code units). The writer
+// grows up to maxSize and throws past it.
 using System;
 using Unity.Collections;
 
@@ -29,9 +29,9 @@ namespace Unity.Netcode
             return copy;
         }
 
-        public void WriteValueSafe(string s, bool oneByteChars = false)
+        public void WriteValueSafe(string s)
         {
-            int needed = 4 + s.Length * (oneByteChars ? 1 : 2);
+            int needed = 4 + s.Length * 2;
             Reserve(needed);
             byte[] b = store.Bytes;
             int p = store.Length;
@@ -43,7 +43,7 @@ namespace Unity.Netcode
             foreach (char c in s)
             {
                 b[p++] = (byte)c;
-                if (!oneByteChars) b[p++] = (byte)(c >> 8);
+                b[p++] = (byte)(c >> 8);
             }
             store.Length = p;
         }
@@ -78,13 +78,9 @@ namespace Unity.Netcode
 
         private readonly Store store;
 
-        public FastBufferReader(FastBufferWriter writer, Allocator allocator, int length = -1, int offset = 0, Allocator internalAllocator = Allocator.Persistent)
+        public FastBufferReader(FastBufferWriter writer, Allocator allocator, int length = -1)
         {
-            byte[] all = writer.ToArray();
-            int count = length < 0 ? all.Length - offset : length;
-            byte[] bytes = new byte[count];
-            Buffer.BlockCopy(all, offset, bytes, 0, count);
-            store = new Store { Bytes = bytes };
+            store = new Store { Bytes = writer.ToArray() };
         }
 
         internal FastBufferReader(byte[] bytes)
@@ -92,7 +88,7 @@ namespace Unity.Netcode
             store = new Store { Bytes = bytes };
         }
 
-        public void ReadValueSafe(out string s, bool oneByteChars = false)
+        public void ReadValueSafe(out string s)
         {
             byte[] b = store.Bytes;
             int p = store.Position;
@@ -102,16 +98,15 @@ namespace Unity.Netcode
             }
             int count = b[p] | (b[p + 1] << 8) | (b[p + 2] << 16) | (b[p + 3] << 24);
             p += 4;
-            int width = oneByteChars ? 1 : 2;
-            if (count < 0 || (long)p + (long)count * width > b.Length)
+            if (count < 0 || (long)p + (long)count * 2 > b.Length)
             {
                 throw new OverflowException("Reading past the end of the buffer");
             }
             char[] chars = new char[count];
             for (int i = 0; i < count; i++)
             {
-                chars[i] = oneByteChars ? (char)b[p] : (char)(b[p] | (b[p + 1] << 8));
-                p += width;
+                chars[i] = (char)(b[p] | (b[p + 1] << 8));
+                p += 2;
             }
             store.Position = p;
             s = new string(chars);

@@ -24,7 +24,6 @@ namespace Unity.Netcode
 {
     public enum NetworkDelivery
     {
-        ReliableSequenced = 2,
         ReliableFragmentedSequenced = 4
     }
 
@@ -39,6 +38,8 @@ namespace Unity.Netcode
 
     public class NetworkClient
     {
+        // The host's connection to this client; null for the host itself.
+        internal NetPeer Peer;
     }
 
     public class CustomMessagingManager
@@ -59,12 +60,12 @@ namespace Unity.Netcode
             handlers[name] = callback;
         }
 
-        public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
+        public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery)
         {
             manager.SendNamed(messageName, clientId, messageStream.ToArray());
         }
 
-        public void SendNamedMessageToAll(string messageName, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
+        public void SendNamedMessageToAll(string messageName, FastBufferWriter messageStream, NetworkDelivery networkDelivery)
         {
             manager.SendNamedToAll(messageName, messageStream.ToArray());
         }
@@ -72,7 +73,7 @@ namespace Unity.Netcode
         // A name with no handler is ignored.
         internal void Receive(string name, ulong senderClientId, byte[] payload)
         {
-            if (handlers.TryGetValue(name, out HandleNamedMessageDelegate handler) && handler != null)
+            if (handlers.TryGetValue(name, out HandleNamedMessageDelegate handler))
             {
                 handler(senderClientId, new FastBufferReader(payload));
             }
@@ -112,7 +113,7 @@ namespace Unity.Netcode
             {
                 return false;
             }
-            string listen = string.IsNullOrEmpty(transport.ListenAddress) ? transport.Address : transport.ListenAddress;
+            string listen = transport.ListenAddress;
             TcpListener listener;
             try
             {
@@ -154,7 +155,7 @@ namespace Unity.Netcode
             return true;
         }
 
-        public void Shutdown(bool discardMessageQueue = false)
+        public void Shutdown()
         {
             Stop();
         }
@@ -162,9 +163,9 @@ namespace Unity.Netcode
         public void DisconnectClient(ulong clientId)
         {
             NetLink run = link;
-            if (run != null && run.IsServer && run.Remote.TryGetValue(clientId, out NetPeer peer))
+            if (run != null && run.IsServer && clients.TryGetValue(clientId, out NetworkClient client))
             {
-                peer.Close();
+                client.Peer?.Close();
             }
         }
 
@@ -232,14 +233,12 @@ namespace Unity.Netcode
                 case NetEventKind.Connected:
                     if (run.IsServer)
                     {
-                        run.Remote[e.Peer.ClientId] = e.Peer;
-                        clients[e.Peer.ClientId] = new NetworkClient();
+                        clients[e.Peer.ClientId] = new NetworkClient { Peer = e.Peer };
                         OnClientConnectedCallback?.Invoke(e.Peer.ClientId);
                     }
                     else
                     {
                         LocalClientId = e.AssignedId;
-                        clients[e.AssignedId] = new NetworkClient();
                         OnClientConnectedCallback?.Invoke(e.AssignedId);
                         run.Accepted.TrySetResult(true);
                     }
@@ -250,9 +249,8 @@ namespace Unity.Netcode
                 case NetEventKind.Disconnected:
                     if (run.IsServer)
                     {
-                        if (run.Remote.Remove(e.Peer.ClientId))
+                        if (clients.Remove(e.Peer.ClientId))
                         {
-                            clients.Remove(e.Peer.ClientId);
                             OnClientDisconnectCallback?.Invoke(e.Peer.ClientId);
                         }
                     }
@@ -281,9 +279,9 @@ namespace Unity.Netcode
                 {
                     CustomMessagingManager.Receive(name, LocalClientId, payload);
                 }
-                else if (run.Remote.TryGetValue(clientId, out NetPeer peer))
+                else if (clients.TryGetValue(clientId, out NetworkClient client))
                 {
-                    peer.SendMessage(name, payload);
+                    client.Peer.SendMessage(name, payload);
                 }
             }
             else if (clientId == ServerClientId)
@@ -304,9 +302,9 @@ namespace Unity.Netcode
             {
                 return;
             }
-            foreach (NetPeer peer in run.Remote.Values.ToList())
+            foreach (NetworkClient client in clients.Values.ToList())
             {
-                peer.SendMessage(name, payload);
+                client.Peer?.SendMessage(name, payload);
             }
         }
     }
@@ -348,9 +346,9 @@ namespace Unity.Netcode
 
         public ulong ClientId { get; }
 
-        public void SendWelcome(ulong assignedId)
+        public void SendWelcome()
         {
-            Write(WelcomeFrame, BitConverter.GetBytes(assignedId));
+            Write(WelcomeFrame, BitConverter.GetBytes(ClientId));
         }
 
         public void SendMessage(string name, byte[] payload)
@@ -435,8 +433,6 @@ namespace Unity.Netcode
         public readonly bool IsServer;
         public readonly ConcurrentQueue<NetEvent> Events = new ConcurrentQueue<NetEvent>();
         public readonly TaskCompletionSource<bool> Accepted = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-        // Host: accepted clients by id, kept on the main thread as their connect events arrive.
-        public readonly Dictionary<ulong, NetPeer> Remote = new Dictionary<ulong, NetPeer>();
         public TcpListener Listener;
         public volatile NetPeer Server;
 
@@ -506,7 +502,7 @@ namespace Unity.Netcode
                         peer.Close();
                         return;
                     }
-                    peer.SendWelcome(peer.ClientId);
+                    peer.SendWelcome();
                 }
                 catch (Exception)
                 {

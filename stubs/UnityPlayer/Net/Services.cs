@@ -21,7 +21,6 @@ namespace Unity.Services.Core
     public enum ServicesInitializationState
     {
         Uninitialized,
-        Initializing,
         Initialized
     }
 
@@ -39,17 +38,13 @@ namespace Unity.Services.Core
 
 namespace Unity.Services.Authentication
 {
-    public class SignInOptions
-    {
-    }
-
     public interface IAuthenticationService
     {
         bool IsSignedIn { get; }
 
         string PlayerId { get; }
 
-        Task SignInAnonymouslyAsync(SignInOptions options = null);
+        Task SignInAnonymouslyAsync();
     }
 
     public static class AuthenticationService
@@ -62,7 +57,7 @@ namespace Unity.Services.Authentication
 
             public string PlayerId { get; private set; }
 
-            public Task SignInAnonymouslyAsync(SignInOptions options = null)
+            public Task SignInAnonymouslyAsync()
             {
                 PlayerId = Guid.NewGuid().ToString("N").Substring(0, 28);
                 return Task.FromResult(true);
@@ -80,10 +75,6 @@ namespace Unity.Services.Multiplayer
         public int MaxPlayers { get; set; }
     }
 
-    public class JoinSessionOptions
-    {
-    }
-
     public class SessionException : Exception
     {
         public SessionException(string message) : base(message)
@@ -98,15 +89,11 @@ namespace Unity.Services.Multiplayer
         Task LeaveAsync();
     }
 
-    public interface IHostSession : ISession
-    {
-    }
-
     public interface IMultiplayerService
     {
-        Task<IHostSession> CreateSessionAsync(SessionOptions sessionOptions);
+        Task<ISession> CreateSessionAsync(SessionOptions sessionOptions);
 
-        Task<ISession> JoinSessionByCodeAsync(string sessionCode, JoinSessionOptions sessionOptions = null);
+        Task<ISession> JoinSessionByCodeAsync(string sessionCode);
     }
 
     public static class MultiplayerService
@@ -120,7 +107,7 @@ namespace Unity.Services.Multiplayer
         private static readonly Random random = new Random();
 
         // A service call is a round trip: like the real one, it never completes within the call.
-        public async Task<IHostSession> CreateSessionAsync(SessionOptions sessionOptions)
+        public async Task<ISession> CreateSessionAsync(SessionOptions sessionOptions)
         {
             await Task.Yield();
             NetworkManager manager = GameNetworkManager(out UnityTransport transport);
@@ -139,7 +126,7 @@ namespace Unity.Services.Multiplayer
             return new LoopbackSession(code, manager, true);
         }
 
-        public async Task<ISession> JoinSessionByCodeAsync(string sessionCode, JoinSessionOptions sessionOptions = null)
+        public async Task<ISession> JoinSessionByCodeAsync(string sessionCode)
         {
             await Task.Yield();
             string code = (sessionCode ?? "").Trim().ToUpperInvariant();
@@ -187,7 +174,7 @@ namespace Unity.Services.Multiplayer
         }
     }
 
-    internal sealed class LoopbackSession : IHostSession
+    internal sealed class LoopbackSession : ISession
     {
         private readonly NetworkManager manager;
         private readonly object run;
@@ -284,7 +271,7 @@ namespace Unity.Services.Multiplayer
 public static class SessionOptionsGlobalExtensions
 {
     // The stand-in has no relay: every session is hosted on loopback, so the options pass through.
-    public static T WithRelayNetwork<T>(this T options, string region = null) where T : SessionOptions
+    public static T WithRelayNetwork<T>(this T options) where T : SessionOptions
     {
         return options;
     }

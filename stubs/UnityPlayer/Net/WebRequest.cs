@@ -20,8 +20,8 @@ namespace UnityEngine.Networking
         {
         }
 
-        // The body as UTF-8 text once the request is done; a file handler keeps no text.
-        public virtual string text => Encoding.UTF8.GetString(data.ToArray());
+        // The body as UTF-8 text once the request is done.
+        public string text => Encoding.UTF8.GetString(data.ToArray());
 
         internal virtual Stream Open() => data;
 
@@ -39,8 +39,6 @@ namespace UnityEngine.Networking
         }
 
         public bool removeFileOnAbort { get; set; }
-
-        public override string text => null;
 
         internal override Stream Open()
         {
@@ -70,7 +68,7 @@ namespace UnityEngine.Networking
 
         public override bool isDone => request.isDoneInternal;
 
-        public override float progress => request.progressInternal;
+        public float progress => request.progressInternal;
     }
 
     public class UnityWebRequest : IDisposable
@@ -164,7 +162,7 @@ namespace UnityEngine.Networking
                     }
                     try
                     {
-                        sink = downloadHandler?.Open();
+                        sink = downloadHandler.Open();
                     }
                     catch (Exception ex)
                     {
@@ -177,12 +175,12 @@ namespace UnityEngine.Networking
                         int read;
                         while ((read = await body.ReadAsync(buffer, 0, buffer.Length, token).ConfigureAwait(false)) > 0)
                         {
-                            sink?.Write(buffer, 0, read);
+                            sink.Write(buffer, 0, read);
                             Interlocked.Add(ref received, read);
                         }
                     }
-                    sink?.Flush();
-                    downloadHandler?.Close(false);
+                    sink.Flush();
+                    downloadHandler.Close(false);
                     sink = null;
                     int code = (int)response.StatusCode;
                     if (code >= 400)
@@ -197,12 +195,12 @@ namespace UnityEngine.Networking
             }
             catch (OperationCanceledException)
             {
-                if (sink != null) downloadHandler?.Close(true);
+                if (sink != null) downloadHandler.Close(true);
                 Finish(Result.ConnectionError, aborted ? "Request aborted" : "Request timeout");
             }
             catch (Exception ex)
             {
-                if (sink != null) downloadHandler?.Close(true);
+                if (sink != null) downloadHandler.Close(true);
                 Finish(Result.ConnectionError, "Cannot connect to destination host (" + Innermost(ex).Message + ")");
             }
         }

@@ -46,22 +46,36 @@ public sealed class GameSession : IDisposable
 
     public bool RunUntil(Func<bool> done, float seconds = 15f) => PlayerHost.RunUntil(done, seconds);
 
+    /// <summary>Runs until done, failing with the screen if it does not come.</summary>
+    public void Until(Func<bool> done) => Assert.True(RunUntil(done), Screen);
+
     public void Frames(int count) { for (int i = 0; i < count; i++) PlayerHost.RunFrame(); }
 
     /// <summary>Runs until the startup update check has cleared this build, then draws the menu once.</summary>
     public void WaitForMenu()
     {
-        Assert.True(RunUntil(() => World.IsMandatoryUpdateCleared()), Screen);
+        Until(() => World.IsMandatoryUpdateCleared());
         Frames(1);
     }
 
-    /// <summary>Taps a region's troop counter on the board (the counters are drawn in region order).</summary>
-    public void TapRegion(int id)
+    /// <summary>The first screen line containing the text, or "".</summary>
+    public string Line(string text) => Screen.Split('\n').FirstOrDefault(l => l.Contains(text)) ?? "";
+
+    /// <summary>
+    /// Taps offset pixels right of and below a control's top-left corner: the index-th match of the
+    /// pattern on the screen, whose groups 1 and 2 are the corner's x and y. Returns the match and
+    /// the tap command (to tap there again).
+    /// </summary>
+    public (Match Control, string Tap) TapInside(string pattern, int offset, int index = 0)
     {
-        string counter = Screen.Split('\n').Where(l => Regex.IsMatch(l, @"^Label \(\d+,\d+ 32x32\)")).ElementAt(id - 1);
-        Match m = Regex.Match(counter, @"\((\d+),(\d+) ");
-        Do("tap " + (int.Parse(m.Groups[1].Value) + 16) + " " + (int.Parse(m.Groups[2].Value) + 16));
+        Match m = Regex.Matches(Screen, pattern, RegexOptions.Multiline)[index];
+        string tap = "tap " + (int.Parse(m.Groups[1].Value) + offset) + " " + (int.Parse(m.Groups[2].Value) + offset);
+        Do(tap);
+        return (m, tap);
     }
+
+    /// <summary>Taps a region's troop counter on the board (the counters are drawn in region order).</summary>
+    public void TapRegion(int id) => TapInside(@"^Label \((\d+),(\d+) 32x32\)", 16, id - 1);
 
     public void Dispose()
     {

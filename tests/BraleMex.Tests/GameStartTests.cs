@@ -26,9 +26,6 @@ public class GameStartTests : IDisposable
 
     string Profile() => Directory.CreateDirectory(Path.Combine(temp, "profile")).FullName;
 
-    static string Line(string screen, string text) =>
-        screen.Split('\n').FirstOrDefault(l => l.Contains("\"" + text + "\"")) ?? "";
-
     [Fact]
     public void Startup_QaPing_WritesHealthJsonAndExits0()
     {
@@ -64,10 +61,12 @@ public class GameStartTests : IDisposable
     }
 
     [Fact]
-    public void MainMenu_ListsEntries_SettingsApplyWritesPreferences()
+    public void MainMenu_UpdateGateCleared_ListsEntries_SettingsApplyWritesPreferences()
     {
         using var game = new GameSession();
         game.WaitForMenu();
+        Assert.Equal("", game.World.modal);
+        Assert.DoesNotContain("[disabled]", game.Line("\"Ayarlar\""));
 
         string screen = game.Screen;
         foreach (string entry in new[] { "Oyna", "Maçına devam et", "Nasıl oynanır", "Ayarlar", "Sürümü denetle", "Çıkış" })
@@ -83,24 +82,14 @@ public class GameStartTests : IDisposable
     }
 
     [Fact]
-    public void UpdateGate_CurrentBuildManifest_ClearsGateAndEnablesMenu()
-    {
-        using var game = new GameSession();
-
-        game.WaitForMenu();
-        Assert.Equal("", game.World.modal);
-        Assert.DoesNotContain("[disabled]", Line(game.Screen, "Ayarlar"));
-    }
-
-    [Fact]
     public void UpdateGate_NoManifestServer_KeepsCheckFailedDialogAndMenuDisabled()
     {
         using var game = new GameSession(manifest: false);
 
-        Assert.True(game.RunUntil(() => game.Screen.Contains("Güncelleme Kontrol Edilemedi")));
+        game.Until(() => game.Screen.Contains("Güncelleme Kontrol Edilemedi"));
         Assert.Equal("startupUpdateDialog", game.World.modal);
         Assert.False(game.World.IsMandatoryUpdateCleared());
-        Assert.Contains("[disabled]", Line(game.Screen, "Ayarlar"));
+        Assert.Contains("[disabled]", game.Line("\"Ayarlar\""));
         Assert.Contains("Tekrar Dene", game.Screen);
     }
 

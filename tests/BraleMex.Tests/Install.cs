@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Security.Cryptography;
 
 namespace BraleMex.Tests;
 
@@ -16,21 +17,26 @@ public static class Install
     public static readonly string LauncherExe = Path.Combine(AppContext.BaseDirectory, "mono", "DunyaKlasikLauncher.exe");
     public static readonly string GameDir = Path.Combine(AppContext.BaseDirectory, "game");
 
-    /// <summary>Runs exe under Mono with stdin closed, killing it after the timeout.</summary>
-    public static (int ExitCode, string Stdout, string Stderr) Run(string exe, IEnumerable<string> args, int timeoutMs = 60000)
+    /// <summary>Starts exe under Mono in its own folder, its standard streams redirected unless redirect is false.</summary>
+    public static ProcessStartInfo StartInfo(string exe, IEnumerable<string> args, bool redirect = true)
     {
         var psi = new ProcessStartInfo("mono")
         {
-            RedirectStandardInput = true,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
+            RedirectStandardInput = redirect,
+            RedirectStandardOutput = redirect,
+            RedirectStandardError = redirect,
             UseShellExecute = false,
             WorkingDirectory = Path.GetDirectoryName(exe),
         };
         psi.ArgumentList.Add(exe);
         foreach (string arg in args) psi.ArgumentList.Add(arg);
+        return psi;
+    }
 
-        using var process = Process.Start(psi);
+    /// <summary>Runs exe under Mono with stdin closed, killing it after the timeout.</summary>
+    public static (int ExitCode, string Stdout, string Stderr) Run(string exe, IEnumerable<string> args, int timeoutMs = 60000)
+    {
+        using var process = Process.Start(StartInfo(exe, args));
         var stdout = process.StandardOutput.ReadToEndAsync();
         var stderr = process.StandardError.ReadToEndAsync();
         process.StandardInput.Close();
@@ -43,12 +49,21 @@ public static class Install
         return (process.ExitCode, stdout.Result, stderr.Result);
     }
 
+    /// <summary>The launcher run with --resolve-only on the install at root: it prints the game it would start.</summary>
+    public static (int ExitCode, string Stdout, string Stderr) ResolveOnly(string root) =>
+        Run(LauncherExe, ["--silent", "--resolve-only", "--appRoot", root]);
+
+    /// <summary>A file's SHA-256 (lower-case hex).</summary>
+    public static string Sha256(string file) => Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(file))).ToLowerInvariant();
+
     /// <summary>
     /// A temp install: the launcher and updater at the root, current.json naming
-    /// versions/&lt;version&gt;-build&lt;build&gt;/DunyaKlasik.exe, and that game folder (see WriteGameFolder).
+    /// versions/0.11.4-build26/DunyaKlasik.exe, and that game folder (see WriteGameFolder).
     /// </summary>
-    public static string LayOut(string version = "0.11.4", int build = 26, bool realGame = false)
+    public static string LayOut(bool realGame = false)
     {
+        const string version = "0.11.4";
+        const int build = 26;
         string root = Path.Combine(Path.GetTempPath(), "bralemex-install-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(root);
         File.Copy(LauncherExe, Path.Combine(root, "DunyaKlasikLauncher.exe"));

@@ -7,19 +7,16 @@ namespace BraleMex.Tests;
 /// <summary>The launcher's jobs (jobs.md B), run under Mono with --silent on a temp install.</summary>
 public class LauncherTests : IDisposable
 {
-    readonly string root = Install.LayOut("0.11.4", 26);
+    readonly string root = Install.LayOut();
 
     public void Dispose() => Install.Delete(root);
-
-    (int ExitCode, string Stdout, string Stderr) ResolveOnly() =>
-        Install.Run(Install.LauncherExe, ["--silent", "--resolve-only", "--appRoot", root]);
 
     string ExeOf(string version, int build) => Path.Combine(Install.VersionDir(root, version, build), "DunyaKlasik.exe");
 
     [Fact]
     public void FindGame_ResolveOnly_PrintsCurrentJsonExePath()
     {
-        var run = ResolveOnly();
+        var run = Install.ResolveOnly(root);
 
         Assert.Equal(0, run.ExitCode);
         Assert.Equal(ExeOf("0.11.4", 26), run.Stdout.Trim());
@@ -32,7 +29,7 @@ public class LauncherTests : IDisposable
         File.Copy(current, current + ".bak");
         File.WriteAllText(current, "{ \"version\": ");
 
-        var run = ResolveOnly();
+        var run = Install.ResolveOnly(root);
 
         Assert.Equal(0, run.ExitCode);
         Assert.Equal(ExeOf("0.11.4", 26), run.Stdout.Trim());
@@ -50,7 +47,7 @@ public class LauncherTests : IDisposable
         File.Delete(Path.Combine(root, "versions", "0.11.8-build35", "UnityPlayer.dll"));
         Directory.Delete(Path.Combine(root, "versions", "0.11.8-build34", "DunyaKlasik_Data"));
 
-        var run = ResolveOnly();
+        var run = Install.ResolveOnly(root);
 
         Assert.Equal(0, run.ExitCode);
         Assert.Equal(ExeOf("0.11.6", 30), run.Stdout.Trim());
@@ -62,7 +59,7 @@ public class LauncherTests : IDisposable
         File.WriteAllText(Path.Combine(root, "current.json"), "{ \"exePath\": \"versions/missing/DunyaKlasik.exe\" }");
         File.Delete(Path.Combine(Install.VersionDir(root, "0.11.4", 26), "UnityPlayer.dll"));
 
-        var run = ResolveOnly();
+        var run = Install.ResolveOnly(root);
 
         Assert.Equal(1, run.ExitCode);
         Assert.Equal("", run.Stdout.Trim());
@@ -75,7 +72,7 @@ public class LauncherTests : IDisposable
         string updater = Path.Combine(root, "DunyaKlasikUpdater.exe");
         File.WriteAllText(updater + ".new", "new updater");
 
-        var run = ResolveOnly();
+        var run = Install.ResolveOnly(root);
 
         Assert.Equal(0, run.ExitCode);
         Assert.Equal("new updater", File.ReadAllText(updater));

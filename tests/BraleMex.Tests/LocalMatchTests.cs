@@ -23,17 +23,12 @@ public class LocalMatchTests : IDisposable
     string SavePath => Path.Combine(game.DataDir, "world-match-v3.json");
     MatchState Saved => WorldSave.Load(SavePath, World.Model.Map).state;
 
-    void Ready() => game.WaitForMenu();
-
-    // A guarded entry runs after its fresh update check.
-    void Until(Func<bool> done) => Assert.True(game.RunUntil(done));
-
     // Opens a saved match against the computer (player 0 human, player 1 the computer, level 0):
     // the computer holds every region with 1 troop except what arrange gives the player.
     // A team setup (config) gives the team rules (army cap, aid, elimination).
     void OpenSaved(Action<MatchState> arrange, MatchConfig config = null)
     {
-        Ready();
+        game.WaitForMenu();
         WorldModel model = World.Model;
         if (config != null) model.NewTeamMatch(config);
         else model.NewMatch(true, true, 0, 0);
@@ -43,27 +38,23 @@ public class LocalMatchTests : IDisposable
         arrange(s);
         WorldSave.Write(SavePath, model.Map, s);
         game.Do("click Maçına devam et");
-        Until(() => World.screenState == ScreenState.Gameplay);
+        game.Until(() => World.screenState == ScreenState.Gameplay);
         if (World.modal == "handoff") game.Do("click Haritaya dön");
         game.Frames(1);
     }
 
-    void TapRegion(int id) => game.TapRegion(id);
-
     // The main menu's Oyna, then "Aynı cihazda": the match setup.
     void OpenSetup()
     {
-        Ready();
+        game.WaitForMenu();
         game.Do("click Oyna");
-        Until(() => World.showPlayOptions && World.modal == "");
+        game.Until(() => World.showPlayOptions && World.modal == "");
         game.Do("click Aynı cihazda");
-        Until(() => World.screenState == ScreenState.Setup);
+        game.Until(() => World.screenState == ScreenState.Setup);
     }
 
     // The troop counters as drawn (they scale with the zoom).
     string Counters() => string.Join("\n", game.Screen.Split('\n').Where(l => Regex.IsMatch(l, @"^Label \(\d+,\d+ \d+x\d+\) ""\d+""$")));
-
-    string Line(string text) => game.Screen.Split('\n').FirstOrDefault(l => l.Contains(text)) ?? "";
 
     [Fact]
     public void NewMatch_MenuPlaySameDevice1v1_StartsComputerMatchWithHandoffAndSavesIt()
@@ -72,7 +63,7 @@ public class LocalMatchTests : IDisposable
         game.Do("click 1v1");
         game.Do("click İlk Hamle");
         game.Do("click MAÇI BAŞLAT");
-        Until(() => World.screenState == ScreenState.Gameplay);
+        game.Until(() => World.screenState == ScreenState.Gameplay);
         game.Frames(1);
 
         Assert.Equal("handoff", World.modal);
@@ -109,7 +100,7 @@ public class LocalMatchTests : IDisposable
 
         game.Do("click Bot");
         game.Do("click MAÇI BAŞLAT");
-        Until(() => World.screenState == ScreenState.Gameplay);
+        game.Until(() => World.screenState == ScreenState.Gameplay);
 
         Assert.Equal("Kartallar", State.teamAName);
         Assert.NotEqual(colour, State.playerColors[0]);
@@ -125,18 +116,18 @@ public class LocalMatchTests : IDisposable
         File.WriteAllText(SavePath, "{bozuk");
         File.WriteAllText(SavePath + ".bak", "{bozuk");
         game.Restart();
-        Ready();
+        game.WaitForMenu();
         Assert.Contains("Henüz kayıtlı maç yok", game.Screen);
 
         game.Do("key Escape");
         Assert.Equal("saveError", World.modal);
         game.Do("click Yeni maç seçenekleri");
-        Until(() => World.modal == "new");
+        game.Until(() => World.modal == "new");
         game.Do("click Aynı cihazda iki kişi");
-        Until(() => World.modal == "localSetup");
+        game.Until(() => World.modal == "localSetup");
         game.Do("click Mavi");
         game.Do("click İki kişilik maçı başlat");
-        Until(() => World.screenState == ScreenState.Gameplay);
+        game.Until(() => World.screenState == ScreenState.Gameplay);
         game.Frames(1);
 
         Assert.Equal("handoff", World.modal);
@@ -151,7 +142,7 @@ public class LocalMatchTests : IDisposable
     {
         OpenSetup();
         game.Do("click Beceri Kartları Denemesi");
-        Until(() => World.screenState == ScreenState.Gameplay);
+        game.Until(() => World.screenState == ScreenState.Gameplay);
         Assert.True(State.isCombatCardPrototypeMatch);
         game.Do("click Haritaya dön");
         int me = State.player;
@@ -159,8 +150,8 @@ public class LocalMatchTests : IDisposable
         int target = source.neighbors.First(n => World.Model.IsEnemy(n));
         State.troops[source.id] = 8; State.reserve = 0; State.phase = Phase.Attack;
 
-        TapRegion(source.id);
-        TapRegion(target);
+        game.TapRegion(source.id);
+        game.TapRegion(target);
         game.Do("click ZAR AT");
         Assert.Equal("battle", World.modal);
         game.Do("click Odak");
@@ -176,9 +167,9 @@ public class LocalMatchTests : IDisposable
     {
         OpenSaved(s => { s.owners[2] = 0; s.troops[2] = 3; s.reserve = 3; });
 
-        TapRegion(1);
+        game.TapRegion(1);
         Assert.Contains("Burası rakip", game.Screen);
-        TapRegion(2);
+        game.TapRegion(2);
         Assert.Contains("SEÇİLİ BÖLGE · SENİN", game.Screen);
 
         string fit = Counters();
@@ -198,9 +189,9 @@ public class LocalMatchTests : IDisposable
     {
         OpenSaved(s => { s.owners[2] = 0; s.troops[2] = 3; s.owners[3] = 0; s.troops[3] = 10; s.maxArmyPerTerritory = 10; s.reserve = 5; }, MatchConfig.Create1v1(0, 0));
 
-        TapRegion(3);
+        game.TapRegion(3);
         Assert.Contains("azami asker kapasitesine (10)", game.Screen);
-        TapRegion(2);
+        game.TapRegion(2);
         game.Do("click Tümü");
         game.Do("click 5 ASKER YERLEŞTİR");
 
@@ -217,13 +208,13 @@ public class LocalMatchTests : IDisposable
         game.Do("key Return");
         Assert.Contains("Önce kalan askerlerini yerleştir.", game.Screen);
         Assert.Equal(Phase.Draft, State.phase);
-        TapRegion(2);
+        game.TapRegion(2);
         game.Do("click Tümü");
         game.Do("click 2 ASKER YERLEŞTİR");
         State.redCards.AddRange(new[] { 0, 0, 1, 1, 2 });
         game.Do("key Return");
         Assert.Contains("5 kartın var!", game.Screen);
-        Assert.Contains("[disabled]", Line("SALDIRIYA GEÇ"));
+        Assert.Contains("[disabled]", game.Line("SALDIRIYA GEÇ"));
         State.redCards.Clear();
         game.Do("click SALDIRIYA GEÇ");
 
@@ -267,7 +258,7 @@ public class LocalMatchTests : IDisposable
             s.reserve = s.draftTotalGranted = 6; s.draftAidUsed = 0;
         }, MatchConfig.Create2v2(0, 0, "Elif"));
 
-        TapRegion(3);
+        game.TapRegion(3);
         game.Do("click 1 ASKER BAĞIŞLA");
 
         Assert.Equal(3, Saved.troops[3]);
@@ -280,8 +271,8 @@ public class LocalMatchTests : IDisposable
     {
         OpenSaved(s => { s.owners[2] = 0; s.troops[2] = 12; s.troops[1] = 9; s.reserve = 0; s.phase = Phase.Attack; });
 
-        TapRegion(2);
-        TapRegion(1);
+        game.TapRegion(2);
+        game.TapRegion(1);
         game.Do("click ZAR AT");
         Assert.Equal("battle", World.modal);
         game.Do("click 3 zar");
@@ -307,11 +298,11 @@ public class LocalMatchTests : IDisposable
     {
         OpenSaved(s => { s.owners[2] = 0; s.troops[2] = 30; s.troops[1] = 2; s.reserve = 0; s.phase = Phase.Attack; });
 
-        TapRegion(2);
-        TapRegion(1);
+        game.TapRegion(2);
+        game.TapRegion(1);
         Assert.Contains("BU ATIŞIN OLASILIKLARI", game.Screen);
         game.Do("click Seri saldırı");
-        Until(() => State.owners[1] == 0);
+        game.Until(() => State.owners[1] == 0);
         game.Do("click Fetih sonrası askerleri düzenle");
         Assert.Equal("advance", World.modal);
         int source = State.troops[2], target = State.troops[1];
@@ -329,12 +320,12 @@ public class LocalMatchTests : IDisposable
     {
         OpenSaved(s => { s.owners[2] = 0; s.troops[2] = 24; s.troops[1] = 20; s.reserve = 0; s.phase = Phase.Attack; });
 
-        TapRegion(2);
-        TapRegion(1);
+        game.TapRegion(2);
+        game.TapRegion(1);
         game.Do("click ZAR AT");
         game.Do("key Space");
         game.Do("click Sonucu göster");
-        Until(() => World.modal == ""); // the result closes by itself
+        game.Until(() => World.modal == ""); // the result closes by itself
         game.Do("click Seri saldırı");
         game.Frames(1);
         game.Do("click Saldırıyı yeniden değerlendir");
@@ -352,8 +343,8 @@ public class LocalMatchTests : IDisposable
         // Alaska (1) reaches Ontario (5) only through Kuzeybatı Bölgesi (2).
         OpenSaved(s => { foreach (int id in new[] { 1, 2, 5 }) { s.owners[id] = 0; s.troops[id] = 2; } s.troops[1] = 7; s.reserve = 0; s.phase = Phase.Fortify; });
 
-        TapRegion(1);
-        TapRegion(5);
+        game.TapRegion(1);
+        game.TapRegion(5);
         game.Do("click Rota");
         Assert.Equal("route", World.modal);
         Assert.Equal(new[] { 1, 2, 5 }, World.Model.OwnedPath(1, 5));
@@ -362,7 +353,7 @@ public class LocalMatchTests : IDisposable
         Assert.True(Saved.fortified);
         Assert.Equal(9, Saved.troops[1] + Saved.troops[5]);
         Assert.True(Saved.troops[5] > 2);
-        TapRegion(2);
+        game.TapRegion(2);
         Assert.Contains("takviye hakkını zaten kullandın", game.Screen);
     }
 
@@ -377,7 +368,7 @@ public class LocalMatchTests : IDisposable
         bool defended = false;
         while (!(State.player == 0 && World.modal == ""))
         {
-            Until(() => (State.player == 0 && World.modal == "") || World.battleFlow == WorldGame.BattleFlowState.DefenderPreRoll);
+            game.Until(() => (State.player == 0 && World.modal == "") || World.battleFlow == WorldGame.BattleFlowState.DefenderPreRoll);
             if (World.battleFlow != WorldGame.BattleFlowState.DefenderPreRoll) continue;
             game.Do("click Savunma zarını at");
             defended = true;
@@ -394,7 +385,7 @@ public class LocalMatchTests : IDisposable
     {
         OpenSaved(s => { s.owners[2] = 0; s.troops[2] = 3; s.player = 1; s.reserve = WorldModel.MaximumReserve; s.blueCards.AddRange(new[] { 0, 0, 0, 1, 1 }); });
 
-        Until(() => World.modal == "aiError");
+        game.Until(() => World.modal == "aiError");
 
         Assert.Contains("Bilgisayar hamlesi tamamlanamadı.", game.Screen);
         Assert.Equal(5, Saved.blueCards.Count);
@@ -405,8 +396,8 @@ public class LocalMatchTests : IDisposable
     {
         OpenSaved(s => { foreach (Region r in World.Model.Map.regions) { s.owners[r.id] = 0; s.troops[r.id] = 2; } s.owners[1] = 1; s.troops[1] = 1; s.troops[2] = 40; s.reserve = 0; s.phase = Phase.Attack; });
 
-        TapRegion(2);
-        TapRegion(1);
+        game.TapRegion(2);
+        game.TapRegion(1);
         game.Do("click Seri saldırı");
         game.Do("click Maç sonu özetini gör");
 
@@ -414,10 +405,10 @@ public class LocalMatchTests : IDisposable
         Assert.Equal(Phase.Finished, Saved.phase);
         Assert.Equal("victory", World.modal);
         game.Do("click Yeni maç");
-        Until(() => World.modal == "new");
+        game.Until(() => World.modal == "new");
         game.Do("click Dengeli");
         game.Do("click Yönlendirmesiz bilgisayara karşı");
-        Until(() => World.screenState == ScreenState.Gameplay && State.winner < 0);
+        game.Until(() => World.screenState == ScreenState.Gameplay && State.winner < 0);
         Assert.False(State.guideEnabled);
         Assert.True(State.computerOpponent);
         Assert.Equal(3, World.Model.BotLevel(State.playerIsBot.ToList().IndexOf(true)));
@@ -428,14 +419,14 @@ public class LocalMatchTests : IDisposable
     {
         OpenSaved(s => { foreach (Region r in World.Model.Map.regions) { s.owners[r.id] = 0; s.troops[r.id] = 2; } s.owners[1] = 1; s.troops[1] = 1; s.troops[2] = 40; s.reserve = 0; s.phase = Phase.Attack; s.redCards.AddRange(new[] { 0, 1, 2 }); s.blueCards.AddRange(new[] { 0, 1, 2 }); });
 
-        TapRegion(2);
-        TapRegion(1);
+        game.TapRegion(2);
+        game.TapRegion(1);
         game.Do("click Seri saldırı");
 
         Assert.Equal(0, Saved.winner);
         Assert.Equal(6, Saved.redCards.Count);
         game.Restart();
-        Ready();
+        game.WaitForMenu();
         Assert.Equal(0, State.winner);
         Assert.Contains("Henüz kayıtlı maç yok", game.Screen);
     }
@@ -451,10 +442,10 @@ public class LocalMatchTests : IDisposable
         }, MatchConfig.Create2v2(0, 0, "Elif"));
         int me = State.player, eliminated = State.owners[1];
 
-        TapRegion(2);
-        TapRegion(1);
+        game.TapRegion(2);
+        game.TapRegion(1);
         game.Do("click Seri saldırı");
-        Until(() => State.owners[1] == me);
+        game.Until(() => State.owners[1] == me);
 
         Assert.True(World.Model.IsEliminated(eliminated));
         Assert.True(Saved.eliminated[eliminated]);
@@ -488,17 +479,17 @@ public class LocalMatchTests : IDisposable
     public void Resume_AfterExitFromPauseMenu_MacinaDevamEtRestoresTheMatch()
     {
         OpenSaved(s => { s.owners[2] = 0; s.troops[2] = 3; s.reserve = 4; });
-        TapRegion(2);
+        game.TapRegion(2);
         game.Do("click 1 ASKER YERLEŞTİR");
         game.Do("click Menü");
         game.Do("click Oyundan çık");
         Assert.True(PlayerHost.QuitRequested);
 
         game.Restart();
-        Ready();
+        game.WaitForMenu();
         Assert.Contains("Maçına devam et", game.Screen);
         game.Do("click Maçına devam et");
-        Until(() => World.screenState == ScreenState.Gameplay);
+        game.Until(() => World.screenState == ScreenState.Gameplay);
 
         Assert.Equal(4, State.troops[2]);
         Assert.Equal(3, State.reserve);
@@ -510,7 +501,7 @@ public class LocalMatchTests : IDisposable
     {
         OpenSaved(s => { s.owners[2] = 0; s.troops[2] = 3; s.reserve = 4; });
         Directory.CreateDirectory(SavePath + ".tmp");
-        TapRegion(2);
+        game.TapRegion(2);
         game.Do("click 1 ASKER YERLEŞTİR");
         Assert.Contains("Son değişiklikler kaydedilemedi.", game.Screen);
 
@@ -527,7 +518,7 @@ public class LocalMatchTests : IDisposable
     {
         int errors = 0;
         Application.LogCallback onLog = (condition, trace, type) => { if (type == LogType.Exception || type == LogType.Error) errors++; };
-        Ready();
+        game.WaitForMenu();
         Application.logMessageReceived += onLog;
         game.Do("click Ayarlar");
         game.Do("tap 643 437");
@@ -540,11 +531,11 @@ public class LocalMatchTests : IDisposable
         Assert.Equal(0, errors);
 
         game.Restart();
-        Ready();
+        game.WaitForMenu();
         game.Do("click Ayarlar");
 
         Assert.Contains("\"%25\"", game.Screen);
-        Assert.Contains("\"Kapalı\"", Line("(992,207"));
+        Assert.Contains("\"Kapalı\"", game.Line("(992,207"));
         Assert.NotNull(World.GetComponent<AudioSource>());
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Text.RegularExpressions;
-using UnityEngine;
 using Xunit;
 
 namespace BraleMex.Tests;
@@ -31,15 +30,13 @@ public class LocalQaTests : IDisposable
 
     static string Line(string log, string tag) => Regex.Match(log, "^" + tag + " .*$", RegexOptions.Multiline).Value.TrimEnd();
 
-    static WorldMap LoadMap() => JsonUtility.FromJson<WorldMap>(Resources.Load<TextAsset>("World/Map").text);
-
     void WriteSave(WorldMap map, MatchState state) => WorldSave.Write(Path.Combine(profile, "world-match-v3.json"), map, state);
 
     [Fact]
     public void QaNormalMove_PlacesTwoOnRegion27OfTheSavedMatch_AndQaNormalResume_FindsThatMoveAfterARestart()
     {
         // A saved hot-seat match on its first turn in which the player to move holds region 27.
-        WorldMap map = LoadMap();
+        WorldMap map = MapDataTests.LoadAsAwake();
         var model = new WorldModel(map, n => 0);
         model.NewMatch(false, true);
         model.NewMatch(false, true, 0, model.State.owners[27]);
@@ -59,7 +56,7 @@ public class LocalQaTests : IDisposable
     public void QaAdvance_ResumesTheSavedCaptureAdvance_AndMovesTwoTroopsIntoTheCapturedRegion()
     {
         // A saved match right after 27 took 22: the capture advance is still open.
-        WorldMap map = LoadMap();
+        WorldMap map = MapDataTests.LoadAsAwake();
         var dice = new System.Random(11);
         var model = new WorldModel(map, n => dice.Next(n));
         model.NewMatch(false, true);

@@ -7,7 +7,8 @@ namespace BraleMex.Tests;
 /// <summary>The world map data (World/Map) that WorldGame.Awake loads and every job rests on.</summary>
 public class MapDataTests
 {
-    static WorldMap LoadAsAwake() => JsonUtility.FromJson<WorldMap>(Resources.Load<TextAsset>("World/Map").text);
+    /// <summary>The map as WorldGame.Awake loads it (a fresh copy each call).</summary>
+    public static WorldMap LoadAsAwake() => JsonUtility.FromJson<WorldMap>(Resources.Load<TextAsset>("World/Map").text);
 
     [Fact]
     public void WorldMap_LoadedAsInAwake_PassesMapValidationWithTheClassicContinents()

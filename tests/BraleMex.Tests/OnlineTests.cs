@@ -48,8 +48,6 @@ public class OnlineTests : IDisposable
     WorldGame World => game.World;
     OnlineManager Om => OnlineManager.Instance;
 
-    void Until(Func<bool> done, float seconds = 15f) => Assert.True(game.RunUntil(done, seconds));
-
     void Click(string text) => Assert.Equal("", game.Do("click " + text));
 
     // Opens the connection form from the main menu once the update check has cleared the build.
@@ -58,9 +56,9 @@ public class OnlineTests : IDisposable
         game = new GameSession(Path.Combine(root, "host"));
         game.WaitForMenu();
         Click("Oyna");
-        Until(() => World.showPlayOptions);
+        game.Until(() => World.showPlayOptions);
         Click("Arkadaşlarınla çevrimiçi");
-        Until(() => game.Screen.Contains("TAKIMINI TOPLA"));
+        game.Until(() => game.Screen.Contains("TAKIMINI TOPLA"));
     }
 
     // A free loopback port from 7100-7999 (see ChooseLan).
@@ -81,8 +79,7 @@ public class OnlineTests : IDisposable
     {
         Click("Gelişmiş bağlantı");
         Click("Yerel Ağ (LAN)");
-        Match field = Regex.Match(game.Screen, @"TextField \((\d+),(\d+) 140x36\)");
-        game.Do("tap " + (int.Parse(field.Groups[1].Value) + 10) + " " + (int.Parse(field.Groups[2].Value) + 10));
+        game.TapInside(@"TextField \((\d+),(\d+) 140x36\)", 10);
         for (int i = 0; i < 3; i++) game.Do("key Backspace");
         game.Do("type " + port.ToString().Substring(1));
         Click("Tamam");
@@ -94,11 +91,11 @@ public class OnlineTests : IDisposable
         OpenOnlineForm();
         if (lanPort > 0) ChooseLan(lanPort);
         Click("ODAYI OLUŞTUR");
-        Until(() => World.screenState == ScreenState.Setup);
+        game.Until(() => World.screenState == ScreenState.Setup);
         if (preset != null) Click(preset);
         while (!game.Screen.Contains("\"İlk Hamle: " + first + "\"")) Click("İlk Hamle");
         Click("ODAYI OLUŞTUR");
-        Until(() => Om != null && Om.IsHost && Om.CurrentLobby != null && game.Screen.Contains("BEKLEME ODASI"));
+        game.Until(() => Om != null && Om.IsHost && Om.CurrentLobby != null && game.Screen.Contains("BEKLEME ODASI"));
         return Om.RoomCode;
     }
 
@@ -115,18 +112,16 @@ public class OnlineTests : IDisposable
         }
     }
 
-    void TapRegion(int id) => game.TapRegion(id);
-
     // The host places its whole reserve on one of its regions that borders an enemy: the move,
     // which the host's history shows as its last line.
     Region HostPlaces()
     {
         MatchState s = World.Model.State;
         Region from = World.Model.Map.regions.First(r => s.owners[r.id] == 0 && r.neighbors.Any(n => World.Model.Team(s.owners[n]) != World.Model.Team(0)));
-        TapRegion(from.id);
+        game.TapRegion(from.id);
         Click("Tümü");
         Click("ASKER YERLEŞTİR");
-        Until(() => s.reserve == 0 && Om.CurrentRevision == 2);
+        game.Until(() => s.reserve == 0 && Om.CurrentRevision == 2);
         return from;
     }
 
@@ -136,21 +131,21 @@ public class OnlineTests : IDisposable
         MatchState s = World.Model.State;
         Region to = World.Model.Map.regions.First(r => from.neighbors.Contains(r.id) && World.Model.Team(s.owners[r.id]) != World.Model.Team(0));
         Click("SALDIRIYA GEÇ");
-        Until(() => s.phase == Phase.Attack);
-        TapRegion(from.id);
-        TapRegion(to.id);
+        game.Until(() => s.phase == Phase.Attack);
+        game.TapRegion(from.id);
+        game.TapRegion(to.id);
         Click("ZAR AT");
-        Until(() => LastMove.Contains(from.name + " → " + to.name));
+        game.Until(() => LastMove.Contains(from.name + " → " + to.name));
         return to;
     }
 
     // ---- players in other processes ----
 
-    Player Start(string name, bool session = false, params string[] args)
+    Player Start(string name, bool session = false)
     {
         var env = new Dictionary<string, string> { ["DUNYAKLASIK_UPDATE_HOST"] = ManifestServer.BaseUrl };
         if (session) env["DUNYAKLASIK_CLOUD_PROJECT_ID"] = "bralemex-tests";
-        var player = new Player(Path.Combine(root, name), env, args);
+        var player = new Player(Path.Combine(root, name), env);
         players.Add(player);
         return player;
     }
@@ -168,20 +163,28 @@ public class OnlineTests : IDisposable
         return player;
     }
 
+    // A client ("Can") joins the room by its code and says it is ready; the host starts the match.
+    Player StartWithClient(string code, bool lan, bool session = false)
+    {
+        Player client = Join("Can", code, lan, session);
+        game.Until(() => Seat(1).isConnected && Seat(1).playerName == "Can");
+        client.When("\"HAZIRIM\"", "click HAZIRIM");
+        game.Until(() => Om.HostCanStartMatch());
+        Click("MAÇI BAŞLAT");
+        game.Until(() => Om.MatchStarted && World.screenState == ScreenState.Gameplay);
+        return client;
+    }
+
     /// <summary>A DunyaKlasik.exe process (its own -profile) fed typed commands; its output is kept.</summary>
     sealed class Player : IDisposable
     {
         readonly Process process;
         readonly StringBuilder output = new StringBuilder();
 
-        public Player(string profile, Dictionary<string, string> env, string[] args)
+        public Player(string profile, Dictionary<string, string> env)
         {
             Directory.CreateDirectory(profile);
-            var psi = new ProcessStartInfo("mono") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, WorkingDirectory = Install.GameDir };
-            psi.ArgumentList.Add(PlayerExe);
-            psi.ArgumentList.Add("-profile");
-            psi.ArgumentList.Add(profile);
-            foreach (string arg in args) psi.ArgumentList.Add(arg);
+            var psi = Install.StartInfo(PlayerExe, ["-profile", profile]);
             foreach (var pair in env) psi.Environment[pair.Key] = pair.Value;
             process = Process.Start(psi);
             process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
@@ -205,7 +208,7 @@ public class OnlineTests : IDisposable
         public bool Shows(string lineEnd, bool orDisabled = false) =>
             ShowsLine(l => l.EndsWith(lineEnd) || orDisabled && l.EndsWith(lineEnd + " [disabled]"));
 
-        public bool ShowsLine(Func<string, bool> match, float seconds = 20f)
+        public bool ShowsLine(Func<string, bool> match)
         {
             int from = Output.Length;
             float next = 0f;
@@ -213,7 +216,7 @@ public class OnlineTests : IDisposable
             {
                 if (Time.realtimeSinceStartup >= next) { Do("screen"); next = Time.realtimeSinceStartup + 0.4f; }
                 return Output.Substring(from).Split('\n').Any(l => match(l.TrimEnd()));
-            }, seconds);
+            }, 20f);
         }
 
         // Sends the commands once the screen shows the line.
@@ -240,12 +243,7 @@ public class OnlineTests : IDisposable
         string code = HostRoom(port);
         Assert.Equal("RK" + port, code);
 
-        Player client = Join("Can", code, lan: true);
-        Until(() => Seat(1).isConnected && Seat(1).playerName == "Can");
-        client.When("\"HAZIRIM\"", "click HAZIRIM");
-        Until(() => Om.HostCanStartMatch());
-        Click("MAÇI BAŞLAT");
-        Until(() => Om.MatchStarted && World.screenState == ScreenState.Gameplay);
+        Player client = StartWithClient(code, lan: true);
         Assert.True(client.Shows("\"Tur 1 · Elif\""));
 
         Region from = HostPlaces();
@@ -262,20 +260,16 @@ public class OnlineTests : IDisposable
     public void Reconnect_ClientStoppedAndStartedAgainWithin60s_ResumesFromMainMenuIntoItsSeat()
     {
         string code = HostRoom(FreeLanPort());
-        Player client = Join("Can", code, lan: true);
-        client.When("\"HAZIRIM\"", "click HAZIRIM");
-        Until(() => Om.HostCanStartMatch());
-        Click("MAÇI BAŞLAT");
-        Until(() => Om.MatchStarted);
+        Player client = StartWithClient(code, lan: true);
         Assert.True(client.Shows("\"Tur 1 · Elif\""));
 
         client.Kill();
-        Until(() => !Seat(1).isConnected);
+        game.Until(() => !Seat(1).isConnected);
         Assert.Contains("Can bağlantısı koptu!", game.Screen);
 
         Player again = Start("Can");
         again.When("\"Çevrimiçi maçına dön\"", "click Çevrimiçi maçına dön");
-        Until(() => Seat(1).isConnected && Om.ActiveDisconnect == null);
+        game.Until(() => Seat(1).isConnected && Om.ActiveDisconnect == null);
         Assert.True(again.Shows("\"Tur 1 · Elif\""));
         Assert.DoesNotContain("bağlantısı koptu", game.Screen);
     }
@@ -288,12 +282,7 @@ public class OnlineTests : IDisposable
         Assert.Matches("^[A-Z0-9]{6}$", code);
         Assert.True(Om.IsRelaySession);
 
-        Player client = Join("Can", code, lan: false, session: true);
-        Until(() => Seat(1).isConnected);
-        client.When("\"HAZIRIM\"", "click HAZIRIM");
-        Until(() => Om.HostCanStartMatch());
-        Click("MAÇI BAŞLAT");
-        Until(() => Om.MatchStarted);
+        Player client = StartWithClient(code, lan: false, session: true);
         HostAttacks(HostPlaces());
         Assert.True(client.Shows("\"" + LastMove + "\"", orDisabled: true), client.Output);
     }
@@ -304,7 +293,7 @@ public class OnlineTests : IDisposable
         HostRoom(FreeLanPort(), "1v1", "Takım B");
         Om.BotTurnStepDelay = Om.BotTurnBattleDelay = 0.05f;
         Click("MAÇI BAŞLAT");
-        Until(() => Om.MatchStarted && World.Model.State.player == 1);
+        game.Until(() => Om.MatchStarted && World.Model.State.player == 1);
 
         int defended = 0;
         while (World.Model.State.player == 1 && defended < 40)
@@ -325,9 +314,7 @@ public class OnlineTests : IDisposable
     public void ConnectionForm_RefusesEmptyName_EmptyShortOrNonAlphanumericCodes_AndSessionRoomWithoutCloudProject()
     {
         OpenOnlineForm();
-        Match name = Regex.Match(game.Screen, @"TextField \((\d+),(\d+) 592x60\) ""Elif""");
-        string tapName = "tap " + (int.Parse(name.Groups[1].Value) + 10) + " " + (int.Parse(name.Groups[2].Value) + 10);
-        game.Do(tapName);
+        string tapName = game.TapInside(@"TextField \((\d+),(\d+) 592x60\) ""Elif""", 10).Tap;
         for (int i = 0; i < 4; i++) game.Do("key Backspace");
         Click("ODAYI OLUŞTUR");
         Assert.Equal(ScreenState.OnlineLobby, World.screenState);
@@ -338,9 +325,7 @@ public class OnlineTests : IDisposable
         Click("Koda katıl");
         Click("ODAYA KATIL");
         Assert.Contains("\"Arkadaşının paylaştığı kodu yaz.\"", game.Screen);
-        Match code = Regex.Match(game.Screen, @"TextField \((\d+),(\d+) 456x64\)");
-        string tapCode = "tap " + (int.Parse(code.Groups[1].Value) + 10) + " " + (int.Parse(code.Groups[2].Value) + 10);
-        game.Do(tapCode);
+        (Match code, string tapCode) = game.TapInside(@"TextField \((\d+),(\d+) 456x64\)", 10);
         game.Do("type ab 12");
         Click("ODAYA KATIL");
         Assert.Contains("TextField (" + code.Groups[1].Value + "," + code.Groups[2].Value + " 456x64) \"AB12\"", game.Screen);
@@ -348,7 +333,7 @@ public class OnlineTests : IDisposable
         game.Do(tapCode);
         game.Do("type #-");
         Click("ODAYA KATIL");
-        Until(() => game.Screen.Contains("\"Girilen oda kodu geçersiz: Kod yalnızca harf ve rakamlardan oluşmalıdır.\""));
+        game.Until(() => game.Screen.Contains("\"Girilen oda kodu geçersiz: Kod yalnızca harf ve rakamlardan oluşmalıdır.\""));
         Assert.True(Om == null || !Om.IsConnected);
 
         // A session room needs the cloud project setting.
@@ -356,7 +341,7 @@ public class OnlineTests : IDisposable
         Click("Oda kur");
         Click("ODAYI OLUŞTUR");
         Click("ODAYI OLUŞTUR");
-        Until(() => game.Screen.Contains("\"Bulut sunucusuna erişilemedi: Unity Cloud Proje Kimliği tanımlanmamış."));
+        game.Until(() => game.Screen.Contains("\"Bulut sunucusuna erişilemedi: Unity Cloud Proje Kimliği tanımlanmamış."));
         Assert.False(Om.IsConnected);
     }
 
@@ -394,16 +379,16 @@ public class OnlineTests : IDisposable
         }
 
         Client(4, "Eski");
-        Until(() => answers.Count == 1);
+        game.Until(() => answers.Count == 1);
         Client(5, "Can");
-        Until(() => answers.Count == 2 && Seat(1).isConnected);
+        game.Until(() => answers.Count == 2 && Seat(1).isConnected);
         Client(5, "Zeynep");
-        Until(() => answers.Count == 3);
+        game.Until(() => answers.Count == 3);
         Om.HostToggleSlotReady(1);
         Click("MAÇI BAŞLAT");
-        Until(() => Om.MatchStarted);
+        game.Until(() => Om.MatchStarted);
         Client(5, "Geç");
-        Until(() => answers.Count == 4);
+        game.Until(() => answers.Count == 4);
 
         Assert.StartsWith("Eski:Sürüm uyuşmazlığı: Sunucu protokol sürümü (v5) ile istemci sürümü (v4) eşleşmiyor.", answers[0]);
         Assert.Equal("Can:ok", answers[1]);
@@ -416,17 +401,17 @@ public class OnlineTests : IDisposable
     {
         string code = HostRoom(FreeLanPort());
         Click("Mod: Beceri Kartları (KAPALI)");
-        Until(() => Om.CurrentLobby.config.isCombatCardPrototype);
+        game.Until(() => Om.CurrentLobby.config.isCombatCardPrototype);
         Click("Kodu kopyala");
         Assert.Equal(code, GUIUtility.systemCopyBuffer);
         Click("P1");
-        Until(() => Om.CurrentLobby.config.GetEffectiveColorIndex(0) == 1);
+        game.Until(() => Om.CurrentLobby.config.GetEffectiveColorIndex(0) == 1);
 
         Player client = Join("Can", code, lan: true);
-        Until(() => Seat(1).isConnected);
+        game.Until(() => Seat(1).isConnected);
         Assert.True(client.Shows("\"★ Beceri Kartları Denemesi (1 Odak + 1 İsabet) · 2 insan + 2 bot · 4 oyuncu · Sınırsız fetih · Sınırsız asker\""));
         client.When("\"HAZIRIM\"", "click HAZIRIM");
-        Until(() => Seat(1).isReady);
+        game.Until(() => Seat(1).isReady);
         Assert.True(client.Shows("\"HAZIR DEĞİLİM\""));
 
         // A third player finds the room full.
@@ -437,18 +422,18 @@ public class OnlineTests : IDisposable
         // The client leaves: its seat is free again.
         client.When("\"Odadan ayrıl\"", "click Odadan ayrıl");
         client.When("\"Ayrıl\"", "click Ayrıl");
-        Until(() => !Seat(1).isConnected);
+        game.Until(() => !Seat(1).isConnected);
 
         // The host takes the free seat (P3); the client joining again gets the one it left (P1).
         Click("Bu yere geç");
-        Until(() => Om.MySlotIndex == 1 && Seat(1).isHost && !Seat(0).isConnected);
+        game.Until(() => Om.MySlotIndex == 1 && Seat(1).isHost && !Seat(0).isConnected);
         Join("Can", code, lan: true, player: client);
-        Until(() => Seat(0).isConnected && Seat(0).playerName == "Can");
+        game.Until(() => Seat(0).isConnected && Seat(0).playerName == "Can");
 
         // The host ends the session: the client is back on the main menu.
         Click("Odadan ayrıl");
         Click("Ayrıl");
-        Until(() => World.screenState == ScreenState.MainMenu);
+        game.Until(() => World.screenState == ScreenState.MainMenu);
         Assert.True(client.ShowsLine(l => l.Contains("\"Oda sahibi oturumu kapattı.")), client.Output);
         Assert.True(client.Shows("\"Yeni bir sefer başlat\""));
     }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using UnityEngine;
 using Xunit;
 
 namespace BraleMex.Tests;
@@ -14,7 +13,7 @@ namespace BraleMex.Tests;
 /// </summary>
 public class RulesTests : IDisposable
 {
-    static readonly WorldMap Map = JsonUtility.FromJson<WorldMap>(Resources.Load<TextAsset>("World/Map").text);
+    static readonly WorldMap Map = MapDataTests.LoadAsAwake();
     readonly string temp = Path.Combine(Path.GetTempPath(), "bralemex-rules-" + Guid.NewGuid().ToString("N"));
 
     public void Dispose() => Install.Delete(temp);

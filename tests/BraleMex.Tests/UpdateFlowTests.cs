@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -46,7 +45,7 @@ public class UpdateFlowTests : IDisposable
         get
         {
             if (root != null) return root;
-            root = Install.LayOut("0.11.4", 26, realGame: true);
+            root = Install.LayOut(realGame: true);
             // The built game folder may hold a health.json of an earlier run there; only a fresh one counts.
             File.Delete(Path.Combine(GameFolder("0.11.4", 26), "health.json"));
             return root;
@@ -63,7 +62,7 @@ public class UpdateFlowTests : IDisposable
         string zip = Path.Combine(home, "DunyaKlasik-0.11.5.zip");
         Directory.CreateDirectory(home);
         if (!File.Exists(zip)) ZipFile.CreateFromDirectory(Install.GameDir, zip);
-        return (zip, new FileInfo(zip).Length, Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(zip))).ToLowerInvariant());
+        return (zip, new FileInfo(zip).Length, Install.Sha256(zip));
     }
 
     /// <summary>A manifest offering 0.11.5 build 27 for Windows: the package link, size and hash as given.</summary>
@@ -72,21 +71,26 @@ public class UpdateFlowTests : IDisposable
         + "\"windows\":{\"surum\":\"0.11.5\",\"buildCode\":27,\"indirmeUrl\":\"https://game-updates.example/DunyaKlasik-0.11.5.zip\","
         + "\"paketUrl\":\"" + packageUrl + "\",\"paketSha256\":\"" + sha256 + "\",\"paketBoyut\":" + size + "}}";
 
+    /// <summary>Serves the built game's package at /pkg.zip and its newer manifest at /surum-0.11.5.json.</summary>
+    void ServeNewerPackage()
+    {
+        var package = GamePackage();
+        ManifestServer.Files["/pkg.zip"] = File.ReadAllBytes(package.Path);
+        ManifestServer.Files["/surum-0.11.5.json"] = Encoding.UTF8.GetBytes(NewerManifest(ManifestServer.BaseUrl + "/pkg.zip", package.Size, package.Sha256));
+    }
+
     /// <summary>Starts a program under Mono with the test's own output (not redirected, so nothing waits on the game's pipes).</summary>
     static int RunDetached(string exe, params string[] args)
     {
-        var psi = new ProcessStartInfo("mono") { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(exe) };
-        psi.ArgumentList.Add(exe);
-        foreach (string arg in args) psi.ArgumentList.Add(arg);
-        using var process = Process.Start(psi);
+        using var process = Process.Start(Install.StartInfo(exe, args, redirect: false));
         Assert.True(process.WaitForExit(30000), Path.GetFileName(exe) + " still running");
         return process.ExitCode;
     }
 
-    static string WaitForFile(string path, int timeoutMs = 20000)
+    static string WaitForFile(string path)
     {
         var watch = Stopwatch.StartNew();
-        while (watch.ElapsedMilliseconds < timeoutMs)
+        while (watch.ElapsedMilliseconds < 20000)
         {
             try { if (File.Exists(path) && File.ReadAllText(path).Contains("}")) return File.ReadAllText(path); } catch (IOException) { }
             Thread.Sleep(100);
@@ -106,11 +110,11 @@ public class UpdateFlowTests : IDisposable
         session.Do("click Ayarlar");
         ManifestServer.Manifest = NewerManifest(ManifestServer.BaseUrl + "/pkg.zip", size, sha256);
         session.Do("click Sürümü Denetle");
-        Assert.True(session.RunUntil(() => session.Screen.Contains("İndir ve Kur")), session.Screen);
+        session.Until(() => session.Screen.Contains("İndir ve Kur"));
 
         session.Do("click Windows Güncellemesini İndir ve Kur");
 
-        Assert.True(session.RunUntil(() => session.Screen.Contains("Güncelleme Başarısız")), session.Screen);
+        session.Until(() => session.Screen.Contains("Güncelleme Başarısız"));
         return session;
     }
 
@@ -159,9 +163,7 @@ public class UpdateFlowTests : IDisposable
     [Fact]
     public void QaInAppUpdate_DownloadsAndHandsOverToTheUpdater_WhichRollsBackTheBuildReportingAnotherVersion()
     {
-        var package = GamePackage();
-        ManifestServer.Files["/pkg.zip"] = File.ReadAllBytes(package.Path);
-        ManifestServer.Files["/surum-0.11.5.json"] = Encoding.UTF8.GetBytes(NewerManifest(ManifestServer.BaseUrl + "/pkg.zip", package.Size, package.Sha256));
+        ServeNewerPackage();
 
         var run = Install.Run(Path.Combine(GameFolder("0.11.4", 26), "DunyaKlasik.exe"),
             ["-batchmode", "-profile", Path.Combine(home, "profile"), "-qaInAppUpdate", "-qaManifestUrl", ManifestServer.BaseUrl + "/surum-0.11.5.json"]);
@@ -182,9 +184,7 @@ public class UpdateFlowTests : IDisposable
     [Fact]
     public void QaInAppUpdateNegativeHelper_NoUpdaterBesideTheGame_StaysAliveAndWritesItsProof()
     {
-        var package = GamePackage();
-        ManifestServer.Files["/pkg.zip"] = File.ReadAllBytes(package.Path);
-        ManifestServer.Files["/surum-0.11.5.json"] = Encoding.UTF8.GetBytes(NewerManifest(ManifestServer.BaseUrl + "/pkg.zip", package.Size, package.Sha256));
+        ServeNewerPackage();
         string game = Path.Combine(home, "game");
         Install.WriteGameFolder(game, realGame: true);
         File.Delete(Path.Combine(game, "qa_helper_missing_proof.json"));
@@ -205,17 +205,17 @@ public class UpdateFlowTests : IDisposable
         session.Do("click Ayarlar");
 
         session.Do("click Sürümü Denetle");
-        Assert.True(session.RunUntil(() => session.Screen.Contains("Oyununuz En Güncel Sürümde!")), session.Screen);
+        session.Until(() => session.Screen.Contains("Oyununuz En Güncel Sürümde!"));
         session.Do("click Tamam");
 
         ManifestServer.Manifest = null;
         session.Do("click Sürümü denetle");
-        Assert.True(session.RunUntil(() => session.Screen.Contains("Güncelleme Kontrol Edilemedi")), session.Screen);
+        session.Until(() => session.Screen.Contains("Güncelleme Kontrol Edilemedi"));
         Assert.Contains("Sunucuya bağlanılamadı (HTTP/1.1 404", session.Screen);
 
         ManifestServer.Manifest = NewerManifest("http://127.0.0.1:1/pkg.zip", 1, "00");
         session.Do("click Tekrar Dene");
-        Assert.True(session.RunUntil(() => session.Screen.Contains("Yeni Sürüm: v0.11.5 (Derleme 27)")), session.Screen);
+        session.Until(() => session.Screen.Contains("Yeni Sürüm: v0.11.5 (Derleme 27)"));
         Assert.Contains("\"Windows Güncellemesini İndir ve Kur\"", session.Screen);
     }
 
@@ -249,7 +249,7 @@ public class UpdateFlowTests : IDisposable
         try
         {
             using var session = new GameSession();
-            Assert.True(session.RunUntil(() => session.Screen.Contains("Bildirimleri Aç")), session.Screen);
+            session.Until(() => session.Screen.Contains("Bildirimleri Aç"));
             session.Do("click Şimdi Değil");
             Assert.Equal(1, PlayerPrefs.GetInt(UpdateNotificationService.PrefKeyPrompted, 0));
 
@@ -285,7 +285,7 @@ public class UpdateFlowTests : IDisposable
         Assert.Equal(before, Checks());
 
         service.SimulateMessageForTest("Yeni sürüm", "0.11.5", "r27", 27, "dunyaklasik");
-        Assert.True(session.RunUntil(() => ManifestServer.Requests == before + 1));
+        session.Until(() => ManifestServer.Requests == before + 1);
 
         service.SimulateMessageForTest("Yeni sürüm", "0.11.5", "r27", 27, "dunyaklasik");
         Assert.Equal(before + 1, Checks());

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.IO.Compression;
-using System.Security.Cryptography;
 using Xunit;
 
 namespace BraleMex.Tests;
@@ -9,7 +8,7 @@ namespace BraleMex.Tests;
 /// <summary>The updater's install jobs (jobs.md A), run under Mono with --silent and --no-launch on a temp install.</summary>
 public class UpdaterTests : IDisposable
 {
-    readonly string root = Install.LayOut("0.11.4", 26);
+    readonly string root = Install.LayOut();
 
     public void Dispose() => Install.Delete(root);
 
@@ -29,8 +28,6 @@ public class UpdaterTests : IDisposable
         return zip;
     }
 
-    static string Sha256(string file) => Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(file))).ToLowerInvariant();
-
     (int ExitCode, string Stdout, string Stderr) ApplyZip(string zip, string sha256) =>
         Install.Run(Install.UpdaterExe, ["--silent", "--apply-zip", zip, "--sha256", sha256, "--newVersion", "0.11.5", "--newBuild", "27", "--appRoot", root, "--no-launch"]);
 
@@ -40,7 +37,7 @@ public class UpdaterTests : IDisposable
         string zip = Zip();
         string before = File.ReadAllText(Current);
 
-        var run = ApplyZip(zip, Sha256(zip));
+        var run = ApplyZip(zip, Install.Sha256(zip));
 
         Assert.True(run.ExitCode == 0, run.Stderr);
         string installed = Install.VersionDir(root, "0.11.5", 27);
@@ -51,7 +48,7 @@ public class UpdaterTests : IDisposable
         Assert.Matches("^\\{\\s*\"version\": \"0.11.5\",\\s*\"buildCode\": 27,\\s*\"exePath\": \"versions/0.11.5-build27/DunyaKlasik.exe\"", json);
         Assert.Matches("\"lastKnownGood\": \\{\\s*\"version\": \"0.11.4\",\\s*\"buildCode\": 26,\\s*\"exePath\": \"versions/0.11.4-build26/DunyaKlasik.exe\"\\s*\\}", json);
         // The launcher now finds the new build.
-        var launcher = Install.Run(Install.LauncherExe, ["--silent", "--resolve-only", "--appRoot", root]);
+        var launcher = Install.ResolveOnly(root);
         Assert.Equal(Path.Combine(installed, "DunyaKlasik.exe"), launcher.Stdout.Trim());
     }
 
@@ -73,7 +70,7 @@ public class UpdaterTests : IDisposable
     {
         string zip = Zip("../../escaped.txt");
 
-        var run = ApplyZip(zip, Sha256(zip));
+        var run = ApplyZip(zip, Install.Sha256(zip));
 
         Assert.Equal(4, run.ExitCode);
         string installed = Install.VersionDir(root, "0.11.5", 27);

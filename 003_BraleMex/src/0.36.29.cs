@@ -384,10 +384,12 @@ namespace BraleMex
             }
             Bounds bounds = mesh.GetComponent<Renderer>().bounds;
             float width = Mathf.Max(bounds.size.x, Mathf.Max(bounds.size.y, bounds.size.z));
-            // Recentres the model on the pivot so rotations turn the die around its own centre.
-            instance.transform.position += pivot.position - bounds.center;
             // Orthographic +/-1 is the cube's face diameter, not its diagonal corner radius.
-            instance.transform.localScale *= 2f / width;
+            float scale = 2f / width;
+            instance.transform.localScale *= scale;
+            // Recentres the model on the pivot so rotations turn the die around its own centre.
+            Vector3 origin = instance.transform.position;
+            instance.transform.position += pivot.position - (origin + (bounds.center - origin) * scale);
             RenderTexture target = new RenderTexture(256, 256, 16, RenderTextureFormat.ARGB32)
             { hideFlags = HideFlags.HideAndDontSave, antiAliasing = 2 };
             target.Create();

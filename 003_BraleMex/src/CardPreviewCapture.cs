@@ -67,7 +67,8 @@ namespace BraleMex
             }
             // GetDirectoryName returns an empty string for a bare file name, and CreateDirectory
             // throws on that.
-            Directory.CreateDirectory(Path.GetDirectoryName(arguments[proof + 1]));
+            var folder = Path.GetDirectoryName(arguments[proof + 1]);
+            if (!string.IsNullOrEmpty(folder)) { Directory.CreateDirectory(folder); }
             ScreenCapture.CaptureScreenshot(arguments[proof + 1]);
             // CaptureScreenshot writes asynchronously, so the delay gives the file time to be
             // written before quitting.

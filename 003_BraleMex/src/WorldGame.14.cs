@@ -115,14 +115,11 @@ namespace BraleMex
                 Save();
                 Debug.Log("WORLD_QA_NORMAL_MOVE_SUCCESS turn="+model.State.turn+" player="+model.State.player+" reserve="+model.State.reserve+" troops27="+model.State.troops[27]+" p1="+model.State.player1Name+" p2="+model.State.player2Name);
                 if (proofStatePath != null) {
-                    // GetDirectoryName returns an empty string for a bare file name, and
-                    // CreateDirectory rejects an empty string. That makes a directory part in the
-                    // proof path required here.
-                    System.IO.Directory.CreateDirectory(Path.GetDirectoryName(proofStatePath));
+                    System.IO.Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(proofStatePath)));
                     File.WriteAllText(proofStatePath, JsonUtility.ToJson(model.State,true));
                 }
                 if (proofPath != null) {
-                    System.IO.Directory.CreateDirectory(Path.GetDirectoryName(proofPath));
+                    System.IO.Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(proofPath)));
                     // The capture must wait for end of frame so the rendered frame shows the
                     // current state. The realtime wait afterwards gives the screenshot file time
                     // to be written before Quit ends the process.
@@ -147,11 +144,11 @@ namespace BraleMex
                     +" p1="+model.State.player1Name+" p2="+model.State.player2Name
                     +" redCards="+model.State.redCards.Count+" blueCards="+model.State.blueCards.Count);
                 if (proofStatePath != null) {
-                    System.IO.Directory.CreateDirectory(Path.GetDirectoryName(proofStatePath));
+                    System.IO.Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(proofStatePath)));
                     File.WriteAllText(proofStatePath, JsonUtility.ToJson(model.State,true));
                 }
                 if (proofPath != null) {
-                    System.IO.Directory.CreateDirectory(Path.GetDirectoryName(proofPath));
+                    System.IO.Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(proofPath)));
                     yield return new WaitForEndOfFrame();
                     ScreenCapture.CaptureScreenshot(proofPath);
                     yield return new WaitForSecondsRealtime(0.3f);
@@ -179,11 +176,11 @@ namespace BraleMex
                 CompleteCaptureAdvance(amount);
                 Debug.Log("WORLD_QA_ADVANCE_SUCCESS source="+model.State.advanceSource+" target="+model.State.advanceTarget+" troopsSrc="+model.State.troops[src]+" troopsTgt="+model.State.troops[tgt]+" ownerTgt="+model.State.owners[tgt]+" currentTarget="+target);
                 if (proofStatePath != null) {
-                    System.IO.Directory.CreateDirectory(Path.GetDirectoryName(proofStatePath));
+                    System.IO.Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(proofStatePath)));
                     File.WriteAllText(proofStatePath, JsonUtility.ToJson(model.State,true));
                 }
                 if (proofPath != null) {
-                    System.IO.Directory.CreateDirectory(Path.GetDirectoryName(proofPath));
+                    System.IO.Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(proofPath)));
                     yield return new WaitForEndOfFrame();
                     ScreenCapture.CaptureScreenshot(proofPath);
                     yield return new WaitForSecondsRealtime(0.3f);
@@ -505,7 +502,7 @@ namespace BraleMex
                 bool allStepsVerified = step1 && step2 && attackOk && step3 && step3b && step4 && step4b && step5 && step6 && step7 && step8 && step9a && step9b && step9c;
                 // Write verified state JSON for proof bundle
                 if (proofStatePath != null) {
-                    System.IO.Directory.CreateDirectory(Path.GetDirectoryName(proofStatePath));
+                    System.IO.Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(proofStatePath)));
                     // The JSON is built by hand. The player names are inserted without escaping,
                     // so a quote or backslash in a name would produce invalid JSON.
                     string qaStateJson = "{\n" +
@@ -561,7 +558,7 @@ namespace BraleMex
 
                 // Write proof screenshot
                 if (proofPath != null) {
-                    System.IO.Directory.CreateDirectory(Path.GetDirectoryName(proofPath));
+                    System.IO.Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(proofPath)));
                     yield return new WaitForEndOfFrame();
                     ScreenCapture.CaptureScreenshot(proofPath);
                     yield return new WaitForSecondsRealtime(0.3f);
@@ -600,7 +597,7 @@ namespace BraleMex
                 if(model.State.winner>=0) modal="victory";
                 Debug.Log("WORLD_QA_FULL_MATCH_DONE winner="+model.State.winner+" turns="+model.State.turn+" battles="+totalBattles+" captures="+totalCaptures+" trades="+totalTrades+" modal="+modal);
                 if (proofPath != null) {
-                    System.IO.Directory.CreateDirectory(Path.GetDirectoryName(proofPath));
+                    System.IO.Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(proofPath)));
                     yield return new WaitForEndOfFrame();
                     ScreenCapture.CaptureScreenshot(proofPath);
                     yield return new WaitForSecondsRealtime(0.3f);
@@ -611,7 +608,7 @@ namespace BraleMex
                 modal="";
                 Debug.Log("WORLD_QA_FULL_MATCH_RESET_OK screenState="+screenState+" modal="+modal);
                 if (proofStatePath != null) {
-                    System.IO.Directory.CreateDirectory(Path.GetDirectoryName(proofStatePath));
+                    System.IO.Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(proofStatePath)));
                     string jsonState = "{\n" +
                         "  \"winner\": " + model.State.winner + ",\n" +
                         "  \"winnerName\": \"" + (model.State.winner == 0 ? model.State.player1Name : model.State.player2Name) + "\",\n" +
@@ -639,7 +636,7 @@ namespace BraleMex
                 yield return new WaitForEndOfFrame();
                 if (proofPath != null)
                 {
-                    System.IO.Directory.CreateDirectory(Path.GetDirectoryName(proofPath));
+                    System.IO.Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(proofPath)));
                     ScreenCapture.CaptureScreenshot(proofPath);
                     yield return new WaitForSecondsRealtime(0.3f);
                 }
@@ -660,7 +657,7 @@ namespace BraleMex
                 yield return new WaitForEndOfFrame();
                 if (proofPath != null)
                 {
-                    System.IO.Directory.CreateDirectory(Path.GetDirectoryName(proofPath));
+                    System.IO.Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(proofPath)));
                     ScreenCapture.CaptureScreenshot(proofPath);
                     yield return new WaitForSecondsRealtime(0.3f);
                 }
@@ -677,12 +674,12 @@ namespace BraleMex
                 if (!Run3v3Workflow(out modelStateJson)) yield break;
                 if (proofStatePath != null && modelStateJson != null)
                 {
-                    System.IO.Directory.CreateDirectory(Path.GetDirectoryName(proofStatePath));
+                    System.IO.Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(proofStatePath)));
                     File.WriteAllText(proofStatePath, modelStateJson);
                 }
                 if (proofPath != null)
                 {
-                    System.IO.Directory.CreateDirectory(Path.GetDirectoryName(proofPath));
+                    System.IO.Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(proofPath)));
                     yield return new WaitForEndOfFrame();
                     ScreenCapture.CaptureScreenshot(proofPath);
                     yield return new WaitForSecondsRealtime(0.3f);

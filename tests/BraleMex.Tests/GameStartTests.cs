@@ -52,12 +52,19 @@ public class GameStartTests : IDisposable
     [Fact]
     public void Preview_MenuPreviewWithProof_WritesPngAndExits0()
     {
+        string exe = GameCopy();
         string proof = Path.Combine(temp, "proof", "menu.png");
 
-        var run = Install.Run(GameCopy(), ["-menuPreview", "-proof", proof, "-profile", Profile()]);
+        var run = Install.Run(exe, ["-menuPreview", "-proof", proof, "-profile", Profile()]);
 
         Assert.Equal(0, run.ExitCode);
         Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(proof).Take(4).ToArray());
+
+        // A bare file name is written in the working directory, the game's folder.
+        run = Install.Run(exe, ["-menuPreview", "-proof", "bare.png", "-profile", Profile()], 30000);
+
+        Assert.Equal(0, run.ExitCode);
+        Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(exe), "bare.png")));
     }
 
     [Fact]

@@ -548,9 +548,12 @@ namespace BraleMex
                         // 0.1 toward white.
                         if (t > 0.6f && depth < 4.0f)
                         {
-                            fillColor = Color.Lerp(fillColor, Color.white, (t - 0.6f) * 0.25f);
+                            pixels[y * w + x] = Color.Lerp(fillColor, Color.white, (t - 0.6f) * 0.25f);
                         }
-                        pixels[y * w + x] = fillColor;
+                        else
+                        {
+                            pixels[y * w + x] = fillColor;
+                        }
                     }
                 }
             }

@@ -104,10 +104,9 @@ namespace BraleMex
             t1TrSt.normal.textColor = GameplayLayout.TextSecondary;
             AtlasGraphics.Label(b5, t1Owned + " / 42", t1TrSt);
 
-            // Outside team mode, a two-player match lists both players 0 and 1 under the left
-            // card, so player 1 also appears in the right card. With three or more players only
-            // player 0 is listed here.
-            int[] team1Players = model.IsTeamMode ? Enumerable.Range(0, model.PlayerCount).Where(p => model.Team(p) == 0).ToArray() : (model.PlayerCount == 2 ? new int[] { 0, 1 } : new int[] { 0 });
+            // Outside team mode only player 0 is listed under the left card; in a two-player
+            // match player 1 appears in the right card.
+            int[] team1Players = model.IsTeamMode ? Enumerable.Range(0, model.PlayerCount).Where(p => model.Team(p) == 0).ToArray() : new int[] { 0 };
             // At most three chips are drawn per side; team members beyond the third are not shown.
             // Slots without a player are skipped, so the chip rects stay fixed by slot index.
             for (int ci = 0; ci < 3; ci++)

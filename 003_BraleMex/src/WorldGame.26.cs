@@ -531,6 +531,12 @@ public partial class WorldGame:MonoBehaviour{
                     battleResultUntil = battleRevealAt + 1.2f;
                     battleFlow = BattleFlowState.Result;
                 }
+                else if(model.State.winner >= 0)
+                {
+                    if (lastFeedback != null) lastFeedback.started = Time.unscaledTime;
+                    PlayCue(GameCue.Victory);
+                    modal = "victory";
+                }
                 else
                 {
                     if(battle != null && battle.captured)

@@ -152,10 +152,10 @@ namespace BraleMex
         bool Button(Rect r, string text, bool enabled = true)
         {
             // Buttons ignore clicks inside the window that opens after a drag or a focus change.
-            if (Time.unscaledTime < ignoreUiClickUntil) { return false; }
+            bool ignoreClick = Time.unscaledTime < ignoreUiClickUntil;
             // enabled is combined with the current GUI.enabled, so a button never turns itself on
             // inside a disabled area, and the previous state is restored.
-            bool old = GUI.enabled; GUI.enabled = enabled && old; bool pressed = AtlasGraphics.Button(r, text, v1BtnDark != null ? v1BtnDark : button); GUI.enabled = old; return pressed;
+            bool old = GUI.enabled; GUI.enabled = enabled && old; bool pressed = AtlasGraphics.Button(r, text, v1BtnDark != null ? v1BtnDark : button); GUI.enabled = old; return pressed && !ignoreClick;
         }
 
         public void SelectRegion(int id)

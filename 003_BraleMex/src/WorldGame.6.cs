@@ -188,10 +188,9 @@ namespace BraleMex
             Rect yeniden = new Rect(startX, btnY, y1W, 50f);
             string btnText = isReconnecting ? "Bağlanılıyor…" : "Yeniden Bağlan";
             GUIStyle btnStyle = isReconnecting ? v1BtnDark : v1BtnCoral;
-            // The button is only drawn and checked once the click-guard time has passed, so a
-            // click that arrives before then is never seen; while reconnecting the button stays
-            // visible but does nothing.
-            if (Time.unscaledTime >= ignoreUiClickUntil && AtlasGraphics.Button(yeniden, btnText, btnStyle))
+            // A click is only taken once the click-guard time has passed; while reconnecting the
+            // button stays visible but does nothing.
+            if (AtlasGraphics.Button(yeniden, btnText, btnStyle) && Time.unscaledTime >= ignoreUiClickUntil)
             {
                 if (!isReconnecting)
                 {
@@ -201,7 +200,7 @@ namespace BraleMex
             }
 
             Rect cik = new Rect(startX + y1W + 20f, btnY, y2W, 50f);
-            if (Time.unscaledTime >= ignoreUiClickUntil && AtlasGraphics.Button(cik, "Odadan Ayrıl", v1BtnDark))
+            if (AtlasGraphics.Button(cik, "Odadan Ayrıl", v1BtnDark) && Time.unscaledTime >= ignoreUiClickUntil)
             {
                 PlayCue(GameCue.Select);
                 // Bumping the attempt id first lets any reconnect work still in flight see that it

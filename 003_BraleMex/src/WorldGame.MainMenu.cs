@@ -287,9 +287,9 @@ namespace BraleMex
 
         bool DrawV1MenuCard(Rect r, string title, string subtitle, GUIStyle bgStyle, Font titleFont, int titleSize, FontStyle titleStyle, Color titleColor, Font subFont, int subSize, FontStyle subStyle, Color subColor, string rightIcon = null, bool enabled = true)
         {
-            // While the post-transition ignore window is active, the card is not drawn at all and
-            // reports no click. It is not just made unclickable.
-            if (Time.unscaledTime < ignoreUiClickUntil) return false;
+            // While the post-transition ignore window is active, the card is drawn but reports no
+            // click.
+            bool ignoreClick = Time.unscaledTime < ignoreUiClickUntil;
             bool oldEnabled = GUI.enabled;
             // The card is enabled only if the caller asks for it and the surrounding GUI was
             // already enabled. The outer value is restored at the end.
@@ -349,18 +349,18 @@ namespace BraleMex
             }
 
             GUI.enabled = oldEnabled;
-            return clicked;
+            return clicked && !ignoreClick;
         }
 
         bool DrawV1ButtonCustom(Rect r, string title, string subtitle, Texture2D icon, GUIStyle style, bool enabled = true)
         {
-            // During the ignore window nothing is drawn and false is returned, the same as in
+            // During the ignore window the button is drawn and false is returned, the same as in
             // DrawV1MenuCard.
-            if (Time.unscaledTime < ignoreUiClickUntil) return false;
+            bool ignoreClick = Time.unscaledTime < ignoreUiClickUntil;
             bool oldEnabled = GUI.enabled;
             GUI.enabled = enabled && oldEnabled;
-            // This holds the return value of AtlasGraphics.Button, and that value is what the
-            // method returns.
+            // This holds the return value of AtlasGraphics.Button, and outside the ignore window
+            // that value is what the method returns.
             bool hovered = AtlasGraphics.Button(r, GUIContent.none, style);
 
             // The icon is a square 52% of the button height, vertically centred. For a button 80
@@ -417,7 +417,7 @@ namespace BraleMex
             // The caller's GUI.enabled is restored, so a disabled button does not leak its
             // disabled state into later controls.
             GUI.enabled = oldEnabled;
-            return hovered;
+            return hovered && !ignoreClick;
         }
 
         // ─────────────────────────────────────────────────────────────

@@ -44,8 +44,8 @@ void DrawFeedback(Rect view,float scale,Rect area){if(Event.current.type!=EventT
             // callback changes the phase.
             if (Button(new Rect(190, 196, 164, 58), s.phase == Phase.Draft ? "Saldırıya geç" : s.phase == Phase.Attack ? "Takviyeye geç" : s.phase == Phase.Fortify ? "Turu bitir" : "Maç bitti", s.winner < 0 && (s.phase != Phase.Draft || (s.reserve == 0 && !model.MustTrade)))) { bool end = s.phase == Phase.Fortify; if (Action(()=>{if(end)model.EndTurn();else model.NextPhase();})){ selected = target = -1; if(end){ PlayCue(GameCue.Turn); aiAttacks=0; nextAiTime=Time.unscaledTime+.7f; if(!model.IsBot(s.player)&&(model.IsTeamMode||!s.computerOpponent))modal="handoff"; }}}
             // The scroll content is 650 tall when a region is selected and 120 otherwise. Index 0
-            // counts as no selection here, while the branch below tests only for a negative index.
-            scroll = GUI.BeginScrollView(new Rect(8, 270, 354, area.height - 278), scroll, new Rect(0, 0, 330, selected > 0 ? 650 : 120));
+            // counts as a selection here, matching the branch below, which tests for a negative index.
+            scroll = GUI.BeginScrollView(new Rect(8, 270, 354, area.height - 278), scroll, new Rect(0, 0, 330, selected >= 0 ? 650 : 120));
             if (selected < 0) AtlasGraphics.Label(new Rect(10, 10, 310, 100), "Haritadan kendi rengindeki bir bölgeyi seç.", label);
             else {
                 Region r = model.Region(selected); AtlasGraphics.Label(new Rect(10, 8, 310, 75), r.name, heading); AtlasGraphics.Label(new Rect(10, 88, 310, 60), Player(s.owners[selected]) + " · " + s.troops[selected] + " asker", label);

@@ -351,13 +351,13 @@ public partial class WorldGame : MonoBehaviour
             AtlasGraphics.Label(new Rect(meter.xMax - 196f, meter.y + 4f, 178f, 38f), timeLeft + " sn", AtlasText(fontSize, true, TextAnchor.MiddleRight));
             Rect bar = new Rect(meter.x + 24f, meter.y + 50f, meter.width - 48f, 36f);
             Fill(bar, V1Theme.BrassEdge);
-            float goldHalfWidth, greenHalfWidth, bronzeHalfWidth;
-            CombatSkillConfig.GetHalfWidths(effectiveZoneMultiplier, out goldHalfWidth, out greenHalfWidth, out bronzeHalfWidth);
+            float centerHalfWidth, innerHalfWidth, outerHalfWidth;
+            CombatSkillConfig.GetHalfWidths(effectiveZoneMultiplier, out centerHalfWidth, out innerHalfWidth, out outerHalfWidth);
             // The zones are drawn from widest to narrowest so each inner zone paints over the
             // outer one. Half widths are fractions of the bar width centred on the middle.
-            Fill(new Rect(bar.center.x - bronzeHalfWidth * bar.width, bar.y, bronzeHalfWidth * 2f * bar.width, bar.height), new Color32(104, 170, 110, 255));
-            Fill(new Rect(bar.center.x - greenHalfWidth * bar.width, bar.y, greenHalfWidth * 2f * bar.width, bar.height), new Color32(208, 194, 35, 255));
-            Fill(new Rect(bar.center.x - goldHalfWidth * bar.width, bar.y, goldHalfWidth * 2f * bar.width, bar.height), V1Theme.TextPrimary);
+            Fill(new Rect(bar.center.x - outerHalfWidth * bar.width, bar.y, outerHalfWidth * 2f * bar.width, bar.height), new Color32(104, 170, 110, 255));
+            Fill(new Rect(bar.center.x - innerHalfWidth * bar.width, bar.y, innerHalfWidth * 2f * bar.width, bar.height), new Color32(208, 194, 35, 255));
+            Fill(new Rect(bar.center.x - centerHalfWidth * bar.width, bar.y, centerHalfWidth * 2f * bar.width, bar.height), V1Theme.TextPrimary);
             // The meter value from 0 to 1 maps straight onto the bar, so 0.5 puts the needle at
             // the centre.
             float needleX = bar.x + timingMeterValue * bar.width;

@@ -203,13 +203,13 @@ public partial class WorldGame : MonoBehaviour
     {
         // colWidth leaves three pads (3 × 28 = 84) for two columns. Example: a width of 1200 gives
         // 558 per column.
-        float width = atlasModalSize.x, height = atlasModalSize.y, pad = 28f; float colWidth = (width - 84f) / 2f; int ms = IsMobilePlatform ? 28 : 25;
+        float width = atlasModalSize.x, height = atlasModalSize.y, pad = 28f; float colWidth = (width - 84f) / 2f; int baseFontSize = IsMobilePlatform ? 28 : 25;
         int winner = model.State.winner; string heading = victory ? (model.IsTeamMode ? model.TeamName(winner) : model.PlayerName(winner)) + " kazandı" : "Cephelerin durumu";
         AtlasIcon(new Rect(pad, 20, 100, 100), victory ? "trophy" : "globe", victory ? BattleLayout.SkillBonusGold : AtlasAccent);
-        var eyebrow = AtlasText(ms - 2, true, TextAnchor.MiddleLeft); eyebrow.normal.textColor = AtlasAccent;
+        var eyebrow = AtlasText(baseFontSize - 2, true, TextAnchor.MiddleLeft); eyebrow.normal.textColor = AtlasAccent;
         AtlasGraphics.Label(new Rect(152, 14, width - 180, 40), victory ? "SEFER TAMAMLANDI" : "MAÇ RAPORU", eyebrow);
-        AtlasGraphics.Label(new Rect(150, 54, width - 178, 74), heading, AtlasText(ms + 29, true, TextAnchor.MiddleLeft));
-        AtlasGraphics.Label(new Rect(pad, 142, width - pad * 2, 56), "Tur " + model.State.turn + "  ·  " + model.PlayerCount + " oyuncu  ·  " + model.Map.regions.Length + " bölge", AtlasText(ms, false, TextAnchor.MiddleLeft));
+        AtlasGraphics.Label(new Rect(150, 54, width - 178, 74), heading, AtlasText(baseFontSize + 29, true, TextAnchor.MiddleLeft));
+        AtlasGraphics.Label(new Rect(pad, 142, width - pad * 2, 56), "Tur " + model.State.turn + "  ·  " + model.PlayerCount + " oyuncu  ·  " + model.Map.regions.Length + " bölge", AtlasText(baseFontSize, false, TextAnchor.MiddleLeft));
         for (int team = 0; team < 2; team++)
         {
             // Only two columns are drawn. In free-for-all, column index 0 or 1 is used as a player
@@ -220,29 +220,29 @@ public partial class WorldGame : MonoBehaviour
             Fill(panel, V1Theme.CardBg); DrawRectOutline(panel, winTeam ? BattleLayout.SkillBonusGold : V1Theme.BrassEdge, winTeam ? 3 : 1);
             Fill(new Rect(panel.x, panel.y, colWidth, 5), winTeam ? BattleLayout.SkillBonusGold : AtlasAccent);
             string name = model.IsTeamMode ? model.TeamName(team) : model.PlayerName(team);
-            AtlasGraphics.Label(new Rect(panel.x + 22, panel.y + 14, colWidth - 44, 56), name, AtlasText(ms + 9, true, TextAnchor.MiddleLeft));
+            AtlasGraphics.Label(new Rect(panel.x + 22, panel.y + 14, colWidth - 44, 56), name, AtlasText(baseFontSize + 9, true, TextAnchor.MiddleLeft));
             if (winTeam) AtlasIcon(new Rect(panel.xMax - 66, panel.y + 18, 42, 42), "crown", BattleLayout.SkillBonusGold);
             string[] values = { regions.ToString(), troops.ToString(), cards.ToString() };
             string[] labels = { "BÖLGE", "ASKER", "KART" };
-            for (int i = 0; i < 3; i++) { float x = panel.x + 22 + i * (colWidth - 44) / 3f; AtlasGraphics.Label(new Rect(x, panel.y + 82, (colWidth - 44) / 3f, 62), values[i], AtlasText(ms + 25, true, TextAnchor.MiddleLeft)); AtlasGraphics.Label(new Rect(x, panel.y + 140, (colWidth - 44) / 3f, 36), labels[i], AtlasText(ms - 4, true, TextAnchor.MiddleLeft)); }
+            for (int i = 0; i < 3; i++) { float x = panel.x + 22 + i * (colWidth - 44) / 3f; AtlasGraphics.Label(new Rect(x, panel.y + 82, (colWidth - 44) / 3f, 62), values[i], AtlasText(baseFontSize + 25, true, TextAnchor.MiddleLeft)); AtlasGraphics.Label(new Rect(x, panel.y + 140, (colWidth - 44) / 3f, 36), labels[i], AtlasText(baseFontSize - 4, true, TextAnchor.MiddleLeft)); }
             Fill(new Rect(panel.x + 22, panel.y + 188, colWidth - 44, 1), V1Theme.BrassEdge);
             for (int index = 0; index < players.Length; index++)
             {
                 // Each player row is 82 px tall and starts below the stats and divider.
                 int player = players[index]; float rowY = panel.y + 208 + index * 82;
                 GUI.DrawTexture(new Rect(panel.x + 22, rowY + 10, 48, 48), AtlasGraphics.Identity(PlayerColorIndex(player)), ScaleMode.ScaleToFit, true);
-                AtlasGraphics.Label(new Rect(panel.x + 86, rowY, colWidth - 110, 38), model.PlayerName(player) + (model.IsBot(player) ? " · Bot" : ""), AtlasText(ms, true, TextAnchor.MiddleLeft));
+                AtlasGraphics.Label(new Rect(panel.x + 86, rowY, colWidth - 110, 38), model.PlayerName(player) + (model.IsBot(player) ? " · Bot" : ""), AtlasText(baseFontSize, true, TextAnchor.MiddleLeft));
                 string status = model.IsEliminated(player) ? "Elendi" : model.Owned(player) + " bölge · " + PlayerTotalTroops(player) + " asker";
-                var sub = AtlasText(ms - 3, false, TextAnchor.MiddleLeft); sub.normal.textColor = V1Theme.TextSecondary; AtlasGraphics.Label(new Rect(panel.x + 86, rowY + 38, colWidth - 110, 36), status, sub);
+                var sub = AtlasText(baseFontSize - 3, false, TextAnchor.MiddleLeft); sub.normal.textColor = V1Theme.TextSecondary; AtlasGraphics.Label(new Rect(panel.x + 86, rowY + 38, colWidth - 110, 36), status, sub);
             }
         }
         // Three buttons share the width with four pads between them and at the edges.
         float actionWidth = (width - pad * 4f) / 3f, actionY = height - 112; string primary = victory ? (isOnlineMatch ? "Odaya dön" : "Yeni maç") : "Kıtalar ve gelir";
-        if (AtlasAction(new Rect(pad, actionY, actionWidth, 88), primary, true, true, ms + 2)) { if (!victory) OpenIncome(); else if (isOnlineMatch) OnlineManager.Instance?.RequestReturnToLobby(); else OpenNewMatch(); }
-        if (AtlasAction(new Rect(pad * 2 + actionWidth, actionY, actionWidth, 88), "Maç geçmişi", false, true, ms + 2)) OpenHistory();
+        if (AtlasAction(new Rect(pad, actionY, actionWidth, 88), primary, true, true, baseFontSize + 2)) { if (!victory) OpenIncome(); else if (isOnlineMatch) OnlineManager.Instance?.RequestReturnToLobby(); else OpenNewMatch(); }
+        if (AtlasAction(new Rect(pad * 2 + actionWidth, actionY, actionWidth, 88), "Maç geçmişi", false, true, baseFontSize + 2)) OpenHistory();
         // Leaving a finished match shuts down networking, clears the saved online session and
         // refreshes the save cache before going back to the menu.
-        if (AtlasAction(new Rect(pad * 3 + actionWidth * 2, actionY, actionWidth, 88), victory ? "Ana menü" : "Haritaya dön", false, true, ms + 2)) { if (!victory) { CloseModal(); } else { if (isOnlineMatch) { OnlineManager.Instance?.ShutdownNetwork(); OnlineSessionStorage.ClearSession(); } isOnlineMatch = false; screenState = ScreenState.MainMenu; modal = ""; previousModal = ""; showPlayOptions = false; RefreshSaveCache(); } }
+        if (AtlasAction(new Rect(pad * 3 + actionWidth * 2, actionY, actionWidth, 88), victory ? "Ana menü" : "Haritaya dön", false, true, baseFontSize + 2)) { if (!victory) { CloseModal(); } else { if (isOnlineMatch) { OnlineManager.Instance?.ShutdownNetwork(); OnlineSessionStorage.ClearSession(); } isOnlineMatch = false; screenState = ScreenState.MainMenu; modal = ""; previousModal = ""; showPlayOptions = false; RefreshSaveCache(); } }
     }
 
     private void PlayCue(GameCue cue) { if (gameAudio != null) gameAudio.Play(cue, preferences.soundVolume); }
@@ -277,14 +277,14 @@ public partial class WorldGame : MonoBehaviour
         if (!isOnlineMatch && battle.captured && model.State.advanceSource > 0 && model.IsBot(model.State.player))
         {
             // Extra troops move forward only when the captured region borders an enemy.
-            bool playerTerritory = model.Region(battle.target).neighbors.Any(n => model.IsEnemy(n));
+            bool bordersEnemy = model.Region(battle.target).neighbors.Any(n => model.IsEnemy(n));
             // The source keeps one more troop than its strongest enemy neighbour, and at least 1.
             // Example: neighbours hold 3 and 5, so 6 stay behind. With no enemy neighbour, 0 + 1 =
             // 1 stays.
             int requiredSource = Math.Max(1, model.Region(battle.source).neighbors.Where(n => model.IsEnemy(n)).Select(n => model.State.troops[n]).DefaultIfEmpty(0).Max() + 1);
             // With 12 troops at the source and 6 required, extra = min(AdvanceMaximum, 6). A
             // negative difference is clamped to 0.
-            int extra = playerTerritory ? Math.Min(model.AdvanceMaximum, Math.Max(0, model.State.troops[battle.source] - requiredSource)) : 0;
+            int extra = bordersEnemy ? Math.Min(model.AdvanceMaximum, Math.Max(0, model.State.troops[battle.source] - requiredSource)) : 0;
             if (Action(() => model.FinishCaptureAdvance(extra))) { modal = ""; previousModal = ""; StartDeferredFeedback(); }
         }
         else CloseModal();

@@ -408,18 +408,18 @@ namespace BraleMex
                 modal="cards";
                 // The active player's hand is replaced with cards 0, 1 and 2, so the trade result
                 // does not depend on which cards were drawn earlier.
-                List<int> bh=model.State.player==0?model.State.redCards:model.State.blueCards;
-                bh.Clear(); bh.Add(0); bh.Add(1); bh.Add(2);
+                List<int> activeHand=model.State.player==0?model.State.redCards:model.State.blueCards;
+                activeHand.Clear(); activeHand.Add(0); activeHand.Add(1); activeHand.Add(2);
                 int reserveBeforeTrade = model.State.reserve;
                 int tradeBonus = model.TradeCards(new int[]{0,1,2});
                 int reserveAfterTrade = model.State.reserve;
                 modal="";
                 // The trade has to give a positive bonus, add exactly that bonus to the reserve,
                 // and empty the three-card hand that was used.
-                bool step7 = tradeBonus > 0 && reserveAfterTrade == reserveBeforeTrade + tradeBonus && bh.Count == 0;
+                bool step7 = tradeBonus > 0 && reserveAfterTrade == reserveBeforeTrade + tradeBonus && activeHand.Count == 0;
                 if (!step7)
                 {
-                    Debug.LogError("FATAL_INTEGRATION_STEP_FAIL: Step 7 Card trade failed! tradeBonus="+tradeBonus+", reserveBefore="+reserveBeforeTrade+", reserveAfter="+reserveAfterTrade+", handCount="+bh.Count);
+                    Debug.LogError("FATAL_INTEGRATION_STEP_FAIL: Step 7 Card trade failed! tradeBonus="+tradeBonus+", reserveBefore="+reserveBeforeTrade+", reserveAfter="+reserveAfterTrade+", handCount="+activeHand.Count);
                     Application.Quit(23);
                     yield break;
                 }

@@ -179,13 +179,13 @@ namespace BraleMex
 
             // Buttons
             float btnY = panel.y + 206f;
-            float y1W = 180f, y2W = 160f;
-            float totalW = y1W + 20f + y2W;
+            float reconnectButtonWidth = 180f, leaveButtonWidth = 160f;
+            float totalW = reconnectButtonWidth + 20f + leaveButtonWidth;
             // Centres both buttons with their 20 px gap: 180 + 20 + 160 = 360, so in a 580 panel
             // they start 110 px in.
             float startX = panel.x + (pw - totalW) * 0.5f;
 
-            Rect yeniden = new Rect(startX, btnY, y1W, 50f);
+            Rect yeniden = new Rect(startX, btnY, reconnectButtonWidth, 50f);
             string btnText = isReconnecting ? "Bağlanılıyor…" : "Yeniden Bağlan";
             GUIStyle btnStyle = isReconnecting ? v1BtnDark : v1BtnCoral;
             // A click is only taken once the click-guard time has passed; while reconnecting the
@@ -199,7 +199,7 @@ namespace BraleMex
                 }
             }
 
-            Rect cik = new Rect(startX + y1W + 20f, btnY, y2W, 50f);
+            Rect cik = new Rect(startX + reconnectButtonWidth + 20f, btnY, leaveButtonWidth, 50f);
             if (AtlasGraphics.Button(cik, "Odadan Ayrıl", v1BtnDark) && Time.unscaledTime >= ignoreUiClickUntil)
             {
                 PlayCue(GameCue.Select);

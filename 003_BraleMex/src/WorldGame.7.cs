@@ -186,8 +186,8 @@ namespace BraleMex
                 int preEnd = om.CurrentRevision;
                 om.SendMoveCommand(CommandType.EndTurn);
                 {
-                    float charTimer3 = 0f;
-                    while (charTimer3 < 5f && om.CurrentRevision <= preEnd) { yield return new WaitForSecondsRealtime(0.1f); charTimer3 += 0.1f; }
+                    float endTurnWaitTimer = 0f;
+                    while (endTurnWaitTimer < 5f && om.CurrentRevision <= preEnd) { yield return new WaitForSecondsRealtime(0.1f); endTurnWaitTimer += 0.1f; }
                 }
                 System.IO.File.AppendAllText(hostLog, $"HOST_PLAYER_0_TURN_COMPLETED nextPlayer={om.HostModel.State.player} revision={om.CurrentRevision}\n");
 
@@ -329,12 +329,12 @@ namespace BraleMex
                 System.IO.File.AppendAllText(hostLog, $"HOST_RETURNED_TO_LOBBY matchStarted={om.MatchStarted} newMatchId={om.MatchId}\n");
 
                 // İstemcilerin yeniden Ready olmasını bekle
-                float charTimer = 0f;
-                while (charTimer < 25f)
+                float readyWaitTimer = 0f;
+                while (readyWaitTimer < 25f)
                 {
                     if (om.HostCanStartMatch()) break;
                     yield return new WaitForSecondsRealtime(0.1f);
-                    charTimer += 0.1f;
+                    readyWaitTimer += 0.1f;
                 }
 
                 if (!om.HostCanStartMatch())

@@ -58,7 +58,7 @@ namespace BraleMex
             int expectIdx = System.Array.IndexOf(args, "-expectMatch");
             // expectMatch defaults to true; only a value bool.TryParse accepts ("true"/"false",
             // any case) overrides it.
-            if (expectIdx >= 0 && expectIdx + 1 < args.Length && bool.TryParse(args[expectIdx + 1], out bool he)) expectMatch = he;
+            if (expectIdx >= 0 && expectIdx + 1 < args.Length && bool.TryParse(args[expectIdx + 1], out bool parsedExpectMatch)) expectMatch = parsedExpectMatch;
             
             bool expectHostShutdown = System.Array.IndexOf(args, "-expectHostShutdown") >= 0;
             bool simulateReconnect = System.Array.IndexOf(args, "-qaSimulateReconnect") >= 0;
@@ -209,12 +209,12 @@ namespace BraleMex
             
             // First throws if no region has owner 0. The region, reserve, troops and hand count
             // are only logged here, not compared.
-            int targetNeutralRegionId = map.regions.First(r => model.State.owners[r.id] == 0).id;
+            int playerZeroRegionId = map.regions.First(r => model.State.owners[r.id] == 0).id;
             int reserve = model.State.reserve;
-            int initTroops = model.State.troops[targetNeutralRegionId];
+            int initTroops = model.State.troops[playerZeroRegionId];
             int handCount = model.Hand(om.MyPlayerIndex).Count;
             
-            System.IO.File.AppendAllText(logPath, "CLIENT_STATE_VERIFIED region=" + targetNeutralRegionId + " troops=" + initTroops + " reserve=" + reserve + " revision=" + om.CurrentRevision + " myCards=" + handCount + "\n");
+            System.IO.File.AppendAllText(logPath, "CLIENT_STATE_VERIFIED region=" + playerZeroRegionId + " troops=" + initTroops + " reserve=" + reserve + " revision=" + om.CurrentRevision + " myCards=" + handCount + "\n");
             
             if (System.Array.IndexOf(args, "-qaCycleTest") >= 0) {
                 System.IO.File.AppendAllText(logPath, "CLIENT_WAITING_FOR_BOT_AND_TURN_CYCLE\n");
@@ -264,12 +264,12 @@ namespace BraleMex
                     yield return new WaitForSecondsRealtime(0.2f);
                 }
                 
-                float recTimer = 0f;
+                float cycleWaitTimer = 0f;
                 // The cycle counts as done once turn order has come back round to player 0 on turn
                 // 2 or later and no bot is running.
-                while (recTimer < 45f && (model.State.player != 0 || model.State.turn < 2 || om.IsBotRunning)) {
+                while (cycleWaitTimer < 45f && (model.State.player != 0 || model.State.turn < 2 || om.IsBotRunning)) {
                     yield return new WaitForSecondsRealtime(0.1f);
-                    recTimer += 0.1f;
+                    cycleWaitTimer += 0.1f;
                 }
                 
                 if (model.State.player != 0 || model.State.turn < 2 || om.IsBotRunning) {
@@ -293,29 +293,28 @@ namespace BraleMex
             }
             
             if (System.Array.IndexOf(args, "-qaMatchFlowTest") >= 0) {
-                // Here savedToken is only a log prefix, not a reconnect token.
-                string savedToken = playerName == "Can" ? "CAN" : "ZEYNEP";
+                string logPrefix = playerName == "Can" ? "CAN" : "ZEYNEP";
                 string mId1 = om.MatchId;
                 
-                float recTimer = 0f;
+                float eliminationWaitTimer = 0f;
                 // The match-flow scenario relies on the host to eliminate player 1 and then pass
                 // the turn to player 2; this client only observes.
-                while (recTimer < 30f && (!model.State.eliminated[1] || model.State.player != 2)) {
+                while (eliminationWaitTimer < 30f && (!model.State.eliminated[1] || model.State.player != 2)) {
                     yield return new WaitForSecondsRealtime(0.1f);
-                    recTimer += 0.1f;
+                    eliminationWaitTimer += 0.1f;
                 }
                 if (!model.State.eliminated[1] || model.State.player != 2) {
-                    System.IO.File.AppendAllText(logPath, savedToken + "_ELIMINATION_OBSERVE_TIMEOUT\n");
+                    System.IO.File.AppendAllText(logPath, logPrefix + "_ELIMINATION_OBSERVE_TIMEOUT\n");
                     Application.Quit(21); yield break;
                 }
                 // Another player's hand must show exactly 3 cards, all as 0, so card values are
                 // not leaked to this client.
                 bool allCardsHidden = model.Hand(0).Count == 3 && model.Hand(0).All(c => c == 0);
                 if (!allCardsHidden) {
-                    System.IO.File.AppendAllText(logPath, savedToken + "_HIDDEN_CARDS_CHECK_FAILED count=" + model.Hand(0).Count + " cards=" + string.Join(",", model.Hand(0)) + "\n");
+                    System.IO.File.AppendAllText(logPath, logPrefix + "_HIDDEN_CARDS_CHECK_FAILED count=" + model.Hand(0).Count + " cards=" + string.Join(",", model.Hand(0)) + "\n");
                     Application.Quit(23); yield break;
                 }
-                System.IO.File.AppendAllText(logPath, savedToken + "_CONQUEST_ELIMINATION_OBSERVED player=" + model.State.player + " eliminated1=" + model.State.eliminated[1] + " hiddenCards=" + allCardsHidden + "\n");
+                System.IO.File.AppendAllText(logPath, logPrefix + "_CONQUEST_ELIMINATION_OBSERVED player=" + model.State.player + " eliminated1=" + model.State.eliminated[1] + " hiddenCards=" + allCardsHidden + "\n");
                 
                 waitTimer = 0f;
                 while (waitTimer < 30f && model.State.winner < 0) {
@@ -325,7 +324,7 @@ namespace BraleMex
                 // The loop ends once any winner is set, but it passes only if player 0 won and the
                 // phase is Finished.
                 if (model.State.winner != 0 || model.State.phase != Phase.Finished) {
-                    System.IO.File.AppendAllText(logPath, savedToken + "_VICTORY_OBSERVE_TIMEOUT\n");
+                    System.IO.File.AppendAllText(logPath, logPrefix + "_VICTORY_OBSERVE_TIMEOUT\n");
                     Application.Quit(22); yield break;
                 }
                 
@@ -334,7 +333,7 @@ namespace BraleMex
                 isOnlineMoveInFlight = false;
                 SendOnlineMove(CommandType.Place, 1, -1, 1);
                 bool moveBlocked = !isOnlineMoveInFlight;
-                System.IO.File.AppendAllText(logPath, savedToken + "_VICTORY_OBSERVED winner=" + model.State.winner + " modal=" + modal + " moveLockdown=" + moveBlocked + "\n");
+                System.IO.File.AppendAllText(logPath, logPrefix + "_VICTORY_OBSERVED winner=" + model.State.winner + " modal=" + modal + " moveLockdown=" + moveBlocked + "\n");
                 
                 waitTimer = 0f;
                 while (waitTimer < 30f && (om.MatchStarted || screenState != ScreenState.OnlineLobby)) {
@@ -342,10 +341,10 @@ namespace BraleMex
                     waitTimer += 0.1f;
                 }
                 if (om.MatchStarted || screenState != ScreenState.OnlineLobby) {
-                    System.IO.File.AppendAllText(logPath, savedToken + "_RETURN_TO_LOBBY_TIMEOUT\n");
+                    System.IO.File.AppendAllText(logPath, logPrefix + "_RETURN_TO_LOBBY_TIMEOUT\n");
                     Application.Quit(23); yield break;
                 }
-                System.IO.File.AppendAllText(logPath, savedToken + "_RETURNED_TO_LOBBY screen=" + screenState + " matchStarted=" + om.MatchStarted + "\n");
+                System.IO.File.AppendAllText(logPath, logPrefix + "_RETURNED_TO_LOBBY screen=" + screenState + " matchStarted=" + om.MatchStarted + "\n");
                 
                 yield return new WaitForSecondsRealtime(0.5f);
                 om.ToggleReady();
@@ -358,12 +357,12 @@ namespace BraleMex
                     waitTimer += 0.1f;
                 }
                 if (!om.MatchStarted || screenState != ScreenState.Gameplay || om.MatchId == mId1) {
-                    System.IO.File.AppendAllText(logPath, savedToken + "_SECOND_MATCH_TIMEOUT\n");
+                    System.IO.File.AppendAllText(logPath, logPrefix + "_SECOND_MATCH_TIMEOUT\n");
                     Application.Quit(24); yield break;
                 }
                 string mId2 = om.MatchId;
                 int revM2 = om.CurrentRevision;
-                System.IO.File.AppendAllText(logPath, savedToken + "_SECOND_MATCH_STARTED matchId=" + om.MatchId + " revision=" + om.CurrentRevision + "\n");
+                System.IO.File.AppendAllText(logPath, logPrefix + "_SECOND_MATCH_STARTED matchId=" + om.MatchId + " revision=" + om.CurrentRevision + "\n");
                 
                 if (playerName == "Can") {
                     // Only Can sends a return-to-lobby request with the first match's id. The
@@ -372,9 +371,9 @@ namespace BraleMex
                     om.SendToServer("Risk_ReturnLobby", stalePacket);
                     yield return new WaitForSecondsRealtime(1f);
                     if (om.MatchStarted && screenState == ScreenState.Gameplay && om.MatchId == mId2 && om.CurrentRevision >= revM2) {
-                        System.IO.File.AppendAllText(logPath, savedToken + "_STALE_RETURN_REJECTED_VERIFIED matchId=" + om.MatchId + " revision=" + om.CurrentRevision + " screen=" + screenState + "\n");
+                        System.IO.File.AppendAllText(logPath, logPrefix + "_STALE_RETURN_REJECTED_VERIFIED matchId=" + om.MatchId + " revision=" + om.CurrentRevision + " screen=" + screenState + "\n");
                     } else {
-                        System.IO.File.AppendAllText(logPath, savedToken + "_STALE_RETURN_FAILED_MATCH2_DISRUPTED\n");
+                        System.IO.File.AppendAllText(logPath, logPrefix + "_STALE_RETURN_FAILED_MATCH2_DISRUPTED\n");
                         Application.Quit(25); yield break;
                     }
                 }

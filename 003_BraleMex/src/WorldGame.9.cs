@@ -153,9 +153,8 @@ namespace BraleMex
             bool canConfirm = active;
             // While an online move awaits confirmation, the waiting text replaces both action
             // labels.
-            string advanceCloaked = pending ? "Onay bekleniyor…" : (advanceAmount > 0 ? advanceAmount + " EK ASKER AKTAR" : "BU DAĞILIMLA DEVAM ET");
+            string confirmLabel = pending ? "Onay bekleniyor…" : (advanceAmount > 0 ? advanceAmount + " EK ASKER AKTAR" : "BU DAĞILIMLA DEVAM ET");
             Rect confirmRect = BattleLayout.GetAdvancePrimaryButtonRect();
-            string confirmLabel = advanceCloaked;
             GUIStyle confirmStyle = canConfirm ? (v1BtnCoral ?? button) : stepDis;
             if (V1Button(confirmRect, confirmLabel, confirmStyle, canConfirm))
             {
@@ -168,14 +167,14 @@ namespace BraleMex
             // button in a row that the BattleLayout reserves explicitly.
             if (advanceAmount > 0 && active)
             {
-                int route2Size = GameplayLayout.EnsureMinPhysicalFontSize(16, GameplayLayout.CurrentScale, 14);
-                GUIStyle route2Style = new GUIStyle(v1Heading ?? heading)
+                int secondaryFontSize = GameplayLayout.EnsureMinPhysicalFontSize(16, GameplayLayout.CurrentScale, 14);
+                GUIStyle secondaryStyle = new GUIStyle(v1Heading ?? heading)
                 {
-                    fontSize = route2Size, alignment = TextAnchor.MiddleCenter
+                    fontSize = secondaryFontSize, alignment = TextAnchor.MiddleCenter
                 };
-                route2Style.normal.textColor = BattleLayout.BannerBorder;
+                secondaryStyle.normal.textColor = BattleLayout.BannerBorder;
                 if (AtlasGraphics.Button(BattleLayout.GetAdvanceSecondaryButtonRect(),
-                        "EK ASKER TAŞIMADAN DEVAM ET", route2Style))
+                        "EK ASKER TAŞIMADAN DEVAM ET", secondaryStyle))
                 {
                     // Same as confirming with zero extra troops. The chosen amount is left
                     // untouched.
@@ -383,7 +382,7 @@ namespace BraleMex
         {
             if (!AtlasGraphics.Available) return -1;
             int best = -1; float bestD = float.MaxValue;
-            float base_ = AtlasBadgeDiameter;
+            float badgeDiameter = AtlasBadgeDiameter;
             Rect visible = new Rect(16, 16, areaSize.x - 32, areaSize.y - 32);
             foreach (Region r in map.regions)
             {
@@ -394,8 +393,8 @@ namespace BraleMex
                 if (!visible.Contains(center)) continue;
                 // Badges for 100 or more troops are 1.36× wider but keep their height. This
                 // matches DrawAtlasRegionBadge.
-                float d = base_ * (model.State.troops[r.id] >= 100 ? 1.36f : 1f);
-                Rect badge = new Rect(center.x - d * 0.5f, center.y - base_ * 0.5f, d, base_);
+                float d = badgeDiameter * (model.State.troops[r.id] >= 100 ? 1.36f : 1f);
+                Rect badge = new Rect(center.x - d * 0.5f, center.y - badgeDiameter * 0.5f, d, badgeDiameter);
                 float distance = (point - center).sqrMagnitude;
                 // Nearest badge center wins; ties use the larger draw id so the
                 // visually front badge wins.

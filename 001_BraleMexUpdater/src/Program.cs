@@ -538,10 +538,10 @@ namespace BraleMex.Updater
             // The build is recorded both under its versions path and under its bare folder name,
             // so a reader matching either form finds it. Backslashes become '/' when the file is
             // written.
-            string target1 = "versions" + Path.DirectorySeparatorChar + version + "-build" + buildCode;
-            if (!builds.Contains(target1)) builds.Add(target1);
-            string target2 = version + "-build" + buildCode;
-            if (!builds.Contains(target2)) builds.Add(target2);
+            string versionsEntry = "versions" + Path.DirectorySeparatorChar + version + "-build" + buildCode;
+            if (!builds.Contains(versionsEntry)) builds.Add(versionsEntry);
+            string folderEntry = version + "-build" + buildCode;
+            if (!builds.Contains(folderEntry)) builds.Add(folderEntry);
 
             var sb = new StringBuilder();
             sb.AppendLine("{");
@@ -558,7 +558,7 @@ namespace BraleMex.Updater
             try
             {
                 File.WriteAllText(filePath, sb.ToString(), Encoding.UTF8);
-                LogInfo("Surum karantinaya alindi: " + target1);
+                LogInfo("Surum karantinaya alindi: " + versionsEntry);
             }
             catch { }
         }

@@ -220,8 +220,8 @@ namespace BraleMex.Launcher {
             if (start < 0) return null;
             int end = json.IndexOf('"', start + 1);
             if (end < 0) return null;
-            string unescaped = json.Substring(start + 1, end - start - 1).Replace('/', Path.DirectorySeparatorChar);
-            return Path.IsPathRooted(unescaped) ? unescaped : Path.Combine(appRoot, unescaped);
+            string rawExePath = json.Substring(start + 1, end - start - 1).Replace('/', Path.DirectorySeparatorChar);
+            return Path.IsPathRooted(rawExePath) ? rawExePath : Path.Combine(appRoot, rawExePath);
         }
 
         private static string FindLatestVersionExe(string appRoot, HashSet<string> quarantined) {

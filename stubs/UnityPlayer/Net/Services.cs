@@ -1,9 +1,9 @@
 // Stand-in for Unity Gaming Services (Unity.Services.Core, .Authentication, .Multiplayer) and the
-// game's WithRelayNetwork extension. Sign-in and relay are services that can't be had here, so this
-// is a plain stand-in: initialising does nothing, anonymous sign-in gives a random player id, and a
-// session is the game's own NetworkManager hosting on a free loopback port. Its 6-character code is
-// kept with that port in a small registry file in the temp folder (dunyaklasik-sessions.txt, one
-// "CODE PORT" a line), where a join on this machine finds it.
+// Multiplayer SDK's WithRelayNetwork extension. Sign-in and relay are services that can't be had
+// here, so this is a plain stand-in: initialising does nothing, anonymous sign-in gives a random
+// player id, and a session is the game's own NetworkManager hosting on a free loopback port. Its
+// 6-character code is kept with that port in a small registry file in the temp folder
+// (dunyaklasik-sessions.txt, one "CODE PORT" a line), where a join on this machine finds it.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -268,7 +268,7 @@ namespace Unity.Services.Multiplayer
     }
 }
 
-public static class SessionOptionsGlobalExtensions
+public static class SessionOptionsExtensions
 {
     // The stand-in has no relay: every session is hosted on loopback, so the options pass through.
     public static T WithRelayNetwork<T>(this T options) where T : SessionOptions

@@ -104,10 +104,10 @@ namespace BraleMex
             string[] arguments = Environment.GetCommandLineArgs();
             // Writes the model state JSON to the path that follows -proofState, taken from the
             // live game at quit time.
-            int each = Array.IndexOf(arguments, "-proofState");
-            if (testedModel != null && each >= 0 && each + 1 < arguments.Length)
+            int proofStateIndex = Array.IndexOf(arguments, "-proofState");
+            if (testedModel != null && proofStateIndex >= 0 && proofStateIndex + 1 < arguments.Length)
             {
-                File.WriteAllText(arguments[each + 1], JsonUtility.ToJson(testedModel.State, true));
+                File.WriteAllText(arguments[proofStateIndex + 1], JsonUtility.ToJson(testedModel.State, true));
             }
         }
     }

@@ -695,7 +695,7 @@ namespace BraleMex
                     float circleD = Mathf.Abs(d - r);
 
                     // Upper and lower horizontal lines
-                    float centerV = Mathf.Abs(Mathf.Abs(fy) - r * 0.5f);
+                    float latitudeLinesD = Mathf.Abs(Mathf.Abs(fy) - r * 0.5f);
                     // Horizontal curves (simulating equator/meridians)
                     float mer = Mathf.Abs(Mathf.Sqrt(Mathf.Max(0, fx * 2.2f * fx * 2.2f + fy * fy)) - r);
                     float hor = Mathf.Abs(fy);
@@ -703,7 +703,7 @@ namespace BraleMex
 
                     // The strokes are joined by taking the nearest one. A pixel is drawn when it
                     // lies within thickness of any stroke.
-                    float minDist = Mathf.Min(circleD, Mathf.Min(mer, Mathf.Min(verV, Mathf.Min(centerV, hor))));
+                    float minDist = Mathf.Min(circleD, Mathf.Min(mer, Mathf.Min(verV, Mathf.Min(latitudeLinesD, hor))));
 
                     // The d limit clips the straight lines to just outside the outer circle.
                     if (d <= r + 1.5f && minDist < thickness)
@@ -770,22 +770,22 @@ namespace BraleMex
         {
             Texture2D tex = new Texture2D(size, size, TextureFormat.RGBA32, false);
             Color[] pixels = new Color[size * size];
-            float cx = size * 0.32f;
-            float cy = size * 0.72f;
-            float w = size * 0.22f;
-            float h = size * 0.78f;
+            float xStart = size * 0.32f;
+            float xEnd = size * 0.72f;
+            float yLow = size * 0.22f;
+            float yHigh = size * 0.78f;
 
             for (int y = 0; y < size; y++)
             {
                 for (int x = 0; x < size; x++)
                 {
                     // A column is filled only between 0.32 * size and 0.72 * size. Its vertical
-                    // span narrows from [w, h] toward their midpoint as t goes from 0 to 1.
-                    if (x >= cx && x <= cy)
+                    // span narrows from [yLow, yHigh] toward their midpoint as t goes from 0 to 1.
+                    if (x >= xStart && x <= xEnd)
                     {
-                        float t = (x - cx) / (cy - cx);
-                        float yMin = Mathf.Lerp(w, (w + h) * 0.5f, t);
-                        float yMax = Mathf.Lerp(h, (w + h) * 0.5f, t);
+                        float t = (x - xStart) / (xEnd - xStart);
+                        float yMin = Mathf.Lerp(yLow, (yLow + yHigh) * 0.5f, t);
+                        float yMax = Mathf.Lerp(yHigh, (yLow + yHigh) * 0.5f, t);
 
                         if (y >= yMin && y <= yMax)
                         {
@@ -932,18 +932,18 @@ namespace BraleMex
                 {
                     // Row 0.2 * size is the base. The half-width shrinks from 0.35 * size there to
                     // 0 at 0.8 * size.
-                    float dX = y - size * 0.2f;
-                    float dY = x - cx;
+                    float offsetY = y - size * 0.2f;
+                    float offsetX = x - cx;
                     float width = size * 0.6f;
 
-                    if (dX >= 0 && dX <= width)
+                    if (offsetY >= 0 && offsetY <= width)
                     {
-                        float currentWidth = (1.0f - dX / width) * (size * 0.35f);
-                        float centerDist = Mathf.Abs(dY);
+                        float currentWidth = (1.0f - offsetY / width) * (size * 0.35f);
+                        float centerDist = Mathf.Abs(offsetX);
                         if (centerDist <= currentWidth)
                         {
                             // Pixel is inside triangle outer edge
-                            if (centerDist >= currentWidth - 3.0f || dX <= 3.0f)
+                            if (centerDist >= currentWidth - 3.0f || offsetY <= 3.0f)
                             {
                                 pixels[y * size + x] = TextPrimary;
                                 continue;
@@ -1158,17 +1158,17 @@ namespace BraleMex
         private static Vector2[] GetPipPositions(int count, int size)
         {
             float cx = size * 0.5f;
-            float t = size * 0.28f;
-            float b = size * 0.72f;
-            float r = size * 0.72f;
-            float l = size * 0.28f;
+            float left = size * 0.28f;
+            float right = size * 0.72f;
+            float top = size * 0.72f;
+            float bottom = size * 0.28f;
 
             if (count == 1) return new Vector2[] { new Vector2(cx, cx) };
-            if (count == 2) return new Vector2[] { new Vector2(t, r), new Vector2(b, l) };
-            if (count == 3) return new Vector2[] { new Vector2(t, r), new Vector2(cx, cx), new Vector2(b, l) };
-            if (count == 4) return new Vector2[] { new Vector2(t, r), new Vector2(b, r), new Vector2(t, l), new Vector2(b, l) };
-            if (count == 5) return new Vector2[] { new Vector2(t, r), new Vector2(b, r), new Vector2(cx, cx), new Vector2(t, l), new Vector2(b, l) };
-            return new Vector2[] { new Vector2(t, r), new Vector2(b, r), new Vector2(t, cx), new Vector2(b, cx), new Vector2(t, l), new Vector2(b, l) };
+            if (count == 2) return new Vector2[] { new Vector2(left, top), new Vector2(right, bottom) };
+            if (count == 3) return new Vector2[] { new Vector2(left, top), new Vector2(cx, cx), new Vector2(right, bottom) };
+            if (count == 4) return new Vector2[] { new Vector2(left, top), new Vector2(right, top), new Vector2(left, bottom), new Vector2(right, bottom) };
+            if (count == 5) return new Vector2[] { new Vector2(left, top), new Vector2(right, top), new Vector2(cx, cx), new Vector2(left, bottom), new Vector2(right, bottom) };
+            return new Vector2[] { new Vector2(left, top), new Vector2(right, top), new Vector2(left, cx), new Vector2(right, cx), new Vector2(left, bottom), new Vector2(right, bottom) };
         }
 
         private static float DistanceToSegment(Vector2 p, Vector2 a, Vector2 b)
@@ -1396,9 +1396,9 @@ namespace BraleMex
                     else
                     {
                         // Clock hands
-                        bool v = Mathf.Abs(y - cy) <= 1.2f && x >= cx && x <= cx + r * 0.65f;
-                        bool h = Mathf.Abs(x - cx) <= 1.2f && y >= cy && y <= cy + r * 0.8f;
-                        pixels[y * size + x] = (v || h) ? BrassLight : Color.clear;
+                        bool horizontalHand = Mathf.Abs(y - cy) <= 1.2f && x >= cx && x <= cx + r * 0.65f;
+                        bool verticalHand = Mathf.Abs(x - cx) <= 1.2f && y >= cy && y <= cy + r * 0.8f;
+                        pixels[y * size + x] = (horizontalHand || verticalHand) ? BrassLight : Color.clear;
                     }
                 }
             }

@@ -15,10 +15,10 @@ namespace BraleMex
             // Keeps back one more army than the strongest enemy neighbour of the source, at least
             // 1. With a 6-army enemy next door and 15 armies at the source, 15 - 7 = 8 may
             // advance, capped by AdvanceMaximum.
-            int enemyPressure = Math.Max(1, EnemyPressure(g, battle.source) + 1);
+            int armiesToKeep = Math.Max(1, EnemyPressure(g, battle.source) + 1);
             // Moves nothing beyond the minimum when the captured territory has no enemy neighbour,
             // so armies stay at the source where they may still be needed.
-            int amount = defend ? Math.Min(g.AdvanceMaximum, Math.Max(0, g.State.troops[battle.source] - enemyPressure)) : 0;
+            int amount = defend ? Math.Min(g.AdvanceMaximum, Math.Max(0, g.State.troops[battle.source] - armiesToKeep)) : 0;
             g.FinishCaptureAdvance(amount);
             battle.moved += amount;
             // Both after-counts are read once the advance is done, so they already include the
@@ -94,8 +94,8 @@ namespace BraleMex
 	                    if(botLvl == 5) {
 	                        // Level 5 also drops attacks where losing about 85% of the defender
 	                        // count from the source would leave it below 1 army.
-	                        int expectedEnemyLosses = (int)Math.Ceiling(g.State.troops[m.target] * 0.85);
-	                        int sourceAfter = g.State.troops[m.source] - expectedEnemyLosses;
+	                        int expectedAttackerLosses = (int)Math.Ceiling(g.State.troops[m.target] * 0.85);
+	                        int sourceAfter = g.State.troops[m.source] - expectedAttackerLosses;
 	                        return sourceAfter >= 1;
 	                    }
 	                    return true;
@@ -123,9 +123,9 @@ namespace BraleMex
 	            var moves=sources.SelectMany(a=>targets.Select(b=>new AiMove{action=AiAction.Fortify,source=a.id,target=b.id,amount=g.MaxFortifyAmount(a.id,b.id)}))
 	                .Where(m=>m.amount>0&&g.FortifyError(m.source,m.target)==null)
 	                .OrderByDescending(m=>{
-	                    bool isEnemyTerritory = (g.State.owners[m.target] != g.State.player);
+	                    bool isTeammateTerritory = (g.State.owners[m.target] != g.State.player);
 	                    // Favours reinforcing a teammate's territory over the player's own.
-	                    double teamBonus = (botLvl >= 4 && isEnemyTerritory) ? 3.0 : 0.0;
+	                    double teamBonus = (botLvl >= 4 && isTeammateTerritory) ? 3.0 : 0.0;
 	                    return EnemyPressure(g,m.target)-g.State.troops[m.target]+m.amount*.4+(continents[g.Region(m.target).continent].Owner==g.State.player?continents[g.Region(m.target).continent].bonus*2:0) + teamBonus;
 	                })
 	                .ThenBy(m=>m.target).ThenBy(m=>m.source).ToArray();

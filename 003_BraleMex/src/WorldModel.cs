@@ -240,11 +240,11 @@ namespace BraleMex {
 			var battle = new Battle { source = a, target = b, attacker = State.owners[a], defender = State.owners[b], sourceBefore = State.troops[a], targetBefore = State.troops[b],
 				attackerActiveCard = attackerCard, defenderActiveCard = defenderCard, attackBonusEarned = attackBonus, defenseBonusEarned = defenseBonus,
 				baseAttackDice = Roll(dA), baseDefenseDice = Roll(dB) };
-			int scoreBaseA = 0, scoreBaseB = 0, scorePairs = Math.Min(battle.baseAttackDice.Length, battle.baseDefenseDice.Length);
+			int baseLostAttack = 0, baseLostDefense = 0, scorePairs = Math.Min(battle.baseAttackDice.Length, battle.baseDefenseDice.Length);
 			// The base score is worked out before any skill bonus so it can be compared with the
 			// final result. Ties go to the defender, so the count only moves when the attacker's
 			// die is strictly higher.
-			for (int offset = 0; offset < scorePairs; offset++) { if (battle.baseAttackDice[offset] > battle.baseDefenseDice[offset]) scoreBaseB++; else scoreBaseA++; }
+			for (int offset = 0; offset < scorePairs; offset++) { if (battle.baseAttackDice[offset] > battle.baseDefenseDice[offset]) baseLostDefense++; else baseLostAttack++; }
 			// --- Saldiri zar modifiertoru ---
 			if (State.allowSkillDice && attackBonus > 0 && battle.baseAttackDice.Length > 0) {
 				// Dice come from Roll in descending order, so the last index holds the lowest die,
@@ -252,25 +252,25 @@ namespace BraleMex {
 				// [6,4,2] with +1 becomes [6,4,3]. After re-sorting, Array.IndexOf finds the first
 				// die equal to the boosted value, which may be a different die with the same
 				// value.
-				var skillA = (int[])battle.baseAttackDice.Clone(); int topIdx = skillA.Length - 1; int rawTop = skillA[topIdx]; int boostedTop = Math.Min(6, rawTop + attackBonus);
-				battle.attackBoostedDieRaw = rawTop; battle.attackBoostedDieFinal = boostedTop; battle.attackBonusApplied = boostedTop - rawTop; battle.attackSkillApplied = true;
-				skillA[topIdx] = boostedTop; battle.skillAttackDice = skillA.OrderByDescending(x => x).ToArray();
-				battle.attackSkillBonusIndex = Array.IndexOf(battle.skillAttackDice, boostedTop);
+				var skillA = (int[])battle.baseAttackDice.Clone(); int lowIdx = skillA.Length - 1; int rawLowest = skillA[lowIdx]; int boostedLowest = Math.Min(6, rawLowest + attackBonus);
+				battle.attackBoostedDieRaw = rawLowest; battle.attackBoostedDieFinal = boostedLowest; battle.attackBonusApplied = boostedLowest - rawLowest; battle.attackSkillApplied = true;
+				skillA[lowIdx] = boostedLowest; battle.skillAttackDice = skillA.OrderByDescending(x => x).ToArray();
+				battle.attackSkillBonusIndex = Array.IndexOf(battle.skillAttackDice, boostedLowest);
 			} else { battle.skillAttackDice = (int[])battle.baseAttackDice.Clone(); battle.attackSkillApplied = false; battle.attackSkillBonusIndex = -1; battle.attackBonusApplied = 0;
 				if (battle.baseAttackDice.Length > 0) { battle.attackBoostedDieRaw = battle.baseAttackDice[battle.baseAttackDice.Length - 1]; battle.attackBoostedDieFinal = battle.attackBoostedDieRaw; } }
 			// --- Savunma zar modifiertoru ---
 			if (State.allowSkillDice && defenseBonus > 0 && battle.baseDefenseDice.Length > 0) {
-				var skillD = (int[])battle.baseDefenseDice.Clone(); int topIdx = skillD.Length - 1; int rawTop = skillD[topIdx]; int boostedTop = Math.Min(6, rawTop + defenseBonus);
-				battle.defenseBoostedDieRaw = rawTop; battle.defenseBoostedDieFinal = boostedTop; battle.defenseBonusApplied = boostedTop - rawTop; battle.defenseSkillApplied = true;
-				skillD[topIdx] = boostedTop; battle.skillDefenseDice = skillD.OrderByDescending(x => x).ToArray();
-				battle.defenseSkillBonusIndex = Array.IndexOf(battle.skillDefenseDice, boostedTop);
+				var skillD = (int[])battle.baseDefenseDice.Clone(); int lowIdx = skillD.Length - 1; int rawLowest = skillD[lowIdx]; int boostedLowest = Math.Min(6, rawLowest + defenseBonus);
+				battle.defenseBoostedDieRaw = rawLowest; battle.defenseBoostedDieFinal = boostedLowest; battle.defenseBonusApplied = boostedLowest - rawLowest; battle.defenseSkillApplied = true;
+				skillD[lowIdx] = boostedLowest; battle.skillDefenseDice = skillD.OrderByDescending(x => x).ToArray();
+				battle.defenseSkillBonusIndex = Array.IndexOf(battle.skillDefenseDice, boostedLowest);
 			} else { battle.skillDefenseDice = (int[])battle.baseDefenseDice.Clone(); battle.defenseSkillApplied = false; battle.defenseSkillBonusIndex = -1; battle.defenseBonusApplied = 0;
 				if (battle.baseDefenseDice.Length > 0) { battle.defenseBoostedDieRaw = battle.baseDefenseDice[battle.baseDefenseDice.Length - 1]; battle.defenseBoostedDieFinal = battle.defenseBoostedDieRaw; } }
 			// Effective dice
 			battle.attackDice = State.allowSkillDice && battle.attackSkillApplied ? battle.skillAttackDice : battle.baseAttackDice;
 			battle.defenseDice = State.allowSkillDice && battle.defenseSkillApplied ? battle.skillDefenseDice : battle.baseDefenseDice;
 			for (int i = 0; i < Math.Min(battle.attackDice.Length, battle.defenseDice.Length); i++) { if (battle.attackDice[i] > battle.defenseDice[i]) battle.lostDefense++; else battle.lostAttack++; }
-			battle.attackBonusAlteredOutcome = (battle.lostAttack != scoreBaseA || battle.lostDefense != scoreBaseB);
+			battle.attackBonusAlteredOutcome = (battle.lostAttack != baseLostAttack || battle.lostDefense != baseLostDefense);
 			// Check if attack bonus was uncompared (saldiri zar sayisi az geldiyse)
 			if (battle.attackSkillApplied && battle.attackSkillBonusIndex >= scorePairs) { battle.attackBonusUncompared = true; }
 			State.troops[a] -= battle.lostAttack; State.troops[b] -= battle.lostDefense;

@@ -1211,8 +1211,8 @@ namespace BraleMex.Online
             string newToken = Guid.NewGuid().ToString("N");
             slotReconnectTokens[openSlot.slotIndex] = newToken;
 
-            string defaultNameK = openSlot.slotIndex == 1 ? "Can" : (openSlot.slotIndex == 2 ? "Zeynep" : "Oyuncu " + (openSlot.slotIndex + 1));
-            string joinNameK = !string.IsNullOrEmpty(req.playerName) && req.playerName.Trim() != "" ? req.playerName.Trim() : defaultNameK;
+            string defaultName = openSlot.slotIndex == 1 ? "Can" : (openSlot.slotIndex == 2 ? "Zeynep" : "Oyuncu " + (openSlot.slotIndex + 1));
+            string joinName = !string.IsNullOrEmpty(req.playerName) && req.playerName.Trim() != "" ? req.playerName.Trim() : defaultName;
 
             // Resolve collision against names of other connected slots
             System.Func<string, bool> isNameTaken = (candidate) => CurrentLobby.humanSlots.Any(s =>
@@ -1221,22 +1221,22 @@ namespace BraleMex.Online
             // Name fallback order: requested name, then the slot default, then "Oyuncu N" counting
             // up from slot+1 until the name is free among the other connected slots. The match
             // ignores case.
-            if (isNameTaken(joinNameK))
+            if (isNameTaken(joinName))
             {
-                joinNameK = defaultNameK;
-                if (isNameTaken(joinNameK))
+                joinName = defaultName;
+                if (isNameTaken(joinName))
                 {
                     int fallbackIndex = openSlot.slotIndex + 1;
                     while (isNameTaken("Oyuncu " + fallbackIndex))
                     {
                         fallbackIndex++;
                     }
-                    joinNameK = "Oyuncu " + fallbackIndex;
+                    joinName = "Oyuncu " + fallbackIndex;
                 }
             }
 
             openSlot.clientId = senderClientId;
-            openSlot.playerName = joinNameK;
+            openSlot.playerName = joinName;
             openSlot.isConnected = true;
             openSlot.isReady = false;
             openSlot.isMobile = req.isMobile;
@@ -1323,12 +1323,12 @@ namespace BraleMex.Online
             }
 
             // Complete swap of identity and connection details
-            bool localRehostMult = mySlot.isHost;
+            bool moverIsHost = mySlot.isHost;
             targetSlot.clientId = mySlot.clientId;
             targetSlot.playerName = mySlot.playerName;
             targetSlot.isConnected = true;
-            targetSlot.isReady = localRehostMult; // the new host conceptually is ready
-            targetSlot.isHost = localRehostMult;  // inherit host role on swap
+            targetSlot.isReady = moverIsHost; // the new host conceptually is ready
+            targetSlot.isHost = moverIsHost;  // inherit host role on swap
 
             // Transfer reconnect token mapping
             if (slotReconnectTokens.TryGetValue(mySlot.slotIndex, out string t))
@@ -1344,7 +1344,7 @@ namespace BraleMex.Online
             mySlot.playerName = "İnsan oyuncu";
 
             // Host-side local update of identity
-            if (localRehostMult || (IsHost && (senderClientId == LocalClientId || mySlot.slotIndex == MySlotIndex)))
+            if (moverIsHost || (IsHost && (senderClientId == LocalClientId || mySlot.slotIndex == MySlotIndex)))
             {
                 MySlotIndex = targetSlot.slotIndex;
                 MyPlayerIndex = targetSlot.playerIndex;

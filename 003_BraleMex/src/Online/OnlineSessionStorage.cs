@@ -33,19 +33,19 @@ namespace BraleMex.Online
 
     public static class OnlineSessionStorage
     {
-        private static string cachedPath;
+        private static string customPath;
 
         public static string GetSessionFilePath()
         {
             // A custom path set through SetCustomSessionFilePath overrides the data-directory
             // default.
-            if (!string.IsNullOrEmpty(cachedPath)) return cachedPath;
+            if (!string.IsNullOrEmpty(customPath)) return customPath;
             return Path.Combine(WorldGame.ActiveDataDirectory ?? Application.persistentDataPath, "online-session.json");
         }
 
         public static void SetCustomSessionFilePath(string path)
         {
-            cachedPath = path;
+            customPath = path;
         }
 
         public static void SaveSession(OnlineSavedSession session)

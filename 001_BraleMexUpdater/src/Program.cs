@@ -522,8 +522,7 @@ namespace BraleMex.Updater
                 {
                     string text = File.ReadAllText(filePath, Encoding.UTF8);
                     // Simple string match extraction for custom JSON array
-                    var matches = Regex.Matches(text, "\"([^\"]+)\"");
-                    foreach (Match m in matches)
+                    foreach (Match m in Regex.Matches(text, "\"([^\"]+)\""))
                     {
                         string val = m.Groups[1].Value.Trim();
                         if (!string.IsNullOrEmpty(val) && val != "quarantined" && !builds.Contains(val))

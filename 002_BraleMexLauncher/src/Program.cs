@@ -189,8 +189,7 @@ namespace BraleMex.Launcher {
                     // Every quoted string in the file is taken as an entry, whether key or value;
                     // only the literal "quarantined" is dropped. Other keys would also be added,
                     // so the file is expected to hold little beyond folder names and paths.
-                    MatchCollection matches = Regex.Matches(qJson, @"""([^""]+)""");
-                    foreach (Match m in matches) {
+                    foreach (Match m in Regex.Matches(qJson, @"""([^""]+)""")) {
                         string val = m.Groups[1].Value.Trim().ToLowerInvariant();
                         if (!string.IsNullOrEmpty(val) && val != "quarantined") {
                             quarantined.Add(val);
@@ -240,10 +239,9 @@ namespace BraleMex.Launcher {
 
                 string candidateExe = Path.Combine(dir, "DunyaKlasik.exe");
                 if (IsValidGameExe(candidateExe, quarantined)) {
-                    int buildCode = ExtractBuildCode(dirName);
                     validEntries.Add(new VersionEntry {
                         DirectoryPath = dir,
-                        BuildCode = buildCode,
+                        BuildCode = ExtractBuildCode(dirName),
                         ExePath = candidateExe
                     });
                 }

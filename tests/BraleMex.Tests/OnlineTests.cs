@@ -378,16 +378,16 @@ public class OnlineTests : IDisposable
             return manager;
         }
 
-        Client(4, "Eski");
+        Client(OnlineProtocol.ProtocolVersion - 1, "Eski");
         game.Until(() => answers.Count == 1);
-        Client(5, "Can");
+        Client(OnlineProtocol.ProtocolVersion, "Can");
         game.Until(() => answers.Count == 2 && Seat(1).isConnected);
-        Client(5, "Zeynep");
+        Client(OnlineProtocol.ProtocolVersion, "Zeynep");
         game.Until(() => answers.Count == 3);
         Om.HostToggleSlotReady(1);
         Click("MAÇI BAŞLAT");
         game.Until(() => Om.MatchStarted);
-        Client(5, "Geç");
+        Client(OnlineProtocol.ProtocolVersion, "Geç");
         game.Until(() => answers.Count == 4);
 
         Assert.StartsWith("Eski:Sürüm uyuşmazlığı: Sunucu protokol sürümü (v5) ile istemci sürümü (v4) eşleşmiyor.", answers[0]);

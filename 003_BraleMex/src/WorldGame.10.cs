@@ -471,7 +471,7 @@ public partial class WorldGame : MonoBehaviour
                 // Offline, the result is revealed now and shown for 3.5 seconds, the countdown on
                 // the return-to-map button.
                 battleRevealAt = now;
-                battleResultUntil = now + 3.5f;
+                battleResultUntil = now + CombatSkillConfig.PresentationReadingSeconds;
                 battleFlow = BattleFlowState.Result;
             }
         }

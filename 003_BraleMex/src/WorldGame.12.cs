@@ -107,7 +107,7 @@ public partial class WorldGame : MonoBehaviour
         AtlasQaRequire(battle != null, "human defense commits through production handler");
         // The result file is written only when every earlier requirement has passed. Its fields
         // are fixed text.
-        File.WriteAllText(Path.Combine(output, "RESULT.json"), "{\"passed\":true,\"version\":\"0.11.4\",\"build\":" + 26 + ",\"renderer3D\":true,\"mobileLayoutSimulatedOnWindows\":true,\"physicalAndroidTest\":false,\"osMouseTouchInput\":false}");
+        File.WriteAllText(Path.Combine(output, "RESULT.json"), "{\"passed\":true,\"version\":\"" + AppVersionConfig.Version + "\",\"build\":" + AppVersionConfig.BuildCode + ",\"renderer3D\":true,\"mobileLayoutSimulatedOnWindows\":true,\"physicalAndroidTest\":false,\"osMouseTouchInput\":false}");
         Debug.Log("ATLAS_PLAYER_QA_OK " + output);
         Application.Quit(0);
     }

@@ -111,7 +111,7 @@ namespace BraleMex {
             // The one-minute window continues from the saved time but always leaves at least 5 s.
             // Example: 40 s elapsed gives 20 s; 90 s elapsed gives 5 s instead of a negative
             // value.
-            clientDisconnectCountdown = Mathf.Max(5f, 60f - elapsedSecs);
+            clientDisconnectCountdown = Mathf.Max(5f, OnlineProtocol.ReconnectTimeoutSeconds - elapsedSecs);
 
             // Gameplay is set before reconnecting because the reconnect failure handler ignores
             // failures outside gameplay.
@@ -150,7 +150,7 @@ namespace BraleMex {
                             isOnlineDisconnected = true;
                             // The first detection after returning starts the window already
                             // reduced by the background time, e.g. 25 s away leaves 35 s.
-                            clientDisconnectCountdown = Mathf.Max(0f, 60f - elapsed);
+                            clientDisconnectCountdown = Mathf.Max(0f, OnlineProtocol.ReconnectTimeoutSeconds - elapsed);
                             onlineDisconnectReason = "Uygulama arka plandayken ağ bağlantısı kesildi.";
                             OnlineSessionStorage.UpdateDisconnectTime(0);
                         } else {

@@ -653,7 +653,7 @@ namespace BraleMex
             // seconds after the reveal.
             float motionDur = preferences != null && preferences.reducedMotion ? 0f : 1.2f;
             battleRevealAt = Time.unscaledTime + motionDur;
-            battleResultUntil = battleRevealAt + 3.5f;
+            battleResultUntil = battleRevealAt + CombatSkillConfig.PresentationReadingSeconds;
             battleFlow = BattleFlowState.Rolling;
 
             if (modal != "" && modal != "battle")
@@ -689,7 +689,7 @@ namespace BraleMex
                 OnlineManager.Instance != null && !OnlineManager.Instance.IsHost)
             {
                 isOnlineDisconnected = true;
-                clientDisconnectCountdown = 60.0f;
+                clientDisconnectCountdown = OnlineProtocol.ReconnectTimeoutSeconds;
                 onlineDisconnectReason = reason ?? "Oyun sunucusu ile bağlantı kesildi.";
                 Notify("Sunucu ile bağlantı kesildi! Yeniden bağlanma bekleniyor.");
                 return;

@@ -388,7 +388,7 @@ namespace BraleMex
             {
                 // Region centres are in a map space 2200 units wide, scaled to the drawn view
                 // width.
-                Vector2 center = view.position + new Vector2(r.cx, r.cy) * (view.width / 2200f);
+                Vector2 center = view.position + new Vector2(r.cx, r.cy) * (view.width / MapTopology.Width);
                 // Badges within 16 px of the area edge cannot be picked.
                 if (!visible.Contains(center)) continue;
                 // Badges for 100 or more troops are 1.36× wider but keep their height. This

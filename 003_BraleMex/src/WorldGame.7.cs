@@ -222,7 +222,7 @@ namespace BraleMex
                 yield break;
             }
 
-            // ==== FAZ 4, 5 & 6: MAÇ FÜZYONU VE PRIVILEGE ENFORCEMENT TESTİ ====
+            // ==== MAÇ FÜZYONU VE PRIVILEGE ENFORCEMENT TESTİ ====
             if (Array.IndexOf(args, "-qaMatchFlowTest") >= 0)
             {
                 System.IO.File.AppendAllText(hostLog, "HOST_MATCH_FLOW_STARTING\n");

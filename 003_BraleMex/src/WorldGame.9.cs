@@ -10,7 +10,7 @@ namespace BraleMex
         void DrawCaptureAdvance()
         {
             if (AtlasGraphics.Available) { DrawAtlasCaptureAdvance(); return; }
-            // v1 shell screen 8 — ek takviye aktarımı (fetih sonrası).
+            // v1 shell — ek takviye aktarımı (fetih sonrası).
             MatchState state = model?.State;
             // An advance source of 0 means no capture advance is waiting, so only the message is
             // drawn. CompleteCaptureAdvance applies the same test as `<= 0`.

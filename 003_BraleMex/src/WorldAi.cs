@@ -256,8 +256,7 @@ namespace BraleMex
 	            if (g.State == null) return 2;
 	            // Old rules: level 1 gets 18 attacks per turn, every other level 36.
 	            if (g.State.version <= 6) return g.State.computerLevel == 1 ? 18 : 36;
-	            int lvl = g.BotLevel(player);
-	            switch (lvl)
+	            switch (g.BotLevel(player))
 	            {
 	                case 0: return 1;
 	                case 1: return 2;

@@ -2436,9 +2436,6 @@ namespace BraleMex.Online
             pendingAttackCommandId = null;
             nextAllowedActionTime = Time.unscaledTime + BotTurnBattleDelay;
 
-            int attackSkillBonus = battle.attackBonusEarned;
-            int defenseSkillBonus = battle.defenseBonusEarned;
-
             // The battle was staged at an earlier revision. Any change since then (turn, phase,
             // owner, troops, match) cancels it without rolling dice; the attacker's command id
             // gets a rejection snapshot and everyone is resynced.
@@ -2458,9 +2455,6 @@ namespace BraleMex.Online
                 BroadcastFullSnapshot();
                 return;
             }
-
-            var beforeAdvanceSource = hostModel.State.advanceSource;
-            var beforeAdvanceTarget = hostModel.State.advanceTarget;
 
             Battle result = hostModel.Attack(battle.source, battle.target, battle.requestedAttackDice, battle.requestedDefenseDice, battle.attackBonusEarned, battle.defenseBonusEarned, battle.attackerCard, battle.defenderCard);
 
@@ -2910,8 +2904,7 @@ namespace BraleMex.Online
                 return;
             }
 
-            bool isBot = hostModel.IsBot(s.player);
-            if (isBot && botExecutionCoroutine == null)
+            if (hostModel.IsBot(s.player) && botExecutionCoroutine == null)
             {
                 botExecutionCoroutine = StartCoroutine(ExecuteBotTurn());
             }

@@ -7,7 +7,7 @@ using Xunit;
 namespace BraleMex.Tests;
 
 /// <summary>
-/// The game's start (jobs.md G1, G2, G10, G11, G43-G45): DunyaKlasik.exe under Mono on a copy of
+/// The game's start: DunyaKlasik.exe under Mono on a copy of
 /// the built game folder, and the main menu on the player loop in-process.
 /// </summary>
 public class GameStartTests : IDisposable

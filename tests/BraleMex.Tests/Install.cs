@@ -7,9 +7,9 @@ using System.Security.Cryptography;
 namespace BraleMex.Tests;
 
 /// <summary>
-/// Runs the built net48 programs under Mono and lays out install folders (PLAN.md's layout) in
-/// temp dirs. The build copies the updater and launcher into mono/ and the player's output folder
-/// (a game folder) into game/ beside the tests.
+/// Runs the built net48 programs under Mono and lays out install folders (the README's install
+/// layout) in temp dirs. The build copies the updater and launcher into mono/ and the player's
+/// output folder (a game folder) into game/ beside the tests.
 /// </summary>
 public static class Install
 {

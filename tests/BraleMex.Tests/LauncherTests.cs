@@ -4,7 +4,7 @@ using Xunit;
 
 namespace BraleMex.Tests;
 
-/// <summary>The launcher's jobs (jobs.md B), run under Mono with --silent on a temp install.</summary>
+/// <summary>The launcher, run under Mono with --silent on a temp install.</summary>
 public class LauncherTests : IDisposable
 {
     readonly string root = Install.LayOut();

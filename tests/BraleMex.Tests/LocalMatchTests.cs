@@ -8,7 +8,7 @@ using Xunit;
 namespace BraleMex.Tests;
 
 /// <summary>
-/// Local matches as a player runs them (jobs.md G6, G7, G10-G32): the game in-process on the
+/// Local matches as a player runs them: the game in-process on the
 /// player loop, driven by the player's typed commands. A job that needs a precise board starts
 /// from a saved match written through the game's own model and opened with "Maçına devam et".
 /// </summary>

@@ -6,7 +6,7 @@ using Xunit;
 namespace BraleMex.Tests;
 
 /// <summary>
-/// The game's own QA scenarios for local play (jobs.md G46), run as DunyaKlasik.exe runs them under
+/// The game's own QA scenarios for local play, run as DunyaKlasik.exe runs them under
 /// Mono: -batchmode, the scenario flag and a temp -profile, with the loopback manifest server up.
 /// </summary>
 public class LocalQaTests : IDisposable

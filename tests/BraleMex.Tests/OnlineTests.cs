@@ -17,8 +17,8 @@ using Xunit;
 namespace BraleMex.Tests;
 
 /// <summary>
-/// Online play between two running games on this machine (jobs.md G33-G42 and the -qaOnline*
-/// flags of G46). The host is the game in-process on the player loop; the other players are
+/// Online play between two running games on this machine (and the game's -qaOnline* QA flags).
+/// The host is the game in-process on the player loop; the other players are
 /// DunyaKlasik.exe processes under Mono driven by typed commands on their standard input, or the
 /// game's own QA host and client processes. Rooms are LAN rooms on a free loopback port, or
 /// session rooms found through the session stand-in's registry.

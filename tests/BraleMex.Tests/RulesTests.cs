@@ -7,7 +7,7 @@ using Xunit;
 namespace BraleMex.Tests;
 
 /// <summary>
-/// The match rules where a fault could hide (jobs.md G16-G28, G32): reinforcements and continent
+/// The match rules where a fault could hide: reinforcements and continent
 /// bonuses, card trades, the attack/advance/fortify refusals, victory and save recovery, through
 /// WorldModel and WorldSave as the game calls them.
 /// </summary>

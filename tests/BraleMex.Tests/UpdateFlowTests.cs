@@ -11,7 +11,7 @@ using Xunit;
 namespace BraleMex.Tests;
 
 /// <summary>
-/// Updates end to end (jobs.md A, B, G3-G5, D): the launcher and updater starting the game on a temp
+/// Updates end to end: the launcher and updater starting the game on a temp
 /// install, the in-app update game → updater → new game with its health watchdog, the settings'
 /// version check and update download, and update notifications. Programs run under Mono; the
 /// manifest and the package come from a loopback server. The user folders (%LOCALAPPDATA% for the

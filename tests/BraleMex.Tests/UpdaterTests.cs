@@ -5,7 +5,7 @@ using Xunit;
 
 namespace BraleMex.Tests;
 
-/// <summary>The updater's install jobs (jobs.md A), run under Mono with --silent and --no-launch on a temp install.</summary>
+/// <summary>The updater's installs, run under Mono with --silent and --no-launch on a temp install.</summary>
 public class UpdaterTests : IDisposable
 {
     readonly string root = Install.LayOut();

@@ -56,11 +56,11 @@ namespace BraleMex
             string[] paceLabels = new string[] { "Hızlı (0.25s)", "Normal (0.65s)", "Sakin (1.30s)" };
             // Three chips with two 10 px gaps fill the 712 px inner width: (712 - 20) / 3 =
             // 230.67.
-            float parChipW = 230.66666666666666f;
+            float paceChipW = 230.66666666666666f;
             for (int p = 0; p < 3; p++)
             {
                 bool active = pendingPreferences.aiPace == p;
-                Rect r = new Rect(paceCard.x + 16f + p * (parChipW + 10f), paceCard.y + 28f, parChipW, 32f);
+                Rect r = new Rect(paceCard.x + 16f + p * (paceChipW + 10f), paceCard.y + 28f, paceChipW, 32f);
                 if (V1Button(r, paceLabels[p], active ? (v1BtnGold ?? button) : (v1BtnDark ?? button))) { PlayCue(GameCue.Select); pendingPreferences.aiPace = p; }
             }
 

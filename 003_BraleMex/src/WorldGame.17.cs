@@ -561,15 +561,15 @@ namespace BraleMex
             DrawRectOutline(banner, BattleLayout.BannerBorder, 1.5f);
 
             int headerF = GameplayLayout.EnsureMinPhysicalFontSize(14, GameplayLayout.CurrentScale, 13f);
-            GUIStyle dateStyle = new GUIStyle(v1Heading ?? heading)
+            GUIStyle headerStyle = new GUIStyle(v1Heading ?? heading)
             {
                 fontSize = headerF,
                 fontStyle = FontStyle.Bold,
                 alignment = TextAnchor.MiddleLeft
             };
-            dateStyle.normal.textColor = BattleLayout.BannerBorder;
+            headerStyle.normal.textColor = BattleLayout.BannerBorder;
             AtlasGraphics.Label(new Rect(banner.x + 36f, banner.y + 16f, textWidth, 20f),
-                "BÖLGE FETHEDİLDİ", dateStyle);
+                "BÖLGE FETHEDİLDİ", headerStyle);
             AtlasGraphics.Label(new Rect(banner.x + 36f, banner.y + 40f, textWidth, primaryH),
                 primary, style);
             AtlasGraphics.Label(new Rect(banner.x + 36f, banner.y + 44f + primaryH, textWidth, secondaryH),

@@ -17,12 +17,12 @@ namespace BraleMex
             Fill(new Rect(0, 102.5f, w, 1.5f), new Color(V1Theme.BrassEdge.r, V1Theme.BrassEdge.g, V1Theme.BrassEdge.b, 0.4f));
 
             MatchState s = model.State;
-            Rect b1 = GameplayLayout.GetBrandRect();
+            Rect brandRect = GameplayLayout.GetBrandRect();
             GUIStyle logoSt = new GUIStyle(v1Title) { fontSize = 28, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleLeft, wordWrap = false };
             logoSt.normal.textColor = GameplayLayout.MetalGold;
-            AtlasGraphics.Label(b1, "DÜNYA", logoSt);
+            AtlasGraphics.Label(brandRect, "DÜNYA", logoSt);
 
-            Rect b2 = GameplayLayout.GetPlayerStatusRect();
+            Rect playerStatusRect = GameplayLayout.GetPlayerStatusRect();
             string activeName;
             string statusDesc;
             if (isOnlineMatch)
@@ -66,43 +66,43 @@ namespace BraleMex
                     statusDesc = " · Aynı cihazda";
                 }
             }
-            GUIStyle b2St = new GUIStyle(v1Body) { fontSize = 14, fontStyle = FontStyle.Normal, alignment = TextAnchor.MiddleLeft, wordWrap = false };
-            b2St.normal.textColor = GameplayLayout.TextSecondary;
-            AtlasGraphics.Label(b2, "Sen: " + activeName + statusDesc, b2St);
+            GUIStyle playerStatusStyle = new GUIStyle(v1Body) { fontSize = 14, fontStyle = FontStyle.Normal, alignment = TextAnchor.MiddleLeft, wordWrap = false };
+            playerStatusStyle.normal.textColor = GameplayLayout.TextSecondary;
+            AtlasGraphics.Label(playerStatusRect, "Sen: " + activeName + statusDesc, playerStatusStyle);
 
             // Sol Takım Kartı
-            Rect b3 = GameplayLayout.GetHumanTeamCardRect();
+            Rect leftTeamCardRect = GameplayLayout.GetHumanTeamCardRect();
             if (GameplayLayout.CurrentScale < 1f)
             {
                 // Below scale 1 the card grows to fit a chip of at least 44 physical touch units
                 // plus 42 above and 6 below. For example, with a touch size of 44 the height is
                 // max(72, 42 + 44 + 6) = 92.
-                b3.height = Mathf.Max(72f, 42f + GameplayLayout.EnsureMinPhysicalTouch(44f, GameplayLayout.CurrentScale, 44f) + 6f);
+                leftTeamCardRect.height = Mathf.Max(72f, 42f + GameplayLayout.EnsureMinPhysicalTouch(44f, GameplayLayout.CurrentScale, 44f) + 6f);
             }
             // The left card is highlighted only while no winner exists. In team mode it checks the
             // current player's team; otherwise it checks only seat 0.
             bool isTeam1ActiveSide = s.winner < 0 && (model.IsTeamMode ? model.Team(s.player) == 0 : s.player == 0);
-            Fill(b3, new Color32(10, 32, 42, 245));
-            Fill(new Rect(b3.x, b3.y, b3.width, 3f), new Color32(230, 140, 70, 255));
-            DrawRectOutline(b3, isTeam1ActiveSide ? V1Theme.ActiveGold : new Color32(24, 68, 82, 220), isTeam1ActiveSide ? 2f : 1f);
+            Fill(leftTeamCardRect, new Color32(10, 32, 42, 245));
+            Fill(new Rect(leftTeamCardRect.x, leftTeamCardRect.y, leftTeamCardRect.width, 3f), new Color32(230, 140, 70, 255));
+            DrawRectOutline(leftTeamCardRect, isTeam1ActiveSide ? V1Theme.ActiveGold : new Color32(24, 68, 82, 220), isTeam1ActiveSide ? 2f : 1f);
 
-            Rect b4 = GameplayLayout.GetHumanTeamTitleRect();
-            int b4La = GameplayLayout.EnsureMinPhysicalFontSize(14, GameplayLayout.CurrentScale, 13f);
-            GUIStyle b4St = new GUIStyle(v1Heading) { fontSize = b4La, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleLeft, wordWrap = false };
-            b4St.normal.textColor = GameplayLayout.MetalGold;
+            Rect leftTeamTitleRect = GameplayLayout.GetHumanTeamTitleRect();
+            int leftTeamTitleFontSize = GameplayLayout.EnsureMinPhysicalFontSize(14, GameplayLayout.CurrentScale, 13f);
+            GUIStyle leftTeamTitleStyle = new GUIStyle(v1Heading) { fontSize = leftTeamTitleFontSize, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleLeft, wordWrap = false };
+            leftTeamTitleStyle.normal.textColor = GameplayLayout.MetalGold;
             // In team mode the card shows the team name. In a two-player free-for-all it shows
             // player 0's name; with more players it falls back to a fixed label.
             string team1Label = model.IsTeamMode ? model.TeamName(0).ToUpperInvariant() : model.PlayerCount == 2 ? model.PlayerName(0).ToUpperInvariant() : "TAKIM A";
-            AtlasGraphics.Label(b4, team1Label, b4St);
+            AtlasGraphics.Label(leftTeamTitleRect, team1Label, leftTeamTitleStyle);
 
-            Rect b5 = GameplayLayout.GetHumanTeamTotalRect();
+            Rect leftTeamTotalRect = GameplayLayout.GetHumanTeamTotalRect();
             // This counts regions whose owner's team is 0, so a team total sums every member. The
             // "/ 42" denominator is fixed and is not derived from model.Map.regions.Count.
             int t1Owned = model.Map.regions.Count(r => model.Team(s.owners[r.id]) == 0);
-            int t1Tr = GameplayLayout.EnsureMinPhysicalFontSize(13, GameplayLayout.CurrentScale, 12f);
-            GUIStyle t1TrSt = new GUIStyle(v1Body) { fontSize = t1Tr, fontStyle = FontStyle.Normal, alignment = TextAnchor.MiddleRight, wordWrap = false };
-            t1TrSt.normal.textColor = GameplayLayout.TextSecondary;
-            AtlasGraphics.Label(b5, t1Owned + " / 42", t1TrSt);
+            int teamTotalFontSize = GameplayLayout.EnsureMinPhysicalFontSize(13, GameplayLayout.CurrentScale, 12f);
+            GUIStyle teamTotalStyle = new GUIStyle(v1Body) { fontSize = teamTotalFontSize, fontStyle = FontStyle.Normal, alignment = TextAnchor.MiddleRight, wordWrap = false };
+            teamTotalStyle.normal.textColor = GameplayLayout.TextSecondary;
+            AtlasGraphics.Label(leftTeamTotalRect, t1Owned + " / 42", teamTotalStyle);
 
             // Outside team mode only player 0 is listed under the left card; in a two-player
             // match player 1 appears in the right card.
@@ -176,9 +176,9 @@ namespace BraleMex
             }
 
             // Orta Tur ve Faz Üçlüsü
-            Rect b6 = GameplayLayout.GetTurnHeaderRect();
-            int b6tna = GameplayLayout.EnsureMinPhysicalFontSize(19, GameplayLayout.CurrentScale, 16f);
-            GUIStyle turnStyle = new GUIStyle(v1Heading) { fontSize = b6tna, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter, wordWrap = false };
+            Rect turnHeaderRect = GameplayLayout.GetTurnHeaderRect();
+            int turnFontSize = GameplayLayout.EnsureMinPhysicalFontSize(19, GameplayLayout.CurrentScale, 16f);
+            GUIStyle turnStyle = new GUIStyle(v1Heading) { fontSize = turnFontSize, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter, wordWrap = false };
             turnStyle.normal.textColor = GameplayLayout.MetalGold;
             string turnText;
             // A non-negative winner overrides every turn text. In team mode the winner value is
@@ -206,12 +206,12 @@ namespace BraleMex
             {
                 turnText = "TUR " + s.turn + " · " + model.PlayerName(s.player);
             }
-            AtlasGraphics.Label(b6, turnText, turnStyle);
+            AtlasGraphics.Label(turnHeaderRect, turnText, turnStyle);
 
             // The pill index is compared with the (int) cast of s.phase, so this order must match
             // the Phase enum values 0, 1 and 2. Any phase value beyond 2 lights no pill.
             string[] phaseNames = { "Yerleştir", "Saldır", "Takviye" };
-            int pFaseLa = GameplayLayout.EnsureMinPhysicalFontSize(15, GameplayLayout.CurrentScale, 14f);
+            int phaseFontSize = GameplayLayout.EnsureMinPhysicalFontSize(15, GameplayLayout.CurrentScale, 14f);
             for (int pi = 0; pi < 3; pi++)
             {
                 Rect pillRect = GameplayLayout.GetPhaseIndicatorRect(pi);
@@ -219,37 +219,37 @@ namespace BraleMex
                 bool isActive = (int)s.phase == pi && s.winner < 0;
                 Fill(pillRect, isActive ? new Color32(106, 86, 57, 255) : new Color32(16, 45, 55, 255));
                 DrawRectOutline(pillRect, isActive ? GameplayLayout.MetalGold : new Color32(65, 92, 97, 255), isActive ? 1.8f : 1f);
-                GUIStyle phaseStyle = new GUIStyle(v1Body) { fontSize = pFaseLa, fontStyle = isActive ? FontStyle.Bold : FontStyle.Normal, alignment = TextAnchor.MiddleCenter, wordWrap = false };
+                GUIStyle phaseStyle = new GUIStyle(v1Body) { fontSize = phaseFontSize, fontStyle = isActive ? FontStyle.Bold : FontStyle.Normal, alignment = TextAnchor.MiddleCenter, wordWrap = false };
                 phaseStyle.normal.textColor = isActive ? GameplayLayout.TextPrimary : GameplayLayout.TextSecondary;
                 AtlasGraphics.Label(pillRect, phaseNames[pi], phaseStyle);
             }
 
             // Sağ Takım Kartı
-            Rect b7 = GameplayLayout.GetBotTeamCardRect(w);
+            Rect rightTeamCardRect = GameplayLayout.GetBotTeamCardRect(w);
             if (GameplayLayout.CurrentScale < 1f)
             {
                 // Same height rule as the left card, so both side cards stay equal in height at
                 // reduced scale.
-                b7.height = Mathf.Max(72f, 42f + GameplayLayout.EnsureMinPhysicalTouch(44f, GameplayLayout.CurrentScale, 44f) + 6f);
+                rightTeamCardRect.height = Mathf.Max(72f, 42f + GameplayLayout.EnsureMinPhysicalTouch(44f, GameplayLayout.CurrentScale, 44f) + 6f);
             }
             // Mirrors the left-card rule for team 1 or seat 1.
             bool isTeam2ActiveSide = s.winner < 0 && (model.IsTeamMode ? model.Team(s.player) == 1 : s.player == 1);
-            Fill(b7, new Color32(10, 32, 42, 245));
-            Fill(new Rect(b7.x, b7.y, b7.width, 3f), new Color32(52, 152, 219, 255));
-            DrawRectOutline(b7, isTeam2ActiveSide ? V1Theme.ActiveGold : new Color32(24, 68, 82, 220), isTeam2ActiveSide ? 2f : 1f);
+            Fill(rightTeamCardRect, new Color32(10, 32, 42, 245));
+            Fill(new Rect(rightTeamCardRect.x, rightTeamCardRect.y, rightTeamCardRect.width, 3f), new Color32(52, 152, 219, 255));
+            DrawRectOutline(rightTeamCardRect, isTeam2ActiveSide ? V1Theme.ActiveGold : new Color32(24, 68, 82, 220), isTeam2ActiveSide ? 2f : 1f);
 
-            Rect b8 = GameplayLayout.GetBotTeamTitleRect(w);
-            int b8La = GameplayLayout.EnsureMinPhysicalFontSize(14, GameplayLayout.CurrentScale, 13f);
-            GUIStyle b8St = new GUIStyle(v1Heading) { fontSize = b8La, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleLeft, wordWrap = false };
-            b8St.normal.textColor = new Color32(145, 201, 220, 255);
+            Rect rightTeamTitleRect = GameplayLayout.GetBotTeamTitleRect(w);
+            int rightTeamTitleFontSize = GameplayLayout.EnsureMinPhysicalFontSize(14, GameplayLayout.CurrentScale, 13f);
+            GUIStyle rightTeamTitleStyle = new GUIStyle(v1Heading) { fontSize = rightTeamTitleFontSize, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleLeft, wordWrap = false };
+            rightTeamTitleStyle.normal.textColor = new Color32(145, 201, 220, 255);
             string team2Label = model.IsTeamMode ? model.TeamName(1).ToUpperInvariant() : model.PlayerCount == 2 ? model.PlayerName(1).ToUpperInvariant() : "TAKIM B";
-            AtlasGraphics.Label(b8, team2Label, b8St);
+            AtlasGraphics.Label(rightTeamTitleRect, team2Label, rightTeamTitleStyle);
 
-            Rect b9 = GameplayLayout.GetBotTeamTotalRect(w);
-            // Same count as the left card but for team 1. It reuses t1TrSt from the left total, so
+            Rect rightTeamTotalRect = GameplayLayout.GetBotTeamTotalRect(w);
+            // Same count as the left card but for team 1. It reuses teamTotalStyle from the left total, so
             // both totals share one font size and colour.
             int t2Owned = model.Map.regions.Count(r => model.Team(s.owners[r.id]) == 1);
-            AtlasGraphics.Label(b9, t2Owned + " / 42", t1TrSt);
+            AtlasGraphics.Label(rightTeamTotalRect, t2Owned + " / 42", teamTotalStyle);
 
             // Outside team mode the right card lists player 1 only when there are exactly two
             // players. Otherwise the array is empty and the right card shows no chips.
@@ -308,8 +308,8 @@ namespace BraleMex
             }
 
             // Sağ Üstteki Menü Butonu
-            Rect b10 = GameplayLayout.GetMenuButtonRect(w);
-            if (V1Button(b10, "Menü", v1BtnDark))
+            Rect menuButtonRect = GameplayLayout.GetMenuButtonRect(w);
+            if (V1Button(menuButtonRect, "Menü", v1BtnDark))
             {
                 PlayCue(GameCue.Select);
                 // Clearing previousModal means the pause modal has no earlier modal to go back to.
@@ -369,14 +369,14 @@ namespace BraleMex
             }
             else if (isOnlineMatch && OnlineManager.Instance != null && OnlineManager.Instance.ActiveDisconnect != null)
             {
-                DisconnectNoticeData disData2 = OnlineManager.Instance.ActiveDisconnect;
+                DisconnectNoticeData disconnectNotice = OnlineManager.Instance.ActiveDisconnect;
                 // The timeout is rounded up and clamped at 0, so a 2.1 second value shows "3s" and
                 // a negative one shows "0s".
-                int disTimeoutSecs2 = Mathf.Max(0, Mathf.CeilToInt(disData2.timeoutSeconds));
+                int disconnectSecondsLeft = Mathf.Max(0, Mathf.CeilToInt(disconnectNotice.timeoutSeconds));
                 statusBg = new Color32(75, 20, 20, 255);
                 statusBorder = new Color32(185, 60, 50, 255);
                 statusTextCol = new Color(1f, 0.6f, 0.6f);
-                actionText = disData2.playerName + " bağlantısı koptu! Yeniden bağlanma bekleniyor: " + disTimeoutSecs2 + "s";
+                actionText = disconnectNotice.playerName + " bağlantısı koptu! Yeniden bağlanma bekleniyor: " + disconnectSecondsLeft + "s";
             }
             else if (isOnlineMatch && HasPendingOnlineMove)
             {

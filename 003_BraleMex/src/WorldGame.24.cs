@@ -120,9 +120,9 @@ namespace BraleMex
                         DrawRectOutline(r, V1Theme.ActiveGold, 2.5f);
                         var badgeRect = new Rect(r.xMax - 28f, r.y + 6f, 22f, 22f);
                         Fill(badgeRect, V1Theme.ActiveGold);
-                        var whiteStyle = new GUIStyle(v1Small ?? small) { fontSize = 14, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter };
-                        whiteStyle.normal.textColor = Color.black;
-                        AtlasGraphics.Label(badgeRect, "✓", whiteStyle);
+                        var badgeStyle = new GUIStyle(v1Small ?? small) { fontSize = 14, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter };
+                        badgeStyle.normal.textColor = Color.black;
+                        AtlasGraphics.Label(badgeRect, "✓", badgeStyle);
                     }
                     else
                     {
@@ -179,9 +179,9 @@ namespace BraleMex
                         DrawRectOutline(r, V1Theme.ActiveGold, 2.5f);
                         var badgeRect = new Rect(r.xMax - 26, r.y + 4, 22, 22);
                         Fill(badgeRect, V1Theme.ActiveGold);
-                        var whiteStyle = new GUIStyle(v1Small ?? small) { fontSize = 14, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter };
-                        whiteStyle.normal.textColor = Color.black;
-                        AtlasGraphics.Label(badgeRect, "✓", whiteStyle);
+                        var badgeStyle = new GUIStyle(v1Small ?? small) { fontSize = 14, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter };
+                        badgeStyle.normal.textColor = Color.black;
+                        AtlasGraphics.Label(badgeRect, "✓", badgeStyle);
                     }
                     else
                     {

@@ -325,8 +325,8 @@ namespace BraleMex
                 Rect bAuto = new Rect(432f, 626f, 380f, 64f);
                 Rect bBack = new Rect(832f, 626f, 416f, 64f);
 
-                string rollCostStr = chosenAtkBonus == 3 ? "(+3 BONUS · MERKEZ)" : (chosenAtkBonus == 2 ? "(+2 BONUS · İÇ ALAN)" : (chosenAtkBonus == 1 ? "(+1 BONUS · DIŞ ALAN)" : "(0 BONUS)"));
-                string rollBtnText = $"SALDIRI ZARINI AT\n{rollCostStr}";
+                string rollBonusText = chosenAtkBonus == 3 ? "(+3 BONUS · MERKEZ)" : (chosenAtkBonus == 2 ? "(+2 BONUS · İÇ ALAN)" : (chosenAtkBonus == 1 ? "(+1 BONUS · DIŞ ALAN)" : "(0 BONUS)"));
+                string rollBtnText = $"SALDIRI ZARINI AT\n{rollBonusText}";
                 
                 GUIStyle rollStyle = new GUIStyle(bCoral) { fontSize = 15, wordWrap = true, alignment = TextAnchor.MiddleCenter, padding = new RectOffset(6, 6, 4, 4) };
                 if (V1Button(bRoll, rollBtnText, rollStyle))
@@ -373,8 +373,8 @@ namespace BraleMex
                 Rect bAuto = new Rect(432f, 626f, 380f, 64f);
                 Rect bBack = new Rect(832f, 626f, 416f, 64f);
 
-                string rollCostStr = chosenDefBonus == 3 ? "(+3 BONUS · MERKEZ)" : (chosenDefBonus == 2 ? "(+2 BONUS · İÇ ALAN)" : (chosenDefBonus == 1 ? "(+1 BONUS · DIŞ ALAN)" : "(0 BONUS)"));
-                string rollBtnText = $"SAVUNMA ZARINI AT\n{rollCostStr}";
+                string rollBonusText = chosenDefBonus == 3 ? "(+3 BONUS · MERKEZ)" : (chosenDefBonus == 2 ? "(+2 BONUS · İÇ ALAN)" : (chosenDefBonus == 1 ? "(+1 BONUS · DIŞ ALAN)" : "(0 BONUS)"));
+                string rollBtnText = $"SAVUNMA ZARINI AT\n{rollBonusText}";
                 
                 GUIStyle rollStyle = new GUIStyle(bCoral) { fontSize = 15, wordWrap = true, alignment = TextAnchor.MiddleCenter, padding = new RectOffset(6, 6, 4, 4) };
                 if (V1Button(bRoll, rollBtnText, rollStyle))

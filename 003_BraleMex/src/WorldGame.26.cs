@@ -86,18 +86,18 @@ public partial class WorldGame:MonoBehaviour{
         }
 
         // HEADER & TITLE
-        GUIStyle sThenVs = new GUIStyle(v1Heading ?? heading) { fontSize=28, fontStyle=FontStyle.Bold, alignment=TextAnchor.MiddleLeft };
-        sThenVs.normal.textColor = BattleLayout.GoldText;
-        Vector2 thenVsSize = sThenVs.CalcSize(new GUIContent("SAVAŞ"));
-        Rect thenVsRect = new Rect(32, 20, thenVsSize.x + 8, 48);
-        AtlasGraphics.Label(thenVsRect, "SAVAŞ", sThenVs);
+        GUIStyle titleStyle = new GUIStyle(v1Heading ?? heading) { fontSize=28, fontStyle=FontStyle.Bold, alignment=TextAnchor.MiddleLeft };
+        titleStyle.normal.textColor = BattleLayout.GoldText;
+        Vector2 titleSize = titleStyle.CalcSize(new GUIContent("SAVAŞ"));
+        Rect titleRect = new Rect(32, 20, titleSize.x + 8, 48);
+        AtlasGraphics.Label(titleRect, "SAVAŞ", titleStyle);
 
         if(battleFlow == BattleFlowState.DefenderPreRoll)
         {
             GUIStyle sWarn = new GUIStyle(v1Heading ?? heading) { fontSize=18, fontStyle=FontStyle.Bold, alignment=TextAnchor.MiddleLeft };
             sWarn.normal.textColor = new Color32(245,238,219,255);
             string warnTxt = "· SAVUNMA SIRASI (" + model.PlayerName(ownerDefender).ToUpper() + ")";
-            AtlasGraphics.Label(new Rect(thenVsRect.xMax + 12, 20, 600, 48), warnTxt, sWarn);
+            AtlasGraphics.Label(new Rect(titleRect.xMax + 12, 20, 600, 48), warnTxt, sWarn);
         }
 
         GUIStyle sTitleSub = new GUIStyle(v1Body ?? label) { fontSize=14, alignment=TextAnchor.MiddleRight };
@@ -106,10 +106,10 @@ public partial class WorldGame:MonoBehaviour{
         AtlasGraphics.Label(BattleLayout.GetOceanTitleRect(), modeTxt, sTitleSub);
 
         // Route line: source → target
-        GUIStyle sCardMsg = new GUIStyle(v1Heading ?? heading) { fontSize=18, fontStyle=FontStyle.Bold, alignment=TextAnchor.MiddleLeft };
-        sCardMsg.normal.textColor = new Color32(245,238,219,255);
+        GUIStyle sRoute = new GUIStyle(v1Heading ?? heading) { fontSize=18, fontStyle=FontStyle.Bold, alignment=TextAnchor.MiddleLeft };
+        sRoute.normal.textColor = new Color32(245,238,219,255);
         string routeTxt = model.Region(source).name + " → " + model.Region(target).name + " · Komşu Bölge Çatışması";
-        AtlasGraphics.Label(BattleLayout.GetOceanRouteRect(), routeTxt, sCardMsg);
+        AtlasGraphics.Label(BattleLayout.GetOceanRouteRect(), routeTxt, sRoute);
 
         string atkMsg = battleFlow == BattleFlowState.PreRoll ? "Zar sayısı seçimi ve zamanlama hazır" : (battleFlow == BattleFlowState.DefenderPreRoll ? "Saldıran hazırlandı (Savunma bekleniyor)" : (battleFlow == BattleFlowState.Rolling ? "Zarlar atılıyor…" : "Bu atışta kayıp: −" + (battle != null ? battle.lostAttack : 0) + " asker"));
         string defMsg = battleFlow == BattleFlowState.PreRoll ? "Savunma garnizonu hazır" : (battleFlow == BattleFlowState.DefenderPreRoll ? "Savunma zarı ve zamanlaması yapılıyor…" : (battleFlow == BattleFlowState.Rolling ? "Zarlar atılıyor…" : "Bu atışta kayıp: −" + (battle != null ? battle.lostDefense : 0) + " asker"));
@@ -233,8 +233,8 @@ public partial class WorldGame:MonoBehaviour{
         Rect skillAtkArea = BattleLayout.GetOceanAttackerSkillRect();
         Rect skillDefArea = BattleLayout.GetOceanDefenderSkillRect();
         
-        int markerId = 0;
-        int defMarkerId = 0;
+        int attackBonusPreview = 0;
+        int defenseBonusPreview = 0;
 
         if(battleFlow == BattleFlowState.PreRoll)
         {
@@ -243,7 +243,7 @@ public partial class WorldGame:MonoBehaviour{
             string atkTitle = "SALDIRI ZAMANLAMA GÖSTERGESİ (+3 Merkez, +2 İç, +1 Dış)";
             if(activeCombatCard == CombatCardType.Focus) atkTitle += " · [ODAK]";
             else if(activeCombatCard == CombatCardType.Precision) atkTitle += " · [İSABET]";
-            DrawTimingMeter(skillAtkArea, atkTitle, remaining, timingMeterValue, activeMeterMult, out markerId);
+            DrawTimingMeter(skillAtkArea, atkTitle, remaining, timingMeterValue, activeMeterMult, out attackBonusPreview);
             
             int botDiff = model.BotLevel(ownerDefender);
             float botRate = WorldModel.BotSkillRate((BotDifficulty)botDiff);
@@ -264,7 +264,7 @@ public partial class WorldGame:MonoBehaviour{
             string defTitle = "SAVUNMA ZAMANLAMA GÖSTERGESİ (+3 Merkez, +2 İç, +1 Dış)";
             if(activeCombatCard == CombatCardType.Focus) defTitle += " · [ODAK]";
             else if(activeCombatCard == CombatCardType.Precision) defTitle += " · [İSABET]";
-            DrawTimingMeter(skillDefArea, defTitle, remaining, timingMeterValue, activeMeterMult, out defMarkerId);
+            DrawTimingMeter(skillDefArea, defTitle, remaining, timingMeterValue, activeMeterMult, out defenseBonusPreview);
         }
         else
         {
@@ -395,7 +395,7 @@ public partial class WorldGame:MonoBehaviour{
             Rect autoRollBtn = new Rect(432, 626, 380, 64);
             Rect cancelBtn = new Rect(832, 626, 416, 64);
 
-            string timingDesc = markerId == 3 ? "(+3 BONUS · MERKEZ)" : (markerId == 2 ? "(+2 BONUS · İÇ ALAN)" : (markerId == 1 ? "(+1 BONUS · DIŞ ALAN)" : "(0 BONUS)"));
+            string timingDesc = attackBonusPreview == 3 ? "(+3 BONUS · MERKEZ)" : (attackBonusPreview == 2 ? "(+2 BONUS · İÇ ALAN)" : (attackBonusPreview == 1 ? "(+1 BONUS · DIŞ ALAN)" : "(0 BONUS)"));
             string mainBtnText = "SALDIRI ZARINI AT\n" + timingDesc;
             GUIStyle sRollBtnStyle = new GUIStyle(btnAction) { fontSize=15, wordWrap=true, alignment=TextAnchor.MiddleCenter, padding=new RectOffset(6,6,4,4) };
             if(V1Button(rollBtn, mainBtnText, sRollBtnStyle)){ timingMeterStopped=true; ExecuteBattleRoll(); }
@@ -408,16 +408,16 @@ public partial class WorldGame:MonoBehaviour{
             Rect autoRollBtn = new Rect(432, 626, 380, 64);
             Rect cancelBtn = new Rect(832, 626, 416, 64);
 
-            string timingDesc = defMarkerId == 3 ? "(+3 BONUS · MERKEZ)" : (defMarkerId == 2 ? "(+2 BONUS · İÇ ALAN)" : (defMarkerId == 1 ? "(+1 BONUS · DIŞ ALAN)" : "(0 BONUS)"));
+            string timingDesc = defenseBonusPreview == 3 ? "(+3 BONUS · MERKEZ)" : (defenseBonusPreview == 2 ? "(+2 BONUS · İÇ ALAN)" : (defenseBonusPreview == 1 ? "(+1 BONUS · DIŞ ALAN)" : "(0 BONUS)"));
             string mainBtnText = "SAVUNMA ZARINI AT\n" + timingDesc;
             GUIStyle sRollBtnStyle = new GUIStyle(btnAction) { fontSize=15, wordWrap=true, alignment=TextAnchor.MiddleCenter, padding=new RectOffset(6,6,4,4) };
             if(V1Button(rollBtn, mainBtnText, sRollBtnStyle)){ timingMeterStopped=true; ExecuteBattleRoll(); }
             if(V1Button(autoRollBtn, "OTOMATİK SAVUNMA (0 BONUS)", btnMenu)){ timingMeterStopped=false; ExecuteBattleRoll(); }
-            bool autoSolveTable = model != null && model.IsBot(ownerAttacker) && !model.IsBot(ownerDefender);
-            string cancelLabel = autoSolveTable ? "OTOMATİK ÇÖZ (0 BONUS)" : "VAZGEÇ / HARİTAYA DÖN";
+            bool canAutoResolve = model != null && model.IsBot(ownerAttacker) && !model.IsBot(ownerDefender);
+            string cancelLabel = canAutoResolve ? "OTOMATİK ÇÖZ (0 BONUS)" : "VAZGEÇ / HARİTAYA DÖN";
             if(V1Button(cancelBtn, cancelLabel, btnMenu))
             {
-                if(autoSolveTable)
+                if(canAutoResolve)
                 {
                     timingMeterStopped = false;
                     ExecuteBattleRoll();
@@ -430,8 +430,8 @@ public partial class WorldGame:MonoBehaviour{
         }
         else if(battleFlow == BattleFlowState.Rolling)
         {
-            Rect rollbackBtn = BattleLayout.GetOceanSingleActionRect();
-            if(V1Button(rollbackBtn, "SONUCU GÖSTER", btnMenu)){ battleRevealAt = Time.unscaledTime; battleResultUntil = battleRevealAt + 1.2f; battleFlow = BattleFlowState.Result; }
+            Rect showResultBtn = BattleLayout.GetOceanSingleActionRect();
+            if(V1Button(showResultBtn, "SONUCU GÖSTER", btnMenu)){ battleRevealAt = Time.unscaledTime; battleResultUntil = battleRevealAt + 1.2f; battleFlow = BattleFlowState.Result; }
         }
         else
         {

@@ -316,8 +316,8 @@ namespace BraleMex
             int myTeam = model.IsTeamMode ? model.Team(player) : 0;
             foreach (Region r in map.regions) DrawAtlasRegionBadge(r, view, scale, area);
             DrawFeedback(view, scale, area);
-            Color32 borderLeft = new Color32(12, 24, 34, 255);
-            Fill(new Rect(0, 0, area.width, 16), borderLeft); Fill(new Rect(0, area.height - 16, area.width, 16), borderLeft); Fill(new Rect(0, 0, 16, area.height), borderLeft); Fill(new Rect(area.width - 16, 0, 16, area.height), borderLeft);
+            Color32 frameColor = new Color32(12, 24, 34, 255);
+            Fill(new Rect(0, 0, area.width, 16), frameColor); Fill(new Rect(0, area.height - 16, area.width, 16), frameColor); Fill(new Rect(0, 0, 16, area.height), frameColor); Fill(new Rect(area.width - 16, 0, 16, area.height), frameColor);
             if (inspected > 0)
             {
                 Region r = model.Region(inspected);
@@ -457,11 +457,11 @@ namespace BraleMex
                 DrawLine(view.position + segment.from * scale, view.position + segment.to * scale, color, width);
         }
 
-        void DrawAttackMapAnimation(int srcId, int tgtId, Rect m, float f)
+        void DrawAttackMapAnimation(int srcId, int tgtId, Rect view, float scale)
         {
             // Harita animasyonu yalnızca çizim geçişinde ekleniyor; layout/hit testlerine girmiyor.
             if (Event.current.type != EventType.Repaint) { return; }
-            if (AtlasGraphics.Available) { DrawAtlasAttackEffect(srcId, tgtId, m, f); return; }
+            if (AtlasGraphics.Available) { DrawAtlasAttackEffect(srcId, tgtId, view, scale); return; }
 
             Region src = model.Region(srcId);
             Region tgt = model.Region(tgtId);
@@ -470,8 +470,8 @@ namespace BraleMex
             // Unwrap brings the two points to the same side of the wrap seam, so the animation
             // takes the short way across it.
             Vector2[] pts = MapTopology.Unwrap(new[] { new Vector2(src.cx, src.cy), new Vector2(tgt.cx, tgt.cy) });
-            Vector2 start = new Vector2(m.x + pts[0].x * f, m.y + pts[0].y * f);
-            Vector2 end = new Vector2(m.x + pts[1].x * f, m.y + pts[1].y * f);
+            Vector2 start = new Vector2(view.x + pts[0].x * scale, view.y + pts[0].y * scale);
+            Vector2 end = new Vector2(view.x + pts[1].x * scale, view.y + pts[1].y * scale);
 
             float speed = preferences != null && preferences.reducedMotion ? 0.8f : 1.8f;
             float t = Time.unscaledTime * speed;
@@ -494,7 +494,7 @@ namespace BraleMex
             GUI.color = new Color(1f, 0.88f, 0.25f, 0.65f + midPulse * 0.35f);
             DrawMapTexture(new Rect(mid.x - midSize * 0.5f, mid.y - midSize * 0.5f, midSize, midSize), circle);
 
-            Vector2 targetCenter = new Vector2(m.x + tgt.cx * f, m.y + tgt.cy * f);
+            Vector2 targetCenter = new Vector2(view.x + tgt.cx * scale, view.y + tgt.cy * scale);
             // The pulse grows from the counter size, 15·sqrt(zoom) clamped to 13..26; at zoom 4
             // that gives 26.
             float counterDiameter = Mathf.Clamp(15f * Mathf.Sqrt(zoom), 13f, 26f);

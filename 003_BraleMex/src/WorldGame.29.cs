@@ -951,8 +951,8 @@ namespace BraleMex
 
             // Return-to-lobby request while the match is still ongoing
             var earlyReturnReq = new ReturnToLobbyRequestData {matchId = myMatch1Id, slotIndex = 1, playerIndex = 2};
-            var em = new FastBufferWriter(512, Unity.Collections.Allocator.Temp, 65536); em.WriteValueSafe(JsonUtility.ToJson(earlyReturnReq));
-            var er = new FastBufferReader(em, Unity.Collections.Allocator.Temp); om.HostHandleReturnToLobby(101, er); em.Dispose(); er.Dispose();
+            var earlyWriter = new FastBufferWriter(512, Unity.Collections.Allocator.Temp, 65536); earlyWriter.WriteValueSafe(JsonUtility.ToJson(earlyReturnReq));
+            var earlyReader = new FastBufferReader(earlyWriter, Unity.Collections.Allocator.Temp); om.HostHandleReturnToLobby(101, earlyReader); earlyWriter.Dispose(); earlyReader.Dispose();
             bool earlyResult = om.HostReturnToLobby(myMatch1Id);
             if (!om.MatchStarted || earlyResult)
             {
@@ -1371,13 +1371,13 @@ namespace BraleMex
                 qaReportLines.Add("[FAIL] Step 17.2: ReconnectOnlineMatch failed to enter isReconnecting state.");
             }
 
-            float waited17 = 0f;
+            float waitedForTimeout = 0f;
             // Polls in 0.2s steps for up to 10s, which is longer than the reconnect timeout; the
             // loop ends as soon as the attempt stops.
-            while (waited17 < 10f && isReconnecting)
+            while (waitedForTimeout < 10f && isReconnecting)
             {
                 yield return new WaitForSecondsRealtime(0.2f);
-                waited17 += 0.2f;
+                waitedForTimeout += 0.2f;
             }
 
             // Assert it timed out and stays in Gameplay with a running reconnect clock and saved session
@@ -1409,11 +1409,11 @@ namespace BraleMex
                 return false;
             };
             ReconnectOnlineMatch();
-            float waited18 = 0f;
-            while (waited18 < 10f && isReconnecting)
+            float waitedForLateError = 0f;
+            while (waitedForLateError < 10f && isReconnecting)
             {
                 yield return new WaitForSecondsRealtime(0.2f);
-                waited18 += 0.2f;
+                waitedForLateError += 0.2f;
             }
             // The fault is raised after the attempt has already timed out. The saved session must
             // still be pending afterwards.

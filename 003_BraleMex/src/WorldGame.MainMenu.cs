@@ -361,7 +361,7 @@ namespace BraleMex
             GUI.enabled = enabled && oldEnabled;
             // This holds the return value of AtlasGraphics.Button, and outside the ignore window
             // that value is what the method returns.
-            bool hovered = AtlasGraphics.Button(r, GUIContent.none, style);
+            bool clicked = AtlasGraphics.Button(r, GUIContent.none, style);
 
             // The icon is a square 52% of the button height, vertically centred. For a button 80
             // px tall, the icon is 41.6 px.
@@ -417,7 +417,7 @@ namespace BraleMex
             // The caller's GUI.enabled is restored, so a disabled button does not leak its
             // disabled state into later controls.
             GUI.enabled = oldEnabled;
-            return hovered && !ignoreClick;
+            return clicked && !ignoreClick;
         }
 
         // ─────────────────────────────────────────────────────────────

@@ -67,10 +67,10 @@ namespace BraleMex
             if (lobby != null && lobby.config != null)
             {
                 // A limit of 0 or less is shown as unlimited.
-                string fetchSub = lobby.config.maxConquestsPerTurn > 0 ? $"{lobby.config.maxConquestsPerTurn} fetih/tur" : "Sınırsız fetih";
+                string conquestSub = lobby.config.maxConquestsPerTurn > 0 ? $"{lobby.config.maxConquestsPerTurn} fetih/tur" : "Sınırsız fetih";
                 string armySub = lobby.config.maxArmyPerTerritory > 0 ? $"{lobby.config.maxArmyPerTerritory} asker/bölge" : "Sınırsız asker";
                 string modeSub = isProtoActive ? "★ Beceri Kartları Denemesi (1 Odak + 1 İsabet)" : "Normal Maç (Özel Kart Stoğu Yok)";
-                subLine = $"{modeSub} · {lobby.config.HumanCount} insan + {lobby.config.BotCount} bot · {lobby.config.ActiveCount} oyuncu · {fetchSub} · {armySub}";
+                subLine = $"{modeSub} · {lobby.config.HumanCount} insan + {lobby.config.BotCount} bot · {lobby.config.ActiveCount} oyuncu · {conquestSub} · {armySub}";
             }
             else { subLine = "3 kişilik takım · Dünya haritası"; }
             AtlasGraphics.Label(OdaLayout.GetLobbyCodeSublineRect(refX, refY), subLine, odaCodeSubline);
@@ -95,8 +95,8 @@ namespace BraleMex
                 AtlasGraphics.Label(OdaLayout.GetLobbyHumanHeaderRect(refX, refY), humanTeamName, odaTeamHeaderLeft);
                 // This count adds connected humans on team 0 to the team's bots. It does not look
                 // at ready state, so with 1 connected human and 2 bots it shows 3.
-                int humanIsReady = (lobby.humanSlots != null ? lobby.humanSlots.Count(s => s.isConnected && s.teamId == 0) : 0) + lobby.config.TeamBotCount(0);
-                AtlasGraphics.Label(OdaLayout.GetLobbyHumanCountRect(refX, refY), $"{humanIsReady} / {humanMatchSlots.Count} kişi", odaCountText);
+                int humanTeamCount = (lobby.humanSlots != null ? lobby.humanSlots.Count(s => s.isConnected && s.teamId == 0) : 0) + lobby.config.TeamBotCount(0);
+                AtlasGraphics.Label(OdaLayout.GetLobbyHumanCountRect(refX, refY), $"{humanTeamCount} / {humanMatchSlots.Count} kişi", odaCountText);
 
                 for (int rowIdx = 0; rowIdx < 3; rowIdx++)
                 {
@@ -212,8 +212,8 @@ namespace BraleMex
                 // Online mode fallback
                 AtlasGraphics.Label(OdaLayout.GetLobbyHumanHeaderRect(refX, refY), "SİZİN TAKIMINIZ", odaTeamHeaderLeft);
                 // Without a lobby, the left panel assumes one player, which is the local one.
-                int humanIsReady = lobby != null && lobby.humanSlots != null ? lobby.humanSlots.Count(s => s != null && s.isConnected) : 1;
-                AtlasGraphics.Label(OdaLayout.GetLobbyHumanCountRect(refX, refY), $"{humanIsReady} / 3 kişi", odaCountText);
+                int humanTeamCount = lobby != null && lobby.humanSlots != null ? lobby.humanSlots.Count(s => s != null && s.isConnected) : 1;
+                AtlasGraphics.Label(OdaLayout.GetLobbyHumanCountRect(refX, refY), $"{humanTeamCount} / 3 kişi", odaCountText);
                 for (int rowIndex = 0; rowIndex < 3; rowIndex++)
                 {
                     var rowRect = OdaLayout.GetLobbyHumanRowRect(refX, refY, rowIndex);
@@ -358,9 +358,9 @@ namespace BraleMex
             string startMatchGuardReason = om != null ? om.GetStartMatchGuardReason() : "";
             // Whether the host may start comes only from HostCanStartMatch. When it returns false,
             // the status line shows the guard reason instead.
-            bool humanMatchOccupied = (om != null && om.HostCanStartMatch());
+            bool allReady = (om != null && om.HostCanStartMatch());
             string statusText;
-            if (humanMatchOccupied)
+            if (allReady)
             {
                 statusText = (om != null && om.IsHost) ? "Herkes hazır. Maçı başlatabilirsin." : "Herkes hazır. Oda sahibinin maçı başlatması bekleniyor.";
             }
@@ -375,7 +375,7 @@ namespace BraleMex
             {
                 // isStartingMatch keeps a second click from starting the match again while a start
                 // is already under way.
-                bool canStart = humanMatchOccupied && !isStartingMatch;
+                bool canStart = allReady && !isStartingMatch;
                 // The start button is always drawn so the layout stays the same. When it is
                 // disabled, it only changes style, and the click is ignored.
                 if (AtlasGraphics.Button(mainAction, "MAÇI BAŞLAT", canStart ? odaBtnActionCoral : odaBtnActionDisabled))
@@ -427,10 +427,10 @@ namespace BraleMex
                 }
 
                 // The timed-out message comes first, so it replaces the plain waiting text.
-                string helper2 = toggleReadyTimedOut
+                string helperLine1Text = toggleReadyTimedOut
                     ? "Hazır durumu doğrulanamadı. Sunucu bekleniyor..."
                     : isToggleReadyInFlight ? "Sunucu yanıtı bekleniyor..." : "Hazır olduğunda takımına haber ver.";
-                AtlasGraphics.Label(OdaLayout.GetLobbyHelperLine1Rect(refX, refY), helper2, odaHelperLine1);
+                AtlasGraphics.Label(OdaLayout.GetLobbyHelperLine1Rect(refX, refY), helperLine1Text, odaHelperLine1);
                 AtlasGraphics.Label(OdaLayout.GetLobbyHelperLine2Rect(refX, refY), "Maçı oda sahibi başlatacak.", odaHelperLine2);
             }
 

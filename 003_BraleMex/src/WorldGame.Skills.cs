@@ -312,14 +312,14 @@ namespace BraleMex
             AtlasGraphics.Label(new Rect(barRect.x + barRect.width - 38f, barRect.y, 30f, barRect.height), "0", edgeStyle);
 
             // İbre iğnesi
-            float timeVal = Mathf.Clamp01(meterValue);
-            Rect needleRect = new Rect(barRect.x + barRect.width * timeVal - 4f, barRect.y - 4f, 8f, 34f);
+            float needleValue = Mathf.Clamp01(meterValue);
+            Rect needleRect = new Rect(barRect.x + barRect.width * needleValue - 4f, barRect.y - 4f, 8f, 34f);
             Fill(needleRect, BattleLayout.NeedleColor);
             DrawRectOutline(needleRect, Color.black, 1.2f);
 
             // The bonus is scored from the same clamped value the needle shows, so what is drawn
             // matches what is scored.
-            evaluatedBonus = CombatSkillConfig.EvaluateBonus(timeVal, zoneMultiplier);
+            evaluatedBonus = CombatSkillConfig.EvaluateBonus(needleValue, zoneMultiplier);
 
             // Eski sürümlü durumlarda bonus en fazla +1
             if (model != null && model.State != null && model.State.version < 8)

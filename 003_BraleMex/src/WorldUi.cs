@@ -12,9 +12,9 @@ try
 {
 Debug.Log("WORLD_QA_3V3_STARTING");
 // Step 1: Setup 3v3 match
-string[] teamNames = new string[] { "Elif", "Can", "Zeynep" };
+string[] humanNames = new string[] { "Elif", "Can", "Zeynep" };
 string[] botNames = new string[] { "Bot Alfa", "Bot Beta", "Bot Gama" };
-BeginTeamMatch3v3(0, 0, teamNames, botNames);
+BeginTeamMatch3v3(0, 0, humanNames, botNames);
 screenState = ScreenState.Gameplay;
 modal = "";
 // The shown checks expect even seats to be humans on team 0 and odd seats to be bots on team 1.
@@ -84,8 +84,8 @@ bool fortOk = (model.State.phase == Phase.Fortify);
 model.EndTurn();
 int nextP = model.State.player;
 // After seat 0 ends its turn, play must pass to seat 1, the first bot.
-bool advToH2 = (nextP == 1);
-if (!draftOk || !canAtk || !atkOk || !fortOk || !advToH2)
+bool advancedToBot1 = (nextP == 1);
+if (!draftOk || !canAtk || !atkOk || !fortOk || !advancedToBot1)
 {
 Debug.LogError("FATAL_QA_3V3_FAIL: Step 3 Human turn failed. draft=" + draftOk + " canAtk=" + canAtk + " atk=" + atkOk + " fort=" + fortOk + " nextP=" + nextP);
 Application.Quit(103);
@@ -103,11 +103,11 @@ AiMove mv = WorldAi.Plan(model, aiAttacks);
 if (mv.action == AiAction.Attack) aiAttacks++;
 WorldAi.Execute(model, mv);
 }
-int botP2 = model.State.player;
-bool botPass = (botP2 == 2);
+int playerAfterBot1 = model.State.player;
+bool botPass = (playerAfterBot1 == 2);
 if (!botPass)
 {
-Debug.LogError("FATAL_QA_3V3_FAIL: Step 4 Bot 1 turn failed. playerAfterBot1=" + botP2);
+Debug.LogError("FATAL_QA_3V3_FAIL: Step 4 Bot 1 turn failed. playerAfterBot1=" + playerAfterBot1);
 Application.Quit(104);
 return false;
 }
@@ -262,7 +262,7 @@ qa3v3Json = "{\n" +
 "  \"playerCount\": 6,\n" +
 "  \"step1SetupVerified\": " + (step1Pass ? "true" : "false") + ",\n" +
 "  \"step2FriendlyFireBlockedVerified\": " + (step2Pass ? "true" : "false") + ",\n" +
-"  \"step3HumanTurnVerified\": " + ((draftOk && atkOk && advToH2) ? "true" : "false") + ",\n" +
+"  \"step3HumanTurnVerified\": " + ((draftOk && atkOk && advancedToBot1) ? "true" : "false") + ",\n" +
 "  \"step4BotTurnVerified\": " + (botPass ? "true" : "false") + ",\n" +
 "  \"step5HandoffModalVerified\": " + (step5Pass ? "true" : "false") + ",\n" +
 "  \"step6EliminationCardDevriVerified\": " + (lootOk ? "true" : "false") + ",\n" +
@@ -441,22 +441,22 @@ string result = battle.captured
 var resStyle = new GUIStyle(v1Small ?? small) { alignment = TextAnchor.MiddleCenter };
 resStyle.normal.textColor = battle.captured ? V1Theme.ActiveGold : V1Theme.TextSecondary;
 AtlasGraphics.Label(new Rect(28, 360, 744, 40), result, resStyle);
-float nb = 460;
+float buttonY = 460;
 // The buttons are checked in this order: a finished match goes to the summary first. Then comes
 // the advance after a capture, but only while advanceSource is greater than 0.
 if (model.State.winner >= 0) {
-if (V1Button(new Rect(28, nb, 744, 54), "Maç sonu özetini gör", v1BtnGold ?? button)) {
+if (V1Button(new Rect(28, buttonY, 744, 54), "Maç sonu özetini gör", v1BtnGold ?? button)) {
 // The feedback start time is reset so the conquest animation plays again behind the summary.
 if (lastFeedback != null) lastFeedback.started = Time.unscaledTime;
 PlayCue(GameCue.Victory); modal = "victory"; return;
 }
 }
 else if (battle.captured && model.State.advanceSource > 0) {
-if (V1Button(new Rect(28, nb, 744, 54), "Fetih sonrası askerleri düzenle", v1BtnCoral ?? button)) {
+if (V1Button(new Rect(28, buttonY, 744, 54), "Fetih sonrası askerleri düzenle", v1BtnCoral ?? button)) {
 OpenCaptureAdvance(); return;
 }
 }
-else if (V1Button(new Rect(28, nb, 744, 54), "Saldırıyı yeniden değerlendir", v1BtnDark ?? button, model.AttackError(battle.source, battle.target) == null)) {
+else if (V1Button(new Rect(28, buttonY, 744, 54), "Saldırıyı yeniden değerlendir", v1BtnDark ?? button, model.AttackError(battle.source, battle.target) == null)) {
 selected = battle.source; target = battle.target; modal = "forecast";
 }
 }

@@ -50,7 +50,7 @@ namespace BraleMex
         public static float GetEffectiveFrequency(CombatCardType card)
         {
             // Focus gives 1.5*0.75=1.125 cycles/s; on mobile that becomes about 0.92.
-            return card == CombatCardType.Focus ? 1.5f * FocusSpeedMultiplier : BaseFrequency;
+            return card == CombatCardType.Focus ? BaseFrequency * FocusSpeedMultiplier : BaseFrequency;
         }
 
         public static float GetPlatformFrequency(CombatCardType card, bool isMobile)

@@ -29,7 +29,7 @@ namespace BraleMex
         {
             // 2200 is the map's unscaled width; a view with no width returns (-1,-1) as an off-map
             // marker.
-            if (view.width <= 0) return new Vector2(-1, -1); float scale = view.width / 2200f;
+            if (view.width <= 0) return new Vector2(-1, -1); float scale = view.width / MapTopology.Width;
             return (pointer - area.position - view.position) / scale;
         }
     }
@@ -40,7 +40,7 @@ namespace BraleMex
         {
             // Fits the 2200x1110 map into the area with 25 and 30 units of padding, with Max(1, …)
             // preventing zero or negative scale, then multiplies by zoom.
-            float baseScale = Mathf.Min(Mathf.Max(1,area.width-25)/2200, Mathf.Max(1,area.height-30)/1110), width = 2200*baseScale*zoom, height = 1110*baseScale*zoom;
+            float baseScale = Mathf.Min(Mathf.Max(1,area.width-25)/MapTopology.Width, Mathf.Max(1,area.height-30)/MapTopology.Height), width = MapTopology.Width*baseScale*zoom, height = MapTopology.Height*baseScale*zoom;
             return new Rect((area.width-width)/2+pan.x,(area.height-height)/2+pan.y,width,height);
         }
         public static Vector2 ClampPan(Rect area, float zoom, Vector2 pan)
@@ -66,8 +66,8 @@ namespace BraleMex
             float left=points.Min(p=>p.x),right=points.Max(p=>p.x),top=points.Min(p=>p.y),bottom=points.Max(p=>p.y);
             // Zooms to fit the points' bounding box with margins, using at least a 120x100 box and
             // at most 2.4x.
-            float baseScale=View(area,1,Vector2.zero).width/2200; zoom=Mathf.Clamp(Mathf.Min(2.4f,(area.width-100)/(Mathf.Max(120,right-left)*baseScale+80),(area.height-200)/(Mathf.Max(100,bottom-top)*baseScale+80)),1,5);
-            Vector2 center=new Vector2((left+right)/2,(top+bottom)/2); float final=View(area,zoom,Vector2.zero).width/2200;
+            float baseScale=View(area,1,Vector2.zero).width/MapTopology.Width; zoom=Mathf.Clamp(Mathf.Min(2.4f,(area.width-100)/(Mathf.Max(120,right-left)*baseScale+80),(area.height-200)/(Mathf.Max(100,bottom-top)*baseScale+80)),1,5);
+            Vector2 center=new Vector2((left+right)/2,(top+bottom)/2); float final=View(area,zoom,Vector2.zero).width/MapTopology.Width;
             // Centers the box, with 1100 and 555 being the map midpoint; the extra 20 shifts it
             // down.
             pan=ClampPan(area,zoom,new Vector2((1100-center.x)*final,(555-center.y)*final+20));

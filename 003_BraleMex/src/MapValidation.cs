@@ -62,12 +62,12 @@ namespace BraleMex
                     || region.y < 0f
                     || region.w <= 0f
                     || region.h <= 0f
-                    || region.x + region.w > 2200f
-                    || region.y + region.h > 1110f
+                    || region.x + region.w > MapTopology.Width
+                    || region.y + region.h > MapTopology.Height
                     || region.cx < 0f
-                    || region.cx > 2200f
+                    || region.cx > MapTopology.Width
                     || region.cy < 0f
-                    || region.cy > 1110f)
+                    || region.cy > MapTopology.Height)
                     throw new InvalidOperationException("Bölge konumu geçersiz.");
             }
 

@@ -212,12 +212,12 @@ namespace BraleMex.Online
         /// The plain frequency and zone fields keep their defaults; the attacker and defender
         /// copies let a combat card change one side only.
         /// </summary>
-        public float timingFrequency = 1.5f;
+        public float timingFrequency = CombatSkillConfig.BaseFrequency;
         public float zoneMultiplier = 1f;
-        public float attackerFrequency = 1.5f;
+        public float attackerFrequency = CombatSkillConfig.BaseFrequency;
         public float attackerInitialPhase;
         public float attackerZoneMultiplier = 1f;
-        public float defenderFrequency = 1.5f;
+        public float defenderFrequency = CombatSkillConfig.BaseFrequency;
         public float defenderInitialPhase;
         public float defenderZoneMultiplier = 1f;
         public bool attackerIsMobile;

@@ -54,10 +54,10 @@ namespace BraleMex.Online
             public float deadline;
             public float startTime;
             // Deterministic spin parameters for synchronized, independent timing
-            public float attackerFrequency = 1.5f;
+            public float attackerFrequency = CombatSkillConfig.BaseFrequency;
             public float attackerInitialPhase = 0f;
             public float attackerZoneMultiplier = 1f;
-            public float defenderFrequency = 1.5f;
+            public float defenderFrequency = CombatSkillConfig.BaseFrequency;
             public float defenderInitialPhase = 0f;
             public float defenderZoneMultiplier = 1f;
             public bool isBotDefender;
@@ -770,7 +770,7 @@ namespace BraleMex.Online
 
             CurrentLobby = new OnlineLobbyState
             {
-                protocolVersion = 5,
+                protocolVersion = OnlineProtocol.ProtocolVersion,
                 matchId = MatchId,
                 roomCode = RoomCode,
                 matchStarted = false,
@@ -1051,7 +1051,7 @@ namespace BraleMex.Online
                             slotIndex = slot.slotIndex,
                             playerIndex = slot.playerIndex,
                             playerName = slot.playerName,
-                            timeoutSeconds = 60f,
+                            timeoutSeconds = OnlineProtocol.ReconnectTimeoutSeconds,
                             isHost = false
                         };
                         BroadcastDisconnectNotice(ActiveDisconnect);
@@ -1095,10 +1095,10 @@ namespace BraleMex.Online
 
             // Protocol version 5 has to match the value written in SendJoinRequest and
             // SetupInitialLobby.
-            if (req.protocolVersion != 5)
+            if (req.protocolVersion != OnlineProtocol.ProtocolVersion)
             {
                 resp.success = false;
-                resp.errorMessage = "Sürüm uyuşmazlığı: Sunucu protokol sürümü (v" + 5 + ") ile istemci sürümü (v" + req.protocolVersion + ") eşleşmiyor. Lütfen oyununuzu güncelleyin.";
+                resp.errorMessage = "Sürüm uyuşmazlığı: Sunucu protokol sürümü (v" + OnlineProtocol.ProtocolVersion + ") ile istemci sürümü (v" + req.protocolVersion + ") eşleşmiyor. Lütfen oyununuzu güncelleyin.";
                 SendToClient(senderClientId, "Risk_JoinResp", resp);
                 return;
             }
@@ -1834,12 +1834,12 @@ namespace BraleMex.Online
         }
 
         // Backwards-compatible wrappers for unit tests
-        public static bool EvaluateTimingSkill(float elapsedSeconds, float frequency, float initialPhase, float hostElapsedSeconds, bool validateHostElapsed = true, float jitterTolerance = 0.5f)
+        public static bool EvaluateTimingSkill(float elapsedSeconds, float frequency, float initialPhase, float hostElapsedSeconds, bool validateHostElapsed = true, float jitterTolerance = CombatSkillConfig.ClockDriftToleranceSec)
         {
             return EvaluateTimingBonus(elapsedSeconds, frequency, initialPhase, hostElapsedSeconds, 1.0f, validateHostElapsed, jitterTolerance) > 0;
         }
 
-        public static int EvaluateTimingBonus(float elapsedSeconds, float frequency, float initialPhase, float hostElapsedSeconds, float zoneMultiplier = 1f, bool validateHostElapsed = true, float jitterTolerance = 0.5f)
+        public static int EvaluateTimingBonus(float elapsedSeconds, float frequency, float initialPhase, float hostElapsedSeconds, float zoneMultiplier = 1f, bool validateHostElapsed = true, float jitterTolerance = CombatSkillConfig.ClockDriftToleranceSec)
         {
             return CombatSkillConfig.EvaluateTimingBonus(elapsedSeconds, frequency, initialPhase, hostElapsedSeconds, zoneMultiplier, validateHostElapsed, jitterTolerance);
         }
@@ -1932,7 +1932,7 @@ namespace BraleMex.Online
             }
 
             float now = Time.unscaledTime;
-            float battleTimeout = 15.0f;
+            float battleTimeout = CombatSkillConfig.BaseTimeoutSeconds;
 
             bool isAttackerMobile = IsPlayerMobile(attacker);
             bool isDefenderMobile = IsPlayerMobile(defender);
@@ -2316,7 +2316,7 @@ namespace BraleMex.Online
             {
                 if (data.hasAttackerTiming)
                 {
-                    bonusEarned = EvaluateTimingBonus(data.attackerElapsedSeconds, freq, phase, elapsed, zoneMult, true, 0.5f);
+                    bonusEarned = EvaluateTimingBonus(data.attackerElapsedSeconds, freq, phase, elapsed, zoneMult, true, CombatSkillConfig.ClockDriftToleranceSec);
                 }
             }
             hostActiveBattle.attackBonusEarned = bonusEarned;
@@ -2403,7 +2403,7 @@ namespace BraleMex.Online
             {
                 if (data.hasDefenderTiming)
                 {
-                    bonusEarned = EvaluateTimingBonus(data.defenderElapsedSeconds, freq, phase, elapsed, zoneMult, true, 0.5f);
+                    bonusEarned = EvaluateTimingBonus(data.defenderElapsedSeconds, freq, phase, elapsed, zoneMult, true, CombatSkillConfig.ClockDriftToleranceSec);
                 }
             }
             hostActiveBattle.defenseBonusEarned = bonusEarned;
@@ -3028,7 +3028,7 @@ namespace BraleMex.Online
         /// </summary>
         private IEnumerator DisconnectCountdownRoutine(OnlinePlayerSlotInfo slot)
         {
-            disconnectTimer = 60f;
+            disconnectTimer = OnlineProtocol.ReconnectTimeoutSeconds;
             if (slot != null)
             {
                 slot.hasReservation = true;
@@ -3079,7 +3079,7 @@ namespace BraleMex.Online
         {
             JoinRequestData req = new JoinRequestData
             {
-                protocolVersion = 5,
+                protocolVersion = OnlineProtocol.ProtocolVersion,
                 playerName = MyPlayerName,
                 reconnectToken = ReconnectToken,
                 isMobile = Application.isMobilePlatform

@@ -51,8 +51,7 @@ namespace BraleMex
             }
             else
             {
-                int activePerspective = ActivePerspectivePlayer;
-                activeName = model.PlayerName(activePerspective);
+                activeName = model.PlayerName(ActivePerspectivePlayer);
                 if (model.IsTeamMode)
                 {
                     statusDesc = " · Aynı cihazda";
@@ -121,11 +120,10 @@ namespace BraleMex
                     // model.IsEliminated reports it. The chip then shows "(ELENDİ)" instead of the
                     // territory and troop line.
                     bool isEliminated = model.IsEliminated(pIdx) || model.Owned(pIdx) == 0;
-                    int activePerspective = ActivePerspectivePlayer;
                     // In an online match "me" comes from the network seat index. Locally it is the
                     // active perspective player, so on a shared device the "Sen" tag follows the
                     // perspective.
-                    bool isMe = isOnlineMatch ? (OnlineManager.Instance != null && OnlineManager.Instance.MyPlayerIndex == pIdx) : (pIdx == activePerspective);
+                    bool isMe = isOnlineMatch ? (OnlineManager.Instance != null && OnlineManager.Instance.MyPlayerIndex == pIdx) : (pIdx == ActivePerspectivePlayer);
 
                     Color pColor = PlayerColor(pIdx);
                     Color bgColor = isCurrentTurn ? new Color32(18, 54, 68, 255) : new Color32(8, 26, 34, 230);
@@ -263,8 +261,7 @@ namespace BraleMex
 
                     bool isCurrentTurn = s.player == pIdx && s.winner < 0;
                     bool isEliminated = model.IsEliminated(pIdx) || model.Owned(pIdx) == 0;
-                    int activePerspective = ActivePerspectivePlayer;
-                    bool isMe = isOnlineMatch ? (OnlineManager.Instance != null && OnlineManager.Instance.MyPlayerIndex == pIdx) : (pIdx == activePerspective);
+                    bool isMe = isOnlineMatch ? (OnlineManager.Instance != null && OnlineManager.Instance.MyPlayerIndex == pIdx) : (pIdx == ActivePerspectivePlayer);
 
                     Color pColor = PlayerColor(pIdx);
                     Color bgColor = isCurrentTurn ? new Color32(18, 54, 68, 255) : new Color32(8, 26, 34, 230);

@@ -7,7 +7,7 @@ public partial class WorldGame : MonoBehaviour
 {
   private void DrawAttackForecastBox(Rect boxRect, int aDice, int dDice)
   {
-    Fill(boxRect, new Color32((byte) 11, (byte) 41, (byte) 51, (byte) 240));
+    Fill(boxRect, new Color32(11, 41, 51, 240));
     DrawRectOutline(boxRect, new Color(V1Theme.BrassEdge.r, V1Theme.BrassEdge.g, V1Theme.BrassEdge.b, 0.45f), 1f);
     GUIStyle titleStyle = new GUIStyle(this.v1Small) { fontSize = 12, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleLeft };
     titleStyle.normal.textColor = GameplayLayout.MetalGold;
@@ -39,7 +39,7 @@ public partial class WorldGame : MonoBehaviour
           outcomeText = "Saldıran " + outcome.attackLoss.ToString() + " kayıp";
         // The percentage is formatted with the invariant culture and then the dot becomes a comma,
         // so 0.3715 shows as "%37,2" whatever the device locale is.
-        string text = "%" + (attackForecast.Probability(outcome) * 100.0).ToString("F1", (IFormatProvider) System.Globalization.CultureInfo.InvariantCulture).Replace('.', ',');
+        string text = "%" + (attackForecast.Probability(outcome) * 100.0).ToString("F1", System.Globalization.CultureInfo.InvariantCulture).Replace('.', ',');
         AtlasGraphics.Label(new Rect(boxRect.x + 14f, rowY, boxRect.width - 80f, 20f), outcomeText, outcomeStyle);
         AtlasGraphics.Label(new Rect(boxRect.xMax - 70f, rowY, 56f, 20f), text, percentStyle);
         rowY += 22f;

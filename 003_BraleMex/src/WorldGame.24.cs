@@ -267,8 +267,7 @@ namespace BraleMex
                 {
                     if (OnlineManager.Instance != null)
                     {
-                        int[] idx = cardSelection.ToArray();
-                        SendOnlineMove(CommandType.TradeCards, -1, -1, amount: 0, cards: idx);
+                        SendOnlineMove(CommandType.TradeCards, -1, -1, amount: 0, cards: cardSelection.ToArray());
                     }
                     // Online, the selection is not cleared here; the trade only takes effect when
                     // the server confirms it.

@@ -3,7 +3,7 @@ using UnityEngine;
 namespace BraleMex
 {
     /// <summary>
-    /// 一致するセットアップ画面（SC-07b）の視覚デザインに追従した、1600x900 基準のレイアウト定数。
+    /// 一致するセットアップ画面の視覚デザインに追従した、1600x900 基準のレイアウト定数。
     /// </summary>
     public static class MatchSetupLayout
     {

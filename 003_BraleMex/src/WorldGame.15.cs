@@ -113,8 +113,8 @@ namespace BraleMex
             Rect versionCard = GetSettingsVersionCardRect();
             Fill(versionCard, V1Theme.InsetDark);
             DrawRectOutline(versionCard, new Color(V1Theme.BrassEdge.r, V1Theme.BrassEdge.g, V1Theme.BrassEdge.b, 0.4f), 1f);
-            AtlasGraphics.Label(new Rect(versionCard.x + 16f, versionCard.y + 6f, 480f, 24f), "Dunya Klasik v0.11.4 (Derleme " + 26 + ")", body);
-            AtlasGraphics.Label(new Rect(versionCard.x + 16f, versionCard.y + 30f, 480f, 20f), "Protokol: v" + 5 + "  ·  Platform: " + (IsMobilePlatform ? "Android" : "Windows"), sm);
+            AtlasGraphics.Label(new Rect(versionCard.x + 16f, versionCard.y + 6f, 480f, 24f), "Dunya Klasik " + AppVersionConfig.FullVersionString, body);
+            AtlasGraphics.Label(new Rect(versionCard.x + 16f, versionCard.y + 30f, 480f, 20f), "Protokol: v" + AppVersionConfig.ProtocolVersion + "  ·  Platform: " + (IsMobilePlatform ? "Android" : "Windows"), sm);
             if (V1Button(GetSettingsVersionButtonRect(versionCard), "Sürümü Denetle", v1MenuBtnSmall ?? v1BtnDark ?? button)) { PlayCue(GameCue.Select); TriggerVersionCheck(null); }
 
             string settingsStatusText = !string.IsNullOrEmpty(settingsError) ? settingsError : (!string.IsNullOrEmpty(saveWarning) ? saveWarning : (saveRecovered ? "Maç sağlam yedekten kurtarıldı; okunamayan dosyanın kopyası saklandı." : "Seçtiğin ayarlar sonraki oyun açılışlarında korunur."));

@@ -166,20 +166,20 @@ public partial class WorldGame : MonoBehaviour {
         Color32 versionColor;
         switch (mandatoryUpdateState) {
             case MandatoryUpdateState.Checking:
-                versionStr = string.Format("{0} v{1} (Derleme {2})  ·  ⟳ Sürüm Denetleniyor...", "Dunya Klasik", "0.11.4", 26);
+                versionStr = string.Format("{0} v{1} (Derleme {2})  ·  ⟳ Sürüm Denetleniyor...", AppVersionConfig.DisplayName, AppVersionConfig.Version, AppVersionConfig.BuildCode);
                 versionColor = new Color32(255, 204, 0, 255); // Gold
                 break;
             case MandatoryUpdateState.UpdateRequired:
                 string remoteVersionStr = (activeUpdateCheckResult != null && !string.IsNullOrEmpty(activeUpdateCheckResult.remoteVersion)) ? activeUpdateCheckResult.remoteVersion : "Yeni";
-                versionStr = string.Format("{0} v{1} (Derleme {2})  ·  ★ Yeni Sürüm Hazır (v{3})", "Dunya Klasik", "0.11.4", 26, remoteVersionStr);
+                versionStr = string.Format("{0} v{1} (Derleme {2})  ·  ★ Yeni Sürüm Hazır (v{3})", AppVersionConfig.DisplayName, AppVersionConfig.Version, AppVersionConfig.BuildCode, remoteVersionStr);
                 versionColor = new Color32(255, 204, 0, 255); // Gold
                 break;
             case MandatoryUpdateState.CheckFailed:
-                versionStr = string.Format("{0} v{1} (Derleme {2})  ·  ⚠ Güncelleme Kontrol Edilemedi", "Dunya Klasik", "0.11.4", 26);
+                versionStr = string.Format("{0} v{1} (Derleme {2})  ·  ⚠ Güncelleme Kontrol Edilemedi", AppVersionConfig.DisplayName, AppVersionConfig.Version, AppVersionConfig.BuildCode);
                 versionColor = new Color32(255, 107, 107, 255); // Red
                 break;
             default:
-                versionStr = string.Format("{0} v{1} (Derleme {2})  ·  ✓ Güncel", "Dunya Klasik", "0.11.4", 26);
+                versionStr = string.Format("{0} v{1} (Derleme {2})  ·  ✓ Güncel", AppVersionConfig.DisplayName, AppVersionConfig.Version, AppVersionConfig.BuildCode);
                 versionColor = new Color32(76, 217, 100, 255); // Green
                 break;
         }

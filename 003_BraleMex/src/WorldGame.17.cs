@@ -276,9 +276,9 @@ namespace BraleMex
             // 1,000,000 is the per-region troop cap. The amount may not exceed either the reserve
             // or the room left under the cap. For example, with reserve 5 and 999,998 troops, at
             // most 2 can be placed.
-            int max = Math.Min(state.reserve, 1000000 - state.troops[selected]);
+            int max = Math.Min(state.reserve, WorldModel.MaximumArmy - state.troops[selected]);
             if (amount < 1 || amount > max) return false;
-            if (state.troops[selected] >= 1000000) return false;
+            if (state.troops[selected] >= WorldModel.MaximumArmy) return false;
             return true;
         }
 

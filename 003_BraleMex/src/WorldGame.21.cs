@@ -663,7 +663,7 @@ namespace BraleMex
             Fill(vBox, V1Theme.InsetDark);
             DrawRectOutline(vBox, new Color(V1Theme.BrassEdge.r, V1Theme.BrassEdge.g, V1Theme.BrassEdge.b, 0.4f), 1f);
             AtlasGraphics.Label(new Rect(vBox.x + 16f, vBox.y + 10f, 712f, 24f), $"Yüklü Sürüm: Dunya Klasik {AppVersionConfig.FullVersionString}", body);
-            AtlasGraphics.Label(new Rect(vBox.x + 16f, vBox.y + 34f, 712f, 22f), $"Ağ Protokolü: v5 · Platform: {(IsMobilePlatform ? "Android (ARM64)" : "Windows (64-bit)")}", small);
+            AtlasGraphics.Label(new Rect(vBox.x + 16f, vBox.y + 34f, 712f, 22f), $"Ağ Protokolü: v{AppVersionConfig.ProtocolVersion} · Platform: {(IsMobilePlatform ? "Android (ARM64)" : "Windows (64-bit)")}", small);
 
             Rect reportBox = new Rect(28f, 214f, 744f, 250f);
             Fill(reportBox, V1Theme.InsetDark);

@@ -294,7 +294,7 @@ public partial class WorldGame : MonoBehaviour
                     {
                         // With reduced motion the dice reveal is immediate. The result then stays
                         // visible for 3.5 s, and the next AI move waits 0.2 s beyond that.
-                        PlayCue(GameCue.Dice);battle=aiBattle;float animation=preferences!=null&&preferences.reducedMotion?0f:1.2f;battleRevealAt=Time.unscaledTime+animation;battleResultUntil=battleRevealAt+3.5f;if(modal!=""&&modal!="battle")previousModal=modal;modal="battle";nextAiTime=battleResultUntil+0.2f;
+                        PlayCue(GameCue.Dice);battle=aiBattle;float animation=preferences!=null&&preferences.reducedMotion?0f:1.2f;battleRevealAt=Time.unscaledTime+animation;battleResultUntil=battleRevealAt+CombatSkillConfig.PresentationReadingSeconds;if(modal!=""&&modal!="battle")previousModal=modal;modal="battle";nextAiTime=battleResultUntil+0.2f;
                     }
                 }
                 if(move.action==AiAction.Trade)PlayCue(GameCue.Trade);

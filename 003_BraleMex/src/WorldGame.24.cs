@@ -368,7 +368,7 @@ namespace BraleMex
                     battleFlow = BattleFlowState.Rolling;
                     float delay = (preferences != null && preferences.reducedMotion) ? 0 : 1.20f;
                     battleRevealAt = Time.unscaledTime + delay;
-                    battleResultUntil = battleRevealAt + 3.5f;
+                    battleResultUntil = battleRevealAt + CombatSkillConfig.PresentationReadingSeconds;
                     PlayCue(GameCue.Dice);
                     return;
                 }
@@ -436,7 +436,7 @@ namespace BraleMex
                     timingInitialPhase = 0f;
                     isTimingCharging = false;
                     timingMeterStopped = false;
-                    battleTimeoutAt = Time.unscaledTime + 15f;
+                    battleTimeoutAt = Time.unscaledTime + CombatSkillConfig.BaseTimeoutSeconds;
                     // The defender rolls at most 2 dice and never more dice than the troops on the
                     // target; for example, 1 troop gives 1 die.
                     chosenDefenseDice = Math.Min(2, model.State.troops[tgt]);
@@ -496,7 +496,7 @@ namespace BraleMex
             // shows the result until 14.7.
             float dRevealDelay = (preferences != null && preferences.reducedMotion) ? 0 : 1.20f;
             battleRevealAt = Time.unscaledTime + dRevealDelay;
-            battleResultUntil = battleRevealAt + 3.5f;
+            battleResultUntil = battleRevealAt + CombatSkillConfig.PresentationReadingSeconds;
             battleFlow = BattleFlowState.Rolling;
 
             if (model.IsBot(model.State.owners[src]))
@@ -540,7 +540,7 @@ namespace BraleMex
             timingInitialPhase = 0f;
             isTimingCharging = false;
             timingMeterStopped = false;
-            battleTimeoutAt = Time.unscaledTime + 15f;
+            battleTimeoutAt = Time.unscaledTime + CombatSkillConfig.BaseTimeoutSeconds;
             battleFlow = BattleFlowState.DefenderPreRoll;
             battle = null;
             // The panel that was open before is saved so it can be restored after the battle, but
@@ -585,7 +585,7 @@ namespace BraleMex
             timingStartTime = Time.unscaledTime;
             isTimingCharging = false;
             timingMeterStopped = false;
-            battleTimeoutAt = Time.unscaledTime + 15f;
+            battleTimeoutAt = Time.unscaledTime + CombatSkillConfig.BaseTimeoutSeconds;
 
             // When skill dice are on, the battle panel opens in PreRoll and the roll waits for the
             // timing meter. When they are off, model.Attack resolves right away with its own dice
@@ -613,7 +613,7 @@ namespace BraleMex
                     }
                     float delay = (preferences != null && preferences.reducedMotion) ? 0 : 1.20f;
                     battleRevealAt = Time.unscaledTime + delay;
-                    battleResultUntil = battleRevealAt + 3.5f;
+                    battleResultUntil = battleRevealAt + CombatSkillConfig.PresentationReadingSeconds;
                     battleFlow = BattleFlowState.Rolling;
                     if (modal != "" && modal != "battle")
                     {

@@ -268,7 +268,7 @@ namespace BraleMex
         void DrawBoard(Rect area, bool interactive)
         {
             Rect view = MapRect(area);
-            float scale = view.width / 2200f;
+            float scale = view.width / MapTopology.Width;
             // While the conquest banner is shown and the pointer is over it, the board hover is
             // cleared so regions behind the banner do not react.
             bool conquestBannerOpen = Time.unscaledTime < conquestBannerUntil && BattleLayout.GetConquestBannerRect(area).Contains(Event.current.mousePosition);
@@ -387,7 +387,7 @@ namespace BraleMex
 
             Vector2 local = MapCoordinates.Pixel(area, view, pointer); int x = Mathf.FloorToInt(local.x), y = Mathf.FloorToInt(local.y);
             // Map pixel space is 2200x1110; anything outside it cannot hit a region.
-            if (x < 0 || x >= 2200 || y < 0 || y >= 1110) return -1;
+            if (x < 0 || x >= MapTopology.Width || y < 0 || y >= MapTopology.Height) return -1;
             // The hit texture is read with y flipped (1109 - y) because texture rows start at the
             // bottom while map pixels start at the top; the red channel of each pixel holds a
             // region id.

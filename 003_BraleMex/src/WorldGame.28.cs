@@ -52,10 +52,10 @@ void DrawFeedback(Rect view,float scale,Rect area){if(Event.current.type!=EventT
                 // Place can add at most the remaining reserve and never lifts a region above
                 // 1,000,000 troops; attack and fortify keep one troop behind. For example, with 7
                 // troops the cap is 6, and with 0 or 1 troop it is 0.
-                int max = s.phase == Phase.Draft ? Math.Min(s.reserve, 1000000 - s.troops[selected]) : Math.Max(0, s.troops[selected] - 1);
+                int max = s.phase == Phase.Draft ? Math.Min(s.reserve, WorldModel.MaximumArmy - s.troops[selected]) : Math.Max(0, s.troops[selected] - 1);
                 // A transfer is also capped so the target stays at or below 1,000,000. A target
                 // holding 999,990 troops takes at most 10, even if the source could send more.
-                if(s.phase==Phase.Fortify&&target>0) max=Math.Min(max,1000000-s.troops[target]);
+                if(s.phase==Phase.Fortify&&target>0) max=Math.Min(max,WorldModel.MaximumArmy-s.troops[target]);
                 // When the cap is 0 the amount still clamps to 1, so the control never shows zero.
                 // In that case the error text from the model keeps the action button disabled.
                 amount = Mathf.Clamp(amount, 1, Math.Max(1, max));
@@ -65,7 +65,7 @@ void DrawFeedback(Rect view,float scale,Rect area){if(Event.current.type!=EventT
                 // A null reason means the action is allowed. In Place the checks run in a fixed
                 // order: ownership first, then the empty reserve, then the per-region cap of
                 // 1,000,000. Attack and fortify use the model's own error text.
-                string reason = s.winner >= 0 ? "Maç sona erdi." : s.phase == Phase.Draft ? (s.owners[selected] != s.player ? "Kendi bölgeni seç." : s.reserve == 0 ? "Yerleştirme tamamlandı." : s.troops[selected] >= 1000000 ? "Bu bölge daha fazla asker alamıyor." : null) : s.phase == Phase.Attack ? model.AttackError(selected, target) : model.FortifyError(selected, target);
+                string reason = s.winner >= 0 ? "Maç sona erdi." : s.phase == Phase.Draft ? (s.owners[selected] != s.player ? "Kendi bölgeni seç." : s.reserve == 0 ? "Yerleştirme tamamlandı." : s.troops[selected] >= WorldModel.MaximumArmy ? "Bu bölge daha fazla asker alamıyor." : null) : s.phase == Phase.Attack ? model.AttackError(selected, target) : model.FortifyError(selected, target);
                 if (Button(new Rect(10, 328, 310, 58), s.phase == Phase.Draft ? "Asker yerleştir" : s.phase == Phase.Attack ? "Saldır · Zar at" : "Asker aktar", reason == null)) {
                     // Feedback is shown only when Action reports success, so a rejected place or
                     // fortify draws no animation. Attacks go through StartBattle and show no

@@ -250,17 +250,17 @@ namespace BraleMex
             float okayPixelWidth = barRect.width * (2f * okayHalf);
             // For example, okayHalf 0.2 on a 400px bar gives a zone starting 120px in and 160px
             // wide.
-            Rect okayZone = new Rect(barRect.x + barRect.width * (0.5f - okayHalf), barRect.y, okayPixelWidth, barRect.height);
+            Rect okayZone = new Rect(barRect.x + barRect.width * (CombatSkillConfig.CenterTarget - okayHalf), barRect.y, okayPixelWidth, barRect.height);
             Fill(okayZone, new Color32(26, 92, 70, 255)); // Yeşil (+1)
             DrawRectOutline(okayZone, new Color32(39, 174, 96, 200), 1f);
 
             float goodPixelWidth = barRect.width * (2f * goodHalf);
-            Rect goodZone = new Rect(barRect.x + barRect.width * (0.5f - goodHalf), barRect.y, goodPixelWidth, barRect.height);
+            Rect goodZone = new Rect(barRect.x + barRect.width * (CombatSkillConfig.CenterTarget - goodHalf), barRect.y, goodPixelWidth, barRect.height);
             Fill(goodZone, new Color32(41, 128, 185, 255)); // Mavi (+2)
             DrawRectOutline(goodZone, new Color32(52, 152, 219, 255), 1f);
 
             float perfectPixelWidth = barRect.width * (2f * perfectHalf);
-            Rect perfectZone = new Rect(barRect.x + barRect.width * (0.5f - perfectHalf), barRect.y, perfectPixelWidth, barRect.height);
+            Rect perfectZone = new Rect(barRect.x + barRect.width * (CombatSkillConfig.CenterTarget - perfectHalf), barRect.y, perfectPixelWidth, barRect.height);
             Fill(perfectZone, new Color32(241, 196, 15, 255)); // Altın (+3)
             DrawRectOutline(perfectZone, Color.white, 1.2f);
 

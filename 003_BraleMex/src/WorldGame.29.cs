@@ -1287,7 +1287,7 @@ namespace BraleMex
             }
             else qaReportLines.Add("[PASS] Step 16.5: Host loss detected; cleanly exited to MainMenu without false reconnect promises.");
 
-            // Step 17: R13 Reconnection Recovery & Session Consistency Fixes
+            // Step 17: Reconnection Recovery & Session Consistency Fixes
             qaReportLines.Add("\n--- STEP 17: R13 Reconnection Fixes & Session Consistency ---");
 
             // 17.1 Restore Path Consistency (Saved Relay Session + Default LAN setting in fresh Controller)
@@ -1325,7 +1325,7 @@ namespace BraleMex
             }
             else qaReportLines.Add("[PASS] Step 17.1: Fresh OnlineManager restored saved Relay session without converting to LAN or resetting to 127.0.0.1.");
 
-            // 17.2 R12 Timeout Isolation & 17.3 Late Lifecycle Isolation (Both tested with active & expired coroutine)
+            // 17.2 Timeout Isolation & 17.3 Late Lifecycle Isolation (Both tested with active & expired coroutine)
             if (reconnectRoutine != null)
             {
                 StopCoroutine(reconnectRoutine);
@@ -1355,7 +1355,7 @@ namespace BraleMex
             };
             OnlineSessionStorage.SaveSession(relaySession2);
 
-            // Test 6-second coroutine timeout for R12 (pending timer does not override late success/error)
+            // Test 6-second coroutine timeout (pending timer does not override late success/error)
             TaskCompletionSource<bool> tcsLateSuccess = new TaskCompletionSource<bool>();
             // The relay join waits on tcsLateSuccess, which is held back until after the attempt
             // has timed out.
@@ -1473,7 +1473,7 @@ namespace BraleMex
             }
             else qaReportLines.Add("[PASS] Step 17.2: Subsequent attempt was completely unaffected by previous timeouts and restored match state.");
 
-            // 17.3 R12 Failure Cleanup -> MainMenu, and Late callbacks after exit are strictly inert
+            // 17.3 Failure Cleanup -> MainMenu, and Late callbacks after exit are strictly inert
             int attemptIdA = ++currentReconnectAttemptId;
             currentReconnectAttemptId++;
 

@@ -6,7 +6,7 @@ namespace BraleMex
 {
     public static class PixelAccess
     {
-        public static int GetPixel32Safe(this Texture2D texture, int x, int y)
+        public static int GetRedByteSafe(this Texture2D texture, int x, int y)
         {
             // A null texture reads as 0, the same value as a black pixel, so callers cannot tell
             // the two apart.

@@ -391,7 +391,7 @@ namespace BraleMex
             // The hit texture is read with y flipped (1109 - y) because texture rows start at the
             // bottom while map pixels start at the top; the red channel of each pixel holds a
             // region id.
-            int id = hit != null ? PixelAccess.GetPixel32Safe(hit, x, 1109 - y) : 0;
+            int id = hit != null ? PixelAccess.GetRedByteSafe(hit, x, 1109 - y) : 0;
             // Only ids 1..42 count as regions; 0 and any other value mean sea or no region.
             if (id >= 1 && id <= 42) return id;
             // On touch, a miss on the pixel mask falls back to a more lenient counter pick,

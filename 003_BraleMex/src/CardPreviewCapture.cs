@@ -65,10 +65,8 @@ namespace BraleMex
                 Application.Quit(2);
                 yield break;
             }
-            // GetDirectoryName returns an empty string for a bare file name, and CreateDirectory
-            // throws on that.
-            var folder = Path.GetDirectoryName(arguments[proof + 1]);
-            if (!string.IsNullOrEmpty(folder)) { Directory.CreateDirectory(folder); }
+            // The full path gives a bare file name its folder, the working directory.
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(arguments[proof + 1])));
             ScreenCapture.CaptureScreenshot(arguments[proof + 1]);
             // CaptureScreenshot writes asynchronously, so the delay gives the file time to be
             // written before quitting.

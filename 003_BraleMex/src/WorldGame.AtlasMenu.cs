@@ -272,8 +272,8 @@ public partial class WorldGame : MonoBehaviour
         // A win takes priority over any pending capture advance.
         if (model.State.winner >= 0) { PlayCue(GameCue.Victory); previousModal = ""; modal = "victory"; return; }
         if (OwnsCaptureAdvance) { OpenCaptureAdvance(); return; }
-        // Only a local bot conqueror advances by itself. Any other case simply closes the battle
-        // modal.
+        // Only a local bot conqueror advances by itself. Any other case closes the battle modal,
+        // except the classic modal while its "TEKRAR ZAR AT" can repeat the attack.
         if (!isOnlineMatch && battle.captured && model.State.advanceSource > 0 && model.IsBot(model.State.player))
         {
             // Extra troops move forward only when the captured region borders an enemy.
@@ -287,7 +287,7 @@ public partial class WorldGame : MonoBehaviour
             int extra = bordersEnemy ? Math.Min(model.AdvanceMaximum, Math.Max(0, model.State.troops[battle.source] - requiredSource)) : 0;
             if (Action(() => model.FinishCaptureAdvance(extra))) { modal = ""; previousModal = ""; StartDeferredFeedback(); }
         }
-        else CloseModal();
+        else if (AtlasGraphics.Available || !CanTriggerRepeatAttack()) CloseModal();
     }
 
     /// <summary>

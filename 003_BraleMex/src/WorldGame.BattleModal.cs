@@ -459,7 +459,7 @@ public partial class WorldGame:MonoBehaviour{
                         return;
                     }
                 }
-                else
+                else if(!CanTriggerRepeatAttack())
                 {
                     CloseModal();
                     return;

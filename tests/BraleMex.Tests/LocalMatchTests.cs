@@ -28,6 +28,15 @@ public class LocalMatchTests : IDisposable
     // A team setup (config) gives the team rules (army cap, aid, elimination).
     void OpenSaved(Action<MatchState> arrange, MatchConfig config = null)
     {
+        WriteSaved(SavePath, arrange, config);
+        game.Do("click Maçına devam et");
+        game.Until(() => World.screenState == ScreenState.Gameplay);
+        if (World.modal == "handoff") game.Do("click Haritaya dön");
+        game.Frames(1);
+    }
+
+    void WriteSaved(string path, Action<MatchState> arrange, MatchConfig config = null)
+    {
         game.WaitForMenu();
         WorldModel model = World.Model;
         if (config != null) model.NewTeamMatch(config);
@@ -36,11 +45,7 @@ public class LocalMatchTests : IDisposable
         s.randomState = 20261214;
         foreach (Region r in model.Map.regions) { s.owners[r.id] = 1; s.troops[r.id] = 1; }
         arrange(s);
-        WorldSave.Write(SavePath, model.Map, s);
-        game.Do("click Maçına devam et");
-        game.Until(() => World.screenState == ScreenState.Gameplay);
-        if (World.modal == "handoff") game.Do("click Haritaya dön");
-        game.Frames(1);
+        WorldSave.Write(path, model.Map, s);
     }
 
     // The main menu's Oyna, then "Aynı cihazda": the match setup.
@@ -291,6 +296,32 @@ public class LocalMatchTests : IDisposable
         game.Do("click Sonucu göster");
         Assert.Equal(4, 12 + 9 - Saved.troops[2] - Saved.troops[1]);
         Assert.Contains("Kuzeybatı Bölgesi → Alaska: kayıp", Saved.history[0]);
+    }
+
+    [Fact]
+    public void Attack_ClassicBattleModal_TekrarZarAtAfterTheResultRollsAgain()
+    {
+        // The classic (non-Atlas) modal: DunyaKlasik.exe on a game folder without the Atlas fonts.
+        string root = Path.Combine(Path.GetTempPath(), "bralemex-classic-" + Guid.NewGuid().ToString("N"));
+        string profile = Directory.CreateDirectory(Path.Combine(root, "profile")).FullName;
+        string save = Path.Combine(profile, "world-match-v3.json");
+        WriteSaved(save, s => { s.owners[2] = 0; s.troops[2] = 12; s.troops[1] = 9; s.reserve = 0; s.phase = Phase.Attack; });
+        Install.WriteGameFolder(Path.Combine(root, "game"), realGame: true);
+        Directory.Delete(Path.Combine(root, "game", "DunyaKlasik_Data", "Resources", "Atlas", "Fonts"), true);
+        try
+        {
+            using var process = System.Diagnostics.Process.Start(Install.StartInfo(Path.Combine(root, "game", "DunyaKlasik.exe"), ["-profile", profile]));
+            var stdout = process.StandardOutput.ReadToEndAsync();
+            foreach (string c in new[] { "wait 4", "click Maçına devam et", "wait 1", "tap 195 280", "tap 89 285", "click ZAR AT", "wait 0.3",
+                "click SONUCU GÖSTER", "wait 4", "click TEKRAR ZAR AT", "wait 0.3", "click SONUCU GÖSTER", "wait 4", "click HARİTAYA DÖN", "quit" })
+                process.StandardInput.WriteLine(c);
+            process.StandardInput.Close();
+            Assert.True(process.WaitForExit(60000), "still running");
+            Assert.DoesNotContain("error:", stdout.Result);
+            MatchState saved = WorldSave.Load(save, World.Model.Map).state;
+            Assert.Equal(4, 12 + 9 - saved.troops[2] - saved.troops[1]);
+        }
+        finally { Install.Delete(root); }
     }
 
     [Fact]

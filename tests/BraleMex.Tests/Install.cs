@@ -33,12 +33,13 @@ public static class Install
         return psi;
     }
 
-    /// <summary>Runs exe under Mono with stdin closed, killing it after the timeout.</summary>
-    public static (int ExitCode, string Stdout, string Stderr) Run(string exe, IEnumerable<string> args, int timeoutMs = 60000)
+    /// <summary>Runs exe under Mono, its stdin the typed commands (if any) and then closed, killing it after the timeout.</summary>
+    public static (int ExitCode, string Stdout, string Stderr) Run(string exe, IEnumerable<string> args, int timeoutMs = 60000, IEnumerable<string> commands = null)
     {
         using var process = Process.Start(StartInfo(exe, args));
         var stdout = process.StandardOutput.ReadToEndAsync();
         var stderr = process.StandardError.ReadToEndAsync();
+        foreach (string command in commands ?? []) process.StandardInput.WriteLine(command);
         process.StandardInput.Close();
         if (!process.WaitForExit(timeoutMs))
         {

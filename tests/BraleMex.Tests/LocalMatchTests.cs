@@ -310,14 +310,10 @@ public class LocalMatchTests : IDisposable
         Directory.Delete(Path.Combine(root, "game", "DunyaKlasik_Data", "Resources", "Atlas", "Fonts"), true);
         try
         {
-            using var process = System.Diagnostics.Process.Start(Install.StartInfo(Path.Combine(root, "game", "DunyaKlasik.exe"), ["-profile", profile]));
-            var stdout = process.StandardOutput.ReadToEndAsync();
-            foreach (string c in new[] { "wait 4", "click Maçına devam et", "wait 1", "tap 195 280", "tap 89 285", "click ZAR AT", "wait 0.3",
-                "click SONUCU GÖSTER", "wait 4", "click TEKRAR ZAR AT", "wait 0.3", "click SONUCU GÖSTER", "wait 4", "click HARİTAYA DÖN", "quit" })
-                process.StandardInput.WriteLine(c);
-            process.StandardInput.Close();
-            Assert.True(process.WaitForExit(60000), "still running");
-            Assert.DoesNotContain("error:", stdout.Result);
+            var run = Install.Run(Path.Combine(root, "game", "DunyaKlasik.exe"), ["-profile", profile], commands:
+                ["wait 4", "click Maçına devam et", "wait 1", "tap 195 280", "tap 89 285", "click ZAR AT", "wait 0.3",
+                 "click SONUCU GÖSTER", "wait 4", "click TEKRAR ZAR AT", "wait 0.3", "click SONUCU GÖSTER", "wait 4", "click HARİTAYA DÖN", "quit"]);
+            Assert.DoesNotContain("error:", run.Stdout);
             MatchState saved = WorldSave.Load(save, World.Model.Map).state;
             Assert.Equal(4, 12 + 9 - saved.troops[2] - saved.troops[1]);
         }
